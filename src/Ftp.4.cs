@@ -1,0 +1,1151 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Quatezo.IO;
+
+namespace Quatezo.Net
+{
+	public partial class Ftp : FileSystem, IRemoteFileSystem
+	{
+		public void SendCommand(string command)
+		{
+			if (command == null)
+			{
+				throw new ArgumentNullException("command");
+			}
+			if (command.Length == 0)
+			{
+				throw new ArgumentException("Command cannot be empty.", "command");
+			}
+			this.EnterLock();
+			try
+			{
+				try
+				{
+					this._AssertConnection();
+					this.WriteCommand(command);
+					// A raw CWD changes the server directory outside this class, so the cached
+					// directory is dropped and fetched again with PWD when next needed.
+					if (command.StartsWith("cwd ", StringComparison.InvariantCultureIgnoreCase))
+					{
+						this.currentRemoteDir = null;
+					}
+				}
+				catch (Exception exception)
+				{
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally
+			{
+				this.ExitLock();
+			}
+		}
+		public override void SetLastWriteTime(string remotePath, DateTime newDateTime)
+		{
+			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
+			this.EnterLock();
+			remotePath = this.ResolvePath(remotePath);
+			try
+			{
+				try
+				{
+					this._AssertConnection();
+					// MFMT is used only when the server advertises it and the feature is enabled
+					// on the client; it takes UTC time and a quoted path.
+					if ((this.serverFeatures & this.enabledFeatures & FtpFeature.SetLastWriteTime) != FtpFeature.None)
+					{
+						this.WriteCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
+						this._VerifyResponse(2);
+					}
+					else
+					{
+						// Fallback: a plain MDTM first confirms the file exists, then the
+						// two-argument MDTM form tries to set the time, which only some servers
+						// accept. Here the time is sent as given, without converting to UTC.
+						this.WriteCommand("MDTM " + remotePath);
+						this._VerifyResponse(2);
+						this.WriteCommand("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
+						if (this._VerifyResponse(0).InfoType != FtpInfoType.Completed)
+						{
+							throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
+						}
+					}
+				}
+				catch (Exception exception)
+				{
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally
+			{
+				this.ExitLock();
+			}
+		}
+		public string UploadUniqueFile(Stream sourceStream)
+		{
+			if (sourceStream == null)
+			{
+				throw new ArgumentNullException("sourceStream", "Stream cannot be null.");
+			}
+			// STOU lets the server pick the name; the name is parsed from the text of the final
+			// reply.
+			return FtpHelper.ParseUniqueFileName(this.StoreFile("STOU", null, null, null, null, sourceStream, 0L, 0L, -1L, true).Response.InfoText);
+		}
+		public string UploadUniqueFile(string localPath)
+		{
+			FileSystemPath.ValidateLocalPath(localPath, "localPath");
+			return FtpHelper.ParseUniqueFileName(this.StoreFile("STOU", null, localPath, 0L, 0L, -1L, false).Response.InfoText);
+		}
+		public FtpResponse ReadResponse()
+		{
+			this.EnterLock();
+			try
+			{
+				try
+				{
+					this._AssertConnection();
+					return this._VerifyResponse(0);
+				}
+				catch (Exception exception)
+				{
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally
+			{
+				this.ExitLock();
+			}
+		}
+		public override void DeleteDirectory(string remotePath)
+		{
+			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
+			this.ExecuteCommand("RMD " + remotePath);
+		}
+		public override void Rename(string fromPath, string toPath)
+		{
+			FileSystemPath.ValidateRemotePath(fromPath, "fromPath");
+			FileSystemPath.ValidateRemotePath(toPath, "toPath");
+			this.EnterLock();
+			try
+			{
+				try
+				{
+					this._AssertConnection();
+					// RNFR must get a 3xx "pending" reply before RNTO is sent; a 2xx or error
+					// aborts the rename.
+					this.WriteCommand("RNFR " + fromPath);
+					this._VerifyResponse(3);
+					this.WriteCommand("RNTO " + toPath);
+					this._VerifyResponse(2);
+				}
+				catch(Exception exception)
+				{
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally
+			{
+				this.ExitLock();
+			}
+		}
+		public override string ToString()
+		{
+			return string.Format("{0}, Unique Id:{1}, Thread Id:{2}", "Ftp", this.UniqueId, this.ThreadId);
+		}
+		internal void SetTransferCallback(TransferCallback callback)
+		{
+			this.EnterLock();
+			this.transferCallback = callback;
+			this.ExitLock();
+		}
+		internal void AbortTransfer(FtpDataChannel dataChannel, long bytesTransferred)
+		{
+			// Whole abort runs only while the client is open; the finally block releases the lock
+			// taken before the transfer began, so every path through here ends with ExitLock.
+			if (this.fileSystemState != RemoteFileSystemState.Closed)
+			{
+				this._timeoutAborted = 0;
+				this._TraceEvent(TraceEventType.Information, FtpCulture.Info, "Aborting...");
+				try
+				{
+					this.aborting = true;
+					FtpResponse response = null;
+					FtpException error = null;
+					bool timedOut = false;
+					bool finished = false;
+					// When the session skips the abort reply, no ABOR is sent and the transfer is
+					// treated as already finished.
+					if (!this.session.SkipsAbortResponse())
+					{
+						this.SendAbort();
+						try
+						{
+							this.lastActivityTick = Environment.TickCount;
+							response = this._VerifyResponse(0);
+							// A transient error, or a 550 from an MsFtp7 server, means the abort
+							// was not yet acknowledged; anything else counts as finished and the
+							// data channel can be shut down.
+							if ((response.InfoType != FtpInfoType.TransientError) && !((response.Code == 550) && (this._profile == ServerType.MsFtp7)))
+							{
+								finished = true;
+								this.SetState(RemoteFileSystemState.Busy);
+							}
+						}
+						catch (FtpException exception)
+						{
+							response = null;
+							error = exception;
+						}
+						if (error != null)
+						{
+							if (error.Status != FtpExceptionStatus.Timeout)
+							{
+								throw new FtpException(error.Message, error, error.Status, bytesTransferred);
+							}
+							timedOut = true;
+						}
+					}
+					else
+					{
+						finished = true;
+					}
+
+					// After a timeout or an acknowledged abort the data channel is shut down, then
+					// one more reply is read for the transfer itself; a timeout on that read is
+					// tolerated and leaves response null.
+					if (timedOut || finished)
+					{
+						dataChannel.Shutdown();
+						try
+						{
+							this.lastActivityTick = Environment.TickCount;
+							response = this._VerifyResponse(0);
+						}
+						catch (FtpException exception)
+						{
+							if (exception.Status != FtpExceptionStatus.Timeout)
+							{
+								throw new FtpException(exception.Message, exception, exception.Status, bytesTransferred);
+							}
+							response = null;
+						}
+						if (finished)
+						{
+							return;
+						}
+					}
+					// Reached only when ABOR was sent but got a transient or MsFtp7 550 reply; now
+					// a 2xx completion is required.
+					error = null;
+					this.SetState(RemoteFileSystemState.Busy);
+					try
+					{
+						this.lastActivityTick = Environment.TickCount;
+						this._VerifyResponse(2);
+					}
+					catch (FtpException exception)
+					{
+						this._timeoutAborted = 1;
+						error = exception;
+						this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", exception.Message);
+					}
+					if (error != null)
+					{
+						if (error.Status == FtpExceptionStatus.ProtocolError)
+						{
+							// Some replies to a failed wait still mean the abort took effect: 426
+							// after a completed transfer reply, a 500 naming the abort command, or
+							// a 550 about the lost network name.
+							switch (error.Response.Code)
+							{
+								case 426:
+									if ((response != null) && (response.InfoType == FtpInfoType.Completed))
+									{
+										return;
+									}
+									break;
+
+								case 500:
+									if (error.Response.InfoText.IndexOf("BOR") >= 0)
+									{
+										return;
+									}
+									break;
+
+								case 550:
+									if (error.Response.InfoText.IndexOf("network name is no longer available") >= 0)
+									{
+										return;
+									}
+									break;
+							}
+							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
+						}
+						if (error.Status != FtpExceptionStatus.Timeout)
+						{
+							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
+						}
+						// On a timeout the control channel gets one last read; only an unknown or
+						// completed reply lets the socket be closed quietly instead of throwing.
+						if (this.controlConnection == null)
+						{
+							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
+						}
+						response = this.controlConnection.ReadResponse();
+						if ((response.InfoType != FtpInfoType.Unknown) && (response.InfoType != FtpInfoType.Completed))
+						{
+							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
+						}
+						this.controlConnection.CloseSocket();
+					}
+				}
+				finally
+				{
+					try
+					{
+						// In block mode the data channel is kept for reuse; other modes drop it so
+						// the next transfer opens a new one.
+						if (this.transferMode != FtpTransferMode.Block)
+						{
+							this.dataStream = null;
+						}
+						this.transferStream = null;
+						this.aborting = false;
+						this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+					}
+					finally
+					{
+						// Idle state and lock release sit in an inner finally so they still run if
+						// resetting the transfer info throws.
+						this.SetState(RemoteFileSystemState.Idle);
+						this.ExitLock();
+					}
+				}
+			}
+		}
+		/// <summary>
+		/// Probes a directory by changing into it, then returns to the original directory so the
+		/// session's working directory is unchanged. The starting directory is read with PWD once
+		/// and cached in currentRemoteDir.
+		/// </summary>
+		private bool CanChangeDirectory(string remotePath)
+		{
+			if (remotePath == this.currentRemoteDir)
+			{
+				return true;
+			}
+			string str;
+			if (this.currentRemoteDir == null)
+			{
+				this.WriteCommand("PWD");
+				FtpResponse response = this._VerifyResponse(0);
+				if (response.InfoType != FtpInfoType.Completed)
+				{
+					throw new FtpException(response);
+				}
+				str = FtpHelper.ParsePath(response.RawResponse);
+				if (str == null)
+				{
+					throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
+				}
+				this.currentRemoteDir = str;
+			}
+			else
+			{
+				str = this.currentRemoteDir;
+			}
+			this.WriteCommand(this.GetChangeDirectoryCommand(remotePath));
+			if (this._VerifyResponse(0).InfoType != FtpInfoType.Completed)
+			{
+				return false;
+			}
+			// Set before changing back so the cache matches the server if the return command
+			// fails.
+			this.currentRemoteDir = remotePath;
+			if (str != remotePath)
+			{
+				this.WriteCommand(this.GetChangeDirectoryCommand(str));
+				// The cache is restored before the reply is checked; the reply to the return
+				// command is read but not verified.
+				this.currentRemoteDir = str;
+				this._VerifyResponse(0);
+			}
+			return true;
+		}
+		/// <summary>
+		/// Returns true for foreground calls; background calls return false, or throw if the
+		/// session is still busy with an earlier operation.
+		/// </summary>
+		private bool CheckNotBusy()
+		{
+			if (!this.backgroundOperation)
+			{
+				return true;
+			}
+			if (!this.session.CanStartOperation())
+			{
+				this._TraceEvent(TraceEventType.Error, FtpCulture.Info, "Previous operation has not finished yet.");
+				throw new FtpException("Previous operation has not finished yet.", FtpExceptionStatus.NotFinished);
+			}
+			return false;
+		}
+		private void _AssertConnection()
+		{
+			if (!this.connected)
+			{
+				throw new InvalidOperationException("Not connected to the server.");
+			}
+		}
+		/// <summary>
+		/// The operation timeout applies only when there is no control stream or no active
+		/// transfer, because during a transfer data activity keeps the tick fresh. The abort
+		/// timeout applies during aborts. Environment.TickCount wraps, but the int subtraction
+		/// still yields the right elapsed time.
+		/// </summary>
+		internal void CheckTimeout()
+		{
+			lock(this._syncObject) {
+				int elapsed = Environment.TickCount - this.lastActivityTick;
+				if ((this._ctrlStream == null) || !this.session.IsTransferActive())
+				{
+					if ((this.operationTimeout > 0) && (elapsed > this.operationTimeout))
+					{
+						throw new FtpException("Operation has timed out.", FtpExceptionStatus.Timeout);
+					}
+				}
+				if (this.aborting && (this.abortTimeout > 0) && (elapsed > this.abortTimeout)) {
+					throw new FtpException("Abort operation has timed out.", FtpExceptionStatus.Timeout);
+				}
+			}
+		}
+		internal string CreateDirectoryCore(string remotePath)
+		{
+			this.WriteCommand("MKD " + remotePath);
+			return FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+		}
+		private void LoadFeatures()
+		{
+			// MsFtp5 is not asked for FEAT; an empty list is treated as loaded. A failed FEAT
+			// leaves featuresLoaded false so detection is tried again later.
+			if (!this.session.IsFeatureDetectionDisabled() && !this.featuresLoaded)
+			{
+				if (this._profile == ServerType.MsFtp5)
+				{
+					this.featureList = "";
+					this.featuresLoaded = true;
+				}
+				else
+				{
+					this.WriteCommand("FEAT");
+					FtpResponse response = this._VerifyResponse(0);
+					string str;
+					int index;
+					if (response.InfoType == FtpInfoType.Completed)
+					{
+						str = FtpHelper.GetMultilineText(response);
+						this.featureList = "";
+						if (str != null)
+						{
+							// The first line of a FEAT reply is the header, so only the text after
+							// the first newline is kept; a reply with no newline leaves the list
+							// empty.
+							index = str.IndexOf('\n');
+							if (index > 0)
+							{
+								this.featureList = str.Substring(index + 1);
+								this.featuresLoaded = true;
+							}
+						}
+					}
+					else
+					{
+						this.featureList = "";
+						this.featuresLoaded = false;
+					}
+					FtpFeature features = FtpFeature.None;
+					if (this._GetFeature("MLST") != null)
+					{
+						features |= FtpFeature.ListingV2_MLST;
+					}
+					if (this._GetFeature("MFMT") != null)
+					{
+						features |= FtpFeature.SetLastWriteTime;
+					}
+					if (this._GetFeature("SSCN") != null)
+					{
+						features |= FtpFeature.SslSessionReuse;
+					}
+					if (this._GetFeature("PRET") != null)
+					{
+						features |= FtpFeature.PreTransfer;
+					}
+					if (this._GetFeature("XCRC") != null)
+					{
+						features |= FtpFeature.DirectChecksum;
+					}
+					if (this._GetFeature("XMD5") != null)
+					{
+						features |= FtpFeature.DirectMd5;
+					}
+					if (this._GetFeature("XSHA1") != null)
+					{
+						features |= FtpFeature.DirectSha1;
+					}
+					if (this._GetFeature("HOST") != null)
+					{
+						features |= FtpFeature.Virtual;
+					}
+
+
+					str = this._GetFeature("MODE");
+					if (str != null)
+					{
+						// MODE Z counts only when Z is the whole value or is followed by further
+						// parameters.
+						if ((str == "Z") || str.StartsWith("Z "))
+						{
+							features |= FtpFeature.ModeZ;
+						}
+					}
+					if (this._GetFeature("UTF8") != null)
+					{
+						features |= FtpFeature.UnicodeSupport;
+					}
+					this.serverFeatures = features;
+				}
+			}
+		}
+		private void DetectServerType()
+		{
+			// Wrapping the SITE values in semicolons allows an exact match on a single token; with
+			// no SITE feature the string is ";;".
+			string str = (";" + this._GetFeature("SITE") + ";").ToUpper();
+			if (str.IndexOf(";ABOUT;") >= 0)
+			{
+				this.WriteCommand("SITE ABOUT");
+				FtpResponse response = this._VerifyResponse(0);
+				if ((response.InfoType == FtpInfoType.Completed) && (response.RawResponse.IndexOf("Nofeel FTP") >= 0))
+				{
+					this._profile = ServerType.Nofeel;
+					return;
+				}
+			}
+			if ((this._GetFeature("CLNT") == "") && (this._profile != ServerType.Gene6))
+			{
+				this.WriteCommand("SYST");
+				FtpResponse response2 = this._VerifyResponse(0);
+				if ((response2.InfoType == FtpInfoType.Completed) && (response2.RawResponse.IndexOf("FileZilla") >= 0))
+				{
+					this._profile = ServerType.FileZilla;
+					return;
+				}
+			}
+			string str2 = this._GetFeature("AUTH");
+			if (str2 != null)
+			{
+				// This exact AUTH list leads to a SITE probe for the MsFtp7 profile; otherwise a
+				// FEAT list with empty AUTH, SITE, SYST and QUIT values leads to a SITE FEAT probe
+				// for the Tumbleweed profile.
+				if (!(str2 == "TLS;TLS-C;SSL;TLS-P;"))
+				{
+					if (((str2 == "") && (str == ";;")) && ((this._GetFeature("SYST") == "") && (this._GetFeature("QUIT") == "")))
+					{
+						this.WriteCommand("SITE FEAT");
+						FtpResponse response3 = this._VerifyResponse(0);
+						if ((response3.InfoType == FtpInfoType.Completed) && (response3.RawResponse.IndexOf("FEATURES") >= 0))
+						{
+							this._profile = ServerType.Tumbleweed;
+						}
+					}
+				}
+				else
+				{
+					this.WriteCommand("SITE");
+					FtpResponse response4 = this._VerifyResponse(0);
+					if ((response4.InfoType == FtpInfoType.Completed) && (response4.RawResponse.IndexOf("DIRSTYLE") >= 0))
+					{
+						this._profile = ServerType.MsFtp7;
+					}
+				}
+			}
+		}
+		private void NegotiateUtf8()
+		{
+			if ((this.serverFeatures & this.enabledFeatures & FtpFeature.UnicodeSupport) == FtpFeature.None)
+			{
+				this.utf8Enabled = false;
+			}
+			else
+			{
+				// Gene6 servers get a CLNT command before UTF-8 is switched on; UTF-8 is enabled
+				// only if OPTS UTF8 ON completes.
+				if (this._profile == ServerType.Gene6)
+				{
+					this.WriteCommand("CLNT UltimateFtp");
+					this._VerifyResponse(0);
+				}
+				this.WriteCommand("OPTS UTF8 ON");
+				this.utf8Enabled = this._VerifyResponse(0).InfoType == FtpInfoType.Completed;
+			}
+		}
+		private bool DirectoryExistsCore(string remotePath)
+		{
+			if (remotePath == this.currentRemoteDir)
+			{
+				return true;
+			}
+			remotePath = this.ResolvePath(remotePath);
+			FtpResponse response;
+			// MLST is skipped for Gene6 servers below version 32.
+			if ((this._profile != ServerType.Gene6) || ((this._profile == ServerType.Gene6) && (this.serverVersion >= 32)))
+			{
+				if ((this.serverFeatures & this.enabledFeatures & FtpFeature.ListingV2_MLST) != FtpFeature.None)
+				{
+					this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
+					response = this._VerifyResponse(0);
+					return ((response.Code == 250) && (MlstParser.GetEntryType(FtpHelper.ParseMlstLine(response.RawResponse)) == "dir"));
+				}
+			}
+			if (this.currentTransferType != 1)
+			{
+				this._ChangeTransferType(FtpTransferType.Binary);
+			}
+			this.EnsureFeaturesLoaded();
+			this.EnsureEncodingNegotiated();
+			if ((this.directoryCheckMode == CompatibilityMode.Standard) && (this.fileCheckMode == CompatibilityMode.None))
+			{
+				// MDTM succeeding while SIZE fails marks a directory: success on both means a
+				// file, a failed MDTM means absent. A 500 reply to either command falls back to
+				// the change-directory probe. FileZilla's root is never checked this way.
+				if ((this._profile != ServerType.FileZilla) || !(remotePath == "/"))
+				{
+					this.WriteCommand("MDTM " + remotePath);
+					response = this._VerifyResponse(0);
+					if (response.Code != 500) {
+						if (response.InfoType != FtpInfoType.Completed) {
+							return false;
+						}
+						this.WriteCommand("SIZE " + remotePath);
+						response = this._VerifyResponse(0);
+						if (response.InfoType == FtpInfoType.Completed) {
+							return false;
+						}
+						if (response.Code != 500) {
+							return true;
+						}
+					}
+				}
+			}
+			return this.CanChangeDirectory(remotePath);
+		}
+		/// <summary>
+		/// The state changes to Closed only once. A dispose call closes the socket; finalization
+		/// abandons the connection.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			RemoteFileSystemState previousState;
+			lock (this._syncObject)
+			{
+				if (this.fileSystemState != RemoteFileSystemState.Closed)
+				{
+					previousState = this.fileSystemState;
+					this.fileSystemState = RemoteFileSystemState.Closed;
+					this.OnStateChanged(new RemoteFileSystemStateChangedEventArgs(previousState, RemoteFileSystemState.Closed));
+				}
+			}
+			if (disposing)
+			{
+				this.CloseSocketConnection();
+			}
+			else
+			{
+				this.AbandonConnection();
+			}
+		}
+		/// <summary>
+		/// fileLength becomes the bytes remaining after fileOffset; for example, length 1000 at
+		/// offset 400 leaves 600. -1 is looked up with SIZE only when progress is needed. Returns
+		/// -1 if a progress handler skips the file.
+		/// </summary>
+		internal long ReceiveData(string command, string remotePath, long fileLength, FileSystem fileSystem, string fileName, Stream localStream, long fileOffset, bool reportProgress, bool clientUpload)
+		{
+			if (base.NeedProgression && (fileLength == -1L))
+			{
+				fileLength = this.GetFileLength(remotePath);
+			}
+			if (fileLength > fileOffset)
+			{
+				fileLength -= fileOffset;
+			}
+			long total;
+			CompressingStream compressingStream = localStream as CompressingStream;
+			bool isDownload = command.StartsWith("RETR ");
+			FileSystemProgressEventArgs e;
+			if (isDownload) {
+				if (reportProgress) {
+					e = new FileSystemProgressEventArgs(null, TransferState.PreOperation, 0L, 0, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
+					this.OnProgress(e);
+					if (e.Skip) {
+						return -1L;
+					}
+					remotePath = e.SourcePath;
+				}
+			}
+			this.EnterLock();
+			try {
+				this.dataStream = new FtpDataChannel(this, this.dataStream, command, fileOffset, 0L);
+				this.transferStream = new TimeoutDataStream(this.dataStream);
+				this.transferStream.SetReceiveTimeout(this._receiveTimeout);
+				this.transferStream.SetSendTimeout(this._sendTimeout);
+				this.BeginTransfer(true, command, this.dataStream, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
+			}
+			catch (Exception exception) {
+				this.ExitLock();
+				this.ProcessException(exception);
+				throw;
+			}
+			
+			Stream stream = this.transferStream;
+			if (this.transferMode == FtpTransferMode.ZlibCompressed)
+			{
+				stream = new ZlibCompressedStream(stream, CompressionMode.Decompress, false);
+			}
+			try {
+				try {
+					long received = 0L;
+					bool cancelled = false;
+					while (true) {
+						int count = stream.Read(this.buffer, 0, this.bufferSize);
+						if (count == 0) {
+							break;
+						}
+						localStream.Write(this.buffer, 0, count);
+						received += count;
+						this.NotifyDataActivity();
+						if (isDownload) {
+							e = new FileSystemProgressEventArgs(null, clientUpload ? TransferState.ClientUpload : TransferState.Download, received, count, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
+							this.OnProgress(e);
+						}
+						if ((compressingStream != null) && compressingStream.IsCancelled()) {
+							break;
+						}
+						// aborting is set under the same lock by AbortTransfer, so the read loop
+						// stops after the current buffer.
+						lock (this._syncObject) {
+							if (this.aborting) {
+								cancelled = true;
+								break;
+							}
+						}
+					}
+					if (cancelled) {
+						throw new FileOperationException("The operation was cancelled.", FileOperationExceptionStatus.OperationCancelled);
+					}
+					total = received;
+				}
+				catch (Exception exception) {
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally {
+				if (this.transferStream != null) {
+					this.transferStream.Close();
+					this.transferStream = null;
+				}
+				if (this.transferMode != FtpTransferMode.Block) {
+					this.dataStream = null;
+				}
+			}
+			if (isDownload)
+			{
+				if (reportProgress)
+				{
+					e = new FileSystemProgressEventArgs(null, TransferState.ClientUploadFinished, total, 0, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
+					this.OnProgress(e);
+				}
+			}
+			return total;
+		}
+		internal void CompleteTransfer(FtpDataStream stream, FtpResponse response, string command, long expectedFileSize, string sourcePath, bool serverAbortedTransfer)
+		{
+			try
+			{
+				if (response.InfoType == FtpInfoType.Preliminary)
+				{
+					if (this.fileSystemState != RemoteFileSystemState.Busy)
+					{
+						return;
+					}
+					response = this._VerifyResponse(0);
+				}
+				bool accepted = false;
+				if (response.InfoType != FtpInfoType.Completed)
+				{
+					this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Error code received after transferring data: {0}.", response.Code);
+					// FileZilla may answer 426 even when an upload arrived in full; a SIZE match
+					// with the expected length then counts as success. Cerberus's 550 after RETR
+					// is handled the same way.
+					if ((this._profile == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.session.IsPipelined() && !command.StartsWith("APPE "))
+					{
+						this.WriteCommand("SIZE " + sourcePath);
+						FtpResponse response2 = this._VerifyResponse(0);
+						if ((response2.InfoType == FtpInfoType.Completed) && (FtpHelper.ParseSize(response2.RawResponse) == expectedFileSize))
+						{
+							accepted = true;
+						}
+					}
+					else if ((this._profile == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.session.IsPipelined() && command.StartsWith("RETR "))
+					{
+						this.WriteCommand(command.Replace("RETR ", "SIZE "));
+						FtpResponse response3 = this._VerifyResponse(0);
+						if ((response3.InfoType == FtpInfoType.Completed) && (FtpHelper.ParseSize(response3.RawResponse) == expectedFileSize))
+						{
+							accepted = true;
+						}
+					}
+					if (!accepted)
+					{
+						throw new FtpException(response);
+					}
+				}
+				if (serverAbortedTransfer)
+				{
+					this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "The server has ended the upload operation.");
+					// 10054 is the connection-reset socket error code.
+					throw new SocketException(10054);
+				}
+				this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Data transfer completed.");
+				// In pipelined mode, queued replies are drained until the control socket stays
+				// quiet for 0.5 s (Poll takes microseconds).
+				if (this.session.IsPipelined() && (this.pendingResponseCount > 0))
+				{
+					while (this.controlConnection.Poll(500000))
+					{
+						this.controlConnection.ReadLine();
+					}
+					this.pendingResponseCount = 0;
+				}
+				if (this.sizeVerification == FeatureState.Supported)
+				{
+					this.lastTransferInfo = stream.GetInfo();
+				}
+			}
+			finally
+			{
+				try
+				{
+					if (this.transferMode != FtpTransferMode.Block)
+					{
+						this.dataStream = null;
+					}
+					this.transferStream = null;
+					this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+				}
+				finally
+				{
+					this.ExitLock();
+				}
+			}
+		}
+		private FtpResponse ExecuteCommand(string command)
+		{
+			if (command != "NOOP") {
+				// Every command except NOOP waits while commands are paused, so keep-alives can
+				// still go out.
+				while (this.commandsPaused) {
+					Thread.Sleep(70);
+				}
+			}
+			this.EnterLock();
+			try {
+				try {
+					this._AssertConnection();
+					this.WriteCommand(command);
+					return this._VerifyResponse(2);
+				}
+				catch (Exception exception) {
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally {
+				this.ExitLock();
+			}
+		}
+		private bool FileExistsCore(string remotePath)
+		{
+			FtpResponse response;
+			if ((this.serverFeatures & this.enabledFeatures & FtpFeature.ListingV2_MLST) != FtpFeature.None)
+			{
+				this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
+				response = this._VerifyResponse(0);
+				return ((response.Code == 250) && (MlstParser.GetEntryType(FtpHelper.ParseMlstLine(response.RawResponse)) == "file"));
+			}
+			if (this.currentTransferType != 1)
+			{
+				this._ChangeTransferType(FtpTransferType.Binary);
+			}
+			if (this.sizeCommandSupport != FeatureState.Unsupported)
+			{
+				this.EnsureFeaturesLoaded();
+				this.WriteCommand("SIZE " + remotePath);
+				response = this._VerifyResponse(0);
+				// With a compatibility file check mode set, a SIZE success alone is not trusted.
+				if ((response.InfoType == FtpInfoType.Completed) && (this.fileCheckMode == CompatibilityMode.None))
+				{
+					this.sizeCommandSupport = FeatureState.Supported;
+					return true;
+				}
+				// A 500 reply or a "not supported" error disables SIZE for the session and falls
+				// through to a directory listing lookup.
+				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
+				{
+					this.sizeCommandSupport = FeatureState.Unsupported;
+				}
+				else
+				{
+					if (response.Code == 550)
+					{
+						return false;
+					}
+					// A reply other than 550 counts as a file only in compatibility mode, and then
+					// only when the path cannot be entered as a directory.
+					return (this.fileCheckMode != CompatibilityMode.None) && !this.CanChangeDirectory(remotePath);
+				}
+			}
+			string r = null;
+			string str2 = null;
+			FtpFileInfoCollection files;
+			bool flag;
+			int startIndex = remotePath.LastIndexOfAny(FileSystemPath.DirectorySeparators);
+			string currentRemoteDir = null;
+			try
+			{
+				if (startIndex == -1)
+				{
+					str2 = remotePath;
+				}
+				else
+				{
+					// A separator at index 0 means the parent is the root, such as "/" for
+					// "/a.txt".
+					r = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
+					str2 = remotePath.Substring(startIndex + 1);
+					if (this.currentRemoteDir == null)
+					{
+						this.WriteCommand("PWD");
+						currentRemoteDir = FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+						this.currentRemoteDir = currentRemoteDir;
+					}
+					else
+					{
+						currentRemoteDir = this.currentRemoteDir;
+					}
+					if (r != currentRemoteDir)
+					{
+						this.WriteCommand(this.GetChangeDirectoryCommand(r));
+						this._VerifyResponse(2);
+						this.currentRemoteDir = r;
+					}
+					else
+					{
+						// Nulling this marks that no directory change was made, so the finally
+						// block does not change back.
+						currentRemoteDir = null;
+					}
+				}
+				this.listingForLookup = true;
+				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(str2));
+				if (files.Count == 0)
+				{
+					flag = false;
+				}
+				else
+				{
+					flag = true;
+				}
+			}
+			finally
+			{
+				if (currentRemoteDir != null)
+				{
+					this.WriteCommand(this.GetChangeDirectoryCommand(currentRemoteDir));
+					this._VerifyResponse(2);
+					this.currentRemoteDir = currentRemoteDir;
+				}
+				this.listingForLookup = false;
+			}
+			return flag;
+		}
+		private SocketException CheckConnection()
+		{
+			SocketException result;
+			this.EnterLock();
+			try
+			{
+				try
+				{
+					this._AssertConnection();
+					ICommunicationSocket communicationSocket = this.controlConnection.GetSocket();
+					SocketCommunicationSocket socketWrapper = communicationSocket as SocketCommunicationSocket;
+					if (socketWrapper == null)
+					{
+						if (communicationSocket.GetState() != SocketConnectionState.Connected)
+						{
+							return new SocketException(10054);
+						}
+						return null;
+					}
+					Socket socket = socketWrapper.GetSocket();
+					bool blocking = socket.Blocking;
+					try
+					{
+						socket.Blocking = false;
+						// A zero-byte non-blocking send probes the socket; 10035 (would block)
+						// means it is still alive, and any other error closes the connection.
+						socket.Send(new byte[1], 0, 0, SocketFlags.None);
+					}
+					catch (SocketException socketException)
+					{
+						int errorCode = socketException.NativeErrorCode;
+						if (errorCode != 10035)
+						{
+							this.CloseSocketConnection();
+							return socketException;
+						}
+					}
+					
+					socket.Blocking = blocking;
+					result = null;
+				}
+				catch (Exception exception)
+				{
+					this.ProcessException(exception);
+					throw;
+				}
+			}
+			finally
+			{
+				this.ExitLock();
+			}
+			return result;
+		}
+		internal Encoding GetEncoding()
+		{
+			if (this.utf8Enabled)
+			{
+				return Encoding.UTF8;
+			}
+			return this.encoding;
+		}
+		private string _GetFeature(string featureName)
+		{
+			if (this.featureList == null)
+			{
+				return null;
+			}
+			// Matches a whole FEAT line, ignoring case: the name alone gives "", and name plus
+			// space gives the rest of the line. A missing feature gives null.
+			Match match = new Regex(string.Format(CultureInfo.InvariantCulture, "^{0}(?:\\x20(.*))?$", new object[] { featureName }), RegexOptions.Multiline | RegexOptions.IgnoreCase).Match(this.featureList);
+			if (!match.Success)
+			{
+				return null;
+			}
+			return match.Result("$1");
+		}
+		private long GetFileLengthCore(string remotePath)
+		{
+			if (this.sizeCommandSupport != FeatureState.Unsupported)
+			{
+				if (this.currentTransferType != 1)
+				{
+					this._ChangeTransferType(FtpTransferType.Binary);
+				}
+				this.WriteCommand("SIZE " + this.ResolvePath(remotePath));
+				FtpResponse response = this._VerifyResponse(0);
+				if (response.InfoType == FtpInfoType.Completed)
+				{
+					this.sizeCommandSupport = FeatureState.Supported;
+					return FtpHelper.ParseSize(response.RawResponse);
+				}
+				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
+				{
+					this.sizeCommandSupport = FeatureState.Unsupported;
+				}
+				else
+				{
+					throw new FtpException(response);
+				}
+			}
+			int startIndex = remotePath.LastIndexOfAny(FileSystemPath.DirectorySeparators);
+			string currentRemoteDir = null;
+			string fileName = null;
+			FtpFileInfoCollection files;
+			long length;
+			try
+			{
+				if (startIndex == -1)
+				{
+					fileName = remotePath;
+				}
+				else
+				{
+					string r = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
+					fileName = remotePath.Substring(startIndex + 1);
+					if (this.currentRemoteDir == null)
+					{
+						this.WriteCommand("PWD");
+						currentRemoteDir = FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+						this.currentRemoteDir = currentRemoteDir;
+					}
+					else
+					{
+						currentRemoteDir = this.currentRemoteDir;
+					}
+					if (r != currentRemoteDir)
+					{
+						this.WriteCommand(this.GetChangeDirectoryCommand(r));
+						this._VerifyResponse(2);
+						this.currentRemoteDir = r;
+					}
+					else
+					{
+						currentRemoteDir = null;
+					}
+				}
+				this.listingForLookup = true;
+				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(fileName));
+				if (files.Count == 0)
+				{
+					// Unlike FileExistsCore, a missing file here is an error.
+					throw new FtpException(string.Format("'{0}' not found", remotePath));
+				}
+				length = files[0].Length;
+			}
+			finally
+			{
+				if (currentRemoteDir != null)
+				{
+					this.WriteCommand(this.GetChangeDirectoryCommand(currentRemoteDir));
+					this._VerifyResponse(2);
+					this.currentRemoteDir = currentRemoteDir;
+				}
+				this.listingForLookup = false;
+			}
+			return length;
+		}
+	}
+}

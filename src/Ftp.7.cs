@@ -1,0 +1,1049 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Diagnostics;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+using Quatezo.IO;
+using Quatezo.Net.Proxies;
+using Quatezo.Security;
+using Quatezo.Net.Internal;
+
+namespace Quatezo.Net
+{
+    /// <summary>
+    /// Represents a File Transfer Protocol (FTP) client that is used to transfer files on a wide area network using TCP/IP protocol.
+    /// </summary>
+    public partial class Ftp : FileSystem, IRemoteFileSystem
+    {
+        #region Multiple Files Permissions Operations
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
+        {
+            FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
+            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, object state)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, state);
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, null);
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
+        {
+            FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
+            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, object state)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, state);
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, null);
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
+        {
+            FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
+            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, object state)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, state);
+        }
+
+        public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition)
+        {
+            return this.BeginSetMultipleFilesPermissions(remotePath, permissions, recursive, searchCondition, OnSetMultipleFilesPermissionsCompleted, null);
+        }
+
+        public void EndSetMultipleFilesPermissions(IAsyncResult asyncResult)
+        {
+            this.EndAsyncOperation(asyncResult, AsyncMethodInfos.SetMultipleFilesPermissions);
+        }
+
+        #endregion
+
+        #region Set Active Transfer Type
+
+        public void SetActiveTransferType(FtpTransferType transferType)
+        {
+            this.PauseLoop();
+            try
+            {
+                this.VerifyConnectedState();
+                this.ChangeTransferType(transferType);
+            }
+            finally
+            {
+                this.ResumeLoop();
+            }
+        }
+
+        #endregion
+
+        #region General Operations
+
+        /// <summary>
+        /// Gets the difference between the local time and the modification time the server reports for a freshly uploaded file.
+        /// </summary>
+        public TimeSpan GetServerTimeDifference()
+        {
+            this.VerifyConnectedState();
+            string ab = Path.GetTempFileName();
+            StreamWriter writer = new StreamWriter(ab, true);
+            this.WriteLog(TraceEventType.Verbose, LogCategory.General, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.hy, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
+            writer.Close();
+            try   
+	        {
+                string filename = Path.GetFileName(ab);
+                this.UploadFile(ab, filename);
+                try
+                {
+                    this.PauseLoop();
+                    DateTime ac = DateTime.Now;
+                    this.SendCommand("MDTM " + filename);
+                    FtpResponse response = this.ReadResponse(2);
+                    DateTime ad = response.RawResponse.ToDateTime();
+                    TimeSpan timeSpan = ac - ad;
+                    return timeSpan;
+                }
+                finally
+                {
+                    this.ResumeLoop();
+                    this.DeleteFile(filename);
+                }
+	        }
+	        catch {
+                throw new FtpException("Operation is not supported", FtpExceptionStatus.OperationFailed);
+	        }
+            finally
+            {
+                File.Delete(ab);
+            }
+        }
+
+        #endregion
+
+        #region File Permissions Operations
+
+        public void SetFilePermissions(string remotePath, FtpFilePermissions permissions)
+        {
+            SetFilePermissions(remotePath, Convert.ToString((int)permissions, 16));
+        }
+
+        public void SetFilePermissions(string remotePath, string permissions)
+        {
+            FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
+            if (permissions == null)
+            {
+                throw new ArgumentNullException("permissions");
+            }
+            if (permissions.Length == 0)
+            {
+                throw new ArgumentException("Permissions string cannot be empty.", permissions);
+            }
+            if (permissions.IndexOfAny(new char[] { '\r', '\n' }) != -1)
+            {
+                throw new ArgumentException("Permissions string cannot contain line breaks.", "permissions");
+            }
+            if (remotePath != null && remotePath.IndexOfAny(new char[] { '\r', '\n' }) != -1)
+            {
+                throw new ArgumentException("Path cannot contain line breaks.", "remotePath");
+            }
+            this.PauseLoop();
+            try
+            {
+                this.VerifyConnectedState();
+                this.SendCommand("SITE CHMOD " + permissions + " " + remotePath);
+                if (this.ReadResponse(0).CodeGroup != 2)
+	            {
+                    throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
+	            }
+            }
+            catch (Exception exception)
+            {
+                this.ProcessException(exception);
+                throw;
+            }
+            finally
+            {
+                this.ResumeLoop();
+            }
+        }
+
+        public void SetFilePermissions(string remotePath, int permissions)
+        {
+            SetFilePermissions(remotePath, Convert.ToString(permissions, 16));
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive)
+        {
+            this.SetMultipleFilesPermissions(remotePath, permissions, recursive, null);
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition)
+        {
+            int num = (int)permissions;
+            this.SetMultipleFilesPermissions(remotePath, num, recursive, searchCondition);
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, int permissions, bool recursive)
+        {
+            this.SetMultipleFilesPermissions(remotePath, permissions, recursive, null);
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition)
+        {
+            this.SetMultipleFilesPermissions(remotePath, Convert.ToString(permissions, 16), recursive, searchCondition);
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, string permissions, bool recursive)
+        {
+            this.SetMultipleFilesPermissions(remotePath, permissions, recursive, null);
+        }
+
+        public void SetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition)
+        {
+            FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
+            string currentDirectory = null;
+            if (this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation)
+            {
+                currentDirectory = this.GetCurrentDirectory();
+            }
+            if (!this.IsPathRooted(remotePath))
+            {
+                if (currentDirectory == null)
+                {
+                    currentDirectory = this.GetCurrentDirectory();
+                }
+                remotePath = FileSystemPath.Combine(currentDirectory, remotePath);
+            }
+            this.BeginLoop();
+            try
+            {
+                this.DoSetMultipleFilesPermissions(currentDirectory, remotePath, permissions, recursive, searchCondition);
+                if (searchCondition == null && remotePath != "/")
+                {
+                    this.SetFilePermissions(remotePath, permissions);
+                }
+            }
+            catch
+            {
+                if (this.ChangeDirectoryBeforeFileOperation || this.ChangeDirectoryBeforeListing)
+                {
+                    try
+                    {
+                        this.SetCurrentDirectory(currentDirectory);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            finally
+            {
+                this.EndLoop();
+            }
+        }
+
+        private void DoSetMultipleFilesPermissions(string oldDirectory, string remotePath, string permissions, bool recursive, SearchCondition searchCondition)
+        {
+            IFileInfoCollection fileInfoCollection;
+            if (this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation)
+            {
+                this.SetCurrentDirectory(remotePath);
+                fileInfoCollection = this.ListDirectory(searchCondition, recursive);
+            }
+            else
+            {
+                fileInfoCollection = this.ListDirectory(remotePath, searchCondition, recursive);
+            }
+            string remotePath2;
+            foreach (FtpFileInfo item in fileInfoCollection)
+            {
+                this.CheckForCancelation();
+                remotePath2 = FileSystemPath.Combine(remotePath, item.Name);
+                if (item.IsFile)
+                {
+                    this.SetFilePermissions(item.Name, permissions);
+                }
+                else if (recursive && item.IsDirectory)
+                {
+                    this.DoSetMultipleFilesPermissions(remotePath, remotePath2, permissions, true, searchCondition);
+                    if (this.ChangeDirectoryBeforeFileOperation)
+                    {
+                        this.SetFilePermissions(item.Name, permissions);
+                    }
+                    else
+                    {
+                        this.SetFilePermissions(remotePath2, permissions);
+                    }
+                }
+            }
+            if (this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation)
+            {
+                this.SetCurrentDirectory(oldDirectory);
+            }
+        }
+
+        #endregion
+
+        #region Event Members
+
+        [Description("Occurs when a command is sent to the server.")]
+        public event CommandResponseEventHandler CommandResponse
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.ho = (CommandResponseEventHandler)Delegate.Combine(this.ho, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.ho = (CommandResponseEventHandler)Delegate.Remove(this.ho, value);
+            }
+        }
+
+        [Description("Occurs when a file and directory listing item is received by the ListDirectory, ListRawName or ListName methods.")]
+        public event FtpListingEventHandler Listing
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.hp = (FtpListingEventHandler)Delegate.Combine(this.hp, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.hp = (FtpListingEventHandler)Delegate.Remove(this.hp, value);
+            }
+        }
+
+        [Description("Occurs when the state of the Ftp object is changed.")]
+        public event RemoteFileSystemStateChangedEventHandler StateChanged
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.hq = (RemoteFileSystemStateChangedEventHandler)Delegate.Combine(this.hq, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.hq = (RemoteFileSystemStateChangedEventHandler)Delegate.Remove(this.hq, value);
+            }
+        }
+
+        protected virtual void OnStateChanged(RemoteFileSystemStateChangedEventArgs e)
+        {
+            if (this.hq != null)
+            {
+                this.hq(this, e);
+            }
+        }
+
+        protected virtual void OnCommandResponse(CommandResponseEventArgs e)
+        {
+            if (this.ho != null)
+            {
+                this.ho(this, e);
+            }
+        }
+
+        [Description("Occurs when an FTP server's certificate was received and verified.")]
+        public event CertificateReceivedEventHandler CertificateReceived
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.hr = (CertificateReceivedEventHandler)Delegate.Combine(this.hr, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.hr = (CertificateReceivedEventHandler)Delegate.Remove(this.hr, value);
+            }
+        }
+
+        protected virtual void OnCertificateReceived(object sender, CertificateReceivedEventArgs e)
+        {
+            if (this.hr != null)
+            {
+                this.hr(this, e);
+            }
+            else
+            {
+                e.Accept = true;
+            }
+        }
+
+        [Description("Occurs when a client certificate is required by the FTP server, or the one provided was not accepted.")]
+        public event CertificateRequiredEventHandler CertificateRequired
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.hs = (CertificateRequiredEventHandler)Delegate.Combine(this.hs, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.hs = (CertificateRequiredEventHandler)Delegate.Remove(this.hs, value);
+            }
+        }
+
+        protected virtual void OnCertificateRequired(object sender, CertificateRequiredEventArgs e)
+        {
+            if (this.hs != null)
+            {
+                this.hs(this, e);
+            }
+        }
+
+        #endregion
+
+        #region Utils
+
+        public object[] GetConnectionParameters()
+        {
+            return ht;
+        }
+
+        public object[] GetAuthenticationParameters()
+        {
+            return hu;
+        }
+
+        #endregion
+
+        #region FileSystem Members
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public override char[] DirectorySeparators
+        {
+            get
+            {
+                return FileSystemPath.ValidPathComponentSeparators;
+            }
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public override char[] InvalidPathChars
+        {
+            get
+            {
+                return FileSystemPath.InvalidPathChars;
+            }
+        }
+
+        public override string NormalizePath(string path)
+        {
+            return FileSystemPath.NormalizePath(path);
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public override CanGetStreamResult CanGetStreamForWriting
+        {
+            get
+            {
+                return CanGetStreamResult.ZeroCopy;
+            }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public override CanGetStreamResult CanGetStreamForReading
+        {
+            get
+            {
+                return CanGetStreamResult.ZeroCopy;
+            }
+        }
+
+        public override IFileInfo CreateFileInfo(string path, FileAttributes attrs, long size, System.DateTime lastWriteTime)
+        {
+            FtpFileInfo info = new FtpFileInfo(this, path, this.GetFileName(path), size, ((attrs & FileAttributes.Directory) == FileAttributes.Directory) ? FtpFileType.Directory : FtpFileType.File, lastWriteTime);
+            return info;
+        }
+
+        public override void ValidatePath(string path, string paramName)
+        {
+            FileSystemPath.ValidateRemotePath(path, paramName);
+        }
+
+        public override void ValidatePathCanBeEmpty(string path, string paramName)
+        {
+            FileSystemPath.ValidateRemotePathCanBeEmpty(path, paramName);
+        }
+
+        public override string CombinePath(string path1, string path2)
+        {
+            return FileSystemPath.Combine(path1, path2);
+        }
+
+        public override string GetDirectoryName(string path)
+        {
+            return FileSystemPath.GetRemoteDirectoryName(path);
+        }
+
+        public override string GetFileName(string path)
+        {
+            return FileSystemPath.GetRemoteFileName(path);
+        }
+
+        public override bool IsPathRooted(string path)
+        {
+            return FileSystemPath.IsPathRooted(path);
+        }
+
+        private string PathRelativeToProtectedRoot(string path)
+        {
+            if (!string.IsNullOrEmpty(this.gz))
+            {
+                char ch;
+                int index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '/'));
+                if (index != 0)
+                {
+                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '\\'));
+                }
+                if (index == 0)
+                {
+                    ch = this.gz[this.gz.Length - 1];
+                    return path.Substring(((ch == '\\') || (ch == '/')) ? this.gz.Length : (this.gz.Length + 1));
+                }
+            }
+            return path;
+        }
+
+        private string PathRelativeToProtectedRootForSetDirectory(string path)
+        {
+            char ch;
+            string str2;
+            int index;
+            if (!string.IsNullOrEmpty(this.gz))
+            {
+                index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '/'));
+                if (index != 0)
+                {
+                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '\\'));
+                }
+                if (index == 0)
+                {
+                    ch = this.gz[this.gz.Length - 1];
+                    path = path.Substring(((ch == '\\') || (ch == '/')) ? this.gz.Length : (this.gz.Length + 1));
+                }
+                else
+                {
+                    index = this.gz.IndexOf(FileSystemPath.CombineSeparator(path, '/'));
+                    if (index != 0)
+                    {
+                        index = this.gz.IndexOf(FileSystemPath.CombineSeparator(path, '\\'));
+                    }
+                    if (index == 0)
+                    {
+                        ch = path[path.Length - 1];
+                        str2 = this.gz.Substring(((ch == '\\') || (ch == '/')) ? path.Length : (path.Length + 1));
+                        if (str2.IndexOfAny(FileSystemPath.ValidPathComponentSeparators) == -1)
+                        {
+                            return "CDUP";
+                        }
+                    }
+                }
+            }
+            return ("CWD " + path);
+        }
+
+        public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, long sourceOffset, IFileInfo destinationFile, long destinationOffset, long length)
+        {
+            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, destinationOffset, sourceOffset, length, false).TotalTransferredCount;
+        }
+
+        public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, IFileInfo destinationFile)
+        {
+            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, 0, 0, -1, false).TotalTransferredCount;
+        }
+
+        public override long TransferDataFromFileToStream(IFileInfo sourceFile, long sourceOffset, IFileSystem destinationFileSystem, IFileInfo destinationFile, System.IO.Stream destinationStream, long length)
+        {
+            return this.DoFileTransfer("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, false);
+        }
+
+        protected internal override long TransferDataFromFileToStream(IFileInfo sourceFile, IFileSystem destinationFileSystem, IFileInfo destinationFile, System.IO.Stream destinationStream, bool ASCIITransfer, long sourceOffset)
+        {
+            return this.DoFileTransfer("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, ASCIITransfer);
+        }
+
+        public override System.IO.Stream GetStreamForWriting(string filePath, long offset)
+        {
+            return this.GetUploadStream(this.PathRelativeToProtectedRoot(filePath), System.IO.SeekOrigin.Begin, offset);
+        }
+
+        public override System.IO.Stream GetStreamForReading(string filePath, long offset)
+        {
+            return this.GetDownloadStream(this.PathRelativeToProtectedRoot(filePath), System.IO.SeekOrigin.Begin, offset);
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public override FileSystemFeatures FileSystemFeatures
+        {
+            get
+            {
+                return (FileSystemFeatures.Move | FileSystemFeatures.Delete | FileSystemFeatures.FileRenaming | FileSystemFeatures.CaseSensitivePaths | FileSystemFeatures.SetCreationTime | FileSystemFeatures.SetModifiedTime | FileSystemFeatures.SetAttributes);
+            }
+        }
+
+        [Description("Indicates whether to force the UploadFiles, DownloadFiles and DeleteDirectory methods to change directory before listing a remote directory while transferring or deleting files.")]
+        [DefaultValue(true)]
+        [Category("Behavior")]
+        public override bool ChangeDirectoryBeforeListing
+        {
+            get
+            {
+                return this.hv;
+            }
+            set
+            {
+                this.hv = value;
+            }
+        }
+
+        [Description("Indicates whether to force the UploadFiles, DownloadFiles and DeleteDirectory methods to change directory before transferring or deleting files.")]
+        [Category("Behavior")]
+        [DefaultValue(false)]
+        public override bool ChangeDirectoryBeforeFileOperation
+        {
+            get
+            {
+                return this.hw;
+            }
+            set
+            {
+                this.hw = value;
+            }
+        }
+        
+        public override IFileSystem Clone()
+        {
+            Ftp ftp = new Ftp();
+            base.CopyMembersToOtherSystem(ftp);
+            ftp.hv = this.hv;
+            ftp.hw = this.hw;
+            ftp.hu = this.hu;
+            ftp.hy = this.hy;
+            ftp.gl = this.gl;
+            ftp.hx = this.hx;
+            ftp.ht = this.ht;
+            ftp.ᜏ = this.ᜏ;
+            ftp.fp = this.fp;
+            ftp.gm = this.gm;
+            ftp.gs = this.gs;
+            ftp.ho = this.ho;
+            return ftp;
+        }
+
+        protected override void EnsuresDirectoryCreated(string directoryPath)
+        {
+            if (directoryPath == this.gz)
+            {
+                return;
+            }
+            base.EnsuresDirectoryCreated(directoryPath);
+        }
+
+        #endregion
+
+        #region Properties
+
+        public void SetLocalPortRange(int min, int max)
+        {
+            this.PauseLoop();
+            if ((min == -1) && (max == -1))
+            {
+                this.fk = DataChannelList.Default;
+            }
+            DataChannelList channels = new DataChannelList(min, max);
+            this.fk = channels;
+            this.ResumeLoop();
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public Encoding Encoding
+        {
+            get
+            {
+                return this.fp;
+            }
+            set
+            {
+                if (value == null)
+                {
+                    throw new ArgumentNullException("value");
+                }
+                this.fp = value;
+            }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public bool IsConnectionSecured
+        {
+            get
+            {
+                bool secured;
+                object syncRoot;
+                Monitor.Enter(syncRoot = this.gr);
+                try
+                {
+                    if (this.fi == null)
+                    {
+                        throw new InvalidOperationException("Not connected to the server.");
+                    }
+
+                    secured = this.gh;
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+                return secured;
+            }
+        }
+
+        [Description("Indicates whether to send NOOP command during file transfers.")]
+        [DefaultValue(false)]
+        public bool KeepAliveDuringTransfer
+        {
+            get
+            {
+                return this.gd.GetServerKeepAlive();
+            }
+            set
+            {
+                this.gd.SetServerKeepAlive(value);
+            }
+        }
+
+        [Description("Specifies the length of interval between NOOP commands sent during transfer.")]
+        [DefaultValue(600)]
+        [Category("Behavior")]
+        public int KeepAliveInterval
+        {
+            get
+            {
+                return (this.fv / 1000);
+            }
+            set
+            {
+                if (value < 30)
+                {
+                    value = 30;
+                }
+                if (value > 2147483)
+                {
+                    throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+                }
+                this.fv = value * 1000;
+            }
+        }
+        
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public EndPoint LocalEndPoint
+        {
+            get
+            {
+                EndPoint endPoint;
+                object syncRoot;
+                Monitor.Enter(syncRoot = this.gr);
+                try
+                {
+                    if (this.fi == null)
+                    {
+                        throw new InvalidOperationException("Not connected to the server.");
+                    }
+                    endPoint = this.fi.LocalEndPoint;
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+                return endPoint;
+            }
+        }
+
+        [DefaultValue(0)]
+        [Category("Data Transfer")]
+        [Description("Specifies the maximum allowed download speed, in kilobytes. For unlimited speed, set this to zero.")]
+        public int MaxDownloadSpeed
+        {
+            get
+            {
+                return this.fy;
+            }
+            set
+            {
+                if (value < 0)
+                {
+                    throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+                }
+                DataListenerList listeners;
+                object syncRoot;
+                Monitor.Enter(syncRoot = this.gr);
+                try
+                {
+                    this.fy = value;
+                    listeners = this.fl;
+                    if (listeners != null)
+                    {
+                        listeners.SetMaxDownloadSpeed(this.fy);
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+            }
+        }
+
+        [DefaultValue(0)]
+        [Category("Data Transfer")]
+        [Description("Specifies the maximum allowed upload speed, in kilobytes. For unlimited speed, set this to zero.")]
+        public int MaxUploadSpeed
+        {
+            get
+            {
+                return this.fz;
+            }
+            set
+            {
+                if (value < 0)
+                {
+                    throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+                }
+                DataListenerList listeners;
+                object syncRoot;
+                Monitor.Enter(syncRoot = this.gr);
+                try
+                {
+                    this.fz = value;
+                    listeners = this.fl;
+                    if (listeners != null)
+                    {
+                        listeners.SetMaxUploadSpeed(this.fz);
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+            }
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
+        [Category("Data Transfer")]
+        [DefaultValue(true)]
+        [Description("Specifies the value which specifies the way data transfers are made.")]
+        public bool Passive
+        {
+            get
+            {
+                return this.gf;
+            }
+            set
+            {
+                this.gf = value;
+            }
+        }
+
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public FtpProxy Proxy
+        {
+            get
+            {
+                if (this.fr != null)
+                {
+                    return null;
+                }
+                return this.gg;
+            }
+            set
+            {
+                if (value == null)
+                {
+                    throw new ArgumentNullException("value", "Cannot set null proxy.");
+                }
+                this.PauseLoop();
+                this.gg = value;
+                this.fr = null;
+                this.ResumeLoop();
+            }
+        }
+        
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        [Browsable(false)]
+        public EndPoint RemoteEndPoint
+        {
+            get
+            {
+                EndPoint endPoint;
+                object syncRoot;
+                Monitor.Enter(syncRoot = this.gr);
+                try
+                {
+                    if (this.fi == null)
+                    {
+                        throw new InvalidOperationException("Not connected to the server.");
+                    }
+                    endPoint = this.fi.GetRemoteEndPoint();
+                }
+                finally
+                {
+                    Monitor.Exit(syncRoot);
+                }
+                return endPoint;
+            }
+        }
+
+        [DefaultValue(true)]
+        [Category("Data Transfer")]
+        [Description("Indicates whether data transfers are secure.")]
+        public bool SecureDataTransfers
+        {
+            get
+            {
+                return this.gj;
+            }
+            set
+            {
+                this.gj = value;
+            }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public ServerType ServerType
+        {
+            get
+            {
+                return this.gm;
+            }
+        }
+        
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public RemoteFileSystemState State
+        {
+            get
+            {
+                return this.gp;
+            }
+            internal set
+            {
+                this.gp = value;
+            }
+        }
+
+        [Description("Specifies the length of time in milliseconds before the operation times out.")]
+        [DefaultValue(0xea60)]
+        [Category("Behavior")]
+        public int Timeout
+        {
+            get
+            {
+                return this.gs;
+            }
+            set
+            {
+                if (value < -1)
+                {
+                    throw new ArgumentOutOfRangeException("value", value, "Timeout is out of range of valid values.");
+                }
+                if (value < 1)
+                {
+                    value = -1;
+                }
+                else if (value < 0x3e8)
+                {
+                    value = 0x3e8;
+                }
+                this.PauseLoop();
+                this.gs = value;
+                this.ResumeLoop();
+            }
+        }
+
+        [DefaultValue(FtpTransferMode.Stream)]
+        [Description("Specifies the data transfer mode.")]
+        [Category("Data Transfer")]
+        public FtpTransferMode TransferMode
+        {
+            get
+            {
+                return this.fm;
+            }
+            set
+            {
+                switch (value)
+                {
+                    case FtpTransferMode.Stream:
+                    case FtpTransferMode.ZlibCompressed:
+                    case FtpTransferMode.Block:
+                        this.PauseLoop();
+                        this.fm = value;
+                        this.ResumeLoop();
+                        return;
+                }
+                throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+            }
+        }
+
+        [Category("Data Transfer")]
+        [DefaultValue(FtpTransferType.Binary)]
+        [Description("Specifies the data transfer type.")]
+        public FtpTransferType TransferType
+        {
+            get
+            {
+                return this.fn;
+            }
+            set
+            {
+                switch (value)
+                {
+                    case FtpTransferType.Ascii:
+                    case FtpTransferType.Binary:
+                        this.PauseLoop();
+                        this.fn = value;
+                        this.ResumeLoop();
+                        return;
+                }
+                throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
+            }
+        }
+
+        #endregion
+    }
+}
