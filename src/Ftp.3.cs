@@ -342,7 +342,7 @@ namespace Quatezo.Net
 
 							// The proxy is cloned so that later changes to the shared
 							// objectFtpProxy do not affect this connection.
-							this.ftpProxy = this.ftpProxy.Clone();
+							this.ftpProxy = this.ftpProxy.Copy();
 							break;
 						#endregion
 					}
@@ -1085,7 +1085,7 @@ namespace Quatezo.Net
 			// use MDTM.
 			if (this.serverType == ServerType.VShell)
 			{
-				return FtpFileInfo.ParseResponse(this, FtpString.ParseVShellMlsx(this.SendOnDataChannel("MLST " + FormatMlsnRemotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
+				return FtpFileInfo.GetFileInfo(this, FtpString.ParseVShellMlsx(this.SendOnDataChannel("MLST " + FormatMlsnRemotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
 			}
 			return FtpString.ParseDateFromMdtm(this.SendOnDataChannel("MDTM " + remotePath).RawResponse);
 		}
@@ -1238,7 +1238,7 @@ namespace Quatezo.Net
 
 				// When no path is given, entries are resolved against the cached working
 				// directory.
-				stream = new FtpListStream(this, searchCondition, alwaysIncludeDirectories, arguments??this.cachedCurrentDirectory, this.listed, listingCommand);
+				stream = new FtpListStream(this, searchCondition, alwaysIncludeDirectories, arguments??this.cachedCurrentDirectory, this.listing, listingCommand);
 			}
 			catch (Exception exception)
 			{
@@ -1332,7 +1332,7 @@ namespace Quatezo.Net
 
 				// The raw lines are gathered into linesArrayList through the stream, with no
 				// filtering or parsing.
-				stream = new FtpNameListStream(this, null, false, null, this.listed, listingType, linesArrayList);
+				stream = new FtpNameListStream(this, null, false, null, this.listing, listingType, linesArrayList);
 			}
 			catch (Exception exception)
 			{

@@ -44,7 +44,7 @@ namespace Quatezo.Net
                             return null;
                         if (response.Code != 250)
                             throw new FtpException(response);
-                        return FtpFileInfo.ᜀ(this, ᡓ.ᜂ(response.RawResponse), FtpListingCommand.Mlsd);
+                        return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(response.RawResponse), FtpListingCommand.Mlsd);
                     }
                 }
             }

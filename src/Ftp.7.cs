@@ -327,12 +327,12 @@ namespace Quatezo.Net
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.hp = (FtpListingEventHandler)Delegate.Combine(this.hp, value);
+                this.listing = (FtpListingEventHandler)Delegate.Combine(this.listing, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.hp = (FtpListingEventHandler)Delegate.Remove(this.hp, value);
+                this.listing = (FtpListingEventHandler)Delegate.Remove(this.listing, value);
             }
         }
 

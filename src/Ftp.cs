@@ -41,7 +41,7 @@ namespace Quatezo.Net
 		private FtpSocket dataSocket;
 		private FtpTransportStream dataStream;
 		private bool dataConnectionOpened;
-		private FtpListingParser listingParser;
+		private FtpListParser listingParser;
 		private FtpResponseReader responseReader;
 		private FtpDataConnection dataConnection;
 		private FtpTransferType transferType;

@@ -122,6 +122,46 @@ namespace Quatezo.Net
 			get { return _rawResponse ?? (_rawResponse = _code + " " + _infoText + "\r\n"); }
 		}
 
+		/// <summary>
+		///     Gets the reply class: the first digit of the code.
+		/// </summary>
+		internal int ip
+		{
+			get { return _replyCategory; }
+		}
+
+		/// <summary>
+		///     Gets the reply class: the first digit of the code.
+		/// </summary>
+		public int CodeGroup
+		{
+			get { return _replyCategory; }
+		}
+
+		/// <summary>
+		///     Gets the reply class as an FtpInfoType.
+		/// </summary>
+		public FtpInfoType InfoType
+		{
+			get { return (FtpInfoType)_replyCategory; }
+		}
+
+		/// <summary>
+		///     Gets the reply class as an FtpResponseType.
+		/// </summary>
+		public FtpResponseType ResponseType
+		{
+			get { return (FtpResponseType)_replyCategory; }
+		}
+
+		/// <summary>
+		///     Gets the reply class as an FtpResponseType.
+		/// </summary>
+		public FtpResponseType Type
+		{
+			get { return (FtpResponseType)_replyCategory; }
+		}
+
 		#endregion
 	}
 }

@@ -1,0 +1,9 @@
+/// <summary>
+/// The category a trace line is written under; its name shows in the log.
+/// </summary>
+internal enum ᬓ
+{
+	Info,
+	Command,
+	Response
+}

@@ -1,0 +1,7 @@
+namespace Quatezo.Net
+{
+	internal enum FtpState
+	{
+		Idle
+	}
+}

@@ -1,0 +1,12 @@
+namespace Quatezo.Net
+{
+	/// <summary>
+	/// The MODE an FTP transfer runs in.
+	/// </summary>
+	public enum FtpTransferMode
+	{
+		Stream,
+		Block,
+		ZlibCompressed
+	}
+}
