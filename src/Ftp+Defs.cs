@@ -400,7 +400,7 @@ namespace Quatezo.Net
             {
                 // Expects a listing-style string such as "-rwxr-x---". Index 0 is skipped, then
                 // three groups of three follow for owner, group and others. Each group fills its
-                // own 4-bit slot with the owner lowest, so "-rwxr-x---" gives 0x7 | 0x50 = 0x057.
+                // own 4-bit slot with the owner highest, so "-rwxr-x---" gives 0x700 | 0x50 = 0x750, whose hex digits are the octal mode SITE CHMOD sends.
                 // Only the exact letters r, w and x set bits. Any other character leaves that bit
                 // clear.
                 try
@@ -410,15 +410,15 @@ namespace Quatezo.Net
                     {
                         if(permissions[i * 3 + 1] == 'r')
                         {
-                            fp |= 4 << (i * 4);
+                            fp |= 4 << (8 - i * 4);
                         }
                         if(permissions[i * 3 + 2] == 'w')
                         {
-                            fp |= 2 << (i * 4);
+                            fp |= 2 << (8 - i * 4);
                         }
                         if(permissions[i * 3 + 3] == 'x')
                         {
-                            fp |= 1 << (i * 4);
+                            fp |= 1 << (8 - i * 4);
                         }
                     }
                     // Assigned only after all nine characters are read. A string shorter than ten

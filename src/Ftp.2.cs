@@ -206,7 +206,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public IAsyncResult BeginUploadFiles(string localPath, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.UploadFilesMethod, new object[] { localPath, remoteDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.UploadFilesMethod, new object[] { localPath, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localPath, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -222,7 +222,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.UploadFileListMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.UploadFileListMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -238,7 +238,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, IFileInfo[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.UploadFileInfosMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.UploadFileInfosMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, IFileInfo[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -254,7 +254,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string remoteDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.UploadFilesPatternMethod, new object[] { localDirectoryPath, remoteDirectoryPath, searchPattern });
+			return ᜀ(callback, state, ᬅ.UploadFilesPatternMethod, new object[] { localDirectoryPath, remoteDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string remoteDirectoryPath, string searchPattern, object state)
@@ -274,7 +274,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndUploadFiles(IAsyncResult asyncResult)
 		{
-			EndAsyncOperation(asyncResult, FtpAsyncMethods.UploadFilesMethod);
+			ᜀ(asyncResult, ᬅ.UploadFilesMethod);
 		}
 
 		#endregion
@@ -285,7 +285,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remotePath, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.DownloadFilesMethod, new object[] { remotePath, localDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.DownloadFilesMethod, new object[] { remotePath, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remotePath, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -301,7 +301,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.DownloadFileListMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.DownloadFileListMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -317,7 +317,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, IFileInfo[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.DownloadFileInfosMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
+			return ᜀ(callback, state, ᬅ.DownloadFileInfosMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, IFileInfo[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -333,7 +333,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string localDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.DownloadFilesPatternMethod, new object[] { remoteDirectoryPath, localDirectoryPath, searchPattern });
+			return ᜀ(callback, state, ᬅ.DownloadFilesPatternMethod, new object[] { remoteDirectoryPath, localDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string localDirectoryPath, string searchPattern, object state)
@@ -352,7 +352,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndDownloadFiles(IAsyncResult asyncResult)
 		{
-			EndAsyncOperation(asyncResult, FtpAsyncMethods.DownloadFilesMethod);
+			ᜀ(asyncResult, ᬅ.DownloadFilesMethod);
 		}
 
 		#endregion
@@ -363,7 +363,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.MoveFilesMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, options });
+			return ᜀ(callback, state, ᬅ.MoveFilesMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -379,7 +379,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.MoveFilesPatternMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, searchPattern });
+			return ᜀ(callback, state, ᬅ.MoveFilesPatternMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, string searchPattern, object state)
@@ -395,7 +395,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, IFileInfo[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.MoveFileInfosMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
+			return ᜀ(callback, state, ᬅ.MoveFileInfosMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, IFileInfo[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -411,7 +411,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.MoveFileListMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
+			return ᜀ(callback, state, ᬅ.MoveFileListMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -427,7 +427,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, AsyncCallback callback, object state)
 		{
-			return BeginAsyncOperation(callback, state, FtpAsyncMethods.MoveDirectoryMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath });
+			return ᜀ(callback, state, ᬅ.MoveDirectoryMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, object state)
@@ -447,7 +447,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndMoveFiles(IAsyncResult asyncResult)
 		{
-			EndAsyncOperation(asyncResult, FtpAsyncMethods.MoveFilesMethod);
+			ᜀ(asyncResult, ᬅ.MoveFilesMethod);
 		}
 
 		#endregion
@@ -587,7 +587,7 @@ namespace Quatezo.Net
 			// A length of -1 is passed where the overloads with an explicit length pass that
 			// length, so -1 stands for "no fixed length" on this path; the offset is 0, so reading
 			// starts wherever the stream is now.
-			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, -1, true).BytesTransferred;
+			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, -1, true).Transferred;
 		}
 
 
@@ -597,7 +597,7 @@ namespace Quatezo.Net
 		{
 			// Appends the local file from offset 0 with length -1, the same "no fixed length"
 			// value the stream overload uses.
-			return Transfer("APPE", remotePath, localPath, 0, 0, -1, false).BytesTransferred;
+			return Transfer("APPE", remotePath, localPath, 0, 0, -1, false).Transferred;
 		}
         #endregion
         #region 2 arguments
@@ -606,7 +606,7 @@ namespace Quatezo.Net
 
         public long AppendFile(System.IO.Stream data, string remotePath, long length)
 		{
-			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, length, true).BytesTransferred;
+			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, length, true).Transferred;
 		}
 
 
@@ -619,7 +619,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public long AppendFile(string localPath, string remotePath, long localOffset, long length)
 		{
-			return Transfer("APPE", remotePath, localPath, 0, localOffset, length, false).BytesTransferred;
+			return Transfer("APPE", remotePath, localPath, 0, localOffset, length, false).Transferred;
 		}
         #endregion
         #region 3 arguments
@@ -643,7 +643,7 @@ namespace Quatezo.Net
 			// The stream is positioned at localOffset before the transfer, and localOffset is also
 			// passed in, so the transfer reads from there; e.g. offset 100 with length 50 appends
 			// bytes 100 to 149.
-			long bytesTransferred = Transfer("APPE", remotePath, remotePath, null, null, data, 0, localOffset, length, true).BytesTransferred;
+			long bytesTransferred = Transfer("APPE", remotePath, remotePath, null, null, data, 0, localOffset, length, true).Transferred;
 
 			// Restores the caller's position after the append, so the call leaves the stream where
 			// it found it. This runs only when Transfer returns; if Transfer throws, the stream
@@ -855,7 +855,7 @@ namespace Quatezo.Net
 			sslParameter.AddObserver( new ObserverOfClientCertificateRequiredEvent(this, new CertificateRequiredEventHandler(OnCertificateRequired)) );
 			sslParameter.AddObserver( new ObserverOfCertificateReceivedEvent(this, new CertificateReceivedEventHandler(OnCertificateReceived)) );
 
-			sslParameter.SetServerName(serverName);
+			sslParameter.TargetHost = serverName;
 
 			Connect(serverName, serverPort, sslParameter, security);
 		}

@@ -50,7 +50,7 @@ namespace Quatezo.Net
 			this.Connect(serverName, serverPort, securityMode);
 		}
 
-		internal string Connect(string serverName, int serverPort, SslParameters sslParameters, SecurityMode securityMode)
+		internal string Connect(string serverName, int serverPort, global::ᮙ sslParameters, SecurityMode securityMode)
 		{
 			#region Parameter validation
 
@@ -110,17 +110,18 @@ namespace Quatezo.Net
 				{
 					#region Setup proxy
 
-					// The object-wide FTP proxy is skipped when it bypasses this host, and also
-					// when a socket-level proxy is set. In both cases an empty FtpProxy is used,
-					// so a proxy type is never applied twice.
-					if(objectFtpProxy.IsBypassed(serverName, serverPort) || this.proxy != null)
+					// The object-wide FTP proxy is skipped when it bypasses this host. In that
+					// case an empty FtpProxy is used. The socket-level proxy is made anew from the
+					// effective one on every connect: null for None and the FTP-level types.
+					if(m_ftpProxy.IsBypassed(serverName, serverPort))
 					{
 						this.ftpProxy = new FtpProxy();
 					}
 					else
 					{
-						this.ftpProxy = objectFtpProxy;
+						this.ftpProxy = m_ftpProxy;
 					}
+					this.proxy = this.ftpProxy.CreateProxyInfo(new ProxyConnectOptions());
 
 					// SITE, USER and OPEN proxies send their routing commands over the plain
 					// control channel. Because of that, they are refused for any secured mode.
@@ -146,12 +147,12 @@ namespace Quatezo.Net
 					}
 					else
 					{
-						cpr = objectFtpProxy.ToString();
+						cpr = m_ftpProxy.ToString();
 					}
 
 					OnStatus(TraceEventType.Information, 0, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
 
-					this.tcp = new TcpConnection(this, this.proxy, serverName, serverPort);
+					this.fi = new TcpConnection(this, this.proxy, serverName, serverPort);
 
 					this.serverName = serverName;
 					this.serverPort = serverPort;
@@ -161,14 +162,14 @@ namespace Quatezo.Net
 					// caller's object.
 					if (securityMode == SecurityMode.Implicit)
 					{
-						sslParameters = sslParameters != null? sslParameters.Clone(): new SslParameters();
+						sslParameters = sslParameters != null? sslParameters.Clone(): new global::ᮙ();
 						if (string.IsNullOrEmpty(sslParameters.TargetHost))
 						{
 							sslParameters.TargetHost = this.serverName;
 						}
 						try
 						{
-							this.tcp.StartTls(sslParameters);
+							this.fi.ᜀ(sslParameters);
 						}
 						catch (SecureSocketException exception)
 						{
@@ -204,8 +205,9 @@ namespace Quatezo.Net
 						// Only the implicit path marks the connection as secured at this point. In
 						// explicit mode the securityMode field is set only after AUTH succeeds
 						// further below.
-						this.postSslHandshakeState = TslHandshakeState.NoRequest;
-						this.sslParameters = sslParameters;
+						this.gv = global::j.ᜀ;
+						this.ge = sslParameters;
+						this.gh = true;
 						this.securityMode = securityMode;
 
 						this.connected = true;
@@ -341,7 +343,7 @@ namespace Quatezo.Net
 							}
 
 							// The proxy is cloned so that later changes to the shared
-							// objectFtpProxy do not affect this connection.
+							// m_ftpProxy do not affect this connection.
 							this.ftpProxy = this.ftpProxy.Copy();
 							break;
 						#endregion
@@ -446,13 +448,13 @@ namespace Quatezo.Net
 						// Explicit TLS is negotiated after the banner and before the data channel
 						// is set up. The protocol choice decides which handshake state is
 						// requested.
-						this.AuthenticateTls(sslParameters, sslParameters.SecurityProtocol == SslProtocolType.PctOrSsl? TslHandshakeState.Ssl3Tls: TslHandshakeState.Tls);
+						this.ᜀ(sslParameters, sslParameters.SecurityProtocol == SslProtocolType.PctOrSsl? global::j.ᜀ: (global::j)1);
 						this.securityMode = securityMode;
 					}
 
 					// The data channel is initialized last, once the control channel's security is
 					// final.
-					this.InitializeDataChannel();
+					this.ᜃ();
 
 					this.EndOperation();
 
@@ -697,7 +699,7 @@ namespace Quatezo.Net
 			{
 				BeginOperation();
 
-				SocketConnection socket = this.tcp.GetSocket();
+				SocketConnection socket = this.fi.ᜀ();
 
 				switch (this.state)
 				{
@@ -773,7 +775,7 @@ namespace Quatezo.Net
 				return cachedCurrentDirectory;
 			}
 
-			string path = FtpString.ParseQuotedPath(this.SendOnDataChannel("PWD").RawResponse);
+			string path = ᡓ.js(this.SendOnDataChannel("PWD").RawResponse);
 			if (path == null)
 			{
 				throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
@@ -843,20 +845,20 @@ namespace Quatezo.Net
 			{
 				// The new channel receives the previous data channel, so a connection that is
 				// still open can be reused.
-				this.dataChannel = new ReadChannel(this, this.dataChannel, command, offset, length);
+				this.fj = new global::d(this, this.fj, command, offset, length);
 
-				this.ReportProgress(true, command, this.dataChannel, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
+				this.ReportProgress(true, command, this.fj, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
 
-				this.timeoutStream = new TimeoutStream(this.dataChannel);
-				this.timeoutStream.SendTimeout = this.sendTimeout;
-				this.timeoutStream.ReceiveTimeout = this.receiveTimeout;
-				Stream stream = this.timeoutStream;
+				this.fl = new ᣥ(this.fj);
+				this.fl.SendTimeout = this.sendTimeout;
+				this.fl.ReceiveTimeout = this.receiveTimeout;
+				Stream stream = this.fl;
 
 				// In zlib mode the caller reads decompressed bytes. The offset and length above
 				// refer to the data on the server.
 				if (this.transferMode == FtpTransferMode.ZlibCompressed)
 				{
-					stream = new AdaptiveStream(stream, CompressionMode.Decompress, false);
+					stream = new ZlibCompressedStream(stream, CompressionMode.Decompress, false);
 				}
 				return stream;
 			}
@@ -1085,9 +1087,9 @@ namespace Quatezo.Net
 			// use MDTM.
 			if (this.serverType == ServerType.VShell)
 			{
-				return FtpFileInfo.GetFileInfo(this, FtpString.ParseVShellMlsx(this.SendOnDataChannel("MLST " + FormatMlsnRemotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
+				return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(this.SendOnDataChannel("MLST " + FormatMlsnRemotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
 			}
-			return FtpString.ParseDateFromMdtm(this.SendOnDataChannel("MDTM " + remotePath).RawResponse);
+			return ᡓ.jt(this.SendOnDataChannel("MDTM " + remotePath).RawResponse);
 		}
 
 		#endregion
@@ -1211,7 +1213,7 @@ namespace Quatezo.Net
 				// fetched once if it has not been cached.
 				if (string.IsNullOrEmpty(arguments) && this.cachedCurrentDirectory == null)
 				{
-					this.cachedCurrentDirectory = FtpString.ParseQuotedPath(this.SendOnDataChannel("PWD").RawResponse);
+					this.cachedCurrentDirectory = ᡓ.js(this.SendOnDataChannel("PWD").RawResponse);
 				}
 
 				FtpListingCommand listingCommand;
@@ -1408,20 +1410,20 @@ namespace Quatezo.Net
 					throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
 				}
 
-				this.dataChannel = new WriteChannel(this, this.dataChannel, command, offset, 0, remotePath);
+				this.fj = new global::o(this, this.fj, command, offset, 0, remotePath);
 
-				this.ReportProgress(false, command, this.dataChannel, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
+				this.ReportProgress(false, command, this.fj, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
 
-				this.timeoutStream = new TimeoutStream(this.dataChannel);
-				this.timeoutStream.SendTimeout = this.sendTimeout;
-				this.timeoutStream.ReceiveTimeout = this.receiveTimeout;
-				Stream adaptiveStream = this.timeoutStream;
+				this.fl = new ᣥ(this.fj);
+				this.fl.SendTimeout = this.sendTimeout;
+				this.fl.ReceiveTimeout = this.receiveTimeout;
+				Stream adaptiveStream = this.fl;
 
 				// In zlib mode the caller writes uncompressed bytes, and they are compressed
 				// before they are sent.
 				if (this.transferMode == FtpTransferMode.ZlibCompressed)
 				{
-					adaptiveStream = new AdaptiveStream(adaptiveStream, CompressionMode.Compress, false);
+					adaptiveStream = new ZlibCompressedStream(adaptiveStream, CompressionMode.Compress, false);
 				}
 
 				stream = adaptiveStream;
@@ -1560,7 +1562,7 @@ namespace Quatezo.Net
 							}
 							// Clearing the receive buffer drops any partial or unparsable bytes,
 							// so the next read starts on a fresh response line.
-							this.tcp.ClearReceiveBuffer();
+							this.fi.ClearReceiveBuffer();
 						}
 					} 
 					while (response == null);
@@ -1579,7 +1581,7 @@ namespace Quatezo.Net
 					// With a USER-type proxy, a positive reply to USER can be the proxy's own
 					// reply. The server's reply follows, so it is read next and passes through the
 					// PASS handling below.
-					if (this.objectFtpProxy.ProxyType == FtpProxyType.User &&
+					if (this.m_ftpProxy.ProxyType == FtpProxyType.User &&
 						!string.IsNullOrEmpty(password))
 					{
 						this.SetState(RemoteFileSystemState.WaitingForResponse);
@@ -1641,10 +1643,10 @@ namespace Quatezo.Net
 				// With a Blue Coat gateway behind a USER-type proxy, ACCT carries the proxy
 				// password. Otherwise it carries the caller's account name, or "unknown" when none
 				// was given.
-				if (this.serverType == ServerType.BlueCoat && this.objectFtpProxy.ProxyType == FtpProxyType.User
-					&& !string.IsNullOrEmpty(this.objectFtpProxy.Password))
+				if (this.serverType == ServerType.BlueCoat && this.m_ftpProxy.ProxyType == FtpProxyType.User
+					&& !string.IsNullOrEmpty(this.m_ftpProxy.Password))
 				{
-					this.Send("ACCT " + this.objectFtpProxy.Password);
+					this.Send("ACCT " + this.m_ftpProxy.Password);
 				}
 				else
 				{
@@ -1736,7 +1738,7 @@ namespace Quatezo.Net
 		{
 			// The stream overloads pass true as the last argument and the path overloads pass
 			// false. A length of -1 sends the source until its end.
-			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1, true).TransferedSize;
+			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1, true).Transferred;
 		}
 
 		/// <summary>
@@ -1757,7 +1759,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(string localPath, string remotePath)
 		{
-			return this.SendReceive("STOR", remotePath, localPath, 0, 0, -1, false).TransferedSize;
+			return this.SendReceive("STOR", remotePath, localPath, 0, 0, -1, false).Transferred;
 		}
 
 		/// <summary>
@@ -1782,7 +1784,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length)
 		{
-			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).TransferedSize;
+			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).Transferred;
 		}
 
 		/// <summary>
@@ -1809,7 +1811,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length)
 		{
-			return this.SendReceive("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).TransferedSize;
+			return this.SendReceive("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).Transferred;
 		}
 		#endregion
 	}

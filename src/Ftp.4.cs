@@ -169,7 +169,7 @@ namespace Quatezo.Net
 			this.transferCallback = callback;
 			this.ExitLock();
 		}
-		internal void AbortTransfer(FtpDataChannel dataChannel, long bytesTransferred)
+		internal void AbortTransfer(global::d dataChannel, long bytesTransferred)
 		{
 			// Whole abort runs only while the client is open; the finally block releases the lock
 			// taken before the transfer began, so every path through here ends with ExitLock.
@@ -179,7 +179,7 @@ namespace Quatezo.Net
 				this._TraceEvent(TraceEventType.Information, FtpCulture.Info, "Aborting...");
 				try
 				{
-					this.aborting = true;
+					this.et = true;
 					FtpResponse response = null;
 					FtpException error = null;
 					bool timedOut = false;
@@ -226,7 +226,7 @@ namespace Quatezo.Net
 					// tolerated and leaves response null.
 					if (timedOut || finished)
 					{
-						dataChannel.Shutdown();
+						dataChannel.ᜃ();
 						try
 						{
 							this.lastActivityTick = Environment.TickCount;
@@ -298,16 +298,16 @@ namespace Quatezo.Net
 						}
 						// On a timeout the control channel gets one last read; only an unknown or
 						// completed reply lets the socket be closed quietly instead of throwing.
-						if (this.controlConnection == null)
+						if (this.fi == null)
 						{
 							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
 						}
-						response = this.controlConnection.ReadResponse();
+						response = this.fi.ReadResponse();
 						if ((response.InfoType != FtpInfoType.Unknown) && (response.InfoType != FtpInfoType.Completed))
 						{
 							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
 						}
-						this.controlConnection.CloseSocket();
+						this.fi.Dispose();
 					}
 				}
 				finally
@@ -318,10 +318,10 @@ namespace Quatezo.Net
 						// the next transfer opens a new one.
 						if (this.transferMode != FtpTransferMode.Block)
 						{
-							this.dataStream = null;
+							this.fj = null;
 						}
-						this.transferStream = null;
-						this.aborting = false;
+						this.fl = null;
+						this.et = false;
 						this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 					}
 					finally
@@ -354,7 +354,7 @@ namespace Quatezo.Net
 				{
 					throw new FtpException(response);
 				}
-				str = FtpHelper.ParsePath(response.RawResponse);
+				str = ᡓ.js(response.RawResponse);
 				if (str == null)
 				{
 					throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
@@ -424,7 +424,7 @@ namespace Quatezo.Net
 						throw new FtpException("Operation has timed out.", FtpExceptionStatus.Timeout);
 					}
 				}
-				if (this.aborting && (this.abortTimeout > 0) && (elapsed > this.abortTimeout)) {
+				if (this.et && (this.abortTimeout > 0) && (elapsed > this.abortTimeout)) {
 					throw new FtpException("Abort operation has timed out.", FtpExceptionStatus.Timeout);
 				}
 			}
@@ -432,7 +432,7 @@ namespace Quatezo.Net
 		internal string CreateDirectoryCore(string remotePath)
 		{
 			this.WriteCommand("MKD " + remotePath);
-			return FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+			return ᡓ.js(this._VerifyResponse(2).RawResponse);
 		}
 		private void LoadFeatures()
 		{
@@ -614,7 +614,7 @@ namespace Quatezo.Net
 				{
 					this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
 					response = this._VerifyResponse(0);
-					return ((response.Code == 250) && (MlstParser.GetEntryType(FtpHelper.ParseMlstLine(response.RawResponse)) == "dir"));
+					return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "dir"));
 				}
 			}
 			if (this.currentTransferType != 1)
@@ -690,7 +690,7 @@ namespace Quatezo.Net
 				fileLength -= fileOffset;
 			}
 			long total;
-			CompressingStream compressingStream = localStream as CompressingStream;
+			ZlibCompressedStream compressingStream = localStream as ZlibCompressedStream;
 			bool isDownload = command.StartsWith("RETR ");
 			FileSystemProgressEventArgs e;
 			if (isDownload) {
@@ -705,11 +705,11 @@ namespace Quatezo.Net
 			}
 			this.EnterLock();
 			try {
-				this.dataStream = new FtpDataChannel(this, this.dataStream, command, fileOffset, 0L);
-				this.transferStream = new TimeoutDataStream(this.dataStream);
-				this.transferStream.SetReceiveTimeout(this._receiveTimeout);
-				this.transferStream.SetSendTimeout(this._sendTimeout);
-				this.BeginTransfer(true, command, this.dataStream, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
+				this.fj = new global::d(this, this.fj, command, fileOffset, 0L);
+				this.fl = new ᣥ(this.fj);
+				this.fl.ReceiveTimeout = this._receiveTimeout;
+				this.fl.SendTimeout = this._sendTimeout;
+				this.BeginTransfer(true, command, this.fj, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
 			}
 			catch (Exception exception) {
 				this.ExitLock();
@@ -717,7 +717,7 @@ namespace Quatezo.Net
 				throw;
 			}
 			
-			Stream stream = this.transferStream;
+			Stream stream = this.fl;
 			if (this.transferMode == FtpTransferMode.ZlibCompressed)
 			{
 				stream = new ZlibCompressedStream(stream, CompressionMode.Decompress, false);
@@ -741,10 +741,10 @@ namespace Quatezo.Net
 						if ((compressingStream != null) && compressingStream.IsCancelled()) {
 							break;
 						}
-						// aborting is set under the same lock by AbortTransfer, so the read loop
+						// et is set by AbortTransfer or by Cancel, so the read loop
 						// stops after the current buffer.
 						lock (this._syncObject) {
-							if (this.aborting) {
+							if (this.et) {
 								cancelled = true;
 								break;
 							}
@@ -761,12 +761,12 @@ namespace Quatezo.Net
 				}
 			}
 			finally {
-				if (this.transferStream != null) {
-					this.transferStream.Close();
-					this.transferStream = null;
+				if (this.fl != null) {
+					this.fl.Close();
+					this.fl = null;
 				}
 				if (this.transferMode != FtpTransferMode.Block) {
-					this.dataStream = null;
+					this.fj = null;
 				}
 			}
 			if (isDownload)
@@ -779,7 +779,7 @@ namespace Quatezo.Net
 			}
 			return total;
 		}
-		internal void CompleteTransfer(FtpDataStream stream, FtpResponse response, string command, long expectedFileSize, string sourcePath, bool serverAbortedTransfer)
+		internal void CompleteTransfer(global::d stream, FtpResponse response, string command, long expectedFileSize, string sourcePath, bool serverAbortedTransfer)
 		{
 			try
 			{
@@ -802,7 +802,7 @@ namespace Quatezo.Net
 					{
 						this.WriteCommand("SIZE " + sourcePath);
 						FtpResponse response2 = this._VerifyResponse(0);
-						if ((response2.InfoType == FtpInfoType.Completed) && (FtpHelper.ParseSize(response2.RawResponse) == expectedFileSize))
+						if ((response2.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response2.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
@@ -811,7 +811,7 @@ namespace Quatezo.Net
 					{
 						this.WriteCommand(command.Replace("RETR ", "SIZE "));
 						FtpResponse response3 = this._VerifyResponse(0);
-						if ((response3.InfoType == FtpInfoType.Completed) && (FtpHelper.ParseSize(response3.RawResponse) == expectedFileSize))
+						if ((response3.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response3.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
@@ -832,9 +832,9 @@ namespace Quatezo.Net
 				// quiet for 0.5 s (Poll takes microseconds).
 				if (this.session.IsPipelined() && (this.pendingResponseCount > 0))
 				{
-					while (this.controlConnection.Poll(500000))
+					while (this.fi.ᜁ(500000))
 					{
-						this.controlConnection.ReadLine();
+						this.fi.jl();
 					}
 					this.pendingResponseCount = 0;
 				}
@@ -849,9 +849,9 @@ namespace Quatezo.Net
 				{
 					if (this.transferMode != FtpTransferMode.Block)
 					{
-						this.dataStream = null;
+						this.fj = null;
 					}
-					this.transferStream = null;
+					this.fl = null;
 					this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 				}
 				finally
@@ -892,7 +892,7 @@ namespace Quatezo.Net
 			{
 				this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
 				response = this._VerifyResponse(0);
-				return ((response.Code == 250) && (MlstParser.GetEntryType(FtpHelper.ParseMlstLine(response.RawResponse)) == "file"));
+				return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "file"));
 			}
 			if (this.currentTransferType != 1)
 			{
@@ -947,7 +947,7 @@ namespace Quatezo.Net
 					if (this.currentRemoteDir == null)
 					{
 						this.WriteCommand("PWD");
-						currentRemoteDir = FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+						currentRemoteDir = ᡓ.js(this._VerifyResponse(2).RawResponse);
 						this.currentRemoteDir = currentRemoteDir;
 					}
 					else
@@ -999,8 +999,8 @@ namespace Quatezo.Net
 				try
 				{
 					this._AssertConnection();
-					ICommunicationSocket communicationSocket = this.controlConnection.GetSocket();
-					SocketCommunicationSocket socketWrapper = communicationSocket as SocketCommunicationSocket;
+					ICommunicationSocket communicationSocket = this.fi.ᜀ();
+					SocketConnection socketWrapper = communicationSocket as SocketConnection;
 					if (socketWrapper == null)
 					{
 						if (communicationSocket.GetState() != SocketConnectionState.Connected)
@@ -1009,7 +1009,7 @@ namespace Quatezo.Net
 						}
 						return null;
 					}
-					Socket socket = socketWrapper.GetSocket();
+					Socket socket = socketWrapper.Socket;
 					bool blocking = socket.Blocking;
 					try
 					{
@@ -1079,7 +1079,7 @@ namespace Quatezo.Net
 				if (response.InfoType == FtpInfoType.Completed)
 				{
 					this.sizeCommandSupport = FeatureState.Supported;
-					return FtpHelper.ParseSize(response.RawResponse);
+					return ᡓ.ᜀ(response.RawResponse);
 				}
 				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
 				{
@@ -1108,7 +1108,7 @@ namespace Quatezo.Net
 					if (this.currentRemoteDir == null)
 					{
 						this.WriteCommand("PWD");
-						currentRemoteDir = FtpHelper.ParsePath(this._VerifyResponse(2).RawResponse);
+						currentRemoteDir = ᡓ.js(this._VerifyResponse(2).RawResponse);
 						this.currentRemoteDir = currentRemoteDir;
 					}
 					else

@@ -296,7 +296,7 @@ namespace Quatezo.Net
                 ex = -1;
                 fm = FtpTransferMode.Stream;
                 ew = FtpTransferMode.Stream;
-                ev = null;
+                ftpProxy = null;
                 ez = null;
                 ey = null;
                 gc = 0;
@@ -313,7 +313,7 @@ namespace Quatezo.Net
                 ge = null;
                 gv = global::j.ᜀ;
                 go = null;
-                gk = SecurityMode.None;
+                securityMode = SecurityMode.None;
                 hy = null;
                 hx = 0;
                 gz = null;
@@ -649,7 +649,7 @@ namespace Quatezo.Net
         {
             // A_1 is masked with j.ᜀ. With j.ᜀ a failed AUTH TLS is retried once as AUTH SSL, and
             // any other value throws on the first failure, so the loop runs at most twice.
-            A_0 = (A_0 == null ? new global::ᮙ() : A_0.ᜁ());
+            A_0 = (A_0 == null ? new global::ᮙ() : A_0.Clone());
             A_1 = A_1 & global::j.ᜀ;
             while (true)
             {
@@ -673,8 +673,8 @@ namespace Quatezo.Net
                     A_1 = global::j.ᜁ;
             }
             gv = (global::j)(A_1 == global::j.ᜁ ? 2 : 1);
-            if (string.IsNullOrEmpty(A_0.ᜁ()))
-                A_0.ᜁ(this.gl);
+            if (string.IsNullOrEmpty(A_0.TargetHost))
+                A_0.TargetHost = this.gl;
 
             this.fi.ᜀ(A_0);
             this.ge = A_0;
@@ -692,7 +692,7 @@ namespace Quatezo.Net
             // neither FileZilla nor GlobalScape.
             if (this.gd.ᜆ())
                 b = false;
-            else if (gg.ProxyType == FtpProxyType.None)
+            else if (m_ftpProxy.ProxyType == FtpProxyType.None)
                 b = false;
             else if (gm == ServerType.FileZilla || gm == ServerType.GlobalScape)
                 b = false;
@@ -866,7 +866,7 @@ namespace Quatezo.Net
             }
 
             System.Net.IPEndPoint ep = ᡓ.ᜀ(ipep, command, response.RawResponse);
-            if (ipep != null && ipep.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && this.ev.ProxyType == FtpProxyType.None)
+            if (ipep != null && ipep.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && this.ftpProxy.ProxyType == FtpProxyType.None)
             {
                 // When the address contained in the PASV message response, try to convert it.
                 bool convert = this.gd.ᜍ();
@@ -906,7 +906,7 @@ namespace Quatezo.Net
             if (this.fm != this.ew)
                 this.ᜀ(this.fm);
 
-            bool pasv = A_2.ᜀ(this.ew, fr, this.gi);
+            bool pasv = A_2.ᜀ(this.ew, proxy, this.gi);
 
             try
             {
@@ -929,7 +929,7 @@ namespace Quatezo.Net
                     bool isXfb = (this.gm == ServerType.Xfb);
                     // Order matters here: PRET, then PASV, then REST, then connect, then the
                     // command.
-                    if (this.gf || this.ev.ProxyType == FtpProxyType.HttpConnect)
+                    if (this.gf || this.ftpProxy.ProxyType == FtpProxyType.HttpConnect)
                     {
                         // The server may require PRET command prior PORT and PASV command (drftpd issue?).
                         if (((long)this.gq & (long)this.fo & 8L) != 0L)
@@ -1053,14 +1053,14 @@ namespace Quatezo.Net
                 return;
             kj("PBSZ 0");
             var response = ᜀ(0);
-            if (this.gv != global::j.ᜁ && this.gk != SecurityMode.Explicit && response.ip != 2)
+            if (this.gv != global::j.ᜁ && this.securityMode != SecurityMode.Explicit && response.ip != 2)
                 throw new FtpException(response);
             if (A_0)
                 kj("PROT P");
             else
                 kj("PROT C");
             response = ᜀ(0);
-            if (this.gk != SecurityMode.Explicit && response.ip != 2)
+            if (this.securityMode != SecurityMode.Explicit && response.ip != 2)
                 throw new FtpException(response);
             this.gi = cbs;
         }

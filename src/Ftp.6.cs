@@ -19,10 +19,10 @@ namespace Quatezo.Net
         /// may be null only for "STOU", where the server picks the name. For other commands, extCmd
         /// is appended after a space. length -1 means the rest of the stream after transferOffset,
         /// e.g. a 1000-byte stream with transferOffset 200 sends 800. That needs a stream that can
-        /// report Length. Returns r with ᜀ set to the bytes counted, or ᜀ = -1 and ib = null when a
+        /// report Length. Returns TransferResult with Transferred set to the bytes counted, or Transferred = -1 and Response = null when a
         /// Progress handler skips.
         /// </summary>
-        internal r StartTransfer(string command, string extCmd, string path, FileSystem dataFileSystem, string dataPath, Stream dataStream, long dataOffset, long transferOffset, long length, bool raiseEvents)
+        internal TransferResult StartTransfer(string command, string extCmd, string path, FileSystem dataFileSystem, string dataPath, Stream dataStream, long dataOffset, long transferOffset, long length, bool raiseEvents)
         {
             // Check if command is null reference.
             if (command == null)
@@ -88,7 +88,7 @@ namespace Quatezo.Net
             if (command != "STOU") command += " " + extCmd;
 
             FileSystemProgressEventArgs e;
-            r result;
+            TransferResult result;
             if (raiseEvents)
             {
                 // Raise the Progress event.
@@ -100,11 +100,11 @@ namespace Quatezo.Net
                 if (e.Skip)
                 {
                     // Return result.
-                    r skipped = new r();
-                    // ᜀ = -1 marks a skip, so callers can tell it apart from an upload that sent
+                    TransferResult skipped = new TransferResult();
+                    // Transferred = -1 marks a skip, so callers can tell it apart from an upload that sent
                     // zero bytes.
-                    skipped.ib = null;
-                    skipped.ᜀ = -1L;
+                    skipped.Response = null;
+                    skipped.Transferred = -1L;
                     return skipped;
                 }
                 // Get server destination path.
@@ -258,11 +258,11 @@ namespace Quatezo.Net
                     }
 
                     // Assign result.
-                    result = new r();
-                    // ib is taken from the data connection only after the loop ends normally. A
+                    result = new TransferResult();
+                    // Response is taken from the data connection only after the loop ends normally. A
                     // cancelled or failed transfer never builds a result.
-                    result.ib = fj.ᜀ();
-                    result.ᜀ = completedSize;
+                    result.Response = fj.ᜀ();
+                    result.Transferred = completedSize;
                 }
                 catch (Exception ex)
                 {
@@ -291,12 +291,12 @@ namespace Quatezo.Net
                     fj = null;
                 }
             }
-            // The finish event reports result.ᜀ, the bytes actually counted, and is raised only
+            // The finish event reports result.Transferred, the bytes actually counted, and is raised only
             // when raiseEvents is set.
             if (raiseEvents)
             {
                 // Raise the Progress event.
-                e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, result.ᜀ, (int)0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
+                e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, result.Transferred, (int)0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
                 OnProgress(e);
             }
             return result;
@@ -308,7 +308,7 @@ namespace Quatezo.Net
         /// <param name="command">The upload command.</param>
         /// <param name="remotePath">Destination path on the remote server.</param>
         /// <param name="localPath">Source file on the local machine.</param>
-        internal r StartTransfer(string command, string remotePath, string localPath, long remoteOffset, long localOffset, long length, bool flagTransfer)
+        internal TransferResult StartTransfer(string command, string remotePath, string localPath, long remoteOffset, long localOffset, long length, bool flagTransfer)
         {
             // Uploads a local file through the stream overload. raiseEvents is false there, so
             // this method raises the start and finish events itself and none are doubled.
@@ -322,7 +322,7 @@ namespace Quatezo.Net
                 // Throw exception.
                 throw new ArgumentOutOfRangeException("localOffset", localOffset, "Argument is out of range of valid values.");
             }
-            r result;
+            TransferResult result;
             // Raise the Progress event.
             FileSystemProgressEventArgs e = new FileSystemProgressEventArgs((object)null, TransferState.StartUploadingFile, 0L, (int)0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
             // A handler may skip, or change SourcePath and DestinationPath. Both paths are read
@@ -332,10 +332,10 @@ namespace Quatezo.Net
             if (e.Skip)
             {
                 // Return result.
-                r skipped = new r();
-                // A skip returns before the local file is opened: ib is null and ᜀ is -1.
-                skipped.ib = null;
-                skipped.ᜀ = -1L;
+                TransferResult skipped = new TransferResult();
+                // A skip returns before the local file is opened: Response is null and Transferred is -1.
+                skipped.Response = null;
+                skipped.Transferred = -1L;
                 return skipped;
             }
             // Get local file path.

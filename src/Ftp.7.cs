@@ -27,7 +27,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -43,7 +43,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -59,7 +59,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginAsyncOperation(callback, state, AsyncMethodInfos.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -74,7 +74,7 @@ namespace Quatezo.Net
 
         public void EndSetMultipleFilesPermissions(IAsyncResult asyncResult)
         {
-            this.EndAsyncOperation(asyncResult, AsyncMethodInfos.SetMultipleFilesPermissions);
+            this.ᜀ(asyncResult, ᬅ.SetMultipleFilesPermissions);
         }
 
         #endregion
@@ -119,7 +119,7 @@ namespace Quatezo.Net
                     DateTime ac = DateTime.Now;
                     this.SendCommand("MDTM " + filename);
                     FtpResponse response = this.ReadResponse(2);
-                    DateTime ad = response.RawResponse.ToDateTime();
+                    DateTime ad = ᡓ.jt(response.RawResponse);
                     TimeSpan timeSpan = ac - ad;
                     return timeSpan;
                 }
@@ -575,12 +575,12 @@ namespace Quatezo.Net
 
         public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, long sourceOffset, IFileInfo destinationFile, long destinationOffset, long length)
         {
-            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, destinationOffset, sourceOffset, length, false).TotalTransferredCount;
+            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, destinationOffset, sourceOffset, length, false).Transferred;
         }
 
         public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, IFileInfo destinationFile)
         {
-            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, 0, 0, -1, false).TotalTransferredCount;
+            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, 0, 0, -1, false).Transferred;
         }
 
         public override long TransferDataFromFileToStream(IFileInfo sourceFile, long sourceOffset, IFileSystem destinationFileSystem, IFileInfo destinationFile, System.IO.Stream destinationStream, long length)
@@ -808,7 +808,7 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 }
-                DataListenerList listeners;
+                ᣥ listeners;
                 object syncRoot;
                 Monitor.Enter(syncRoot = this.gr);
                 try
@@ -817,7 +817,7 @@ namespace Quatezo.Net
                     listeners = this.fl;
                     if (listeners != null)
                     {
-                        listeners.SetMaxDownloadSpeed(this.fy);
+                        listeners.ᜁ(this.fy);
                     }
                 }
                 finally
@@ -842,7 +842,7 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 }
-                DataListenerList listeners;
+                ᣥ listeners;
                 object syncRoot;
                 Monitor.Enter(syncRoot = this.gr);
                 try
@@ -851,7 +851,7 @@ namespace Quatezo.Net
                     listeners = this.fl;
                     if (listeners != null)
                     {
-                        listeners.SetMaxUploadSpeed(this.fz);
+                        listeners.ᜀ(this.fz);
                     }
                 }
                 finally
@@ -883,11 +883,11 @@ namespace Quatezo.Net
         {
             get
             {
-                if (this.fr != null)
+                if (this.proxy != null)
                 {
                     return null;
                 }
-                return this.gg;
+                return this.m_ftpProxy;
             }
             set
             {
@@ -896,8 +896,8 @@ namespace Quatezo.Net
                     throw new ArgumentNullException("value", "Cannot set null proxy.");
                 }
                 this.PauseLoop();
-                this.gg = value;
-                this.fr = null;
+                this.m_ftpProxy = value;
+                this.proxy = null;
                 this.ResumeLoop();
             }
         }

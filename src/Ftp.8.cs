@@ -104,7 +104,7 @@ namespace Quatezo.Net
 
                 // Each read polls the connection, so the result reflects the socket now rather
                 // than a stored flag. Any SocketException from the poll counts as not connected.
-                SocketException error = PollConnection();
+                SocketException error = CheckConnection();
                 return error == null;
             }
         }
@@ -542,7 +542,7 @@ namespace Quatezo.Net
 
             // The Type array selects the Stream overload of ResumeUploadFile by reflection.
             // Renaming that method or changing its parameter types makes GetMethod return null.
-            return BeginAsyncMethodCall(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile", new Type[] { typeof(Stream), typeof(string) }),
+            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile", new Type[] { typeof(Stream), typeof(string) }),
                 new object[] { sourceStream, remotePath });
         }
 
@@ -584,7 +584,7 @@ namespace Quatezo.Net
             FileSystemPath.ValidateLocalPath(localPath, "localPath");
 
             // The Type array selects the (string, string) overload of ResumeUploadFile.
-            return BeginAsyncMethodCall(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile",
+            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile",
                 new Type[] { typeof(string), typeof(string) }), new object[] { localPath, remotePath });
         }
 
@@ -620,7 +620,7 @@ namespace Quatezo.Net
         public long EndResumeUploadFile(IAsyncResult asyncResult)
         {
             // The stored result is a boxed long, and the cast unboxes it.
-            return (long)EndAsyncMethodCall(asyncResult, typeof(Ftp).GetMethod("ResumeUploadFile",
+            return (long)ᜀ(asyncResult, typeof(Ftp).GetMethod("ResumeUploadFile",
                 new Type[] { typeof(Stream), typeof(string) }));
         }
 
@@ -682,7 +682,7 @@ namespace Quatezo.Net
 
             // The two-string overload is selected, not the one with the out parameter, so the
             // remote size does not reach EndResumeDownloadFile.
-            return BeginAsyncMethodCall(callback, state, typeof(Ftp).GetMethod("ResumeDownloadFile",
+            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeDownloadFile",
                 new Type[] { typeof(string), typeof(string) }), new object[] { remotePath, localPath });
         }
 
@@ -717,7 +717,7 @@ namespace Quatezo.Net
         /// </param>
         public long EndResumeDownloadFile(IAsyncResult asyncResult)
         {
-            return (long)EndAsyncMethodCall(asyncResult, typeof(Ftp).GetMethod("ResumeDownloadFile",
+            return (long)ᜀ(asyncResult, typeof(Ftp).GetMethod("ResumeDownloadFile",
                 new Type[] { typeof(string), typeof(string) }));
         }
 

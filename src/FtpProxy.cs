@@ -248,10 +248,10 @@ namespace Quatezo.Net
 				domain = _credentials.Domain;
 			}
 
-			// Any method other than Ntlm is sent to the connection layer as no authentication.
+			// Any method other than Ntlm is sent to the connection layer as Basic.
 			ProxyHttpConnectAuthMethod authenticationMethod = _authenticationMethod == FtpProxyHttpConnectAuthMethod.Ntlm
 			                                                  	? ProxyHttpConnectAuthMethod.NtlmAuth
-			                                                  	: ProxyHttpConnectAuthMethod.None;
+			                                                  	: ProxyHttpConnectAuthMethod.Basic;
 			var proxy = new WebProxyEx(value, authenticationMethod, _host, _port, username, password, domain);
 			proxy.SetConnectOptions(options);
 			IProxyInfoSource source = proxy;

@@ -1,0 +1,170 @@
+using System;
+using System.IO;
+using System.Threading;
+
+/// <summary>
+/// The stream the engines and GetDownloadStream/GetUploadStream move data through: it holds reads
+/// and writes to the speed limits (MaxDownloadSpeed / MaxUploadSpeed, KB/s, 0 = unlimited), passes
+/// the timeouts on to the data connection, and closing it closes the data connection.
+/// </summary>
+internal class ᣥ : Stream
+{
+	private readonly d inner;
+	private readonly Pace reading = new Pace();
+	private readonly Pace writing = new Pace();
+
+	internal ᣥ(d inner)
+	{
+		this.inner = inner;
+	}
+
+	/// <summary>
+	/// Sets the download speed limit in KB/s.
+	/// </summary>
+	internal void ᜁ(int kilobytesPerSecond)
+	{
+		this.reading.SetLimit(kilobytesPerSecond);
+	}
+
+	/// <summary>
+	/// Sets the upload speed limit in KB/s.
+	/// </summary>
+	internal void ᜀ(int kilobytesPerSecond)
+	{
+		this.writing.SetLimit(kilobytesPerSecond);
+	}
+
+	internal int SendTimeout
+	{
+		set { this.inner.WriteTimeout = value; }
+	}
+
+	internal int ReceiveTimeout
+	{
+		set { this.inner.ReadTimeout = value; }
+	}
+
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		this.reading.Start();
+		int n = this.inner.Read(buffer, offset, count);
+		this.reading.Wait(n);
+		return n;
+	}
+
+	public override void Write(byte[] buffer, int offset, int count)
+	{
+		this.writing.Start();
+		this.inner.Write(buffer, offset, count);
+		this.writing.Wait(count);
+	}
+
+	protected override void Dispose(bool disposing)
+	{
+		try
+		{
+			if (disposing)
+			{
+				this.inner.Close();
+			}
+		}
+		finally
+		{
+			base.Dispose(disposing);
+		}
+	}
+
+	public override void Flush()
+	{
+		this.inner.Flush();
+	}
+
+	public override bool CanRead
+	{
+		get { return true; }
+	}
+
+	public override bool CanWrite
+	{
+		get { return true; }
+	}
+
+	public override bool CanSeek
+	{
+		get { return false; }
+	}
+
+	public override long Length
+	{
+		get { throw new NotSupportedException(); }
+	}
+
+	public override long Position
+	{
+		get { throw new NotSupportedException(); }
+		set { throw new NotSupportedException(); }
+	}
+
+	public override long Seek(long offset, SeekOrigin origin)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override void SetLength(long value)
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// One direction's limit: after each block it sleeps until the bytes since the limit was set
+	/// (or since the first block) fit the allowed rate.
+	/// </summary>
+	private sealed class Pace
+	{
+		private int limit;
+		private long bytes;
+		private int startTick;
+		private bool started;
+
+		internal void SetLimit(int kilobytesPerSecond)
+		{
+			lock (this)
+			{
+				this.limit = kilobytesPerSecond;
+				this.started = false;
+			}
+		}
+
+		internal void Start()
+		{
+			lock (this)
+			{
+				if (!this.started)
+				{
+					this.started = true;
+					this.bytes = 0;
+					this.startTick = Environment.TickCount;
+				}
+			}
+		}
+
+		internal void Wait(int count)
+		{
+			int sleep;
+			lock (this)
+			{
+				if (this.limit <= 0 || !this.started)
+				{
+					return;
+				}
+				this.bytes += count;
+				long due = this.bytes * 1000 / (this.limit * 1024L);
+				sleep = (int)Math.Min(int.MaxValue, due - (Environment.TickCount - this.startTick));
+			}
+			if (sleep > 0)
+			{
+				Thread.Sleep(sleep);
+			}
+		}
+	}
+}

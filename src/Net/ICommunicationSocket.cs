@@ -1,0 +1,10 @@
+namespace Quatezo.Net
+{
+	/// <summary>
+	/// The transport under the control connection.
+	/// </summary>
+	internal interface ICommunicationSocket
+	{
+		SocketConnectionState GetState();
+	}
+}

@@ -1,0 +1,4 @@
+namespace Quatezo.Security
+{
+	public delegate void CertificateReceivedEventHandler(object sender, CertificateReceivedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Quatezo.Security
+{
+	public delegate void CertificateRequiredEventHandler(object sender, CertificateRequiredEventArgs e);
+}

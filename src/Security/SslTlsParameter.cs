@@ -1,0 +1,14 @@
+namespace Quatezo.Security
+{
+	/// <summary>
+	/// The TLS parameters the public Connect builds: <see cref="global::ᮙ"/> with the certificate
+	/// observers added.
+	/// </summary>
+	internal class SslTlsParameter : global::ᮙ
+	{
+		internal void AddObserver(object observer)
+		{
+			this.observers.Add(observer);
+		}
+	}
+}
