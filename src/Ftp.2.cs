@@ -16,13 +16,10 @@ using System.Security.Cryptography;
 using Quatezo;
 using Quatezo.IO;
 using Quatezo.Net;
-using Quatezo.Data;
 using Quatezo.Licensing;
 
 
 using Quatezo.Security;
-using Quatezo.Design;
-using Quatezo.IO.Compression;
 
 
 

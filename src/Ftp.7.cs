@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 using Quatezo.IO;
-using Quatezo.Net.Proxies;
 using Quatezo.Security;
 using Quatezo.Net.Internal;
 

@@ -4,11 +4,9 @@ using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using Quatezo;
-using Quatezo.Collections;
 using Quatezo.IO;
 using Quatezo.Net;
 using Quatezo.Security;
-using Quatezo.Security.Cryptography;
 using Exception = System.Exception;
 
 namespace Quatezo.Net
@@ -69,7 +67,7 @@ namespace Quatezo.Net
 		internal int commandTimeout;
 		private string currentDirectory;
 		private RemoteFileSystemState state;
-		private FtpFeatureSet serverFeatures;
+		private FtpFeature serverFeatures;
 		private int port;
 		private TransferState transferState;
 		private FileSystemProgressEventArgs transferProgress;
