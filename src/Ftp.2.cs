@@ -487,7 +487,7 @@ namespace Quatezo.Net
 				throw new NotSupportedException("This version of Ultimate FTP does not support .NET Compact Framework. Please use the CF version instead.");
 			}
 
-			fw = 0;
+			restartOffset = 0;
 
 
 			
@@ -523,7 +523,7 @@ namespace Quatezo.Net
 				// one of them can do the close.
 				if(fx == true && (et == false))
 				{
-					CloseSocketsAndStreams();
+					ᜁ();
 
 					et = true;
 				}
@@ -543,7 +543,7 @@ namespace Quatezo.Net
 			{
 				if(fx == true && (et == false))
 				{
-					CloseSocketsAndStreams();
+					ᜁ();
 
 					et = true;
 				}
@@ -584,7 +584,7 @@ namespace Quatezo.Net
 			// A length of -1 is passed where the overloads with an explicit length pass that
 			// length, so -1 stands for "no fixed length" on this path; the offset is 0, so reading
 			// starts wherever the stream is now.
-			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, -1, true).Transferred;
+			return StartTransfer("APPE", remotePath, remotePath, null, null, data, 0, 0, -1, true).Transferred;
 		}
 
 
@@ -594,7 +594,7 @@ namespace Quatezo.Net
 		{
 			// Appends the local file from offset 0 with length -1, the same "no fixed length"
 			// value the stream overload uses.
-			return Transfer("APPE", remotePath, localPath, 0, 0, -1, false).Transferred;
+			return StartTransfer("APPE", remotePath, localPath, 0, 0, -1, false).Transferred;
 		}
         #endregion
         #region 2 arguments
@@ -603,7 +603,7 @@ namespace Quatezo.Net
 
         public long AppendFile(System.IO.Stream data, string remotePath, long length)
 		{
-			return Transfer("APPE", remotePath, remotePath, null, null, data, 0, 0, length, true).Transferred;
+			return StartTransfer("APPE", remotePath, remotePath, null, null, data, 0, 0, length, true).Transferred;
 		}
 
 
@@ -616,7 +616,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public long AppendFile(string localPath, string remotePath, long localOffset, long length)
 		{
-			return Transfer("APPE", remotePath, localPath, 0, localOffset, length, false).Transferred;
+			return StartTransfer("APPE", remotePath, localPath, 0, localOffset, length, false).Transferred;
 		}
         #endregion
         #region 3 arguments
@@ -640,7 +640,7 @@ namespace Quatezo.Net
 			// The stream is positioned at localOffset before the transfer, and localOffset is also
 			// passed in, so the transfer reads from there; e.g. offset 100 with length 50 appends
 			// bytes 100 to 149.
-			long bytesTransferred = Transfer("APPE", remotePath, remotePath, null, null, data, 0, localOffset, length, true).Transferred;
+			long bytesTransferred = StartTransfer("APPE", remotePath, remotePath, null, null, data, 0, localOffset, length, true).Transferred;
 
 			// Restores the caller's position after the append, so the call leaves the stream where
 			// it found it. This runs only when Transfer returns; if Transfer throws, the stream
@@ -660,12 +660,12 @@ namespace Quatezo.Net
 		{
 			// gz is updated only after a positive completion reply, so a rejected change leaves
 			// the cached directory as it was.
-			SendCommand(ConvertRawPath(directory));
-			bool success = WaitForResponse(0).Type == FtpResponseType.PositiveCompletion;
+			SendCommand(PathRelativeToProtectedRootForSetDirectory(directory));
+			bool success = ᜀ(0).ResponseType == FtpResponseType.CompletePositive;
 
 			if(success == true)
 			{
-				gz = directory;
+				currentDirectory = directory;
 			}
 
 			return success;
@@ -693,7 +693,7 @@ namespace Quatezo.Net
 
 			// If the path matches the cached current directory, no command is sent. This relies on
 			// gz being kept in step with the server by the branches below.
-			if(remotePath == gz)
+			if(remotePath == currentDirectory)
 			{
 				return;
 			}
@@ -702,7 +702,7 @@ namespace Quatezo.Net
 			// An empty path sends a bare CWD and returns without updating gz.
 			if(remotePath.Length == 0)
 			{
-				SendAndCheckCommand("CWD");
+				ExecuteCommand("CWD");
 				return;
 			}
 
@@ -719,18 +719,18 @@ namespace Quatezo.Net
 			{
 				if(remotePath == "..")
 				{
-					SendAndCheckCommand("CDUP");
+					ExecuteCommand("CDUP");
 
 					// gz can be null when the current directory is not known; in that case it
 					// stays null instead of being worked out from a parent.
-					if(gz != null)
+					if(currentDirectory != null)
 					{
-						gz = FileSystemPath.GetRemoteDirectoryName(gz);
+						currentDirectory = FileSystemPath.GetRemoteDirectoryName(currentDirectory);
 					}
 				}
 				else
 				{
-					SendAndCheckCommand(ConvertRawPath(remotePath));
+					ExecuteCommand(PathRelativeToProtectedRootForSetDirectory(remotePath));
 
 
 					// An absolute path replaces the cached directory. A relative one is joined
@@ -738,12 +738,12 @@ namespace Quatezo.Net
 					if(IsPathRooted(remotePath))
 					{
 						// Update current directory to absulute path.
-						gz = remotePath;
+						currentDirectory = remotePath;
 					}
-					else if(gz != null)
+					else if(currentDirectory != null)
 					{
 						// Change to abulute path.
-						gz = FileSystemPath.Combine(gz, remotePath);
+						currentDirectory = FileSystemPath.Combine(currentDirectory, remotePath);
 					}
 				}
 			}
@@ -764,11 +764,11 @@ namespace Quatezo.Net
 			ITransportProtocol tls = null;
 			TlsMode tlsMode = 0;
 
-			CheckSocketState();
+			_AssertConnection();
 
 			try
 			{
-				CheckTransportState();
+				ᜄ();
 				tls = fi.GetTls();
 				if(tls == null)
 				{
@@ -788,14 +788,14 @@ namespace Quatezo.Net
 				// For servers that need session reuse, and for the listed server types, the
 				// extended master secret mode is added as well as ticket resumption before the
 				// plain-text switch.
-				if(m_features.RequiresSessionReuse() || gm == ServerType.GlobalScape || gm == ServerType.ConnectEnterpriseUnix || gm == ServerType.WsFtp || gm == ServerType.Tumbleweed) // this is required to reuse session.
+				if(m_features.RequiresSessionReuse() || serverType == ServerType.GlobalScape || serverType == ServerType.ConnectEnterpriseUnix || serverType == ServerType.WsFtp || serverType == ServerType.Tumbleweed) // this is required to reuse session.
 				{
 					tls.Config().AddTlsMode(TlsMode.UseExtendedMasterSecretTls);
 				}
 
 				// The server is asked to clear the control channel first, and only after that is
 				// the local TLS layer shut down.
-				SendAndCheckCommand("CCC"); // Clear control channel.
+				ExecuteCommand("CCC"); // Clear control channel.
 				fi.ShutdownTransportLayer();
 
 
@@ -817,7 +817,7 @@ namespace Quatezo.Net
 					tls.Config().SetConfigMode(tlsMode);
 				}
 				// Runs on both success and failure, after any TLS mode has been restored.
-				CheckExit();
+				ᜎ();
 			}
 		}
 

@@ -138,7 +138,7 @@ namespace Quatezo.Net
 
 					#endregion
 
-					SetState(RemoteFileSystemState.Connecting);
+					ᜀ(RemoteFileSystemState.Connecting);
 
 					string cpr;
 					if(this.proxy != null)
@@ -150,12 +150,12 @@ namespace Quatezo.Net
 						cpr = m_ftpProxy.ToString();
 					}
 
-					OnStatus(TraceEventType.Information, 0, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
+					ᜀ(TraceEventType.Information, ᬓ.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
 
 					this.fi = new TcpConnection(this, this.proxy, serverName, serverPort);
 
 					this.serverName = serverName;
-					this.serverPort = serverPort;
+					this.port = serverPort;
 
 					// In implicit mode, TLS starts before the server says anything. The
 					// SslParameters are cloned so that filling in TargetHost never changes the
@@ -213,14 +213,14 @@ namespace Quatezo.Net
 						this.connected = true;
 					}
 
-					this.SetState(RemoteFileSystemState.WaitingForResponse);
+					this.ᜀ(RemoteFileSystemState.AwaitingData);
 
 					#region Read welcome message
 
 					FtpResponse response;
 					try
 					{
-						response = this.ReadNextResponse(CommunicationState.OpenConnection);
+						response = this.ᜀ(0);
 					}
 					catch (FtpException ex)
 					{
@@ -261,8 +261,8 @@ namespace Quatezo.Net
 					{
 						#region Site
 						case FtpProxyType.Site:
-							this.Send("SITE " + serverName);
-							response = this.ReadNextResponse(CommunicationState.OpenConnection);
+							this.StartCommand("SITE " + serverName);
+							response = this.ᜀ(0);
 				
 							this.ftpProxy = new FtpProxy();
 							this.ftpProxy.ProxyType = type;
@@ -306,8 +306,8 @@ namespace Quatezo.Net
 						#endregion
 						#region Open
 						case FtpProxyType.Open:
-							this.Send("OPEN " + serverName);
-							response = this.ReadNextResponse(CommunicationState.OpenConnection);
+							this.StartCommand("OPEN " + serverName);
+							response = this.ᜀ(0);
 				
 							this.ftpProxy = new FtpProxy();
 							this.ftpProxy.ProxyType = type;
@@ -339,7 +339,7 @@ namespace Quatezo.Net
 
 							if (hostCommand)
 							{
-								this.RetrieveFeatures();
+								this.LoadFeatures();
 							}
 
 							// The proxy is cloned so that later changes to the shared
@@ -434,14 +434,14 @@ namespace Quatezo.Net
 					// HOST is sent only when the Host flag is set in both support masks. In
 					// practice this means it follows the early feature query made in implicit
 					// mode.
-					if ((this.currentSupport & this.supportsModeZ & FtpSupport.Host) != 0)
+					if (((FtpSupport)this.serverFeatures & (FtpSupport)this.m_options & FtpSupport.Host) != 0)
 					{
-						this.Send("HOST " + serverName);
-						this.ReadNextResponse(0);
+						this.StartCommand("HOST " + serverName);
+						this.ᜀ(0);
 					}
 
 					// This flag is set only after the banner and the proxy steps have completed.
-					this.unhandledException = true;
+					this.connected = true;
 
 					if (securityMode == SecurityMode.Explicit)
 					{
@@ -456,7 +456,7 @@ namespace Quatezo.Net
 					// final.
 					this.ᜃ();
 
-					this.EndOperation();
+					this.ᜎ();
 
 					return rawResponse;
 				}
@@ -465,12 +465,12 @@ namespace Quatezo.Net
 					// Every failure closes the TCP connection before it is rethrown, so a failed
 					// Connect never leaves a half-open control channel. Socket and proxy errors
 					// are converted to FtpException with a matching status.
-					this.CloseTcp();
+					this.ᜁ();
 					throw new FtpException(exception, FtpExceptionStatus.SocketError);
 				}
 				catch (ProxySocketException exception)
 				{
-					this.CloseTcp();
+					this.ᜁ();
 					FtpExceptionStatus status;
 					switch (exception.Status)
 					{
@@ -491,12 +491,12 @@ namespace Quatezo.Net
 				}
 				catch (SecureSocketException exception)
 				{
-					this.CloseTcp();
+					this.ᜁ();
 					throw new SecureSocketException(exception.Message, exception);
 				}
 				catch
 				{
-					this.CloseTcp();
+					this.ᜁ();
 					throw;
 				}
 			}
@@ -526,10 +526,10 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				// The path is formatted for the server before MKD is sent.
-				MakeDirectory(FormatRemotePath(remotePath));
+				CreateDirectoryCore(ResolvePath(remotePath));
 			}
 			catch (Exception exception)
 			{
@@ -538,7 +538,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -554,7 +554,7 @@ namespace Quatezo.Net
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
 			// DELE is sent with the path exactly as given. Unlike CreateDirectory, the path is not
 			// formatted first.
-			this.SendOnDataChannel("DELE " + remotePath);
+			this.ExecuteCommand("DELE " + remotePath);
 		}
 
 		#endregion
@@ -576,9 +576,9 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
-				return this.DoesDirectoryExist(remotePath);
+				return this.DirectoryExistsCore(remotePath);
 			}
 			catch (Exception exception)
 			{
@@ -587,7 +587,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -605,9 +605,9 @@ namespace Quatezo.Net
 			try
 			{
 				// Disconnecting an offline object only ends the operation, and no command is sent.
-				if (state == RemoteFileSystemState.Offline)
+				if (state == RemoteFileSystemState.Disconnected)
 				{
-					EndOperation();
+					ᜎ();
 					return;
 				}
 
@@ -617,10 +617,10 @@ namespace Quatezo.Net
 
 					// QUIT is sent only when the control channel is idle or reading a response.
 					// Errors from QUIT are ignored, because the socket is closed in any case.
-					if (state == RemoteFileSystemState.Ready || state == RemoteFileSystemState.ReceivingResponse)
+					if (state == RemoteFileSystemState.Connected || state == RemoteFileSystemState.AwaitingCommand)
 					{
-						this.Send("QUIT");
-						this.ReadNextResponse(CommunicationState.OpenConnection);
+						this.StartCommand("QUIT");
+						this.ᜀ(0);
 					}
 				}
 				catch (InvalidOperationException)
@@ -634,7 +634,7 @@ namespace Quatezo.Net
 				}
 				finally
 				{
-					this.CloseTcp();
+					this.ᜁ();
 				}
 			}
 			catch (Exception exception)
@@ -665,9 +665,9 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
-				return this.DoesFileExist(remotePath);
+				return this.FileExistsCore(remotePath);
 			}
 			catch (Exception exception)
 			{
@@ -676,7 +676,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -697,13 +697,13 @@ namespace Quatezo.Net
 
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				SocketConnection socket = this.fi.ᜀ();
 
 				switch (this.state)
 				{
-					case RemoteFileSystemState.Ready:
+					case RemoteFileSystemState.Connected:
 						// In the Ready state nothing is expected. A poll of 1 microsecond checks
 						// for unsolicited data. Readable with zero bytes available means the peer
 						// has closed the connection.
@@ -716,13 +716,13 @@ namespace Quatezo.Net
 							throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
 						}
 						break;
-					case RemoteFileSystemState.SendingRequest:
-						this.SetState(RemoteFileSystemState.WaitingForResponse);
+					case RemoteFileSystemState.Sending:
+						this.ᜀ(RemoteFileSystemState.AwaitingData);
 						break;
-					case RemoteFileSystemState.ReceivingResponse:
-						this.SetState(RemoteFileSystemState.WaitingForResponse);
+					case RemoteFileSystemState.AwaitingCommand:
+						this.ᜀ(RemoteFileSystemState.AwaitingData);
 						break;
-					case RemoteFileSystemState.WaitingForResponse:
+					case RemoteFileSystemState.AwaitingData:
 						break;
 					default:
 						throw new InvalidOperationException(string.Format("Invalid operation. Ftp object is {0}.", this.state.ToString().ToLower()));
@@ -735,11 +735,11 @@ namespace Quatezo.Net
 					{
 						throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
 					}
-					this.SetState(RemoteFileSystemState.Ready);
+					this.ᜀ(RemoteFileSystemState.Connected);
 					return null;
 				}
 
-				FtpResponse response = this.ReadNextResponse(0);
+				FtpResponse response = this.ᜀ(0);
 
 				// A 1xx or 3xx reply is followed by a final reply, so that one is read and
 				// returned in its place.
@@ -748,7 +748,7 @@ namespace Quatezo.Net
 				{
 					return response;
 				}
-				return this.ReadNextResponse(0);
+				return this.ᜀ(0);
 			}
 			catch (Exception exception)
 			{
@@ -757,7 +757,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -770,17 +770,17 @@ namespace Quatezo.Net
 		{
 			// The PWD result is cached, so repeated calls cost no round trip. The cache is only as
 			// current as the code that resets it.
-			if (cachedCurrentDirectory != null)
+			if (currentDirectory != null)
 			{
-				return cachedCurrentDirectory;
+				return currentDirectory;
 			}
 
-			string path = ᡓ.js(this.SendOnDataChannel("PWD").RawResponse);
+			string path = ᡓ.js(this.ExecuteCommand("PWD").RawResponse);
 			if (path == null)
 			{
 				throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
 			}
-			cachedCurrentDirectory = path;
+			currentDirectory = path;
 			return path;
 		}
 
@@ -821,12 +821,12 @@ namespace Quatezo.Net
 
 			// BeginOperation is called before the length query and is not matched by EndOperation
 			// here. The returned stream holds the operation open while it is read.
-			this.BeginOperation();
+			this.ᜄ();
 
 			// The file length is needed both to resolve an offset relative to the end and to be
 			// passed to the read channel. For example, with SeekOrigin.End, offset -100 on a
 			// 1000-byte file starts at 900.
-			long length = RetrieveFileLength(remotePath);
+			long length = GetFileLengthCore(remotePath);
 			if (origin == SeekOrigin.End)
 			{
 				offset = offset + length;
@@ -847,11 +847,11 @@ namespace Quatezo.Net
 				// still open can be reused.
 				this.fj = new global::d(this, this.fj, command, offset, length);
 
-				this.ReportProgress(true, command, this.fj, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
+				this.ᜀ(true, command, this.fj, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
 
 				this.fl = new ᣥ(this.fj);
-				this.fl.SendTimeout = this.sendTimeout;
-				this.fl.ReceiveTimeout = this.receiveTimeout;
+				this.fl.SendTimeout = this.m_dataTimeout;
+				this.fl.ReceiveTimeout = this.m_dataTimeout;
 				Stream stream = this.fl;
 
 				// In zlib mode the caller reads decompressed bytes. The offset and length above
@@ -864,7 +864,7 @@ namespace Quatezo.Net
 			}
 			catch (Exception exception)
 			{
-				this.EndOperation();
+				this.ᜎ();
 				ProcessException(exception);
 				throw;
 			}
@@ -944,7 +944,7 @@ namespace Quatezo.Net
 			// errors are raised before it, so they never pass through ProcessException.
 			try
 			{
-				BeginOperation();
+				ᜄ();
 			}
 			catch (Exception exception)
 			{
@@ -952,7 +952,7 @@ namespace Quatezo.Net
 				throw;
 			}
 
-			return this.SendReceive("RETR " + remotePath, remotePath, -1, null, null, outputStream, remoteOffset, true, false);
+			return this.ReceiveData("RETR " + remotePath, remotePath, -1, null, null, outputStream, remoteOffset, true, false);
 		}
 
 		/// <summary>
@@ -1011,7 +1011,7 @@ namespace Quatezo.Net
 			// outer caller's flag is not cleared unless this call set it.
 			if (skip)
 			{
-				this.skip = true;
+				this.fu = true;
 			}
 
 			FileStream localStream = null;
@@ -1020,7 +1020,7 @@ namespace Quatezo.Net
 			{
 				try
 				{
-					BeginOperation();
+					ᜄ();
 
 					// A positive local offset opens the existing file and writes from that
 					// position, so the local data before it is kept. Offset 0 creates the file or
@@ -1041,13 +1041,13 @@ namespace Quatezo.Net
 					throw;
 				}
 
-				count = SendReceive("RETR " + remotePath, remotePath, -1, DiskFileSystem.Default, localPath, localStream, remoteOffset, false, false);
+				count = ReceiveData("RETR " + remotePath, remotePath, -1, DiskFileSystem.Default, localPath, localStream, remoteOffset, false, false);
 			}
 			finally
 			{
 				if (skip)
 				{
-					this.skip = false;
+					this.fu = false;
 				}
 				if (localStream != null)
 				{
@@ -1082,14 +1082,14 @@ namespace Quatezo.Net
 		public override DateTime GetLastWriteTime(string remotePath)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			remotePath = FormatRemotePath(remotePath);
+			remotePath = ResolvePath(remotePath);
 			// VShell is asked with MLST and the modify fact is parsed from it. All other servers
 			// use MDTM.
 			if (this.serverType == ServerType.VShell)
 			{
-				return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(this.SendOnDataChannel("MLST " + FormatMlsnRemotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
+				return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(this.ExecuteCommand("MLST " + ke(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
 			}
-			return ᡓ.jt(this.SendOnDataChannel("MDTM " + remotePath).RawResponse);
+			return ᡓ.jt(this.ExecuteCommand("MDTM " + remotePath).RawResponse);
 		}
 
 		#endregion
@@ -1111,11 +1111,11 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				// This is the same length query that the download and append paths use to resolve
 				// offsets.
-				return this.RetrieveFileLength(remotePath);
+				return this.GetFileLengthCore(remotePath);
 			}
 			catch (Exception exception)
 			{
@@ -1124,7 +1124,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -1207,13 +1207,13 @@ namespace Quatezo.Net
 
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				// Listing the current directory needs its path to resolve entries, so PWD is
 				// fetched once if it has not been cached.
-				if (string.IsNullOrEmpty(arguments) && this.cachedCurrentDirectory == null)
+				if (string.IsNullOrEmpty(arguments) && this.currentDirectory == null)
 				{
-					this.cachedCurrentDirectory = ᡓ.js(this.SendOnDataChannel("PWD").RawResponse);
+					this.currentDirectory = ᡓ.js(this.ExecuteCommand("PWD").RawResponse);
 				}
 
 				FtpListingCommand listingCommand;
@@ -1221,10 +1221,10 @@ namespace Quatezo.Net
 				// MLSD is used when both support masks have the Mlsx flag, because its
 				// machine-readable format is parsed more reliably than LIST. The path is
 				// reformatted for MLSD only.
-				if ((this.currentSupport & this.supportsModeZ & FtpSupport.Mlsx) != 0)
+				if (((FtpSupport)this.serverFeatures & (FtpSupport)this.m_options & FtpSupport.Mlsx) != 0)
 				{
 					command = "MLSD";
-					arguments = FormatMlsnRemotePath(arguments);
+					arguments = ke(arguments);
 					listingCommand = FtpListingCommand.Mlsd;
 				}
 				else
@@ -1240,7 +1240,7 @@ namespace Quatezo.Net
 
 				// When no path is given, entries are resolved against the cached working
 				// directory.
-				stream = new FtpListStream(this, searchCondition, alwaysIncludeDirectories, arguments??this.cachedCurrentDirectory, this.listing, listingCommand);
+				stream = new FtpListStream(this, searchCondition, alwaysIncludeDirectories, arguments??this.currentDirectory, this.listing, listingCommand);
 			}
 			catch (Exception exception)
 			{
@@ -1250,7 +1250,7 @@ namespace Quatezo.Net
 
 			// The list stream collects entries while SendReceive runs, so GetList is valid only
 			// after it returns.
-			this.SendReceive(command, null, 0, null, null, stream, 0L, false, false);
+			this.ReceiveData(command, null, 0, null, null, stream, 0L, false, false);
 
 			return stream.GetList();
 		}
@@ -1309,7 +1309,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				switch (listingType)
 				{
@@ -1317,7 +1317,7 @@ namespace Quatezo.Net
 						command = "LIST";
 						break;
 					case FtpListingCommand.Mlsd:
-						arguments = FormatMlsnRemotePath(arguments);
+						arguments = ke(arguments);
 						command = "MLSD";
 						break;
 					case FtpListingCommand.Nlst:
@@ -1342,7 +1342,7 @@ namespace Quatezo.Net
 				throw;
 			}
 
-			this.SendReceive(command, null, 0L, null, null, stream, 0L, false, false);
+			this.ReceiveData(command, null, 0L, null, null, stream, 0L, false, false);
 			return (string[])linesArrayList.ToArray(typeof(string));
 		}
 
@@ -1388,7 +1388,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				string command = "STOR " + remotePath;
 
@@ -1401,7 +1401,7 @@ namespace Quatezo.Net
 				}
 				else if (origin == SeekOrigin.End)
 				{
-					offset = offset + this.RetrieveFileLength(remotePath);
+					offset = offset + this.GetFileLengthCore(remotePath);
 				}
 
 				// A negative resolved position is rejected before a data channel is opened.
@@ -1412,11 +1412,11 @@ namespace Quatezo.Net
 
 				this.fj = new global::o(this, this.fj, command, offset, 0, remotePath);
 
-				this.ReportProgress(false, command, this.fj, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
+				this.ᜀ(false, command, this.fj, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
 
 				this.fl = new ᣥ(this.fj);
-				this.fl.SendTimeout = this.sendTimeout;
-				this.fl.ReceiveTimeout = this.receiveTimeout;
+				this.fl.SendTimeout = this.m_dataTimeout;
+				this.fl.ReceiveTimeout = this.m_dataTimeout;
 				Stream adaptiveStream = this.fl;
 
 				// In zlib mode the caller writes uncompressed bytes, and they are compressed
@@ -1432,7 +1432,7 @@ namespace Quatezo.Net
 			{
 				// On failure the operation is ended here. On success it stays open until the
 				// returned stream is closed.
-				this.EndOperation();
+				this.ᜎ();
 				ProcessException(exception);
 				throw;
 			}
@@ -1452,7 +1452,7 @@ namespace Quatezo.Net
 		{
 			// A keep-alive is skipped when a worker thread is running or a command is in progress,
 			// so a NOOP never interleaves with another exchange.
-			if (inWorkingThread || this.state != RemoteFileSystemState.Ready)
+			if (inWorkingThread || this.state != RemoteFileSystemState.Connected)
 			{
 				return;
 			}
@@ -1462,7 +1462,7 @@ namespace Quatezo.Net
 			isKeepAliveCommand = true;
 			try
 			{
-				this.SendOnDataChannel("NOOP");
+				this.ExecuteCommand("NOOP");
 			}
 			finally
 			{
@@ -1519,7 +1519,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				BeginOperation();
+				ᜄ();
 
 				// A password is filled in only when the user name was also empty. A named user
 				// with an empty password sends an empty PASS argument.
@@ -1541,7 +1541,7 @@ namespace Quatezo.Net
 				// this.userName holds the suffix prepared in Connect for a USER-type proxy, such
 				// as "@host" or "@host proxyuser"; for other proxy types it is empty. The target
 				// user name is sent first and the suffix is appended to it.
-				this.Send("USER " + userName + this.userName);
+				this.StartCommand("USER " + userName + this.userName);
 				// Once Connect has run, this.userName is an empty string, not null, so the retry
 				// branch below is normally the one taken. Responses that fail to parse are thrown
 				// away and the read is repeated. Any other failure status is rethrown.
@@ -1551,7 +1551,7 @@ namespace Quatezo.Net
 					{
 						try
 						{
-							response = this.ReadNextResponse(0);
+							response = this.ᜀ(0);
 							break;
 						}
 						catch (FtpException exception)
@@ -1569,7 +1569,7 @@ namespace Quatezo.Net
 				}
 				else
 				{
-					response = this.ReadNextResponse(0);
+					response = this.ᜀ(0);
 				}
 
 				if (response.ResponseType == FtpResponseType.CompletePositive)
@@ -1584,8 +1584,8 @@ namespace Quatezo.Net
 					if (this.m_ftpProxy.ProxyType == FtpProxyType.User &&
 						!string.IsNullOrEmpty(password))
 					{
-						this.SetState(RemoteFileSystemState.WaitingForResponse);
-						response = this.ReadNextResponse(0);
+						this.ᜀ(RemoteFileSystemState.AwaitingData);
+						response = this.ᜀ(0);
 					}
 					else
 					{
@@ -1609,8 +1609,8 @@ namespace Quatezo.Net
 				// long the password line was without revealing it. For example, "PASS abc" (8
 				// characters) is logged as "PASS ***".
 				commandWithMaskedPass = "PASS ".PadRight(commandWithClearPass.Length, '*');
-				this.Send(commandWithClearPass, commandWithMaskedPass);
-				response = this.ReadNextResponse(0);
+				this.StartCommand(commandWithClearPass, commandWithMaskedPass);
+				response = this.ᜀ(0);
 
 				if (response.ResponseType == FtpResponseType.CompletePositive)
 				{
@@ -1625,11 +1625,11 @@ namespace Quatezo.Net
 
 					// The feature list, the UTF-8 setup and the completion step run only after a
 					// positive login reply. This order is the same in both success paths.
-					this.RetrieveFeatures();
+					this.LoadFeatures();
 
-					this.EstablishUtf8();
+					this.NegotiateUtf8();
 
-					this.CompleteAuthentication();
+					this.DetectServerType();
 
 					this.userName = "";
 					this.password = "";
@@ -1646,24 +1646,24 @@ namespace Quatezo.Net
 				if (this.serverType == ServerType.BlueCoat && this.m_ftpProxy.ProxyType == FtpProxyType.User
 					&& !string.IsNullOrEmpty(this.m_ftpProxy.Password))
 				{
-					this.Send("ACCT " + this.m_ftpProxy.Password);
+					this.StartCommand("ACCT " + this.m_ftpProxy.Password);
 				}
 				else
 				{
-					this.Send("ACCT " + (string.IsNullOrEmpty(accountName)? "unknown": accountName));
+					this.StartCommand("ACCT " + (string.IsNullOrEmpty(accountName)? "unknown": accountName));
 				}
 
-				response = this.ReadNextResponse(0);
+				response = this.ᜀ(0);
 				if (response.ResponseType != FtpResponseType.CompletePositive)
 				{
 					throw new FtpException(response);
 				}
 
-				this.RetrieveFeatures();
+				this.LoadFeatures();
 
-				this.EstablishUtf8();
+				this.NegotiateUtf8();
 
-				this.CompleteAuthentication();
+				this.DetectServerType();
 
 				this.userName = "";
 				this.password = "";
@@ -1675,7 +1675,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				EndOperation();
+				ᜎ();
 			}
 		}
 
@@ -1738,7 +1738,7 @@ namespace Quatezo.Net
 		{
 			// The stream overloads pass true as the last argument and the path overloads pass
 			// false. A length of -1 sends the source until its end.
-			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1, true).Transferred;
+			return this.StartTransfer("STOR", remotePath, remotePath, null, null, sourceStream, 0L, 0L, -1, true).Transferred;
 		}
 
 		/// <summary>
@@ -1759,7 +1759,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(string localPath, string remotePath)
 		{
-			return this.SendReceive("STOR", remotePath, localPath, 0, 0, -1, false).Transferred;
+			return this.StartTransfer("STOR", remotePath, localPath, 0, 0, -1, false).Transferred;
 		}
 
 		/// <summary>
@@ -1784,7 +1784,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length)
 		{
-			return this.SendReceive("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).Transferred;
+			return this.StartTransfer("STOR", remotePath, remotePath, null, null, sourceStream, remoteOffset, 0L, length, true).Transferred;
 		}
 
 		/// <summary>
@@ -1811,7 +1811,7 @@ namespace Quatezo.Net
 		/// <returns>The size of the file transferred in bytes.</returns>
 		public long UploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length)
 		{
-			return this.SendReceive("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).Transferred;
+			return this.StartTransfer("STOR", remotePath, localPath, remoteOffset, localOffset, length, false).Transferred;
 		}
 		#endregion
 	}

@@ -23,18 +23,18 @@ namespace Quatezo.Net
 			{
 				throw new ArgumentException("Command cannot be empty.", "command");
 			}
-			this.EnterLock();
+			this.ᜄ();
 			try
 			{
 				try
 				{
 					this._AssertConnection();
-					this.WriteCommand(command);
+					this.StartCommand(command);
 					// A raw CWD changes the server directory outside this class, so the cached
 					// directory is dropped and fetched again with PWD when next needed.
 					if (command.StartsWith("cwd ", StringComparison.InvariantCultureIgnoreCase))
 					{
-						this.currentRemoteDir = null;
+						this.currentDirectory = null;
 					}
 				}
 				catch (Exception exception)
@@ -45,13 +45,13 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ExitLock();
+				this.ᜎ();
 			}
 		}
 		public override void SetLastWriteTime(string remotePath, DateTime newDateTime)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			this.EnterLock();
+			this.ᜄ();
 			remotePath = this.ResolvePath(remotePath);
 			try
 			{
@@ -60,20 +60,20 @@ namespace Quatezo.Net
 					this._AssertConnection();
 					// MFMT is used only when the server advertises it and the feature is enabled
 					// on the client; it takes UTC time and a quoted path.
-					if ((this.serverFeatures & this.enabledFeatures & FtpFeature.SetLastWriteTime) != FtpFeature.None)
+					if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.SetLastWriteTime) != FtpFeature.None)
 					{
-						this.WriteCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
-						this._VerifyResponse(2);
+						this.StartCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
+						this.ᜀ(2);
 					}
 					else
 					{
 						// Fallback: a plain MDTM first confirms the file exists, then the
 						// two-argument MDTM form tries to set the time, which only some servers
 						// accept. Here the time is sent as given, without converting to UTC.
-						this.WriteCommand("MDTM " + remotePath);
-						this._VerifyResponse(2);
-						this.WriteCommand("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
-						if (this._VerifyResponse(0).InfoType != FtpInfoType.Completed)
+						this.StartCommand("MDTM " + remotePath);
+						this.ᜀ(2);
+						this.StartCommand("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
+						if (this.ᜀ(0).InfoType != FtpInfoType.Completed)
 						{
 							throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
 						}
@@ -87,7 +87,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ExitLock();
+				this.ᜎ();
 			}
 		}
 		public string UploadUniqueFile(Stream sourceStream)
@@ -98,22 +98,22 @@ namespace Quatezo.Net
 			}
 			// STOU lets the server pick the name; the name is parsed from the text of the final
 			// reply.
-			return FtpHelper.ParseUniqueFileName(this.StoreFile("STOU", null, null, null, null, sourceStream, 0L, 0L, -1L, true).Response.InfoText);
+			return FtpHelper.ParseUniqueFileName(this.StartTransfer("STOU", null, null, null, null, sourceStream, 0L, 0L, -1L, true).Response.InfoText);
 		}
 		public string UploadUniqueFile(string localPath)
 		{
 			FileSystemPath.ValidateLocalPath(localPath, "localPath");
-			return FtpHelper.ParseUniqueFileName(this.StoreFile("STOU", null, localPath, 0L, 0L, -1L, false).Response.InfoText);
+			return FtpHelper.ParseUniqueFileName(this.StartTransfer("STOU", null, localPath, 0L, 0L, -1L, false).Response.InfoText);
 		}
 		public FtpResponse ReadResponse()
 		{
-			this.EnterLock();
+			this.ᜄ();
 			try
 			{
 				try
 				{
 					this._AssertConnection();
-					return this._VerifyResponse(0);
+					return this.ᜀ(0);
 				}
 				catch (Exception exception)
 				{
@@ -123,7 +123,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ExitLock();
+				this.ᜎ();
 			}
 		}
 		public override void DeleteDirectory(string remotePath)
@@ -135,7 +135,7 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(fromPath, "fromPath");
 			FileSystemPath.ValidateRemotePath(toPath, "toPath");
-			this.EnterLock();
+			this.ᜄ();
 			try
 			{
 				try
@@ -143,10 +143,10 @@ namespace Quatezo.Net
 					this._AssertConnection();
 					// RNFR must get a 3xx "pending" reply before RNTO is sent; a 2xx or error
 					// aborts the rename.
-					this.WriteCommand("RNFR " + fromPath);
-					this._VerifyResponse(3);
-					this.WriteCommand("RNTO " + toPath);
-					this._VerifyResponse(2);
+					this.StartCommand("RNFR " + fromPath);
+					this.ᜀ(3);
+					this.StartCommand("RNTO " + toPath);
+					this.ᜀ(2);
 				}
 				catch(Exception exception)
 				{
@@ -156,7 +156,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ExitLock();
+				this.ᜎ();
 			}
 		}
 		public override string ToString()
@@ -165,18 +165,18 @@ namespace Quatezo.Net
 		}
 		internal void SetTransferCallback(TransferCallback callback)
 		{
-			this.EnterLock();
+			this.ᜄ();
 			this.transferCallback = callback;
-			this.ExitLock();
+			this.ᜎ();
 		}
 		internal void AbortTransfer(global::d dataChannel, long bytesTransferred)
 		{
 			// Whole abort runs only while the client is open; the finally block releases the lock
 			// taken before the transfer began, so every path through here ends with ExitLock.
-			if (this.fileSystemState != RemoteFileSystemState.Closed)
+			if (this.state != RemoteFileSystemState.Disposed)
 			{
 				this._timeoutAborted = 0;
-				this._TraceEvent(TraceEventType.Information, FtpCulture.Info, "Aborting...");
+				this.ᜀ(TraceEventType.Information, ᬓ.Info, "Aborting...");
 				try
 				{
 					this.et = true;
@@ -186,20 +186,20 @@ namespace Quatezo.Net
 					bool finished = false;
 					// When the session skips the abort reply, no ABOR is sent and the transfer is
 					// treated as already finished.
-					if (!this.session.SkipsAbortResponse())
+					if (!this.gd.GetSuppressAbortCommand())
 					{
-						this.SendAbort();
+						this.ᜂ();
 						try
 						{
-							this.lastActivityTick = Environment.TickCount;
-							response = this._VerifyResponse(0);
+							this.gt = Environment.TickCount;
+							response = this.ᜀ(0);
 							// A transient error, or a 550 from an MsFtp7 server, means the abort
 							// was not yet acknowledged; anything else counts as finished and the
 							// data channel can be shut down.
-							if ((response.InfoType != FtpInfoType.TransientError) && !((response.Code == 550) && (this._profile == ServerType.MsFtp7)))
+							if ((response.InfoType != FtpInfoType.TransientError) && !((response.Code == 550) && (this.serverType == ServerType.MsFtp7)))
 							{
 								finished = true;
-								this.SetState(RemoteFileSystemState.Busy);
+								this.ᜀ(RemoteFileSystemState.AwaitingData);
 							}
 						}
 						catch (FtpException exception)
@@ -229,8 +229,8 @@ namespace Quatezo.Net
 						dataChannel.ᜃ();
 						try
 						{
-							this.lastActivityTick = Environment.TickCount;
-							response = this._VerifyResponse(0);
+							this.gt = Environment.TickCount;
+							response = this.ᜀ(0);
 						}
 						catch (FtpException exception)
 						{
@@ -248,17 +248,17 @@ namespace Quatezo.Net
 					// Reached only when ABOR was sent but got a transient or MsFtp7 550 reply; now
 					// a 2xx completion is required.
 					error = null;
-					this.SetState(RemoteFileSystemState.Busy);
+					this.ᜀ(RemoteFileSystemState.AwaitingData);
 					try
 					{
-						this.lastActivityTick = Environment.TickCount;
-						this._VerifyResponse(2);
+						this.gt = Environment.TickCount;
+						this.ᜀ(2);
 					}
 					catch (FtpException exception)
 					{
 						this._timeoutAborted = 1;
 						error = exception;
-						this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", exception.Message);
+						this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", exception.Message);
 					}
 					if (error != null)
 					{
@@ -322,14 +322,14 @@ namespace Quatezo.Net
 						}
 						this.fl = null;
 						this.et = false;
-						this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+						this.ᜀ(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 					}
 					finally
 					{
 						// Idle state and lock release sit in an inner finally so they still run if
 						// resetting the transfer info throws.
-						this.SetState(RemoteFileSystemState.Idle);
-						this.ExitLock();
+						this.ᜀ(RemoteFileSystemState.Connected);
+						this.ᜎ();
 					}
 				}
 			}
@@ -341,15 +341,15 @@ namespace Quatezo.Net
 		/// </summary>
 		private bool CanChangeDirectory(string remotePath)
 		{
-			if (remotePath == this.currentRemoteDir)
+			if (remotePath == this.currentDirectory)
 			{
 				return true;
 			}
 			string str;
-			if (this.currentRemoteDir == null)
+			if (this.currentDirectory == null)
 			{
-				this.WriteCommand("PWD");
-				FtpResponse response = this._VerifyResponse(0);
+				this.StartCommand("PWD");
+				FtpResponse response = this.ᜀ(0);
 				if (response.InfoType != FtpInfoType.Completed)
 				{
 					throw new FtpException(response);
@@ -359,27 +359,27 @@ namespace Quatezo.Net
 				{
 					throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
 				}
-				this.currentRemoteDir = str;
+				this.currentDirectory = str;
 			}
 			else
 			{
-				str = this.currentRemoteDir;
+				str = this.currentDirectory;
 			}
-			this.WriteCommand(this.GetChangeDirectoryCommand(remotePath));
-			if (this._VerifyResponse(0).InfoType != FtpInfoType.Completed)
+			this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(remotePath));
+			if (this.ᜀ(0).InfoType != FtpInfoType.Completed)
 			{
 				return false;
 			}
 			// Set before changing back so the cache matches the server if the return command
 			// fails.
-			this.currentRemoteDir = remotePath;
+			this.currentDirectory = remotePath;
 			if (str != remotePath)
 			{
-				this.WriteCommand(this.GetChangeDirectoryCommand(str));
+				this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(str));
 				// The cache is restored before the reply is checked; the reply to the return
 				// command is read but not verified.
-				this.currentRemoteDir = str;
-				this._VerifyResponse(0);
+				this.currentDirectory = str;
+				this.ᜀ(0);
 			}
 			return true;
 		}
@@ -393,9 +393,9 @@ namespace Quatezo.Net
 			{
 				return true;
 			}
-			if (!this.session.CanStartOperation())
+			if (!this.gd.CanStartOperation())
 			{
-				this._TraceEvent(TraceEventType.Error, FtpCulture.Info, "Previous operation has not finished yet.");
+				this.ᜀ(TraceEventType.Error, ᬓ.Info, "Previous operation has not finished yet.");
 				throw new FtpException("Previous operation has not finished yet.", FtpExceptionStatus.NotFinished);
 			}
 			return false;
@@ -415,40 +415,40 @@ namespace Quatezo.Net
 		/// </summary>
 		internal void CheckTimeout()
 		{
-			lock(this._syncObject) {
-				int elapsed = Environment.TickCount - this.lastActivityTick;
-				if ((this._ctrlStream == null) || !this.session.IsTransferActive())
+			lock(this.gr) {
+				int elapsed = Environment.TickCount - this.gt;
+				if ((this.commandStream == null) || !this.gd.IsTransferActive())
 				{
-					if ((this.operationTimeout > 0) && (elapsed > this.operationTimeout))
+					if ((this.m_responseTimeout > 0) && (elapsed > this.m_responseTimeout))
 					{
 						throw new FtpException("Operation has timed out.", FtpExceptionStatus.Timeout);
 					}
 				}
-				if (this.et && (this.abortTimeout > 0) && (elapsed > this.abortTimeout)) {
+				if (this.et && (this.m_waitTimeout > 0) && (elapsed > this.m_waitTimeout)) {
 					throw new FtpException("Abort operation has timed out.", FtpExceptionStatus.Timeout);
 				}
 			}
 		}
 		internal string CreateDirectoryCore(string remotePath)
 		{
-			this.WriteCommand("MKD " + remotePath);
-			return ᡓ.js(this._VerifyResponse(2).RawResponse);
+			this.StartCommand("MKD " + remotePath);
+			return ᡓ.js(this.ᜀ(2).RawResponse);
 		}
 		private void LoadFeatures()
 		{
 			// MsFtp5 is not asked for FEAT; an empty list is treated as loaded. A failed FEAT
 			// leaves featuresLoaded false so detection is tried again later.
-			if (!this.session.IsFeatureDetectionDisabled() && !this.featuresLoaded)
+			if (!this.gd.IsFeatureDetectionDisabled() && !this.featuresLoaded)
 			{
-				if (this._profile == ServerType.MsFtp5)
+				if (this.serverType == ServerType.MsFtp5)
 				{
 					this.featureList = "";
 					this.featuresLoaded = true;
 				}
 				else
 				{
-					this.WriteCommand("FEAT");
-					FtpResponse response = this._VerifyResponse(0);
+					this.StartCommand("FEAT");
+					FtpResponse response = this.ᜀ(0);
 					string str;
 					int index;
 					if (response.InfoType == FtpInfoType.Completed)
@@ -533,21 +533,21 @@ namespace Quatezo.Net
 			string str = (";" + this._GetFeature("SITE") + ";").ToUpper();
 			if (str.IndexOf(";ABOUT;") >= 0)
 			{
-				this.WriteCommand("SITE ABOUT");
-				FtpResponse response = this._VerifyResponse(0);
+				this.StartCommand("SITE ABOUT");
+				FtpResponse response = this.ᜀ(0);
 				if ((response.InfoType == FtpInfoType.Completed) && (response.RawResponse.IndexOf("Nofeel FTP") >= 0))
 				{
-					this._profile = ServerType.Nofeel;
+					this.serverType = ServerType.Nofeel;
 					return;
 				}
 			}
-			if ((this._GetFeature("CLNT") == "") && (this._profile != ServerType.Gene6))
+			if ((this._GetFeature("CLNT") == "") && (this.serverType != ServerType.Gene6))
 			{
-				this.WriteCommand("SYST");
-				FtpResponse response2 = this._VerifyResponse(0);
+				this.StartCommand("SYST");
+				FtpResponse response2 = this.ᜀ(0);
 				if ((response2.InfoType == FtpInfoType.Completed) && (response2.RawResponse.IndexOf("FileZilla") >= 0))
 				{
-					this._profile = ServerType.FileZilla;
+					this.serverType = ServerType.FileZilla;
 					return;
 				}
 			}
@@ -561,28 +561,28 @@ namespace Quatezo.Net
 				{
 					if (((str2 == "") && (str == ";;")) && ((this._GetFeature("SYST") == "") && (this._GetFeature("QUIT") == "")))
 					{
-						this.WriteCommand("SITE FEAT");
-						FtpResponse response3 = this._VerifyResponse(0);
+						this.StartCommand("SITE FEAT");
+						FtpResponse response3 = this.ᜀ(0);
 						if ((response3.InfoType == FtpInfoType.Completed) && (response3.RawResponse.IndexOf("FEATURES") >= 0))
 						{
-							this._profile = ServerType.Tumbleweed;
+							this.serverType = ServerType.Tumbleweed;
 						}
 					}
 				}
 				else
 				{
-					this.WriteCommand("SITE");
-					FtpResponse response4 = this._VerifyResponse(0);
+					this.StartCommand("SITE");
+					FtpResponse response4 = this.ᜀ(0);
 					if ((response4.InfoType == FtpInfoType.Completed) && (response4.RawResponse.IndexOf("DIRSTYLE") >= 0))
 					{
-						this._profile = ServerType.MsFtp7;
+						this.serverType = ServerType.MsFtp7;
 					}
 				}
 			}
 		}
 		private void NegotiateUtf8()
 		{
-			if ((this.serverFeatures & this.enabledFeatures & FtpFeature.UnicodeSupport) == FtpFeature.None)
+			if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.UnicodeSupport) == FtpFeature.None)
 			{
 				this.utf8Enabled = false;
 			}
@@ -590,54 +590,54 @@ namespace Quatezo.Net
 			{
 				// Gene6 servers get a CLNT command before UTF-8 is switched on; UTF-8 is enabled
 				// only if OPTS UTF8 ON completes.
-				if (this._profile == ServerType.Gene6)
+				if (this.serverType == ServerType.Gene6)
 				{
-					this.WriteCommand("CLNT UltimateFtp");
-					this._VerifyResponse(0);
+					this.StartCommand("CLNT UltimateFtp");
+					this.ᜀ(0);
 				}
-				this.WriteCommand("OPTS UTF8 ON");
-				this.utf8Enabled = this._VerifyResponse(0).InfoType == FtpInfoType.Completed;
+				this.StartCommand("OPTS UTF8 ON");
+				this.utf8Enabled = this.ᜀ(0).InfoType == FtpInfoType.Completed;
 			}
 		}
 		private bool DirectoryExistsCore(string remotePath)
 		{
-			if (remotePath == this.currentRemoteDir)
+			if (remotePath == this.currentDirectory)
 			{
 				return true;
 			}
 			remotePath = this.ResolvePath(remotePath);
 			FtpResponse response;
 			// MLST is skipped for Gene6 servers below version 32.
-			if ((this._profile != ServerType.Gene6) || ((this._profile == ServerType.Gene6) && (this.serverVersion >= 32)))
+			if ((this.serverType != ServerType.Gene6) || ((this.serverType == ServerType.Gene6) && (this.serverVersion >= 32)))
 			{
-				if ((this.serverFeatures & this.enabledFeatures & FtpFeature.ListingV2_MLST) != FtpFeature.None)
+				if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.ListingV2_MLST) != FtpFeature.None)
 				{
-					this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
-					response = this._VerifyResponse(0);
+					this.StartCommand("MLST " + this.ke(remotePath));
+					response = this.ᜀ(0);
 					return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "dir"));
 				}
 			}
 			if (this.currentTransferType != 1)
 			{
-				this._ChangeTransferType(FtpTransferType.Binary);
+				this.ᜀ(FtpTransferType.Binary);
 			}
-			this.EnsureFeaturesLoaded();
-			this.EnsureEncodingNegotiated();
+			this.LoadFeatures();
+			this.NegotiateUtf8();
 			if ((this.directoryCheckMode == CompatibilityMode.Standard) && (this.fileCheckMode == CompatibilityMode.None))
 			{
 				// MDTM succeeding while SIZE fails marks a directory: success on both means a
 				// file, a failed MDTM means absent. A 500 reply to either command falls back to
 				// the change-directory probe. FileZilla's root is never checked this way.
-				if ((this._profile != ServerType.FileZilla) || !(remotePath == "/"))
+				if ((this.serverType != ServerType.FileZilla) || !(remotePath == "/"))
 				{
-					this.WriteCommand("MDTM " + remotePath);
-					response = this._VerifyResponse(0);
+					this.StartCommand("MDTM " + remotePath);
+					response = this.ᜀ(0);
 					if (response.Code != 500) {
 						if (response.InfoType != FtpInfoType.Completed) {
 							return false;
 						}
-						this.WriteCommand("SIZE " + remotePath);
-						response = this._VerifyResponse(0);
+						this.StartCommand("SIZE " + remotePath);
+						response = this.ᜀ(0);
 						if (response.InfoType == FtpInfoType.Completed) {
 							return false;
 						}
@@ -656,18 +656,18 @@ namespace Quatezo.Net
 		protected override void Dispose(bool disposing)
 		{
 			RemoteFileSystemState previousState;
-			lock (this._syncObject)
+			lock (this.gr)
 			{
-				if (this.fileSystemState != RemoteFileSystemState.Closed)
+				if (this.state != RemoteFileSystemState.Disposed)
 				{
-					previousState = this.fileSystemState;
-					this.fileSystemState = RemoteFileSystemState.Closed;
-					this.OnStateChanged(new RemoteFileSystemStateChangedEventArgs(previousState, RemoteFileSystemState.Closed));
+					previousState = this.state;
+					this.state = RemoteFileSystemState.Disposed;
+					this.OnStateChanged(new RemoteFileSystemStateChangedEventArgs(previousState, RemoteFileSystemState.Disposed));
 				}
 			}
 			if (disposing)
 			{
-				this.CloseSocketConnection();
+				this.ᜁ();
 			}
 			else
 			{
@@ -703,16 +703,16 @@ namespace Quatezo.Net
 					remotePath = e.SourcePath;
 				}
 			}
-			this.EnterLock();
+			this.ᜄ();
 			try {
 				this.fj = new global::d(this, this.fj, command, fileOffset, 0L);
 				this.fl = new ᣥ(this.fj);
-				this.fl.ReceiveTimeout = this._receiveTimeout;
-				this.fl.SendTimeout = this._sendTimeout;
-				this.BeginTransfer(true, command, this.fj, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
+				this.fl.ReceiveTimeout = this.m_dataTimeout;
+				this.fl.SendTimeout = this.m_dataTimeout;
+				this.ᜀ(true, command, this.fj, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
 			}
 			catch (Exception exception) {
-				this.ExitLock();
+				this.ᜎ();
 				this.ProcessException(exception);
 				throw;
 			}
@@ -727,13 +727,13 @@ namespace Quatezo.Net
 					long received = 0L;
 					bool cancelled = false;
 					while (true) {
-						int count = stream.Read(this.buffer, 0, this.bufferSize);
+						int count = stream.Read(this.m_readBuffer, 0, this.m_receiveBufferSize);
 						if (count == 0) {
 							break;
 						}
-						localStream.Write(this.buffer, 0, count);
+						localStream.Write(this.m_readBuffer, 0, count);
 						received += count;
-						this.NotifyDataActivity();
+						this.jz();
 						if (isDownload) {
 							e = new FileSystemProgressEventArgs(null, clientUpload ? TransferState.ClientUpload : TransferState.Download, received, count, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
 							this.OnProgress(e);
@@ -743,7 +743,7 @@ namespace Quatezo.Net
 						}
 						// et is set by AbortTransfer or by Cancel, so the read loop
 						// stops after the current buffer.
-						lock (this._syncObject) {
+						lock (this.gr) {
 							if (this.et) {
 								cancelled = true;
 								break;
@@ -785,32 +785,32 @@ namespace Quatezo.Net
 			{
 				if (response.InfoType == FtpInfoType.Preliminary)
 				{
-					if (this.fileSystemState != RemoteFileSystemState.Busy)
+					if (this.state != RemoteFileSystemState.AwaitingData)
 					{
 						return;
 					}
-					response = this._VerifyResponse(0);
+					response = this.ᜀ(0);
 				}
 				bool accepted = false;
 				if (response.InfoType != FtpInfoType.Completed)
 				{
-					this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Error code received after transferring data: {0}.", response.Code);
+					this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Error code received after transferring data: {0}.", response.Code);
 					// FileZilla may answer 426 even when an upload arrived in full; a SIZE match
 					// with the expected length then counts as success. Cerberus's 550 after RETR
 					// is handled the same way.
-					if ((this._profile == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.session.IsPipelined() && !command.StartsWith("APPE "))
+					if ((this.serverType == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.gd.IsPipelined() && !command.StartsWith("APPE "))
 					{
-						this.WriteCommand("SIZE " + sourcePath);
-						FtpResponse response2 = this._VerifyResponse(0);
+						this.StartCommand("SIZE " + sourcePath);
+						FtpResponse response2 = this.ᜀ(0);
 						if ((response2.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response2.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
 					}
-					else if ((this._profile == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.session.IsPipelined() && command.StartsWith("RETR "))
+					else if ((this.serverType == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.gd.IsPipelined() && command.StartsWith("RETR "))
 					{
-						this.WriteCommand(command.Replace("RETR ", "SIZE "));
-						FtpResponse response3 = this._VerifyResponse(0);
+						this.StartCommand(command.Replace("RETR ", "SIZE "));
+						FtpResponse response3 = this.ᜀ(0);
 						if ((response3.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response3.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
@@ -823,20 +823,20 @@ namespace Quatezo.Net
 				}
 				if (serverAbortedTransfer)
 				{
-					this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "The server has ended the upload operation.");
+					this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "The server has ended the upload operation.");
 					// 10054 is the connection-reset socket error code.
 					throw new SocketException(10054);
 				}
-				this._TraceEvent(TraceEventType.Verbose, FtpCulture.Info, "Data transfer completed.");
+				this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Data transfer completed.");
 				// In pipelined mode, queued replies are drained until the control socket stays
 				// quiet for 0.5 s (Poll takes microseconds).
-				if (this.session.IsPipelined() && (this.pendingResponseCount > 0))
+				if (this.gd.IsPipelined() && (this.gb > 0))
 				{
 					while (this.fi.ᜁ(500000))
 					{
 						this.fi.jl();
 					}
-					this.pendingResponseCount = 0;
+					this.gb = 0;
 				}
 				if (this.sizeVerification == FeatureState.Supported)
 				{
@@ -852,11 +852,11 @@ namespace Quatezo.Net
 						this.fj = null;
 					}
 					this.fl = null;
-					this.SetTransferInfo(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+					this.ᜀ(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 				}
 				finally
 				{
-					this.ExitLock();
+					this.ᜎ();
 				}
 			}
 		}
@@ -865,16 +865,16 @@ namespace Quatezo.Net
 			if (command != "NOOP") {
 				// Every command except NOOP waits while commands are paused, so keep-alives can
 				// still go out.
-				while (this.commandsPaused) {
+				while (this.gx) {
 					Thread.Sleep(70);
 				}
 			}
-			this.EnterLock();
+			this.ᜄ();
 			try {
 				try {
 					this._AssertConnection();
-					this.WriteCommand(command);
-					return this._VerifyResponse(2);
+					this.StartCommand(command);
+					return this.ᜀ(2);
 				}
 				catch (Exception exception) {
 					this.ProcessException(exception);
@@ -882,38 +882,38 @@ namespace Quatezo.Net
 				}
 			}
 			finally {
-				this.ExitLock();
+				this.ᜎ();
 			}
 		}
 		private bool FileExistsCore(string remotePath)
 		{
 			FtpResponse response;
-			if ((this.serverFeatures & this.enabledFeatures & FtpFeature.ListingV2_MLST) != FtpFeature.None)
+			if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.ListingV2_MLST) != FtpFeature.None)
 			{
-				this.WriteCommand("MLST " + this.FormatMlstArgument(remotePath));
-				response = this._VerifyResponse(0);
+				this.StartCommand("MLST " + this.ke(remotePath));
+				response = this.ᜀ(0);
 				return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "file"));
 			}
 			if (this.currentTransferType != 1)
 			{
-				this._ChangeTransferType(FtpTransferType.Binary);
+				this.ᜀ(FtpTransferType.Binary);
 			}
-			if (this.sizeCommandSupport != FeatureState.Unsupported)
+			if (this.fg != ᨔ.ᜀ)
 			{
-				this.EnsureFeaturesLoaded();
-				this.WriteCommand("SIZE " + remotePath);
-				response = this._VerifyResponse(0);
+				this.LoadFeatures();
+				this.StartCommand("SIZE " + remotePath);
+				response = this.ᜀ(0);
 				// With a compatibility file check mode set, a SIZE success alone is not trusted.
 				if ((response.InfoType == FtpInfoType.Completed) && (this.fileCheckMode == CompatibilityMode.None))
 				{
-					this.sizeCommandSupport = FeatureState.Supported;
+					this.fg = ᨔ.ᜁ;
 					return true;
 				}
 				// A 500 reply or a "not supported" error disables SIZE for the session and falls
 				// through to a directory listing lookup.
 				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
 				{
-					this.sizeCommandSupport = FeatureState.Unsupported;
+					this.fg = ᨔ.ᜀ;
 				}
 				else
 				{
@@ -944,21 +944,21 @@ namespace Quatezo.Net
 					// "/a.txt".
 					r = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
 					str2 = remotePath.Substring(startIndex + 1);
-					if (this.currentRemoteDir == null)
+					if (this.currentDirectory == null)
 					{
-						this.WriteCommand("PWD");
-						currentRemoteDir = ᡓ.js(this._VerifyResponse(2).RawResponse);
-						this.currentRemoteDir = currentRemoteDir;
+						this.StartCommand("PWD");
+						currentRemoteDir = ᡓ.js(this.ᜀ(2).RawResponse);
+						this.currentDirectory = currentRemoteDir;
 					}
 					else
 					{
-						currentRemoteDir = this.currentRemoteDir;
+						currentRemoteDir = this.currentDirectory;
 					}
 					if (r != currentRemoteDir)
 					{
-						this.WriteCommand(this.GetChangeDirectoryCommand(r));
-						this._VerifyResponse(2);
-						this.currentRemoteDir = r;
+						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(r));
+						this.ᜀ(2);
+						this.currentDirectory = r;
 					}
 					else
 					{
@@ -967,7 +967,7 @@ namespace Quatezo.Net
 						currentRemoteDir = null;
 					}
 				}
-				this.listingForLookup = true;
+				this.fu = true;
 				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(str2));
 				if (files.Count == 0)
 				{
@@ -982,18 +982,18 @@ namespace Quatezo.Net
 			{
 				if (currentRemoteDir != null)
 				{
-					this.WriteCommand(this.GetChangeDirectoryCommand(currentRemoteDir));
-					this._VerifyResponse(2);
-					this.currentRemoteDir = currentRemoteDir;
+					this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(currentRemoteDir));
+					this.ᜀ(2);
+					this.currentDirectory = currentRemoteDir;
 				}
-				this.listingForLookup = false;
+				this.fu = false;
 			}
 			return flag;
 		}
 		private SocketException CheckConnection()
 		{
 			SocketException result;
-			this.EnterLock();
+			this.ᜄ();
 			try
 			{
 				try
@@ -1023,7 +1023,7 @@ namespace Quatezo.Net
 						int errorCode = socketException.NativeErrorCode;
 						if (errorCode != 10035)
 						{
-							this.CloseSocketConnection();
+							this.ᜁ();
 							return socketException;
 						}
 					}
@@ -1039,7 +1039,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ExitLock();
+				this.ᜎ();
 			}
 			return result;
 		}
@@ -1049,7 +1049,7 @@ namespace Quatezo.Net
 			{
 				return Encoding.UTF8;
 			}
-			return this.encoding;
+			return this.m_encoding;
 		}
 		private string _GetFeature(string featureName)
 		{
@@ -1068,22 +1068,22 @@ namespace Quatezo.Net
 		}
 		private long GetFileLengthCore(string remotePath)
 		{
-			if (this.sizeCommandSupport != FeatureState.Unsupported)
+			if (this.fg != ᨔ.ᜀ)
 			{
 				if (this.currentTransferType != 1)
 				{
-					this._ChangeTransferType(FtpTransferType.Binary);
+					this.ᜀ(FtpTransferType.Binary);
 				}
-				this.WriteCommand("SIZE " + this.ResolvePath(remotePath));
-				FtpResponse response = this._VerifyResponse(0);
+				this.StartCommand("SIZE " + this.ResolvePath(remotePath));
+				FtpResponse response = this.ᜀ(0);
 				if (response.InfoType == FtpInfoType.Completed)
 				{
-					this.sizeCommandSupport = FeatureState.Supported;
+					this.fg = ᨔ.ᜁ;
 					return ᡓ.ᜀ(response.RawResponse);
 				}
 				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
 				{
-					this.sizeCommandSupport = FeatureState.Unsupported;
+					this.fg = ᨔ.ᜀ;
 				}
 				else
 				{
@@ -1105,28 +1105,28 @@ namespace Quatezo.Net
 				{
 					string r = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
 					fileName = remotePath.Substring(startIndex + 1);
-					if (this.currentRemoteDir == null)
+					if (this.currentDirectory == null)
 					{
-						this.WriteCommand("PWD");
-						currentRemoteDir = ᡓ.js(this._VerifyResponse(2).RawResponse);
-						this.currentRemoteDir = currentRemoteDir;
+						this.StartCommand("PWD");
+						currentRemoteDir = ᡓ.js(this.ᜀ(2).RawResponse);
+						this.currentDirectory = currentRemoteDir;
 					}
 					else
 					{
-						currentRemoteDir = this.currentRemoteDir;
+						currentRemoteDir = this.currentDirectory;
 					}
 					if (r != currentRemoteDir)
 					{
-						this.WriteCommand(this.GetChangeDirectoryCommand(r));
-						this._VerifyResponse(2);
-						this.currentRemoteDir = r;
+						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(r));
+						this.ᜀ(2);
+						this.currentDirectory = r;
 					}
 					else
 					{
 						currentRemoteDir = null;
 					}
 				}
-				this.listingForLookup = true;
+				this.fu = true;
 				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(fileName));
 				if (files.Count == 0)
 				{
@@ -1139,11 +1139,11 @@ namespace Quatezo.Net
 			{
 				if (currentRemoteDir != null)
 				{
-					this.WriteCommand(this.GetChangeDirectoryCommand(currentRemoteDir));
-					this._VerifyResponse(2);
-					this.currentRemoteDir = currentRemoteDir;
+					this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(currentRemoteDir));
+					this.ᜀ(2);
+					this.currentDirectory = currentRemoteDir;
 				}
-				this.listingForLookup = false;
+				this.fu = false;
 			}
 			return length;
 		}
