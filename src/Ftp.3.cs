@@ -108,6 +108,10 @@ namespace Quatezo.Net
 			{
 				try
 				{
+					// The operation slot released by ᜎ at the end; a failure closes the connection,
+					// and the reset there clears the slot.
+					this.ᜄ();
+
 					#region Setup proxy
 
 					// The object-wide FTP proxy is skipped when it bypasses this host. In that
@@ -704,7 +708,7 @@ namespace Quatezo.Net
 				switch (this.state)
 				{
 					case RemoteFileSystemState.Connected:
-						// In the Ready state nothing is expected. A poll of 1 microsecond checks
+						// In the Connected state nothing is expected. A poll of 1 microsecond checks
 						// for unsolicited data. Readable with zero bytes available means the peer
 						// has closed the connection.
 						if (!socket.Poll(1, SelectMode.SelectRead))

@@ -59,10 +59,10 @@ namespace Quatezo.Net
 				{
 					this._AssertConnection();
 					// MFMT is used only when the server advertises it and the feature is enabled
-					// on the client; it takes UTC time and a quoted path.
+					// on the client; it takes UTC time and the path as the other commands send it.
 					if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.SetLastWriteTime) != FtpFeature.None)
 					{
-						this.StartCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + FileSystemPath.EncloseWithQuotes(remotePath));
+						this.StartCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + remotePath);
 						this.ᜀ(2);
 					}
 					else
@@ -326,7 +326,7 @@ namespace Quatezo.Net
 					}
 					finally
 					{
-						// Idle state and lock release sit in an inner finally so they still run if
+						// Connected state and lock release sit in an inner finally so they still run if
 						// resetting the transfer info throws.
 						this.ᜀ(RemoteFileSystemState.Connected);
 						this.ᜎ();
@@ -650,7 +650,7 @@ namespace Quatezo.Net
 			return this.CanChangeDirectory(remotePath);
 		}
 		/// <summary>
-		/// The state changes to Closed only once. A dispose call closes the socket; finalization
+		/// The state changes to Disposed only once. A dispose call closes the socket; finalization
 		/// abandons the connection.
 		/// </summary>
 		protected override void Dispose(bool disposing)

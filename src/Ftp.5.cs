@@ -24,19 +24,19 @@ namespace Quatezo.Net
         {
             // remotePath is used as given for the directory listing fallback below, while epath is
             // what goes into MLST, MDTM and SIZE.
-            string epath = kg(remotePath);
+            string epath = ResolvePath(remotePath);
 
             FtpResponse response = null;
             // MLST is skipped for Gene6 servers whose gn is below 32; every other server type
             // tries it.
-            if (this.gm != ServerType.Gene6 || this.gm == ServerType.Gene6 && this.gn >= 32)
+            if (this.serverType != ServerType.Gene6 || this.serverType == ServerType.Gene6 && this.serverVersion >= 32)
             {
                 // MLST is sent only when bit 1 is set in both gq and fo. A 500 reply falls through
                 // to the MDTM/SIZE probes, 550 means the item does not exist, and any other code
                 // except 250 throws.
-                if (((long)this.gq & (long)this.fo & 1L) != 0L)
+                if (((long)this.serverFeatures & (long)this.m_options & 1L) != 0L)
                 {
-                    kj("MLST " + this.ke(epath));
+                    StartCommand("MLST " + this.ke(epath));
                     response = ᜀ(0);
                     if (response.Code != 500)
                     {
@@ -51,7 +51,7 @@ namespace Quatezo.Net
 
             // ex holds the last type accepted by TYPE and is -1 after a reset. Binary is set first
             // because a SIZE reply in ASCII type may count converted line endings.
-            if (this.ex != 1)
+            if (this.currentTransferType != 1)
                 this.ᜀ(FtpTransferType.Binary);
 
             // Each probe runs only while its flag is still a.ᜂ, so SIZE and MDTM on "." are tried
@@ -68,7 +68,7 @@ namespace Quatezo.Net
             // modTime, and with fd == a.ᜁ a failed MDTM marks fileSize as ᨔ.ᜀ.
             if (fd != a.ᜃ)
             {
-                kj("MDTM " + epath);
+                StartCommand("MDTM " + epath);
                 response = ᜀ(0);
                 if (response.ip == 2)
                 {
@@ -92,7 +92,7 @@ namespace Quatezo.Net
             if (fileSize != ᨔ.ᜀ && ff != a.ᜃ)
             {
                 sizeRetrieved = true;
-                kj("SIZE " + epath);
+                StartCommand("SIZE " + epath);
                 response = ᜀ(0);
                 if (response.ip == 2)
                 {
@@ -118,7 +118,7 @@ namespace Quatezo.Net
                     // and this SIZE is skipped until ᜅ resets fg.
                     if (fg != ᨔ.ᜀ)
                     {
-                        kj("SIZE " + epath);
+                        StartCommand("SIZE " + epath);
                         response = ᜀ(0);
                         if (response.ip == 2)
                         {
@@ -156,25 +156,25 @@ namespace Quatezo.Net
                                 name = remotePath.Substring(index + 1);
 
                                 // Cache the current working directory.
-                                if (this.gz == null)
+                                if (this.currentDirectory == null)
                                 {
-                                    kj("PWD");
+                                    StartCommand("PWD");
                                     // ᜀ(2) throws unless the PWD reply is 2xx, so gz is only
                                     // cached from a successful reply.
                                     cwd = ᡓ.js(ᜀ(2).RawResponse);
-                                    this.gz = cwd;
+                                    this.currentDirectory = cwd;
                                 }
                                 else
-                                    cwd = gz;
+                                    cwd = this.currentDirectory;
 
                                 // cwd stays non-null only when the directory is changed, and the
                                 // finally block uses that to change back. If CWD into dir throws,
                                 // cwd is still set and the old directory is restored.
                                 if (dir != cwd)
                                 {
-                                    kj(kk(dir));
+                                    StartCommand(PathRelativeToProtectedRootForSetDirectory(dir));
                                     ᜀ(2);
-                                    gz = dir;
+                                    this.currentDirectory = dir;
                                 }
                                 else
                                     cwd = null;
@@ -202,15 +202,15 @@ namespace Quatezo.Net
                             if (cwd != null)
                             {
 
-                                kj(kk(cwd));
+                                StartCommand(PathRelativeToProtectedRootForSetDirectory(cwd));
                                 ᜀ(2);
-                                gz = cwd;
+                                this.currentDirectory = cwd;
                             }
                             fu = false;
                         }
                         break;
                     }
-                    if (ᜂ(remotePath))
+                    if (DirectoryExistsCore(remotePath))
                     {
                         // remotePath is a directory.
                         fileSize = ᨔ.ᜁ;
@@ -249,7 +249,7 @@ namespace Quatezo.Net
         {
             if (fd == a.ᜂ)
             {
-                kj("MDTM .");
+                StartCommand("MDTM .");
                 FtpResponse response = ᜀ(0);
                 if (response.ip == 2)
                     fd = a.ᜁ;
@@ -263,7 +263,7 @@ namespace Quatezo.Net
         {
             if (ff == a.ᜂ)
             {
-                kj("SIZE .");
+                StartCommand("SIZE .");
                 FtpResponse response = ᜀ(0);
                 if (response.ip == 2)
                     ff = a.ᜁ;
@@ -287,36 +287,36 @@ namespace Quatezo.Net
                 fx = false;
                 et = false;
                 this.gt = 0;
-                fh = false;
+                this.connected = false;
                 this.fq = null;
-                this.gy = false;
-                this.fs = false;
-                gq = global::h.ᜀ;
-                fn = FtpTransferType.Binary;
-                ex = -1;
-                fm = FtpTransferMode.Stream;
-                ew = FtpTransferMode.Stream;
+                this.loggedIn = false;
+                this.featuresLoaded = false;
+                serverFeatures = (FtpFeature)global::h.ᜀ;
+                this.transferType = FtpTransferType.Binary;
+                this.currentTransferType = -1;
+                this.m_transferMode = FtpTransferMode.Stream;
+                this.transferMode = FtpTransferMode.Stream;
                 ftpProxy = null;
-                ez = null;
+                this.featureList = null;
                 ey = null;
                 gc = 0;
                 gb = 0;
-                gm = ServerType.Unknown;
-                gn = 0;
+                this.serverType = ServerType.Unknown;
+                this.serverVersion = 0;
                 ff = a.ᜂ;
                 fg = ᨔ.ᜂ;
                 fd = a.ᜂ;
                 fe = ᨔ.ᜂ;
-                gl = null;
+                this.serverName = null;
                 gh = false;
                 gi = ᨔ.ᜂ;
                 ge = null;
                 gv = global::j.ᜀ;
                 go = null;
                 securityMode = SecurityMode.None;
-                hy = null;
-                hx = 0;
-                gz = null;
+                this.validUser = null;
+                this.port = 0;
+                this.currentDirectory = null;
             }
         }
 
@@ -355,9 +355,9 @@ namespace Quatezo.Net
             {
                 lock (gr)
                 {
-                    if (gp == RemoteFileSystemState.Disposed)
+                    if (this.state == RemoteFileSystemState.Disposed)
                         throw new System.ObjectDisposedException("Ftp", "Ftp object was disposed.");
-                    if (jw())
+                    if (CheckNotBusy())
                     {
                         this.fx = true;
                         break;
@@ -384,13 +384,13 @@ namespace Quatezo.Net
         {
             // Sent only to Tumbleweed servers after AUTH has succeeded (gh is set at the end of
             // the AUTH routine). Any reply code is accepted.
-            if ( this.gm != ServerType.Tumbleweed || !this.gh)
+            if ( this.serverType != ServerType.Tumbleweed || !this.gh)
                 return;
 
             var syn = fi.ᜀ();
             if (syn == null || syn.ᜀ() == null)
                 return;
-            kj("SITE AUTH");
+            StartCommand("SITE AUTH");
             ᜀ(0);
         }
 
@@ -401,7 +401,7 @@ namespace Quatezo.Net
             if (x == null)
                 throw new FtpException("The FTP control channel is running over a non-TCP socket.", FtpExceptionStatus.OperationFailed);
             string command = ᡓ.ᜀ((EndPoint)x);
-            kj(command);
+            StartCommand(command);
             ᜀ(2);
         }
 
@@ -409,7 +409,7 @@ namespace Quatezo.Net
         {
             if ( this.fe == ᨔ.ᜀ)
                 return;
-            this.kj("PRET " + A_0);
+            this.StartCommand("PRET " + A_0);
             FtpResponse response = ᜀ(0);
             if (response.ip != 2 || this.fe == ᨔ.ᜁ)
             {
@@ -432,7 +432,7 @@ namespace Quatezo.Net
             if (this.fu)
                 return x;
             this.ᜀ(System.Diagnostics.TraceEventType.Error, ᬓ.Info, x.Message);
-            if (gp == RemoteFileSystemState.Disposed && !(x is ObjectDisposedException))
+            if (this.state == RemoteFileSystemState.Disposed && !(x is ObjectDisposedException))
                 throw new FtpException("Ftp object was disposed while an operation was in progress.", x, FtpExceptionStatus.OperationFailed);
             return x;
         }
@@ -454,9 +454,9 @@ namespace Quatezo.Net
         /// </summary>
         internal FtpResponse ᜀ(int A_0)
         {
-            if (gp != RemoteFileSystemState.AwaitingData)
+            if (this.state != RemoteFileSystemState.AwaitingData)
             {
-                if (gp == RemoteFileSystemState.Disposed)
+                if (this.state == RemoteFileSystemState.Disposed)
                     throw new System.ObjectDisposedException("Ftp");
                 throw new System.InvalidOperationException("Unexpected response from the server.");
             }
@@ -481,7 +481,7 @@ namespace Quatezo.Net
                         return response;
                     }
                     else
-                        ᜍ();
+                        CheckTimeout();
                     System.Threading.Thread.Sleep(1);
 
                 }
@@ -533,11 +533,11 @@ namespace Quatezo.Net
             {
                 if (A_1 < 0)
                     A_1 = 0;
-                if (this.fw != A_1 || A_1 != 0)
+                if (this.restartOffset != A_1 || A_1 != 0)
                 {
-                    kj("REST " + A_1);
+                    StartCommand("REST " + A_1);
                     ᜀ(3);
-                    this.fw = A_1;
+                    this.restartOffset = A_1;
                 }
             }
         }
@@ -547,13 +547,13 @@ namespace Quatezo.Net
         /// </summary>
         internal FtpResponse ᜀ(bool A_0)
         {
-            switch (this.gp)
+            switch (this.state)
             {
                 case RemoteFileSystemState.Connected:
                 case RemoteFileSystemState.AwaitingData:
                     // The keep-alive command feature.
                     // This feature is exclusive: keep-alive command response <--> A result of other commands
-                    if (this.gd.ᜈ())
+                    if (this.gd.GetServerKeepAlive())
                     {
                         int now = System.Environment.TickCount;
                         // NOOP is sent when more than fv ticks have passed since gc. gb counts
@@ -595,7 +595,7 @@ namespace Quatezo.Net
 
                     // This check drops the response for the keep-alive command.
                     // When this feature is enabled, a response for the keep-alive command may be received in this class.
-                    if (response != null && this.gd.ᜈ())
+                    if (response != null && this.gd.GetServerKeepAlive())
                     {
                         if (response.Code >= 211 && response.Code <= 213 ||
                             (response.Code == 200 &&
@@ -654,9 +654,9 @@ namespace Quatezo.Net
             while (true)
             {
                 if (A_1 == global::j.ᜁ)
-                    this.kj("AUTH SSL");
+                    this.StartCommand("AUTH SSL");
                 else
-                    this.kj("AUTH TLS");
+                    this.StartCommand("AUTH TLS");
                 FtpResponse response = this.ᜀ(0);
                 if (response.ip == 2)
                     break;
@@ -674,7 +674,7 @@ namespace Quatezo.Net
             }
             gv = (global::j)(A_1 == global::j.ᜁ ? 2 : 1);
             if (string.IsNullOrEmpty(A_0.TargetHost))
-                A_0.TargetHost = this.gl;
+                A_0.TargetHost = this.serverName;
 
             this.fi.ᜀ(A_0);
             this.ge = A_0;
@@ -688,13 +688,13 @@ namespace Quatezo.Net
         {
             // When SSL/TLS is enabled, ABOR may cause the server's Abort and Quit.
             var b = true;
-            // b stays true only when gd.ᜆ() is false, a proxy is configured, and the server is
+            // b stays true only when gd.GetSuppressTelnetInterrupt() is false, a proxy is configured, and the server is
             // neither FileZilla nor GlobalScape.
-            if (this.gd.ᜆ())
+            if (this.gd.GetSuppressTelnetInterrupt())
                 b = false;
             else if (m_ftpProxy.ProxyType == FtpProxyType.None)
                 b = false;
-            else if (gm == ServerType.FileZilla || gm == ServerType.GlobalScape)
+            else if (this.serverType == ServerType.FileZilla || this.serverType == ServerType.GlobalScape)
                 b = false;
             this.fi.ᜀ(b);
             this.kf("ABOR");
@@ -707,9 +707,9 @@ namespace Quatezo.Net
         /// </summary>
         private void ᜀ(Quatezo.IO.RemoteFileSystemState A_0)
         {
-            if (gp != A_0)
+            if (this.state != A_0)
             {
-                Quatezo.IO.RemoteFileSystemState oldState = gp;
+                Quatezo.IO.RemoteFileSystemState oldState = this.state;
                 switch (oldState)
                 {
                     case Quatezo.IO.RemoteFileSystemState.Disconnected:
@@ -738,7 +738,7 @@ namespace Quatezo.Net
                         }
                         break;
                 }
-                gp = A_0;
+                this.state = A_0;
                 OnStateChanged(new Quatezo.IO.RemoteFileSystemStateChangedEventArgs(oldState, A_0));
             }
         }
@@ -747,11 +747,11 @@ namespace Quatezo.Net
             // Z falls back to Stream unless bit 256 is set in both gq and fo, and Block is used
             // only with MsFtp7. ew changes only on a 2xx reply, so a rejected MODE is sent again
             // on the next transfer.
-            if (A_0 == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.gq & (long)this.fo & 256L) == 0L)
+            if (A_0 == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.serverFeatures & (long)this.m_options & 256L) == 0L)
                 A_0 = Quatezo.Net.FtpTransferMode.Stream;
-            if (A_0 == Quatezo.Net.FtpTransferMode.Block && gm != ServerType.MsFtp7)
+            if (A_0 == Quatezo.Net.FtpTransferMode.Block && this.serverType != ServerType.MsFtp7)
                 A_0 = Quatezo.Net.FtpTransferMode.Stream;
-            if (this.ew != A_0)
+            if (this.transferMode != A_0)
             {
                 char char_1;
                 switch (A_0)
@@ -769,9 +769,9 @@ namespace Quatezo.Net
                     default:
                         throw new System.ArgumentOutOfRangeException("transferMode", A_0, "Argument is out of range of valid values.");
                 }
-                this.kj("MODE " + char_1);
+                this.StartCommand("MODE " + char_1);
                 if (this.ᜀ(0).ip == 0x02)
-                    this.ew = A_0;
+                    this.transferMode = A_0;
             }
         }
 
@@ -780,11 +780,11 @@ namespace Quatezo.Net
             // The progress event fires only when the state changes, and A_1 false records the
             // state without raising it. A_0 swaps the source and destination sides and the order
             // of A_7 and A_8.
-            if (this.gu != A_2)
+            if (this.transferState != A_2)
             {
                 lock (gr)
                 {
-                    this.gu = A_2;
+                    this.transferState = A_2;
                 }
                 if (A_1)
                 {
@@ -813,10 +813,10 @@ namespace Quatezo.Net
                 default:
                     throw new System.ArgumentOutOfRangeException("transferType", A_0, "Argument is out of range of valid values.");
             }
-            this.kj("TYPE " + char_1);
+            this.StartCommand("TYPE " + char_1);
             this.ᜀ(2);
             // Reached only after a 2xx reply, because ᜀ(2) throws otherwise.
-            this.ex = (int)A_0;
+            this.currentTransferType = (int)A_0;
         }
         private void ᜁ()
         {
@@ -838,7 +838,7 @@ namespace Quatezo.Net
 
             // After Dispose the state stays Disposed. A Disconnected transition from there would
             // throw.
-            if (gp != Quatezo.IO.RemoteFileSystemState.Disposed)
+            if (this.state != Quatezo.IO.RemoteFileSystemState.Disposed)
             {
                 ᜀ(Quatezo.IO.RemoteFileSystemState.Disconnected);
                 ᜅ();
@@ -853,15 +853,15 @@ namespace Quatezo.Net
             // carry an IPv4 address.
             if (ipep != null && ipep.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                 command = "EPSV";
-            kj(command);
+            StartCommand(command);
             var response = ᜀ(2);
 
             // A vendor's Windows CE based server did not send a PASV command response immediately.
-            if (this.gm == ServerType.EdiPubnet && this.fi.ᜁ(500000))
+            if (this.serverType == ServerType.EdiPubnet && this.fi.ᜁ(500000))
             {
                 // Set directly because the first reply already moved the state out of
                 // AwaitingData, which ᜀ(int) requires.
-                this.gp = RemoteFileSystemState.AwaitingData;
+                this.state = RemoteFileSystemState.AwaitingData;
                 ᜀ(2);
             }
 
@@ -898,15 +898,15 @@ namespace Quatezo.Net
             }
             else
             {
-                transferType = this.fn;
+                transferType = this.transferType;
                 recerror = true;
             }
-            if ((int)transferType != this.ex)
+            if ((int)transferType != this.currentTransferType)
                 this.ᜀ(transferType);
-            if (this.fm != this.ew)
-                this.ᜀ(this.fm);
+            if (this.m_transferMode != this.transferMode)
+                this.ᜀ(this.m_transferMode);
 
-            bool pasv = A_2.ᜀ(this.ew, proxy, this.gi);
+            bool pasv = A_2.ᜀ(this.transferMode, proxy, this.gi);
 
             try
             {
@@ -919,20 +919,20 @@ namespace Quatezo.Net
 
                     this.ᜀ(A_0, recerror, A_7, A_8, A_9, A_3, A_4, A_5, A_6, A_10, A_11);
 
-                    kj(A_1);
+                    StartCommand(A_1);
                     response = ᜀ(0);
                     if (response.ip != 1 && response.ip != 2)
                         throw new FtpException(response);
                 }
                 else
                 {
-                    bool isXfb = (this.gm == ServerType.Xfb);
+                    bool isXfb = (this.serverType == ServerType.Xfb);
                     // Order matters here: PRET, then PASV, then REST, then connect, then the
                     // command.
-                    if (this.gf || this.ftpProxy.ProxyType == FtpProxyType.HttpConnect)
+                    if (this.m_passive || this.ftpProxy.ProxyType == FtpProxyType.HttpConnect)
                     {
                         // The server may require PRET command prior PORT and PASV command (drftpd issue?).
-                        if (((long)this.gq & (long)this.fo & 8L) != 0L)
+                        if (((long)this.serverFeatures & (long)this.m_options & 8L) != 0L)
                             kd(A_1);
                         // When using proxy, start connecting.
                         System.Net.EndPoint dc_ep;
@@ -950,7 +950,7 @@ namespace Quatezo.Net
                             if (isXfb)
                                 A_2.ᜀ(this.ge, this.go, this.gd, A_7);
                         }
-                        kj(A_1);
+                        StartCommand(A_1);
                         response = ᜀ(0);
                         if (response.ip != 1 && response.ip != 2)
                             throw new FtpException(response);
@@ -961,7 +961,7 @@ namespace Quatezo.Net
                         System.Net.EndPoint me_ep = A_2.ᜀ(this.fi.ᜀ());
                         this.ᜀ(me_ep);
                         ᜀ(A_1, A_5);
-                        kj(A_1);
+                        StartCommand(A_1);
 
                         try
                         {
@@ -994,7 +994,7 @@ namespace Quatezo.Net
                                     throw new FtpException(response);
                                 }
                             }
-                            ᜍ();
+                            CheckTimeout();
                             Thread.Sleep(1);
                         }
                         A_2.ᜀ(acceptMyEndPointAsyncResult, false);
@@ -1002,7 +1002,7 @@ namespace Quatezo.Net
                     }
                     if (gi == ᨔ.ᜁ)
                     {
-                        if (!isXfb || !this.gf)
+                        if (!isXfb || !this.m_passive)
                         {
                             try
                             {
@@ -1051,14 +1051,14 @@ namespace Quatezo.Net
             var cbs = A_0 ? global::ᨔ.ᜁ : global::ᨔ.ᜀ;
             if (cbs == this.gi)
                 return;
-            kj("PBSZ 0");
+            StartCommand("PBSZ 0");
             var response = ᜀ(0);
             if (this.gv != global::j.ᜁ && this.securityMode != SecurityMode.Explicit && response.ip != 2)
                 throw new FtpException(response);
             if (A_0)
-                kj("PROT P");
+                StartCommand("PROT P");
             else
-                kj("PROT C");
+                StartCommand("PROT C");
             response = ᜀ(0);
             if (this.securityMode != SecurityMode.Explicit && response.ip != 2)
                 throw new FtpException(response);
@@ -1073,7 +1073,7 @@ namespace Quatezo.Net
             {
                 // Releasing without holding the lock throws only while connected. fx and et are
                 // both cleared on release.
-                if (!this.fx && gp != RemoteFileSystemState.Disconnected && gp != RemoteFileSystemState.Disposed)
+                if (!this.fx && this.state != RemoteFileSystemState.Disconnected && this.state != RemoteFileSystemState.Disposed)
                 {
                     this.ᜀ(System.Diagnostics.TraceEventType.Error, ᬓ.Info, "Ftp object is not locked.");
                     throw new System.InvalidOperationException("Ftp object is not locked.");

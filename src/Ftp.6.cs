@@ -149,7 +149,7 @@ namespace Quatezo.Net
                     // In zlib mode dataStream is replaced by the compressing wrapper. The loop
                     // then reads compressed bytes, and progress events receive the wrapper as
                     // their stream.
-                    if (ew == FtpTransferMode.ZlibCompressed)
+                    if (this.transferMode == FtpTransferMode.ZlibCompressed)
                     {
                         zStream = new ᣃ(dataStream, length);
                         dataStream = zStream;
@@ -176,7 +176,7 @@ namespace Quatezo.Net
                         if (zStream != null)
                         {
                             // Read from stream.
-                            n = dataStream.Read(fb, 0, n);
+                            n = dataStream.Read(this.m_writeBuffer, 0, n);
                             // Check if we've read data.
                             if (n == (int)0)
                             {
@@ -184,7 +184,7 @@ namespace Quatezo.Net
                                 break;
                             }
                             // Write to channel stream.
-                            fl.Write(fb, 0, n);
+                            fl.Write(this.m_writeBuffer, 0, n);
                             // Transmit read data.
                             jz();
                             // Set bytes consumed.
@@ -212,7 +212,7 @@ namespace Quatezo.Net
                                 // A read may return fewer bytes than asked, and 0 ends the loop. A
                                 // stream shorter than length therefore ends the upload early, and
                                 // completedSize reports only what was sent.
-                                n = dataStream.Read(fb, (int)0, (int)n);
+                                n = dataStream.Read(this.m_writeBuffer, (int)0, (int)n);
                             }
                             // Check if we've read data.
                             if (n == 0)
@@ -221,7 +221,7 @@ namespace Quatezo.Net
                                 break;
                             }
                             // Write read data to transfer channel.
-                            fl.Write(fb, (int)0, (int)n);
+                            fl.Write(this.m_writeBuffer, (int)0, (int)n);
                             // Increment completed size.
                             completedSize += (long)n;
                             // Continue transfer.
@@ -232,7 +232,7 @@ namespace Quatezo.Net
                         {
                             // n is the size of this block and completedSize the running total.
                             // Events are raised only for blocks that carried data.
-                            e = new FileSystemProgressEventArgs((object)null, gu, completedSize, n, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
+                            e = new FileSystemProgressEventArgs((object)null, this.transferState, completedSize, n, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
                             // Complete processing transfer progress.
                             OnProgress(e);
                         }
@@ -285,7 +285,7 @@ namespace Quatezo.Net
                     fl = null;
                 }
                 // Check if transfer mode is not Block.
-                if (ew != FtpTransferMode.Block)
+                if (this.transferMode != FtpTransferMode.Block)
                 {
                     // Release data connection.
                     fj = null;
@@ -401,7 +401,7 @@ namespace Quatezo.Net
         {
             // The disposed check comes first, so a disposed object throws before any waiting or
             // sending.
-            if (gp == RemoteFileSystemState.Disposed)
+            if (this.state == RemoteFileSystemState.Disposed)
             {
                 throw new ObjectDisposedException("Ftp");
             }
@@ -418,19 +418,19 @@ namespace Quatezo.Net
             // Try to process command.
             try
             {
-                // Set status as SendPending.
-                ᜀ(RemoteFileSystemState.SendPending);
+                // Set status as Sending.
+                ᜀ(RemoteFileSystemState.Sending);
                 // Flush.
                 jz();
                 // Convert command string to bytes.
-                byte[] sendBuf = jy().GetBytes(command + "\r\n");
+                byte[] sendBuf = GetEncoding().GetBytes(command + "\r\n");
                 // Write to control channel.
                 fi.ᜀ(sendBuf);
                 // Read response.
                 if (displayCommand != null) kf(displayCommand);
                 else kf(command);
-                // Set status as Idle.
-                ᜀ(RemoteFileSystemState.Idle);
+                // Set status as AwaitingData: the reply is awaited.
+                ᜀ(RemoteFileSystemState.AwaitingData);
             }
             catch (FtpException fx)
             {
@@ -474,11 +474,11 @@ namespace Quatezo.Net
             {
                 lock (gr)
                 {
-                    if (gp == RemoteFileSystemState.Disposed)
+                    if (this.state == RemoteFileSystemState.Disposed)
                     {
                         throw new ObjectDisposedException("Ftp", "Ftp object was disposed.");
                     }
-                    if (jw())
+                    if (CheckNotBusy())
                     {
                         // Lock object.
                         lock (gr)

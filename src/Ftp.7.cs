@@ -82,15 +82,15 @@ namespace Quatezo.Net
 
         public void SetActiveTransferType(FtpTransferType transferType)
         {
-            this.PauseLoop();
+            this.ᜄ();
             try
             {
-                this.VerifyConnectedState();
-                this.ChangeTransferType(transferType);
+                this._AssertConnection();
+                this.ᜀ(transferType);
             }
             finally
             {
-                this.ResumeLoop();
+                this.ᜎ();
             }
         }
 
@@ -103,10 +103,10 @@ namespace Quatezo.Net
         /// </summary>
         public TimeSpan GetServerTimeDifference()
         {
-            this.VerifyConnectedState();
+            this._AssertConnection();
             string ab = Path.GetTempFileName();
             StreamWriter writer = new StreamWriter(ab, true);
-            this.WriteLog(TraceEventType.Verbose, LogCategory.General, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.hy, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
+            this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.validUser, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
             writer.Close();
             try   
 	        {
@@ -114,17 +114,17 @@ namespace Quatezo.Net
                 this.UploadFile(ab, filename);
                 try
                 {
-                    this.PauseLoop();
+                    this.ᜄ();
                     DateTime ac = DateTime.Now;
-                    this.SendCommand("MDTM " + filename);
-                    FtpResponse response = this.ReadResponse(2);
+                    this.StartCommand("MDTM " + filename);
+                    FtpResponse response = this.ᜀ(2);
                     DateTime ad = ᡓ.jt(response.RawResponse);
                     TimeSpan timeSpan = ac - ad;
                     return timeSpan;
                 }
                 finally
                 {
-                    this.ResumeLoop();
+                    this.ᜎ();
                     this.DeleteFile(filename);
                 }
 	        }
@@ -165,12 +165,12 @@ namespace Quatezo.Net
             {
                 throw new ArgumentException("Path cannot contain line breaks.", "remotePath");
             }
-            this.PauseLoop();
+            this.ᜄ();
             try
             {
-                this.VerifyConnectedState();
-                this.SendCommand("SITE CHMOD " + permissions + " " + remotePath);
-                if (this.ReadResponse(0).CodeGroup != 2)
+                this._AssertConnection();
+                this.StartCommand("SITE CHMOD " + permissions + " " + remotePath);
+                if (this.ᜀ(0).CodeGroup != 2)
 	            {
                     throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
 	            }
@@ -182,7 +182,7 @@ namespace Quatezo.Net
             }
             finally
             {
-                this.ResumeLoop();
+                this.ᜎ();
             }
         }
 
@@ -233,7 +233,7 @@ namespace Quatezo.Net
                 }
                 remotePath = FileSystemPath.Combine(currentDirectory, remotePath);
             }
-            this.BeginLoop();
+            this.ᜄ();
             try
             {
                 this.DoSetMultipleFilesPermissions(currentDirectory, remotePath, permissions, recursive, searchCondition);
@@ -257,7 +257,7 @@ namespace Quatezo.Net
             }
             finally
             {
-                this.EndLoop();
+                this.ᜎ();
             }
         }
 
@@ -276,7 +276,7 @@ namespace Quatezo.Net
             string remotePath2;
             foreach (FtpFileInfo item in fileInfoCollection)
             {
-                this.CheckForCancelation();
+                this.VerifyCancel();
                 remotePath2 = FileSystemPath.Combine(remotePath, item.Name);
                 if (item.IsFile)
                 {
@@ -311,12 +311,12 @@ namespace Quatezo.Net
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.ho = (CommandResponseEventHandler)Delegate.Combine(this.ho, value);
+                this.commandResponse = (CommandResponseEventHandler)Delegate.Combine(this.commandResponse, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.ho = (CommandResponseEventHandler)Delegate.Remove(this.ho, value);
+                this.commandResponse = (CommandResponseEventHandler)Delegate.Remove(this.commandResponse, value);
             }
         }
 
@@ -341,28 +341,28 @@ namespace Quatezo.Net
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.hq = (RemoteFileSystemStateChangedEventHandler)Delegate.Combine(this.hq, value);
+                this.stateChanged = (RemoteFileSystemStateChangedEventHandler)Delegate.Combine(this.stateChanged, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.hq = (RemoteFileSystemStateChangedEventHandler)Delegate.Remove(this.hq, value);
+                this.stateChanged = (RemoteFileSystemStateChangedEventHandler)Delegate.Remove(this.stateChanged, value);
             }
         }
 
         protected virtual void OnStateChanged(RemoteFileSystemStateChangedEventArgs e)
         {
-            if (this.hq != null)
+            if (this.stateChanged != null)
             {
-                this.hq(this, e);
+                this.stateChanged(this, e);
             }
         }
 
         protected virtual void OnCommandResponse(CommandResponseEventArgs e)
         {
-            if (this.ho != null)
+            if (this.commandResponse != null)
             {
-                this.ho(this, e);
+                this.commandResponse(this, e);
             }
         }
 
@@ -372,20 +372,20 @@ namespace Quatezo.Net
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.hr = (CertificateReceivedEventHandler)Delegate.Combine(this.hr, value);
+                this.certificateReceived = (CertificateReceivedEventHandler)Delegate.Combine(this.certificateReceived, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.hr = (CertificateReceivedEventHandler)Delegate.Remove(this.hr, value);
+                this.certificateReceived = (CertificateReceivedEventHandler)Delegate.Remove(this.certificateReceived, value);
             }
         }
 
         protected virtual void OnCertificateReceived(object sender, CertificateReceivedEventArgs e)
         {
-            if (this.hr != null)
+            if (this.certificateReceived != null)
             {
-                this.hr(this, e);
+                this.certificateReceived(this, e);
             }
             else
             {
@@ -399,20 +399,20 @@ namespace Quatezo.Net
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.hs = (CertificateRequiredEventHandler)Delegate.Combine(this.hs, value);
+                this.certificateRequired = (CertificateRequiredEventHandler)Delegate.Combine(this.certificateRequired, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.hs = (CertificateRequiredEventHandler)Delegate.Remove(this.hs, value);
+                this.certificateRequired = (CertificateRequiredEventHandler)Delegate.Remove(this.certificateRequired, value);
             }
         }
 
         protected virtual void OnCertificateRequired(object sender, CertificateRequiredEventArgs e)
         {
-            if (this.hs != null)
+            if (this.certificateRequired != null)
             {
-                this.hs(this, e);
+                this.certificateRequired(this, e);
             }
         }
 
@@ -422,12 +422,12 @@ namespace Quatezo.Net
 
         public object[] GetConnectionParameters()
         {
-            return ht;
+            return this.connectParams;
         }
 
         public object[] GetAuthenticationParameters()
         {
-            return hu;
+            return this.authenticateParams;
         }
 
         #endregion
@@ -517,18 +517,18 @@ namespace Quatezo.Net
 
         private string PathRelativeToProtectedRoot(string path)
         {
-            if (!string.IsNullOrEmpty(this.gz))
+            if (!string.IsNullOrEmpty(this.currentDirectory))
             {
                 char ch;
-                int index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '/'));
+                int index = path.IndexOf(FileSystemPath.CombineSeparator(this.currentDirectory, '/'));
                 if (index != 0)
                 {
-                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '\\'));
+                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.currentDirectory, '\\'));
                 }
                 if (index == 0)
                 {
-                    ch = this.gz[this.gz.Length - 1];
-                    return path.Substring(((ch == '\\') || (ch == '/')) ? this.gz.Length : (this.gz.Length + 1));
+                    ch = this.currentDirectory[this.currentDirectory.Length - 1];
+                    return path.Substring(((ch == '\\') || (ch == '/')) ? this.currentDirectory.Length : (this.currentDirectory.Length + 1));
                 }
             }
             return path;
@@ -539,29 +539,29 @@ namespace Quatezo.Net
             char ch;
             string str2;
             int index;
-            if (!string.IsNullOrEmpty(this.gz))
+            if (!string.IsNullOrEmpty(this.currentDirectory))
             {
-                index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '/'));
+                index = path.IndexOf(FileSystemPath.CombineSeparator(this.currentDirectory, '/'));
                 if (index != 0)
                 {
-                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.gz, '\\'));
+                    index = path.IndexOf(FileSystemPath.CombineSeparator(this.currentDirectory, '\\'));
                 }
                 if (index == 0)
                 {
-                    ch = this.gz[this.gz.Length - 1];
-                    path = path.Substring(((ch == '\\') || (ch == '/')) ? this.gz.Length : (this.gz.Length + 1));
+                    ch = this.currentDirectory[this.currentDirectory.Length - 1];
+                    path = path.Substring(((ch == '\\') || (ch == '/')) ? this.currentDirectory.Length : (this.currentDirectory.Length + 1));
                 }
                 else
                 {
-                    index = this.gz.IndexOf(FileSystemPath.CombineSeparator(path, '/'));
+                    index = this.currentDirectory.IndexOf(FileSystemPath.CombineSeparator(path, '/'));
                     if (index != 0)
                     {
-                        index = this.gz.IndexOf(FileSystemPath.CombineSeparator(path, '\\'));
+                        index = this.currentDirectory.IndexOf(FileSystemPath.CombineSeparator(path, '\\'));
                     }
                     if (index == 0)
                     {
                         ch = path[path.Length - 1];
-                        str2 = this.gz.Substring(((ch == '\\') || (ch == '/')) ? path.Length : (path.Length + 1));
+                        str2 = this.currentDirectory.Substring(((ch == '\\') || (ch == '/')) ? path.Length : (path.Length + 1));
                         if (str2.IndexOfAny(FileSystemPath.ValidPathComponentSeparators) == -1)
                         {
                             return "CDUP";
@@ -574,22 +574,22 @@ namespace Quatezo.Net
 
         public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, long sourceOffset, IFileInfo destinationFile, long destinationOffset, long length)
         {
-            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, destinationOffset, sourceOffset, length, false).Transferred;
+            return this.StartTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, destinationOffset, sourceOffset, length, false).Transferred;
         }
 
         public override long TransferDataFromStreamToFile(IFileSystem sourceFileSystem, IFileInfo sourceFile, System.IO.Stream source, IFileInfo destinationFile)
         {
-            return this.DoFileTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, 0, 0, -1, false).Transferred;
+            return this.StartTransfer("STOR", this.PathRelativeToProtectedRoot(destinationFile.FullName), destinationFile.FullName, (FileSystem)sourceFileSystem, (sourceFile != null) ? sourceFile.FullName : null, source, 0, 0, -1, false).Transferred;
         }
 
         public override long TransferDataFromFileToStream(IFileInfo sourceFile, long sourceOffset, IFileSystem destinationFileSystem, IFileInfo destinationFile, System.IO.Stream destinationStream, long length)
         {
-            return this.DoFileTransfer("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, false);
+            return this.ReceiveData("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, false);
         }
 
         protected internal override long TransferDataFromFileToStream(IFileInfo sourceFile, IFileSystem destinationFileSystem, IFileInfo destinationFile, System.IO.Stream destinationStream, bool ASCIITransfer, long sourceOffset)
         {
-            return this.DoFileTransfer("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, ASCIITransfer);
+            return this.ReceiveData("RETR " + this.PathRelativeToProtectedRoot(sourceFile.FullName), sourceFile.FullName, sourceFile.Length, (FileSystem)destinationFileSystem, (destinationFile != null) ? destinationFile.FullName : null, destinationStream, sourceOffset, false, ASCIITransfer);
         }
 
         public override System.IO.Stream GetStreamForWriting(string filePath, long offset)
@@ -648,22 +648,22 @@ namespace Quatezo.Net
             base.CopyMembersToOtherSystem(ftp);
             ftp.hv = this.hv;
             ftp.hw = this.hw;
-            ftp.hu = this.hu;
-            ftp.hy = this.hy;
-            ftp.gl = this.gl;
-            ftp.hx = this.hx;
-            ftp.ht = this.ht;
-            ftp.ᜏ = this.ᜏ;
-            ftp.fp = this.fp;
-            ftp.gm = this.gm;
-            ftp.gs = this.gs;
-            ftp.ho = this.ho;
+            ftp.authenticateParams = this.authenticateParams;
+            ftp.validUser = this.validUser;
+            ftp.serverName = this.serverName;
+            ftp.port = this.port;
+            ftp.connectParams = this.connectParams;
+            ftp.m_receiveBufferSize = this.m_receiveBufferSize;
+            ftp.m_encoding = this.m_encoding;
+            ftp.serverType = this.serverType;
+            ftp.m_responseTimeout = this.m_responseTimeout;
+            ftp.commandResponse = this.commandResponse;
             return ftp;
         }
 
         protected override void EnsuresDirectoryCreated(string directoryPath)
         {
-            if (directoryPath == this.gz)
+            if (directoryPath == this.currentDirectory)
             {
                 return;
             }
@@ -676,14 +676,14 @@ namespace Quatezo.Net
 
         public void SetLocalPortRange(int min, int max)
         {
-            this.PauseLoop();
+            this.ᜄ();
             if ((min == -1) && (max == -1))
             {
                 this.fk = DataChannelList.Default;
             }
             DataChannelList channels = new DataChannelList(min, max);
             this.fk = channels;
-            this.ResumeLoop();
+            this.ᜎ();
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -692,7 +692,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.fp;
+                return this.m_encoding;
             }
             set
             {
@@ -700,7 +700,7 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentNullException("value");
                 }
-                this.fp = value;
+                this.m_encoding = value;
             }
         }
 
@@ -868,11 +868,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gf;
+                return this.m_passive;
             }
             set
             {
-                this.gf = value;
+                this.m_passive = value;
             }
         }
 
@@ -894,10 +894,10 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentNullException("value", "Cannot set null proxy.");
                 }
-                this.PauseLoop();
+                this.ᜄ();
                 this.m_ftpProxy = value;
                 this.proxy = null;
-                this.ResumeLoop();
+                this.ᜎ();
             }
         }
         
@@ -947,7 +947,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gm;
+                return this.serverType;
             }
         }
         
@@ -957,11 +957,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gp;
+                return this.state;
             }
             internal set
             {
-                this.gp = value;
+                this.state = value;
             }
         }
 
@@ -972,7 +972,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gs;
+                return this.m_responseTimeout;
             }
             set
             {
@@ -988,9 +988,9 @@ namespace Quatezo.Net
                 {
                     value = 0x3e8;
                 }
-                this.PauseLoop();
-                this.gs = value;
-                this.ResumeLoop();
+                this.ᜄ();
+                this.m_responseTimeout = value;
+                this.ᜎ();
             }
         }
 
@@ -1001,7 +1001,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.fm;
+                return this.m_transferMode;
             }
             set
             {
@@ -1010,9 +1010,9 @@ namespace Quatezo.Net
                     case FtpTransferMode.Stream:
                     case FtpTransferMode.ZlibCompressed:
                     case FtpTransferMode.Block:
-                        this.PauseLoop();
-                        this.fm = value;
-                        this.ResumeLoop();
+                        this.ᜄ();
+                        this.m_transferMode = value;
+                        this.ᜎ();
                         return;
                 }
                 throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
@@ -1026,7 +1026,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.fn;
+                return this.transferType;
             }
             set
             {
@@ -1034,9 +1034,9 @@ namespace Quatezo.Net
                 {
                     case FtpTransferType.Ascii:
                     case FtpTransferType.Binary:
-                        this.PauseLoop();
-                        this.fn = value;
-                        this.ResumeLoop();
+                        this.ᜄ();
+                        this.transferType = value;
+                        this.ᜎ();
                         return;
                 }
                 throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");

@@ -21,7 +21,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return gw;
+                return this.m_sendBufferSize;
             }
             set
             {
@@ -33,10 +33,10 @@ namespace Quatezo.Net
                 // The size gw and the buffer fb are replaced together between StartOperation and
                 // EndOperation. After a successful set, fb.Length equals gw. Each set allocates a
                 // fresh array, even when the value is unchanged.
-                StartOperation();
-                gw = value;
-                fb = new byte[value];
-                EndOperation();
+                ᜄ();
+                this.m_sendBufferSize = value;
+                this.m_writeBuffer = new byte[value];
+                ᜎ();
             }
         }
 
@@ -50,7 +50,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return ᜏ;
+                return this.m_receiveBufferSize;
             }
             set
             {
@@ -60,10 +60,10 @@ namespace Quatezo.Net
 
                 // ᜏ and fa are updated as a pair, as on the upload side. After a successful set,
                 // fa.Length equals ᜏ.
-                StartOperation();
-                ᜏ = value;
-                fa = new byte[value];
-                EndOperation();
+                ᜄ();
+                this.m_receiveBufferSize = value;
+                this.m_readBuffer = new byte[value];
+                ᜎ();
             }
         }
 
@@ -76,11 +76,11 @@ namespace Quatezo.Net
         {
             get
             {
-                // && binds tighter than ||, so this is fx, or else a state other than Ready,
+                // && binds tighter than ||, so this is fx, or else a state other than Connected,
                 // Disconnected and Disposed. A disconnected or disposed client is therefore busy
                 // only while fx is set.
-                return fx || gp != RemoteFileSystemState.Ready && gp != RemoteFileSystemState.Disconnected &&
-                    gp != RemoteFileSystemState.Disposed;
+                return fx || this.state != RemoteFileSystemState.Connected && this.state != RemoteFileSystemState.Disconnected &&
+                    this.state != RemoteFileSystemState.Disposed;
             }
         }
 
@@ -95,11 +95,11 @@ namespace Quatezo.Net
             {
                 // Unlike the other getters here, this one throws once the state is Disposed
                 // instead of returning false.
-                if (gp == RemoteFileSystemState.Disposed)
+                if (this.state == RemoteFileSystemState.Disposed)
                     throw new ObjectDisposedException("Ftp");
 
                 // When fh is false the answer is false without touching the socket.
-                if (!fh)
+                if (!this.connected)
                     return false;
 
                 // Each read polls the connection, so the result reflects the socket now rather
@@ -118,7 +118,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return gl;
+                return this.serverName;
             }
         }
 
@@ -131,7 +131,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return hx;
+                return this.port;
             }
         }
 
@@ -157,7 +157,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return hy;
+                return this.validUser;
             }
         }
 
@@ -171,15 +171,15 @@ namespace Quatezo.Net
         {
             get
             {
-                return (fo & FtpOptions.Utf8) != 0;
+                return (this.m_options & FtpOptions.Utf8) != 0;
             }
             set
             {
                 // Utf8 is one bit of fo. Only that bit changes; other options keep their values.
                 if (value)
-                    fo |= FtpOptions.Utf8;
+                    this.m_options |= FtpOptions.Utf8;
                 else
-                    fo &= ~FtpOptions.Utf8;
+                    this.m_options &= ~FtpOptions.Utf8;
             }
         }
 
@@ -193,15 +193,15 @@ namespace Quatezo.Net
         {
             get
             {
-                return (fo & FtpOptions.Mlst) != 0;
+                return (this.m_options & FtpOptions.Mlst) != 0;
             }
             set
             {
                 // Only the Mlst bit of fo changes; other options keep their values.
                 if (value)
-                    fo |= FtpOptions.Mlst;
+                    this.m_options |= FtpOptions.Mlst;
                 else
-                    fo &= ~FtpOptions.Mlst;
+                    this.m_options &= ~FtpOptions.Mlst;
             }
         }
 

@@ -74,7 +74,7 @@ internal class ᮙ
 			{
 				if (e == null)
 				{
-					X509Certificate2 certificate2 = certificate == null ? null : (certificate as X509Certificate2 ?? new X509Certificate2(certificate));
+					X509Certificate2 certificate2 = certificate == null ? null : new X509Certificate2(certificate.GetRawCertData());
 					e = new CertificateReceivedEventArgs(certificate2, chain);
 				}
 				received.Notify(e);

@@ -199,7 +199,7 @@ namespace Quatezo.Tests
 				Assert.Equal(when, ftp.GetLastWriteTime(path).ToUniversalTime());
 
 				TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-				Assert.Equal(offset, ftp.GetServerTimeDifference(), TimeSpan.FromMinutes(2));
+				Assert.InRange(ftp.GetServerTimeDifference(), offset - TimeSpan.FromMinutes(2), offset + TimeSpan.FromMinutes(2));
 			}
 		}
 
