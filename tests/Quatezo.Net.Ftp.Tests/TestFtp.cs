@@ -66,8 +66,8 @@ namespace Quatezo.Tests
 				FieldInfo f = Field(init.Name);
 				f.SetValue(ftp, init.Value(f.FieldType));
 			}
-			// Initialize() (Ftp.2.cs) after the licence check: fw = 0, ft = ++ga, InternalInitialize().
-			Field("fw").SetValue(ftp, Convert.ChangeType(0, Field("fw").FieldType));
+			// Initialize() (Ftp.2.cs) after the licence check: restartOffset = 0, ft = ++ga, InternalInitialize().
+			Field("restartOffset").SetValue(ftp, Convert.ChangeType(0, Field("restartOffset").FieldType));
 			lock (Counter)
 			{
 				FieldInfo ga = Field("ga");
