@@ -1,10 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Quatezo.Net;
 using Quatezo.Tests;
 
-// Connects to the loopback FTP server, logs in, lists, uploads, downloads and disconnects,
+// Connects to the loopback FTP server, logs in, uploads, lists, downloads and disconnects,
 // printing each result. Server settings come from env.sh (tests/servers/start.sh writes it).
 static class Program
 {
@@ -29,15 +30,20 @@ static class Program
 			long sent = ftp.UploadFile(new MemoryStream(data), "example.txt");
 			Console.WriteLine("uploaded example.txt: {0} bytes", sent);
 
-			Console.WriteLine("listing:");
-			foreach (FtpFileInfo f in (FtpFileInfoCollection)ftp.ListDirectory())
+			var list = ((FtpFileInfoCollection)ftp.ListDirectory()).Cast<FtpFileInfo>().OrderBy(f => f.Name).ToList();
+			Console.WriteLine("listing of {0}: {1} entries", ftp.GetCurrentDirectory(), list.Count);
+			foreach (FtpFileInfo f in list.Take(10))
 			{
-				Console.WriteLine("  {0,-5} {1,10} {2:yyyy-MM-dd HH:mm} {3}", f.IsDirectory ? "dir" : "file", f.Length, f.LastWriteTime, f.Name);
+				Console.WriteLine("  {0,-4} {1,10} {2:yyyy-MM-dd HH:mm} {3}", f.IsDirectory ? "dir" : "file", f.Length, f.LastWriteTime, f.Name);
+			}
+			if (list.Count > 10)
+			{
+				Console.WriteLine("  ... and {0} more", list.Count - 10);
 			}
 
 			var back = new MemoryStream();
 			long received = ftp.DownloadFile("example.txt", back);
-			Console.WriteLine("downloaded example.txt: {0} bytes, same as uploaded: {1}", received, Encoding.UTF8.GetString(back.ToArray()) == Encoding.UTF8.GetString(data));
+			Console.WriteLine("downloaded example.txt: {0} bytes, same as uploaded: {1}", received, back.ToArray().SequenceEqual(data));
 
 			ftp.Disconnect();
 			Console.WriteLine("disconnected");

@@ -768,7 +768,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginLoop();
 				tls = fi.GetTls();
 				if(tls == null)
 				{
@@ -817,7 +817,7 @@ namespace Quatezo.Net
 					tls.Config().SetConfigMode(tlsMode);
 				}
 				// Runs on both success and failure, after any TLS mode has been restored.
-				ᜎ();
+				EndLoop();
 			}
 		}
 

@@ -156,7 +156,9 @@ namespace Quatezo.Net
 
 					ᜀ(TraceEventType.Information, ᬓ.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
 
-					this.fi = new TcpConnection(this, this.proxy, serverName, serverPort);
+					// A SITE, USER or OPEN proxy is an FTP server itself: the control connection goes to it.
+					bool ftpLevelProxy = this.proxy == null && this.ftpProxy.ProxyType != FtpProxyType.None;
+					this.fi = new TcpConnection(this, this.proxy, ftpLevelProxy ? this.ftpProxy.Server : serverName, ftpLevelProxy ? this.ftpProxy.Port : serverPort);
 
 					this.serverName = serverName;
 					this.port = serverPort;

@@ -233,7 +233,7 @@ namespace Quatezo.Net
                 }
                 remotePath = FileSystemPath.Combine(currentDirectory, remotePath);
             }
-            this.ᜄ();
+            this.BeginLoop();
             try
             {
                 this.DoSetMultipleFilesPermissions(currentDirectory, remotePath, permissions, recursive, searchCondition);
@@ -257,7 +257,7 @@ namespace Quatezo.Net
             }
             finally
             {
-                this.ᜎ();
+                this.EndLoop();
             }
         }
 
@@ -276,7 +276,7 @@ namespace Quatezo.Net
             string remotePath2;
             foreach (FtpFileInfo item in fileInfoCollection)
             {
-                this.VerifyCancel();
+                this.CheckForCancelation();
                 remotePath2 = FileSystemPath.Combine(remotePath, item.Name);
                 if (item.IsFile)
                 {
@@ -882,7 +882,7 @@ namespace Quatezo.Net
         {
             get
             {
-                if (this.proxy != null)
+                if (this.m_ftpProxy == null)
                 {
                     return null;
                 }

@@ -37,9 +37,10 @@ namespace Quatezo.Net
 		#region State, lock, nesting
 
 		/// <summary>
-		/// The sync root of the object (the operation slot, the state, the transfer state).
+		/// The sync root of the object (the operation slot, the state, the transfer state). It is
+		/// made with the object: Dispose takes it even when the constructor failed.
 		/// </summary>
-		private object gr;
+		private readonly object gr = new object();
 
 		/// <summary>
 		/// Set while a caller holds the operation slot (ᜄ sets it, ᜎ clears it).
@@ -200,17 +201,48 @@ namespace Quatezo.Net
 		#endregion
 
 		/// <summary>
-		/// The initialisation after the licence check: the sync root and the switches, the
-		/// DefaultValue of ChangeDirectoryBeforeListing (true) and KeepAliveInterval (600 s), and
-		/// then the per-connection reset ᜅ, which takes the sync root.
+		/// The initialisation after the licence check: the switches, the DefaultValue of
+		/// ChangeDirectoryBeforeListing (true) and KeepAliveInterval (600 s), and then the
+		/// per-connection reset ᜅ.
 		/// </summary>
 		private void InternalInitialize()
 		{
-			this.gr = new object();
 			this.gd = new FtpSession();
 			this.hv = true;
 			this.fv = 600 * 1000;
 			this.ᜅ();
+		}
+
+		/// <summary>
+		/// Takes the operation slot for a span of calls that take and release it themselves
+		/// (SetMultipleFilesPermissions' loop, CCC): while fu is set they leave the slot alone, so
+		/// EndLoop still finds it held.
+		/// </summary>
+		private void BeginLoop()
+		{
+			this.ᜄ();
+			this.fu = true;
+		}
+
+		/// <summary>
+		/// Ends the span of BeginLoop and releases the slot.
+		/// </summary>
+		private void EndLoop()
+		{
+			this.fu = false;
+			this.ᜎ();
+		}
+
+		/// <summary>
+		/// Stops a loop of operations once Cancel has been called, as the other file systems do.
+		/// (VerifyCancel is not it: that one closes the connection of a running operation.)
+		/// </summary>
+		private void CheckForCancelation()
+		{
+			if (this.IsCancelling())
+			{
+				throw new FileOperationException("The operation was cancelled.", FileOperationExceptionStatus.Cancelled);
+			}
 		}
 
 		/// <summary>

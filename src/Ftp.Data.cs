@@ -18,8 +18,8 @@ namespace Quatezo.Net
 		/// <summary>
 		/// MaxDownloadSpeed and MaxUploadSpeed in KB/s; 0 = unlimited.
 		/// </summary>
-		private int fy;
-		private int fz;
+		internal int fy;
+		internal int fz;
 
 		/// <summary>
 		/// Bytes moved by the last data connection, kept when sizes are verified.

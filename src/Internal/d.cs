@@ -17,7 +17,7 @@ using Quatezo.Net.Internal;
 /// </summary>
 internal class d : Stream
 {
-	private readonly Ftp ftp;
+	internal readonly Ftp ftp;
 	private readonly string command;
 	private readonly long offset;
 	private readonly long length;

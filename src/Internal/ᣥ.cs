@@ -13,9 +13,14 @@ internal class ᣥ : Stream
 	private readonly Pace reading = new Pace();
 	private readonly Pace writing = new Pace();
 
+	/// <summary>
+	/// Starts with the Ftp's MaxDownloadSpeed and MaxUploadSpeed.
+	/// </summary>
 	internal ᣥ(d inner)
 	{
 		this.inner = inner;
+		this.reading.SetLimit(inner.ftp.fy);
+		this.writing.SetLimit(inner.ftp.fz);
 	}
 
 	/// <summary>

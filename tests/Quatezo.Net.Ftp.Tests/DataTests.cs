@@ -14,13 +14,16 @@ namespace Quatezo.Tests
 {
 	public class DataTests
 	{
-		// Half random, half repetitive: MODE Z has something to squeeze and something it can't.
+		// Random bytes from 16 values (CR, LF, NUL among them): MODE Z halves them. (Data that turns
+		// from repetitive to random mid-file makes the server's mod_deflate fail an upload with 451.)
+		static readonly byte[] Alphabet = { 0, 10, 13, 32, 48, 65, 97, 122, 127, 128, 129, 160, 200, 240, 254, 255 };
+
 		static byte[] Data(int size)
 		{
 			var data = new byte[size];
 			new Random(size).NextBytes(data);
-			for (int i = 0; i < size / 2; i++)
-				data[i] = (byte)(i % 251 ^ i / 997);
+			for (int i = 0; i < size; i++)
+				data[i] = Alphabet[data[i] & 15];
 			return data;
 		}
 
@@ -229,6 +232,49 @@ namespace Quatezo.Tests
 						ftp.DownloadFile(path, new MemoryStream());
 				});
 				Assert.InRange(seen, 256 * 1024, data.Length - 1);
+			}
+		}
+
+		// J27: TYPE A lets the server turn CRLF into its own line ends and back.
+		[Fact]
+		public void AsciiTypeConvertsLineEnds()
+		{
+			string path = TestFtp.NewRemoteDir() + "/a.txt";
+			using (Ftp ftp = TestFtp.Login())
+			{
+				ftp.TransferType = FtpTransferType.Ascii;
+				ftp.UploadFile(new MemoryStream(Encoding.ASCII.GetBytes("a\r\nb\r\n")), path);
+				Assert.Equal("a\nb\n", File.ReadAllText(Disk(path)));
+				var back = new MemoryStream();
+				ftp.DownloadFile(path, back);
+				Assert.Equal("a\r\nb\r\n", Encoding.ASCII.GetString(back.ToArray()));
+			}
+		}
+
+		// J26/J28: active mode listens in SetLocalPortRange's range; the speed limits hold.
+		[Fact]
+		public void PortRangeAndSpeedLimits()
+		{
+			byte[] data = Data(150 * 1024);
+			string path = TestFtp.NewRemoteDir() + "/p.bin";
+			using (Ftp ftp = TestFtp.Login())
+			{
+				var commands = Commands(ftp);
+				ftp.Passive = false;
+				ftp.SetLocalPortRange(47100, 47109);
+				ftp.MaxUploadSpeed = 100;
+				ftp.MaxDownloadSpeed = 100;
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				ftp.UploadFile(new MemoryStream(data), path);
+				Assert.InRange(watch.ElapsedMilliseconds, 1000, 20000);
+				watch.Restart();
+				ftp.DownloadFile(path, new MemoryStream());
+				Assert.InRange(watch.ElapsedMilliseconds, 1000, 20000);
+				foreach (string port in commands.Where(c => c.StartsWith("PORT ")))
+				{
+					int[] v = port.Substring(5).Split(',').Select(int.Parse).ToArray();
+					Assert.InRange(v[4] * 256 + v[5], 47100, 47109);
+				}
 			}
 		}
 

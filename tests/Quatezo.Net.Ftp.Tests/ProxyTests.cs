@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using System.Text.RegularExpressions;
 using Quatezo.Net;
 using Xunit;
 
@@ -22,9 +24,11 @@ namespace Quatezo.Tests
 			return proxy;
 		}
 
-		static Ftp ConnectThrough(FtpProxy proxy, string target)
+		static Ftp ConnectThrough(FtpProxy proxy, string target, List<string> replies = null)
 		{
 			Ftp ftp = TestFtp.Create();
+			if (replies != null)
+				ftp.CommandResponse += (sender, e) => { if (e.Response != null) replies.Add(e.Response); };
 			ftp.Proxy = proxy;
 			ftp.Passive = true;
 			try
@@ -41,12 +45,12 @@ namespace Quatezo.Tests
 		}
 
 		// Connect and log in through the proxy, list a fresh directory and download the file in it.
-		static void ListAndDownloadThrough(FtpProxy proxy, string target = null)
+		static void ListAndDownloadThrough(FtpProxy proxy, string target = null, List<string> replies = null)
 		{
 			string dir = TestFtp.NewRemoteDir();
 			byte[] content = Encoding.ASCII.GetBytes("through " + proxy);
 			File.WriteAllBytes(Path.Combine(TestFtp.Root, dir.Substring(1), "known.txt"), content);
-			using (Ftp ftp = ConnectThrough(proxy, target ?? Host))
+			using (Ftp ftp = ConnectThrough(proxy, target ?? Host, replies))
 			{
 				var names = ((FtpFileInfoCollection)ftp.ListDirectory(dir)).Cast<FtpFileInfo>().Select(f => f.Name);
 				Assert.Contains("known.txt", names);
@@ -86,7 +90,11 @@ namespace Quatezo.Tests
 		[InlineData(FtpProxyType.Open, "FTP_OPEN_PROXY_PORT")]    // stubs/relay/ftp-relay.py: OPEN host:port
 		public void FtpLevelProxyReachesTheServer(FtpProxyType type, string portVariable)
 		{
-			ListAndDownloadThrough(Proxy(type, portVariable));
+			// USER user@host logs in only through the proxy; the relay shows itself by its banner.
+			var replies = new List<string>();
+			ListAndDownloadThrough(Proxy(type, portVariable), null, replies);
+			if (type != FtpProxyType.User)
+				Assert.StartsWith("220 FTP relay", replies[0]);
 		}
 
 		[Theory]
@@ -122,15 +130,16 @@ namespace Quatezo.Tests
 		}
 
 		[Fact]
-		public void HostOnTheBypassListConnectsDirectly()
+		public void BypassedHostConnectsDirectly()
 		{
-			// With a loopback proxy and a loopback target FtpProxy lets BypassProxyOnLocal decide, so
-			// 127.0.0.1 cannot show the list. 0.0.0.0 reaches the local server on Linux but is not a
-			// loopback name. The proxy refuses its credentials, so only a direct connection succeeds.
+			// The proxy refuses its credentials, so only a direct connection succeeds. With a loopback
+			// proxy and a loopback server FtpProxy lets BypassProxyOnLocal decide, not the bypass list
+			// (the list is in BypassRules).
 			var proxy = Proxy(FtpProxyType.Socks5, "SOCKS5_AUTH_PORT", "wrong-" + TestFtp.Env("PROXY_PASS"));
-			Assert.Throws<FtpException>(() => ConnectThrough(proxy, "0.0.0.0"));
-			proxy.BypassList = new[] { @"0\.0\.0\.0" };
-			using (Ftp ftp = ConnectThrough(proxy, "0.0.0.0"))
+			proxy.BypassList = new[] { Regex.Escape(Host) };
+			Assert.Throws<FtpException>(() => ConnectThrough(proxy, Host));
+			proxy.BypassProxyOnLocal = true;
+			using (Ftp ftp = ConnectThrough(proxy, Host))
 			{
 				Assert.True(ftp.IsConnected);
 			}
@@ -172,7 +181,7 @@ namespace Quatezo.Tests
 			local.BypassProxyOnLocal = true;
 			Assert.True(local.IsBypassed("127.0.0.1", 21));
 			Assert.Throws<ArgumentNullException>(() => proxy.BypassList = null);
-			Assert.Throws<NotSupportedException>(() => proxy.Credentials = CredentialCache.DefaultCredentials);
+			Assert.Throws<NotSupportedException>(() => proxy.Credentials = new CredentialCache());
 		}
 
 		[Fact]

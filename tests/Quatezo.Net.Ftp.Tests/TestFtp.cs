@@ -44,6 +44,7 @@ namespace Quatezo.Tests
 			("m_sendBufferSize", t => 65536),
 			("m_autoReconnect", t => true),
 			("gj", t => true),
+			("gr", New),
 			("ftpProxy", t => null),
 			("currentTransferBytesTransfered", t => 0),
 		};
