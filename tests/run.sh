@@ -14,6 +14,7 @@ if ! command -v mono >/dev/null; then   # dotnet test runs the net48 tests under
 fi
 bash "$HERE/servers/start.sh" || exit 1
 . "$FTP_ENV_DIR/env.sh"
+rm -rf "$FTP_ROOT"/t-*   # directories a previous run's tests made (TestFtp.NewRemoteDir)
 dotnet test "$HERE/Quatezo.Net.Ftp.Tests" "$@" 2>&1 | tee "$LOG"
 rc=${PIPESTATUS[0]}
 sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/\2 passed, \1 failed, \3 skipped/p' "$LOG" | tail -n 1

@@ -210,7 +210,7 @@ namespace Quatezo.Tests
 
 				seen = 0;
 				ftp.Listing += (s, e) => { seen++; e.Cancel = true; };
-				Assert.Equal(1, ftp.ListDirectory(dir).Count);
+				Assert.Single(ftp.ListDirectory(dir));
 				Assert.Equal(1, seen);
 			}
 		}
