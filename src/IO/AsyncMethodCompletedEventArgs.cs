@@ -12,14 +12,10 @@ namespace Quatezo.IO
 		private readonly Exception _error;
 
 		public AsyncMethodCompletedEventArgs(IAsyncResult asyncResult)
-			: this(asyncResult, null)
-		{
-		}
-
-		internal AsyncMethodCompletedEventArgs(IAsyncResult asyncResult, Exception error)
 		{
 			_asyncResult = asyncResult;
-			_error = error;
+			__n8ee0807798f48b31ade4c1ab result = asyncResult as __n8ee0807798f48b31ade4c1ab;
+			_error = result != null ? result.Error : null;
 		}
 
 		public IAsyncResult AsyncResult
@@ -28,8 +24,7 @@ namespace Quatezo.IO
 		}
 
 		/// <summary>
-		/// The exception the operation ended with, when the one who raised the event knew it;
-		/// otherwise null (End… rethrows it in any case).
+		/// The exception the operation ended with, or null when it succeeded.
 		/// </summary>
 		public Exception Error
 		{
