@@ -21,8 +21,8 @@ namespace Quatezo.Net
 	}
 
 	/// <summary>
-	/// UNIX permission bits, one 4-bit slot a class: owner r/w/x = 4/2/1, group 0x40/0x20/0x10,
-	/// others 0x400/0x200/0x100.
+	/// UNIX permission bits, one 4-bit slot a class, so the hex digits read as the octal mode:
+	/// owner r/w/x = 0x400/0x200/0x100, group 0x40/0x20/0x10, others 4/2/1.
 	/// </summary>
 	[Flags]
 	public enum FtpFilePermissions
