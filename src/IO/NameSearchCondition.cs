@@ -1,4 +1,5 @@
 using System;
+using Quatezo.Net;
 
 namespace Quatezo.IO
 {
@@ -27,48 +28,7 @@ namespace Quatezo.IO
 
 		public override bool Matches(IFileInfo item)
 		{
-			return item != null && IsMatch(_pattern, item.Name);
-		}
-
-		internal static bool IsMatch(string pattern, string name)
-		{
-			if (name == null)
-			{
-				return false;
-			}
-			int p = 0;
-			int n = 0;
-			int star = -1;
-			int mark = 0;
-			while (n < name.Length)
-			{
-				if (p < pattern.Length && (pattern[p] == '?' || (pattern[p] != '*' && pattern[p] == name[n])))
-				{
-					p++;
-					n++;
-				}
-				else if (p < pattern.Length && pattern[p] == '*')
-				{
-					// Remember the star and first let it stand for nothing.
-					star = p++;
-					mark = n;
-				}
-				else if (star >= 0)
-				{
-					// Let the last star take one more character and retry from there.
-					p = star + 1;
-					n = ++mark;
-				}
-				else
-				{
-					return false;
-				}
-			}
-			while (p < pattern.Length && pattern[p] == '*')
-			{
-				p++;
-			}
-			return p == pattern.Length;
+			return item != null && item.Name != null && _pattern.Like(item.Name);
 		}
 	}
 }
