@@ -15,7 +15,7 @@ using Quatezo.Net.Internal;
 /// Ftp.CompleteTransfer reads and checks the final reply and releases the operation slot. A download
 /// closed before its end of data is aborted through Ftp.AbortTransfer instead.
 /// </summary>
-internal class d : Stream
+internal class d : UnseekableStream
 {
 	internal readonly Ftp ftp;
 	private readonly string command;
@@ -436,11 +436,6 @@ internal class d : Stream
 		get { return true; }
 	}
 
-	public override bool CanSeek
-	{
-		get { return false; }
-	}
-
 	public override bool CanTimeout
 	{
 		get { return true; }
@@ -464,27 +459,6 @@ internal class d : Stream
 			this.writeTimeout = value;
 			this.ApplyTimeouts();
 		}
-	}
-
-	public override long Length
-	{
-		get { throw new NotSupportedException(); }
-	}
-
-	public override long Position
-	{
-		get { throw new NotSupportedException(); }
-		set { throw new NotSupportedException(); }
-	}
-
-	public override long Seek(long offset, SeekOrigin origin)
-	{
-		throw new NotSupportedException();
-	}
-
-	public override void SetLength(long value)
-	{
-		throw new NotSupportedException();
 	}
 
 	private Stream Data()

@@ -7,7 +7,7 @@ using Quatezo.Net;
 /// The MODE Z upload source: reading it gives the zlib-compressed form of up to length bytes of the
 /// source stream (all of it when length is negative).
 /// </summary>
-internal class ᣃ : Stream
+internal class ᣃ : UnseekableStream
 {
 	private readonly Stream source;
 	private readonly MemoryStream output = new MemoryStream();
@@ -88,31 +88,5 @@ internal class ᣃ : Stream
 	public override bool CanWrite
 	{
 		get { return false; }
-	}
-
-	public override bool CanSeek
-	{
-		get { return false; }
-	}
-
-	public override long Length
-	{
-		get { throw new NotSupportedException(); }
-	}
-
-	public override long Position
-	{
-		get { throw new NotSupportedException(); }
-		set { throw new NotSupportedException(); }
-	}
-
-	public override long Seek(long offset, SeekOrigin origin)
-	{
-		throw new NotSupportedException();
-	}
-
-	public override void SetLength(long value)
-	{
-		throw new NotSupportedException();
 	}
 }

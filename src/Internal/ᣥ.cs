@@ -7,7 +7,7 @@ using System.Threading;
 /// and writes to the speed limits (MaxDownloadSpeed / MaxUploadSpeed, KB/s, 0 = unlimited), passes
 /// the timeouts on to the data connection, and closing it closes the data connection.
 /// </summary>
-internal class ᣥ : Stream
+internal class ᣥ : global::Quatezo.Net.UnseekableStream
 {
 	private readonly d inner;
 	private readonly Pace reading = new Pace();
@@ -92,32 +92,6 @@ internal class ᣥ : Stream
 	public override bool CanWrite
 	{
 		get { return true; }
-	}
-
-	public override bool CanSeek
-	{
-		get { return false; }
-	}
-
-	public override long Length
-	{
-		get { throw new NotSupportedException(); }
-	}
-
-	public override long Position
-	{
-		get { throw new NotSupportedException(); }
-		set { throw new NotSupportedException(); }
-	}
-
-	public override long Seek(long offset, SeekOrigin origin)
-	{
-		throw new NotSupportedException();
-	}
-
-	public override void SetLength(long value)
-	{
-		throw new NotSupportedException();
 	}
 
 	/// <summary>

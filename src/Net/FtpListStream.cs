@@ -9,7 +9,7 @@ namespace Quatezo.Net
 	/// parses each line, keeps the entries that match the search condition (directories too when
 	/// asked), raises the Listing event for each kept entry and collects them for GetList.
 	/// </summary>
-	internal class FtpListStream : Stream
+	internal class FtpListStream : UnseekableStream
 	{
 		private readonly Ftp _ftp;
 		private readonly SearchCondition _condition;
@@ -150,25 +150,9 @@ namespace Quatezo.Net
 			get { return false; }
 		}
 
-		public override bool CanSeek
-		{
-			get { return false; }
-		}
-
 		public override bool CanWrite
 		{
 			get { return true; }
-		}
-
-		public override long Length
-		{
-			get { throw new NotSupportedException(); }
-		}
-
-		public override long Position
-		{
-			get { throw new NotSupportedException(); }
-			set { throw new NotSupportedException(); }
 		}
 
 		public override void Flush()
@@ -176,16 +160,6 @@ namespace Quatezo.Net
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override long Seek(long offset, SeekOrigin origin)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override void SetLength(long value)
 		{
 			throw new NotSupportedException();
 		}

@@ -470,7 +470,7 @@ namespace Quatezo.Net
 		/// stream, keeps the first bytes received until the handshake is done, and leaves the
 		/// network stream open when it is closed.
 		/// </summary>
-		private sealed class HandshakeStream : Stream
+		private sealed class HandshakeStream : UnseekableStream
 		{
 			private const int RecordLimit = 512;
 
@@ -521,32 +521,6 @@ namespace Quatezo.Net
 			public override bool CanWrite
 			{
 				get { return true; }
-			}
-
-			public override bool CanSeek
-			{
-				get { return false; }
-			}
-
-			public override long Length
-			{
-				get { throw new NotSupportedException(); }
-			}
-
-			public override long Position
-			{
-				get { throw new NotSupportedException(); }
-				set { throw new NotSupportedException(); }
-			}
-
-			public override long Seek(long offset, SeekOrigin origin)
-			{
-				throw new NotSupportedException();
-			}
-
-			public override void SetLength(long value)
-			{
-				throw new NotSupportedException();
 			}
 		}
 	}

@@ -9,7 +9,7 @@ namespace Quatezo.Net
 	/// plain data) over the data connection. Decompress reads plain data from the compressed stream;
 	/// Compress writes plain data compressed, and Close ends the zlib stream.
 	/// </summary>
-	internal class ZlibCompressedStream : Stream
+	internal class ZlibCompressedStream : UnseekableStream
 	{
 		private readonly Stream inner;
 		private readonly CompressionMode mode;
@@ -176,32 +176,6 @@ namespace Quatezo.Net
 		public override bool CanWrite
 		{
 			get { return this.mode == CompressionMode.Compress; }
-		}
-
-		public override bool CanSeek
-		{
-			get { return false; }
-		}
-
-		public override long Length
-		{
-			get { throw new NotSupportedException(); }
-		}
-
-		public override long Position
-		{
-			get { throw new NotSupportedException(); }
-			set { throw new NotSupportedException(); }
-		}
-
-		public override long Seek(long offset, SeekOrigin origin)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override void SetLength(long value)
-		{
-			throw new NotSupportedException();
 		}
 	}
 }
