@@ -6,12 +6,7 @@ namespace Quatezo.Net
 	/// </summary>
 	internal sealed class WebProxyEx : IProxyInfoSource
 	{
-		private readonly ProxyType type;
-		private readonly ProxyHttpConnectAuthMethod authenticationMethod;
-		private readonly string host;
-		private readonly int port;
-		private readonly string userName;
-		private readonly string password;
+		private readonly ProxyInfo proxyInfo;
 		private ProxyConnectOptions options;
 
 		/// <summary>
@@ -20,12 +15,10 @@ namespace Quatezo.Net
 		internal WebProxyEx(ProxyType type, ProxyHttpConnectAuthMethod authenticationMethod, string host, int port,
 		                    string userName, string password, string domain)
 		{
-			this.type = type;
-			this.authenticationMethod = authenticationMethod;
-			this.host = host;
-			this.port = port;
-			this.userName = userName;
-			this.password = password;
+			if (type != ProxyType.None)
+			{
+				this.proxyInfo = new ProxyInfo(type, authenticationMethod, host, port, userName, password);
+			}
 		}
 
 		internal void SetConnectOptions(ProxyConnectOptions options)
@@ -35,11 +28,7 @@ namespace Quatezo.Net
 
 		ProxyInfo IProxyInfoSource.GetProxyInfo()
 		{
-			if (this.type == ProxyType.None)
-			{
-				return null;
-			}
-			return new ProxyInfo(this.type, this.authenticationMethod, this.host, this.port, this.userName, this.password);
+			return this.proxyInfo;
 		}
 	}
 }
