@@ -783,6 +783,20 @@ namespace Quatezo.Net
 		{
 			try
 			{
+				// KeepAliveDuringTransfer: gb NOOP replies are still due, before or after the final
+				// reply. ᜀ(bool) reads the replies and drops those.
+				for (this.jz(); this.gb > 0; this.CheckTimeout())
+				{
+					FtpResponse next = this.ᜀ(false);
+					if (next == null)
+					{
+						Thread.Sleep(1);
+					}
+					else if (next.ip != 1)
+					{
+						response = next;
+					}
+				}
 				if (response.InfoType == FtpInfoType.Preliminary)
 				{
 					if (this.state != RemoteFileSystemState.AwaitingData)

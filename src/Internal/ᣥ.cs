@@ -54,6 +54,7 @@ internal class ᣥ : global::Quatezo.Net.UnseekableStream
 		this.reading.Start();
 		int n = this.inner.Read(buffer, offset, count);
 		this.reading.Wait(n);
+		this.KeepAlive();
 		return n;
 	}
 
@@ -62,6 +63,26 @@ internal class ᣥ : global::Quatezo.Net.UnseekableStream
 		this.writing.Start();
 		this.inner.Write(buffer, offset, count);
 		this.writing.Wait(count);
+		this.KeepAlive();
+	}
+
+	/// <summary>
+	/// KeepAliveDuringTransfer: as the data moves, Ftp's reply reader sends a NOOP once each
+	/// KeepAliveInterval (also after the server's final reply, while buffered data is still read)
+	/// and drops the NOOP replies; a final reply read here goes to the data connection, for
+	/// Ftp.CompleteTransfer to check.
+	/// </summary>
+	private void KeepAlive()
+	{
+		global::Quatezo.Net.Ftp ftp = this.inner.ftp;
+		if (ftp.KeepAliveDuringTransfer && (ftp.State == global::Quatezo.IO.RemoteFileSystemState.AwaitingData || ftp.State == global::Quatezo.IO.RemoteFileSystemState.Connected))
+		{
+			global::Quatezo.Net.FtpResponse response = ftp.ᜀ(true);
+			if (response != null && response.ip != 1)
+			{
+				this.inner.ᜀ(response);
+			}
+		}
 	}
 
 	protected override void Dispose(bool disposing)

@@ -278,6 +278,57 @@ namespace Quatezo.Tests
 			}
 		}
 
+		// J22: KeepAliveDuringTransfer sends a NOOP during a download longer than KeepAliveInterval
+		// (the server's 226 comes long before the client has read its buffered data); the NOOP
+		// reply is not taken for the next command's.
+		[Fact]
+		public void KeepAliveDuringTransferSendsNoop()
+		{
+			byte[] data = Data(3200 * 1024);
+			string path = TestFtp.NewRemoteDir() + "/k.bin";
+			File.WriteAllBytes(Disk(path), data);
+			using (Ftp ftp = KeepAlive())
+			{
+				ftp.MaxDownloadSpeed = 100;
+				var commands = Commands(ftp);
+				var back = new MemoryStream();
+				ftp.DownloadFile(path, back);
+				Assert.Contains("NOOP", commands);
+				Assert.Equal(data, back.ToArray());
+				Assert.Equal(data.Length, ftp.GetFileLength(path));
+			}
+		}
+
+		// A NOOP sent by the last write of an upload stream: its reply, before or after the 226,
+		// is taken for neither the transfer's nor the next command's.
+		[Fact]
+		public void KeepAliveReplyDueAtTheEndOfATransferIsDropped()
+		{
+			byte[] data = Data(1000);
+			string path = TestFtp.NewRemoteDir() + "/k.bin";
+			using (Ftp ftp = KeepAlive())
+			{
+				var commands = Commands(ftp);
+				using (Stream up = ftp.GetUploadStream(path))
+				{
+					up.Write(data, 0, 500);
+					System.Threading.Thread.Sleep(31000);
+					up.Write(data, 500, 500);
+				}
+				Assert.Equal("NOOP", commands.Last());
+				Assert.Equal(data.Length, ftp.GetFileLength(path));
+				Assert.Equal(data, File.ReadAllBytes(Disk(path)));
+			}
+		}
+
+		static Ftp KeepAlive()
+		{
+			Ftp ftp = TestFtp.Login();
+			ftp.KeepAliveDuringTransfer = true;
+			ftp.KeepAliveInterval = 30;
+			return ftp;
+		}
+
 		// PWD: a quoted path with doubled quotes inside.
 		[Fact]
 		public void CurrentDirectoryWithQuotesIsUnquoted()
