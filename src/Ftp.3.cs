@@ -737,12 +737,12 @@ namespace Quatezo.Net
 				// 500000. Values above about 2147483 overflow the int product.
 				if (!socket.Poll(timeLimit * 1000, SelectMode.SelectRead))
 				{
-					if (socket.Available == 0)
-					{
-						throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
-					}
 					this.ᜀ(RemoteFileSystemState.Connected);
 					return null;
+				}
+				if (socket.Available == 0)
+				{
+					throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
 				}
 
 				FtpResponse response = this.ᜀ(0);
@@ -825,30 +825,30 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
 
-			// BeginOperation is called before the length query and is not matched by EndOperation
-			// here. The returned stream holds the operation open while it is read.
+			// BeginOperation is called before the length query and is matched by EndOperation
+			// here only on failure. The returned stream holds the operation open while it is read.
 			this.ᜄ();
-
-			// The file length is needed both to resolve an offset relative to the end and to be
-			// passed to the read channel. For example, with SeekOrigin.End, offset -100 on a
-			// 1000-byte file starts at 900.
-			long length = GetFileLengthCore(remotePath);
-			if (origin == SeekOrigin.End)
-			{
-				offset = offset + length;
-			}
-
-			if (offset < 0)
-			{
-				throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
-			}
-
-			string command = "RETR " + remotePath;
-
-			TerminateWorkingThread();
 
 			try
 			{
+				// The file length is needed both to resolve an offset relative to the end and to be
+				// passed to the read channel. For example, with SeekOrigin.End, offset -100 on a
+				// 1000-byte file starts at 900.
+				long length = GetFileLengthCore(remotePath);
+				if (origin == SeekOrigin.End)
+				{
+					offset = offset + length;
+				}
+
+				if (offset < 0)
+				{
+					throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
+				}
+
+				string command = "RETR " + remotePath;
+
+				TerminateWorkingThread();
+
 				// The new channel receives the previous data channel, so a connection that is
 				// still open can be reused.
 				this.fj = new global::d(this, this.fj, command, offset, length);
@@ -1043,6 +1043,7 @@ namespace Quatezo.Net
 				}
 				catch (Exception exception)
 				{
+					ᜎ();
 					ProcessException(exception);
 					throw;
 				}

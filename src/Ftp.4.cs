@@ -52,11 +52,11 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
 			this.ᜄ();
-			remotePath = this.ResolvePath(remotePath);
 			try
 			{
 				try
 				{
+					remotePath = this.ResolvePath(remotePath);
 					this._AssertConnection();
 					// MFMT is used only when the server advertises it and the feature is enabled
 					// on the client; it takes UTC time and the path as the other commands send it.
@@ -376,10 +376,12 @@ namespace Quatezo.Net
 			if (str != remotePath)
 			{
 				this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(str));
-				// The cache is restored before the reply is checked; the reply to the return
-				// command is read but not verified.
-				this.currentDirectory = str;
-				this.ᜀ(0);
+				// The cache is restored only when the return command succeeds; otherwise the
+				// server stays in the probed directory, as the cache says.
+				if (this.ᜀ(0).InfoType == FtpInfoType.Completed)
+				{
+					this.currentDirectory = str;
+				}
 			}
 			return true;
 		}
@@ -773,7 +775,7 @@ namespace Quatezo.Net
 			{
 				if (reportProgress)
 				{
-					e = new FileSystemProgressEventArgs(null, TransferState.ClientUploadFinished, total, 0, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
+					e = new FileSystemProgressEventArgs(null, clientUpload ? TransferState.ClientUploadFinished : TransferState.FileDownloaded, total, 0, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
 					this.OnProgress(e);
 				}
 			}

@@ -411,7 +411,7 @@ namespace Quatezo.Net
                 return;
             this.StartCommand("PRET " + A_0);
             FtpResponse response = ᜀ(0);
-            if (response.ip != 2 || this.fe == ᨔ.ᜁ)
+            if (response.ip != 2)
             {
                 if (response.ip == 5)
                     this.fe = ᨔ.ᜀ;

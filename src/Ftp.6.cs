@@ -377,7 +377,7 @@ namespace Quatezo.Net
                 if (fStream != null) fStream.Close();
             }
             // Raise the Progress event.
-            e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, 0L, (int)0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
+            e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, result.Transferred, (int)0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
             OnProgress(e);
 
             return result;

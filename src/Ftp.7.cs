@@ -155,7 +155,7 @@ namespace Quatezo.Net
             }
             if (permissions.Length == 0)
             {
-                throw new ArgumentException("Permissions string cannot be empty.", permissions);
+                throw new ArgumentException("Permissions string cannot be empty.", "permissions");
             }
             if (permissions.IndexOfAny(new char[] { '\r', '\n' }) != -1)
             {
@@ -254,6 +254,7 @@ namespace Quatezo.Net
                     {
                     }
                 }
+                throw;
             }
             finally
             {
@@ -280,7 +281,7 @@ namespace Quatezo.Net
                 remotePath2 = FileSystemPath.Combine(remotePath, item.Name);
                 if (item.IsFile)
                 {
-                    this.SetFilePermissions(item.Name, permissions);
+                    this.SetFilePermissions(this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation ? item.Name : remotePath2, permissions);
                 }
                 else if (recursive && item.IsDirectory)
                 {
@@ -389,7 +390,7 @@ namespace Quatezo.Net
             }
             else
             {
-                e.Accept = true;
+                e.Accept = e.PolicyErrors == SslPolicyErrors.None;
             }
         }
 
@@ -681,8 +682,11 @@ namespace Quatezo.Net
             {
                 this.fk = DataChannelList.Default;
             }
-            DataChannelList channels = new DataChannelList(min, max);
-            this.fk = channels;
+            else
+            {
+                DataChannelList channels = new DataChannelList(min, max);
+                this.fk = channels;
+            }
             this.ᜎ();
         }
 

@@ -295,7 +295,7 @@ namespace Quatezo.Net
 			string filenameToMove;
 			FileSystemPath.SplitPath(remoteDirectoryPath, out path, out filenameToMove);
 
-			return FileSystem.TransferFiles(this, path, new string[] { filenameToMove }, destinationFileSystem, destinationDirectoryPath, options, threads,
+			return FileSystem.TransferFiles(this, path, string.IsNullOrEmpty(filenameToMove) ? null : new string[] { filenameToMove }, destinationFileSystem, destinationDirectoryPath, options, threads,
 			                                waitForThreads);
 		}
 

@@ -31,7 +31,7 @@ namespace Quatezo.Net
 		/// </summary>
 		private readonly Hashtable _fileIndex;
 		/// <summary>
-		/// Holds entries in insertion (or sorted) order; this list is also the lock object and the
+		/// Holds entries in insertion (or sorted) order; its SyncRoot is the lock object and the
 		/// SyncRoot exposed to callers.
 		/// </summary>
 		private readonly ArrayList _list;
@@ -562,7 +562,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public virtual object SyncRoot
 		{
-			get { return _list; }
+			get { return _list.SyncRoot; }
 		}
 
 		#endregion

@@ -74,7 +74,7 @@ namespace Quatezo.Net
 			if (_code < 100 || _code >= 600)
 			{
 				throw new FtpException(
-					string.Format("Invalid FTP response ({0}).", "D"), FtpExceptionStatus.InvalidResponse);
+					string.Format("Invalid FTP response ({0}).", _code), FtpExceptionStatus.InvalidResponse);
 			}
 		}
 

@@ -75,7 +75,7 @@ internal class ᮙ
 				if (e == null)
 				{
 					X509Certificate2 certificate2 = certificate == null ? null : new X509Certificate2(certificate.GetRawCertData());
-					e = new CertificateReceivedEventArgs(certificate2, chain);
+					e = new CertificateReceivedEventArgs(certificate2, chain, errors);
 				}
 				received.Notify(e);
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Quatezo.Security
@@ -11,11 +12,21 @@ namespace Quatezo.Security
 	{
 		private readonly X509Certificate2 certificate;
 		private readonly X509Chain chain;
+		private readonly SslPolicyErrors policyErrors;
 
-		internal CertificateReceivedEventArgs(X509Certificate2 certificate, X509Chain chain)
+		internal CertificateReceivedEventArgs(X509Certificate2 certificate, X509Chain chain, SslPolicyErrors policyErrors)
 		{
 			this.certificate = certificate;
 			this.chain = chain;
+			this.policyErrors = policyErrors;
+		}
+
+		/// <summary>
+		/// What the system's validation found wrong with the certificate; None when it passed.
+		/// </summary>
+		internal SslPolicyErrors PolicyErrors
+		{
+			get { return this.policyErrors; }
 		}
 
 		/// <summary>

@@ -16,6 +16,7 @@ namespace Quatezo.Tests
 		static Ftp Connect(string portVariable, SecurityMode mode)
 		{
 			Ftp ftp = TestFtp.Create();
+			TestFtp.TrustServerCertificate(ftp);
 			ftp.Connect(TestFtp.Env("FTP_HOST"), int.Parse(TestFtp.Env(portVariable)), mode);
 			return ftp;
 		}
@@ -58,6 +59,9 @@ namespace Quatezo.Tests
 		public void CertificateReceivedShowsServerCertificateAndRefusalFailsConnect(string portVariable, SecurityMode mode)
 		{
 			var expected = new X509Certificate2(TestFtp.Env("FTP_TLS_CERT"));
+			// Without a handler the system's validation decides, and it refuses the self-signed certificate.
+			using (Ftp ftp = TestFtp.Create())
+				Assert.Throws<SecureSocketException>(() => ftp.Connect(TestFtp.Env("FTP_HOST"), int.Parse(TestFtp.Env(portVariable)), mode));
 			using (Ftp ftp = TestFtp.Create())
 			{
 				X509Certificate2 seen = null;

@@ -91,6 +91,26 @@ namespace Quatezo.Tests
 			}
 		}
 
+		// Flush gives null when no reply comes within the time limit, idle or awaiting a reply
+		// after a 3xx, and reads a reply that is due.
+		[Fact]
+		public void FlushReadsADueReplyOrGivesNull()
+		{
+			string dir = TestFtp.NewRemoteDir();
+			using (Ftp ftp = TestFtp.Login())
+			{
+				Assert.Null(ftp.Flush(100));
+				ftp.SendCommand("NOOP");
+				Assert.Equal(200, ftp.Flush(5000).Code);
+				ftp.SendCommand("RNFR " + dir);
+				Assert.Equal(350, ftp.ReadResponse().Code);
+				Assert.Null(ftp.Flush(200));
+				Assert.Equal(RemoteFileSystemState.Connected, ftp.State);
+				ftp.SendCommand("RNTO " + dir + "-renamed");
+				Assert.Equal(250, ftp.ReadResponse().Code);
+			}
+		}
+
 		// A command may not be sent while the reply to the last one is still awaited; that reply
 		// can still be read afterwards.
 		[Fact]

@@ -50,6 +50,7 @@ namespace Quatezo.Tests
 			string path = TestFtp.NewRemoteDir() + "/f.bin";
 			using (Ftp ftp = TestFtp.Create())
 			{
+				TestFtp.TrustServerCertificate(ftp);
 				ftp.Connect(TestFtp.Env("FTP_HOST"), int.Parse(TestFtp.Env("FTP_PORT")), tls ? SecurityMode.Explicit : SecurityMode.None);
 				ftp.Authenticate(TestFtp.Env("FTP_USER"), TestFtp.Env("FTP_PASS"));
 				ftp.Passive = passive;
@@ -182,6 +183,45 @@ namespace Quatezo.Tests
 					Assert.True(down.Read(new byte[1000], 0, 1000) > 0);
 				Assert.Contains("ABOR", commands);
 				Assert.Equal(8 << 20, ftp.GetFileLength(path));
+			}
+		}
+
+		// A download that fails before its data flows leaves the object free: a missing file, an
+		// offset before the start, a local file that can't be made.
+		[Fact]
+		public void FailedDownloadStartsLeaveTheObjectFree()
+		{
+			string path = TestFtp.NewRemoteDir() + "/f.bin";
+			File.WriteAllBytes(Disk(path), Data(100));
+			using (Ftp ftp = TestFtp.Login())
+			{
+				Assert.Throws<FtpException>(() => ftp.GetDownloadStream(path + ".none"));
+				Assert.False(ftp.IsBusy);
+				Assert.Throws<FtpException>(() => ftp.GetDownloadStream(path, SeekOrigin.End, -101));
+				Assert.False(ftp.IsBusy);
+				Assert.ThrowsAny<IOException>(() => ftp.DownloadFile(path, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "f.bin")));
+				Assert.False(ftp.IsBusy);
+				Assert.Equal(100, ftp.GetFileLength(path));
+			}
+		}
+
+		// J13: a download to a stream reports its start, its blocks and its end as a download.
+		[Fact]
+		public void DownloadToAStreamReportsProgressAsADownload()
+		{
+			byte[] data = Data(300 * 1024);
+			string path = TestFtp.NewRemoteDir() + "/p.bin";
+			File.WriteAllBytes(Disk(path), data);
+			using (Ftp ftp = TestFtp.Login())
+			{
+				var states = new List<TransferState>();
+				long last = 0;
+				ftp.Progress += (s, e) => { states.Add(e.State); last = e.BytesTransferred; };
+				ftp.DownloadFile(path, new MemoryStream());
+				Assert.Equal(TransferState.PreOperation, states.First());
+				Assert.Contains(TransferState.Download, states);
+				Assert.Equal(TransferState.FileDownloaded, states.Last());
+				Assert.Equal(data.Length, last);
 			}
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Quatezo.IO;
 using Quatezo.Net;
 using Xunit;
@@ -192,6 +193,40 @@ namespace Quatezo.Tests
 				Assert.Equal(perms, c["a.txt"].FilePermissionsEnum);
 				Assert.Equal("-rw-r-----", c["b.txt"].FilePermissions);
 			}
+		}
+
+		// Without changing directory, the files of a directory that is not the current one are
+		// changed; a failure reaches the caller.
+		[Fact]
+		public void SetMultipleFilesPermissionsChangesTheFilesOfAnotherDirectory()
+		{
+			string dir = MakeTree();
+			using (Ftp ftp = TestFtp.Login())
+			{
+				ftp.ChangeDirectoryBeforeListing = false;
+				ftp.SetMultipleFilesPermissions(dir, "750", false);
+				FtpFileInfoCollection c = (FtpFileInfoCollection)ftp.ListDirectory(dir);
+				Assert.Equal("-rwxr-x---", c["a.txt"].FilePermissions);
+				Assert.Equal("-rwxr-x---", c["b.txt"].FilePermissions);
+				Assert.Equal("/", ftp.GetCurrentDirectory());
+				Assert.Throws<FtpException>(() => ftp.SetMultipleFilesPermissions(dir + "/none", "750", false));
+			}
+		}
+
+		// A caller holding SyncRoot keeps the collection's own changes out until it lets go.
+		[Fact]
+		public void SyncRootIsTheLockTheCollectionTakes()
+		{
+			FtpFileInfoCollection c = Parse(FtpListingCommand.List, "-rw-r--r-- 1 u g 6 Mar  4  2020 a", "-rw-r--r-- 1 u g 6 Mar  4  2020 b");
+			Task remove;
+			lock (c.SyncRoot)
+			{
+				remove = Task.Run(() => c.Remove("a"));
+				Assert.False(remove.Wait(300));
+				Assert.Equal(2, c.Count);
+			}
+			Assert.True(remove.Wait(10000));
+			Assert.Single(c);
 		}
 
 		[Fact]

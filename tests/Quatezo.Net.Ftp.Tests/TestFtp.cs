@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Quatezo.Net;
 
@@ -102,6 +103,13 @@ namespace Quatezo.Tests
 				ftp.Dispose();
 				throw;
 			}
+		}
+
+		/// <summary>Accepts the test servers' own self-signed certificate (FTP_TLS_CERT), which the system's validation refuses.</summary>
+		public static void TrustServerCertificate(Ftp ftp)
+		{
+			string thumbprint = new X509Certificate2(Env("FTP_TLS_CERT")).Thumbprint;
+			ftp.CertificateReceived += (s, e) => e.Accept = e.Certificate.Thumbprint == thumbprint;
 		}
 
 		/// <summary>An environment variable from env.sh (tests/run.sh exports them).</summary>
