@@ -6,7 +6,8 @@ namespace Quatezo.Security
 {
 	/// <summary>
 	/// The certificate a server presented during a TLS handshake. The handshake goes on only when
-	/// a handler sets <see cref="Accept"/>.
+	/// <see cref="Accept"/> is set: by a handler, or, with no handler, when the system's validation
+	/// found no <see cref="PolicyErrors"/>.
 	/// </summary>
 	public class CertificateReceivedEventArgs : EventArgs
 	{
