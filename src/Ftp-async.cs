@@ -21,9 +21,9 @@ namespace Quatezo.Net
         public IAsyncResult BeginClearCommandChannel(AsyncCallback callback, Object state)
         {
             // The delegate cast only selects which ClearCommandChannel overload is handed to
-            // ᜀ as a MethodInfo; it does not call it. The empty array matches that
+            // BeginInvokeMethod as a MethodInfo; it does not call it. The empty array matches that
             // overload's lack of parameters.
-            return ᜀ(callback, state, ((Action)ClearCommandChannel).Method, new Object[0]);
+            return BeginInvokeMethod(callback, state, ((Action)ClearCommandChannel).Method, new Object[0]);
         }
 
         /// <summary>Begins an asynchronous clear of the command channel.</summary>
@@ -52,9 +52,9 @@ namespace Quatezo.Net
         /// <seealso cref="BeginClearCommandChannel()"/>
         public void EndClearCommandChannel(IAsyncResult asyncResult)
         {
-            // The method has no return value to pass back. Calling this still lets ᜀ
+            // The method has no return value to pass back. Calling this still lets EndInvokeMethod
             // finish the pending operation for the caller.
-            ᜀ(asyncResult, ((Action)ClearCommandChannel).Method);
+            EndInvokeMethod(asyncResult, ((Action)ClearCommandChannel).Method);
         }
 
         /// <summary>Raises the <see cref="ClearCommandChannelCompleted"/> event.</summary>
@@ -62,7 +62,7 @@ namespace Quatezo.Net
         protected virtual void OnClearCommandChannelCompleted(IAsyncResult asyncResult)
         {
             // Building the event arguments is skipped when no handler is attached.
-            if (hg != null)
+            if (clearCommandChannelCompleted != null)
             {
                 if (SynchronizingObject != null)
                 {
@@ -70,13 +70,13 @@ namespace Quatezo.Net
                     // BeginInvoke, with sender and arguments packed into an object array. This
                     // method returns without waiting, and the handler runs on that object's
                     // thread.
-                    SynchronizingObject.BeginInvoke(hg, new Object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(clearCommandChannelCompleted, new Object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 }
                 else
                 {
                     // Without a synchronizing object, the handler runs synchronously on whichever
                     // thread calls this method.
-                    hg(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    clearCommandChannelCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace Quatezo.Net
 
             // Only the host name is checked here. DefaultPort does not go through the 1 to 65535
             // test that the explicit-port overloads apply, so it has to hold a valid port already.
-            return ᜀ(callback, state, ((Action<String, Int32>)Connect).Method, new Object[] { serverName, DefaultPort });
+            return BeginInvokeMethod(callback, state, ((Action<String, Int32>)Connect).Method, new Object[] { serverName, DefaultPort });
         }
 
         /// <summary>Begins an asynchronous connect to a server.</summary>
@@ -259,7 +259,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginConnect(String serverName, Int32 serverPort, AsyncCallback callback, Object state)
         {
             // All argument checks in the Begin methods run synchronously and throw from the Begin
-            // call itself. Bad arguments never reach ᜀ or become a pending operation.
+            // call itself. Bad arguments never reach BeginInvokeMethod or become a pending operation.
             if (serverName == null)
             {
                 throw new ArgumentNullException("serverName", "Hostname cannot be null.");
@@ -281,7 +281,7 @@ namespace Quatezo.Net
 
             // The array is positional and must list host then port, matching Connect(String,
             // Int32) as selected by the cast.
-            return ᜀ(callback, state, ((Action<String, Int32>)Connect).Method, new Object[] { serverName, serverPort });
+            return BeginInvokeMethod(callback, state, ((Action<String, Int32>)Connect).Method, new Object[] { serverName, serverPort });
         }
 
         /// <summary>Begins an asynchronous connect to a server.</summary>
@@ -396,7 +396,7 @@ namespace Quatezo.Net
             // The cast selects the three-parameter Connect, and the array supplies host, port and
             // security in that order. The array is positional, so its order must follow that
             // overload's parameters.
-            return ᜀ(callback, state, ((Action<String, Int32, SecurityMode>)Connect).Method, new Object[] { serverName, serverPort, security });
+            return BeginInvokeMethod(callback, state, ((Action<String, Int32, SecurityMode>)Connect).Method, new Object[] { serverName, serverPort, security });
         }
 
         /// <summary>Ends a pending asynchronous connect.</summary>
@@ -406,7 +406,7 @@ namespace Quatezo.Net
         /// <seealso cref="BeginConnect(String, Int32, SecurityMode, Object)"/>
         public void EndConnect(IAsyncResult asyncResult)
         {
-            ᜀ(asyncResult, ((Action<String, Int32>)Connect).Method);
+            EndInvokeMethod(asyncResult, ((Action<String, Int32>)Connect).Method);
         }
 
         #endregion
@@ -445,7 +445,7 @@ namespace Quatezo.Net
         {
             // The empty array matches the parameterless Disconnect the cast selects. Disconnect
             // has no arguments to validate, so nothing is checked before queuing.
-            return ᜀ(callback, state, ((Action)Disconnect).Method, new Object[0]);
+            return BeginInvokeMethod(callback, state, ((Action)Disconnect).Method, new Object[0]);
         }
 
         /// <summary>Begins an asynchronous disconnect from the server.</summary>
@@ -474,7 +474,7 @@ namespace Quatezo.Net
         public void EndDisconnect(IAsyncResult asyncResult)
         {
             // There is no result to return, since Disconnect is an Action.
-            ᜀ(asyncResult, ((Action)Disconnect).Method);
+            EndInvokeMethod(asyncResult, ((Action)Disconnect).Method);
         }
 
         #endregion
@@ -513,7 +513,7 @@ namespace Quatezo.Net
         {
             // The cast selects the parameterless GetCurrentDirectory that returns a String, and
             // the empty array matches it.
-            return ᜀ(callback, state, ((Func<String>)GetCurrentDirectory).Method, new Object[0]);
+            return BeginInvokeMethod(callback, state, ((Func<String>)GetCurrentDirectory).Method, new Object[0]);
         }
 
         /// <summary>Begins an asynchronous get of the current working directory name.</summary>
@@ -544,7 +544,7 @@ namespace Quatezo.Net
         {
             // A String cast passes a null result through as null. Any non-string result throws
             // InvalidCastException here instead of inside the caller.
-            return (String)ᜀ(asyncResult, ((Func<String>)GetCurrentDirectory).Method);
+            return (String)EndInvokeMethod(asyncResult, ((Func<String>)GetCurrentDirectory).Method);
         }
 
         #endregion
@@ -563,7 +563,7 @@ namespace Quatezo.Net
 
             // The cast picks the GetDownloadStream overload taking path, origin and offset. The
             // array must follow that parameter order.
-            return ᜀ(callback, state, ((Func<String, SeekOrigin, Int64, Stream>)GetDownloadStream).Method, new Object[] { remotePath, origin, offset });
+            return BeginInvokeMethod(callback, state, ((Func<String, SeekOrigin, Int64, Stream>)GetDownloadStream).Method, new Object[] { remotePath, origin, offset });
         }
 
         public Stream EndGetDownloadStream(IAsyncResult asyncResult)
@@ -636,7 +636,7 @@ namespace Quatezo.Net
             // The 0 fills the remoteOffset slot of the three-parameter DownloadFile. This overload
             // therefore behaves like the remoteOffset overload called with 0, reading the remote
             // file from its first byte.
-            return ᜀ(callback, state, ((Func<String, Stream, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, outputStream, 0 });
+            return BeginInvokeMethod(callback, state, ((Func<String, Stream, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, outputStream, 0 });
         }
 
         /// <summary>Begins an asynchronous download of the specified remote file to an stream.</summary>
@@ -729,7 +729,7 @@ namespace Quatezo.Net
             // Both offsets are 0, so the remote file is read from its first byte and writing into
             // the local file begins at byte 0. This matches the four-offset overload called with 0
             // and 0.
-            return ᜀ(callback, state, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, localPath, 0, 0 });
+            return BeginInvokeMethod(callback, state, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, localPath, 0, 0 });
         }
 
         /// <summary>Begins an asynchronous download of the specified remote file to a local file.</summary>
@@ -838,7 +838,7 @@ namespace Quatezo.Net
 
             // The validated offset takes the same array slot the callback-less default fills with
             // 0.
-            return ᜀ(callback, state, ((Func<String, Stream, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, outputStream, remoteOffset });
+            return BeginInvokeMethod(callback, state, ((Func<String, Stream, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, outputStream, remoteOffset });
         }
 
         /// <summary>Begins an asynchronous download of the specified remote file to an stream.</summary>
@@ -962,7 +962,7 @@ namespace Quatezo.Net
 
             // The array order of remote path, local path, remote offset and local offset must
             // match the DownloadFile overload chosen by the cast.
-            return ᜀ(callback, state, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, localPath, remoteOffset, localOffset });
+            return BeginInvokeMethod(callback, state, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method, new Object[] { remotePath, localPath, remoteOffset, localOffset });
         }
 
         /// <summary>Begins an asynchronous download of the specified remote file to a local file.</summary>
@@ -1056,7 +1056,7 @@ namespace Quatezo.Net
         {
             // The Int64 cast unboxes the result. The boxed value must be exactly an Int64, and a
             // null result throws NullReferenceException rather than yielding 0.
-            return (Int64)ᜀ(asyncResult, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method);
+            return (Int64)EndInvokeMethod(asyncResult, ((Func<String, String, Int64, Int64, Int64>)DownloadFile).Method);
         }
 
         #endregion
@@ -1121,7 +1121,7 @@ namespace Quatezo.Net
             // The -1 is the lowest length the length-taking overloads accept, and this overload
             // passes it as its default. It fills the length slot of the three-parameter
             // AppendFile.
-            return ᜀ(callback, state, ((Func<Stream, String, Int64, Int64>)AppendFile).Method, new Object[] { sourceStream, remotePath, -1 });
+            return BeginInvokeMethod(callback, state, ((Func<Stream, String, Int64, Int64>)AppendFile).Method, new Object[] { sourceStream, remotePath, -1 });
         }
 
         /// <summary>Begins an asynchronous upload of the specified stream to a remote file.</summary>
@@ -1217,7 +1217,7 @@ namespace Quatezo.Net
 
             // The 0 is the local offset, so reading starts at the first byte of the local file.
             // The -1 is the same default length the stream overload passes.
-            return ᜀ(callback, state, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method, new Object[] { localPath, remotePath, 0, -1 });
+            return BeginInvokeMethod(callback, state, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method, new Object[] { localPath, remotePath, 0, -1 });
         }
 
         /// <summary>Begins an asynchronous upload of the specified local file to a remote path.</summary>
@@ -1334,7 +1334,7 @@ namespace Quatezo.Net
 
             // The validated length goes into the slot the two-argument stream overload fills with
             // -1.
-            return ᜀ(callback, state, ((Func<Stream, String, Int64, Int64>)AppendFile).Method, new Object[] { sourceStream, remotePath, length });
+            return BeginInvokeMethod(callback, state, ((Func<Stream, String, Int64, Int64>)AppendFile).Method, new Object[] { sourceStream, remotePath, length });
         }
 
         /// <summary>Begins an asynchronous upload of the specified stream to a remote file.</summary>
@@ -1456,7 +1456,7 @@ namespace Quatezo.Net
 
             // The array order of local path, remote path, offset and length must match the
             // four-parameter AppendFile picked by the cast.
-            return ᜀ(callback, state, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method, new Object[] { localPath, remotePath, localOffset, length });
+            return BeginInvokeMethod(callback, state, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method, new Object[] { localPath, remotePath, localOffset, length });
         }
 
         /// <summary>Begins an asynchronous upload of the specified local file to a remote path.</summary>
@@ -1550,7 +1550,7 @@ namespace Quatezo.Net
         {
             // As with EndDownloadFile, the cast unboxes. The result must be a boxed Int64, and
             // null throws NullReferenceException instead of giving a byte count of 0.
-            return (Int64)ᜀ(asyncResult, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method);
+            return (Int64)EndInvokeMethod(asyncResult, ((Func<String, String, Int64, Int64, Int64>)AppendFile).Method);
         }
 
         #endregion
@@ -1603,7 +1603,7 @@ namespace Quatezo.Net
 
             // The delegate cast only picks which SetFilePermissions overload is passed as a
             // MethodInfo. Nothing is invoked at this point.
-            return ᜀ(callback, state, ((Action<String, FtpFilePermissions>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
+            return BeginInvokeMethod(callback, state, ((Action<String, FtpFilePermissions>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
         }
 
         /// <summary>Begins an asynchronous set of file permissions.</summary>
@@ -1651,7 +1651,7 @@ namespace Quatezo.Net
 
             // The cast picks the Int32 overload of SetFilePermissions, with path and number in
             // that order.
-            return ᜀ(callback, state, ((Action<String, Int32>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
+            return BeginInvokeMethod(callback, state, ((Action<String, Int32>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
         }
 
         /// <summary>Begins an asynchronous set of file permissions.</summary>
@@ -1698,7 +1698,7 @@ namespace Quatezo.Net
 
             // The cast picks the String overload, and the array order is path then permissions
             // text.
-            return ᜀ(callback, state, ((Action<String, String>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
+            return BeginInvokeMethod(callback, state, ((Action<String, String>)SetFilePermissions).Method, new Object[] { remotePath, permissions });
         }
 
         /// <summary>Begins an asynchronous set of file permissions.</summary>
@@ -1736,7 +1736,7 @@ namespace Quatezo.Net
         public void EndSetFilePermissions(IAsyncResult asyncResult)
         {
             // SetFilePermissions returns nothing, so there is no result to hand back.
-            ᜀ(asyncResult, ((Action<String, FtpFilePermissions>)SetFilePermissions).Method);
+            EndInvokeMethod(asyncResult, ((Action<String, FtpFilePermissions>)SetFilePermissions).Method);
         }
 
         #endregion
@@ -1778,7 +1778,7 @@ namespace Quatezo.Net
         {
             // The empty array matches the parameterless GetServerTimeDifference that returns a
             // TimeSpan, as selected by the cast.
-            return ᜀ(callback, state, ((Func<TimeSpan>)GetServerTimeDifference).Method, new Object[0]);
+            return BeginInvokeMethod(callback, state, ((Func<TimeSpan>)GetServerTimeDifference).Method, new Object[0]);
         }
 
         /// <summary>Begins an asynchronous get of the time difference between the client and server.</summary>
@@ -1809,7 +1809,7 @@ namespace Quatezo.Net
         {
             // The cast unboxes a TimeSpan. A null result throws NullReferenceException rather than
             // producing TimeSpan.Zero.
-            return (TimeSpan)ᜀ(asyncResult, ((Func<TimeSpan>)GetServerTimeDifference).Method);
+            return (TimeSpan)EndInvokeMethod(asyncResult, ((Func<TimeSpan>)GetServerTimeDifference).Method);
         }
 
         #endregion

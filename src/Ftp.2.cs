@@ -100,12 +100,12 @@ namespace Quatezo.Net
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				eq += value;
+				uploadFilesCompleted += value;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				eq -= value;
+				uploadFilesCompleted -= value;
 			}
 		}
 
@@ -117,15 +117,15 @@ namespace Quatezo.Net
 		/// </summary>
 		protected virtual void OnUploadFilesCompleted(IAsyncResult asyncResult)
 		{
-			if(eq != null)
+			if(uploadFilesCompleted != null)
 			{
 				if(SynchronizingObject != null)
 				{
-					SynchronizingObject.BeginInvoke(eq, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+					SynchronizingObject.BeginInvoke(uploadFilesCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
 					return;
 				}
 
-				eq(this, new AsyncMethodCompletedEventArgs(asyncResult));
+				uploadFilesCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
 			}
 		}
 
@@ -136,27 +136,27 @@ namespace Quatezo.Net
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				er += value;
+				downloadFilesCompleted += value;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				er -= value;
+				downloadFilesCompleted -= value;
 			}
 		}
 
 
 		protected virtual void OnDownloadFilesCompleted(IAsyncResult asyncResult)
 		{
-			if(er != null)
+			if(downloadFilesCompleted != null)
 			{
 				if(SynchronizingObject != null)
 				{
-					SynchronizingObject.BeginInvoke(er, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+					SynchronizingObject.BeginInvoke(downloadFilesCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
 					return;
 				}
 
-				er(this, new AsyncMethodCompletedEventArgs(asyncResult));
+				downloadFilesCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
 			}
 		}
 
@@ -167,27 +167,27 @@ namespace Quatezo.Net
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				es += value;
+				moveFilesCompleted += value;
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				es -= value;
+				moveFilesCompleted -= value;
 			}
 		}
 
 
 		protected virtual void OnMoveFilesCompleted(IAsyncResult asyncResult)
 		{
-			if(es != null)
+			if(moveFilesCompleted != null)
 			{
 				if(SynchronizingObject != null)
 				{
-					SynchronizingObject.BeginInvoke(es, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+					SynchronizingObject.BeginInvoke(moveFilesCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
 					return;
 				}
 
-				es(this, new AsyncMethodCompletedEventArgs(asyncResult));
+				moveFilesCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
 			}
 		}
 
@@ -203,7 +203,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public IAsyncResult BeginUploadFiles(string localPath, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.UploadFilesMethod, new object[] { localPath, remoteDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.UploadFilesMethod, new object[] { localPath, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localPath, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -219,7 +219,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.UploadFileListMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileListMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -235,7 +235,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, IFileInfo[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.UploadFileInfosMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileInfosMethod, new object[] { localDirectoryPath, localFiles, remoteDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, IFileInfo[] localFiles, string remoteDirectoryPath, TransferOptions transferOptions, object state)
@@ -251,7 +251,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string remoteDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.UploadFilesPatternMethod, new object[] { localDirectoryPath, remoteDirectoryPath, searchPattern });
+			return BeginInvokeMethod(callback, state, AsyncMethods.UploadFilesPatternMethod, new object[] { localDirectoryPath, remoteDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginUploadFiles(string localDirectoryPath, string remoteDirectoryPath, string searchPattern, object state)
@@ -271,7 +271,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndUploadFiles(IAsyncResult asyncResult)
 		{
-			ᜀ(asyncResult, ᬅ.UploadFilesMethod);
+			EndInvokeMethod(asyncResult, AsyncMethods.UploadFilesMethod);
 		}
 
 		#endregion
@@ -282,7 +282,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remotePath, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.DownloadFilesMethod, new object[] { remotePath, localDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.DownloadFilesMethod, new object[] { remotePath, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remotePath, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -298,7 +298,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.DownloadFileListMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.DownloadFileListMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -314,7 +314,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, IFileInfo[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.DownloadFileInfosMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
+			return BeginInvokeMethod(callback, state, AsyncMethods.DownloadFileInfosMethod, new object[] { remoteDirectoryPath, remoteFiles, localDirectoryPath, transferOptions });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, IFileInfo[] remoteFiles, string localDirectoryPath, TransferOptions transferOptions, object state)
@@ -330,7 +330,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string localDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.DownloadFilesPatternMethod, new object[] { remoteDirectoryPath, localDirectoryPath, searchPattern });
+			return BeginInvokeMethod(callback, state, AsyncMethods.DownloadFilesPatternMethod, new object[] { remoteDirectoryPath, localDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginDownloadFiles(string remoteDirectoryPath, string localDirectoryPath, string searchPattern, object state)
@@ -349,7 +349,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndDownloadFiles(IAsyncResult asyncResult)
 		{
-			ᜀ(asyncResult, ᬅ.DownloadFilesMethod);
+			EndInvokeMethod(asyncResult, AsyncMethods.DownloadFilesMethod);
 		}
 
 		#endregion
@@ -360,7 +360,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.MoveFilesMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, options });
+			return BeginInvokeMethod(callback, state, AsyncMethods.MoveFilesMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -376,7 +376,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, string searchPattern, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.MoveFilesPatternMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, searchPattern });
+			return BeginInvokeMethod(callback, state, AsyncMethods.MoveFilesPatternMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath, searchPattern });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, string searchPattern, object state)
@@ -392,7 +392,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, IFileInfo[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.MoveFileInfosMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
+			return BeginInvokeMethod(callback, state, AsyncMethods.MoveFileInfosMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, IFileInfo[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -408,7 +408,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.MoveFileListMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
+			return BeginInvokeMethod(callback, state, AsyncMethods.MoveFileListMethod, new object[] { remoteDirectoryPath, remoteFilesToTransfer, destinationRemoteDirectoryPath, options });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string[] remoteFilesToTransfer, string destinationRemoteDirectoryPath, TransferOptions options, object state)
@@ -424,7 +424,7 @@ namespace Quatezo.Net
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, AsyncCallback callback, object state)
 		{
-			return ᜀ(callback, state, ᬅ.MoveDirectoryMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath });
+			return BeginInvokeMethod(callback, state, AsyncMethods.MoveDirectoryMethod, new object[] { remoteDirectoryPath, destinationRemoteDirectoryPath });
 		}
 
 		public IAsyncResult BeginMoveFiles(string remoteDirectoryPath, string destinationRemoteDirectoryPath, object state)
@@ -444,7 +444,7 @@ namespace Quatezo.Net
 		/// </summary>
 		public void EndMoveFiles(IAsyncResult asyncResult)
 		{
-			ᜀ(asyncResult, ᬅ.MoveFilesMethod);
+			EndInvokeMethod(asyncResult, AsyncMethods.MoveFilesMethod);
 		}
 
 		#endregion
@@ -496,9 +496,9 @@ namespace Quatezo.Net
 			
 
 			
-			// Interlocked keeps the value in ft distinct even when several instances are built at
+			// Interlocked keeps the value in instanceNumber distinct even when several instances are built at
 			// the same time on different threads.
-			ft = System.Threading.Interlocked.Increment(ref ga);
+			instanceNumber = System.Threading.Interlocked.Increment(ref instanceCount);
 			
 
 			InternalInitialize();
@@ -511,21 +511,21 @@ namespace Quatezo.Net
 		
 		public override void Cancel()
 		{
-			// The lock keeps the base cancel, the socket close and the et flag as one step with
+			// The lock keeps the base cancel, the socket close and the cancelPending flag as one step with
 			// respect to VerifyCancel and IsCancelling.
 			lock(m_syncObjectCancel)
 			{
 				base.Cancel();
 				
 
-				// Sockets are closed only once per cancel: et is set right after, so a repeated
+				// Sockets are closed only once per cancel: cancelPending is set right after, so a repeated
 				// Cancel or VerifyCancel skips the close. Both methods take the same lock, so only
 				// one of them can do the close.
-				if(fx == true && (et == false))
+				if(operationLocked == true && (cancelPending == false))
 				{
-					ᜁ();
+					DropConnection();
 
-					et = true;
+					cancelPending = true;
 				}
 			}
 		}
@@ -541,11 +541,11 @@ namespace Quatezo.Net
 		{
 			lock(m_syncObjectCancel)
 			{
-				if(fx == true && (et == false))
+				if(operationLocked == true && (cancelPending == false))
 				{
-					ᜁ();
+					DropConnection();
 
-					et = true;
+					cancelPending = true;
 				}
 			}
 		}
@@ -559,8 +559,8 @@ namespace Quatezo.Net
 			lock(m_syncObjectCancel)
 			{
 				// Read under the cancel lock so it cannot see a moment where base.Cancel has run
-				// but et is not yet set.
-				isCancelling = base.IsCancelling() || et;
+				// but cancelPending is not yet set.
+				isCancelling = base.IsCancelling() || cancelPending;
 			}
 
 			return isCancelling;
@@ -658,10 +658,10 @@ namespace Quatezo.Net
 		
         internal bool ChangeDirectory(string directory)
 		{
-			// gz is updated only after a positive completion reply, so a rejected change leaves
+			// currentDirectory is updated only after a positive completion reply, so a rejected change leaves
 			// the cached directory as it was.
 			SendCommand(PathRelativeToProtectedRootForSetDirectory(directory));
-			bool success = ᜀ(0).ResponseType == FtpResponseType.CompletePositive;
+			bool success = ReceiveResponse(0).ResponseType == FtpResponseType.CompletePositive;
 
 			if(success == true)
 			{
@@ -692,14 +692,14 @@ namespace Quatezo.Net
 
 
 			// If the path matches the cached current directory, no command is sent. This relies on
-			// gz being kept in step with the server by the branches below.
+			// currentDirectory being kept in step with the server by the branches below.
 			if(remotePath == currentDirectory)
 			{
 				return;
 			}
 
 
-			// An empty path sends a bare CWD and returns without updating gz.
+			// An empty path sends a bare CWD and returns without updating currentDirectory.
 			if(remotePath.Length == 0)
 			{
 				ExecuteCommand("CWD");
@@ -721,7 +721,7 @@ namespace Quatezo.Net
 				{
 					ExecuteCommand("CDUP");
 
-					// gz can be null when the current directory is not known; in that case it
+					// currentDirectory can be null when the current directory is not known; in that case it
 					// stays null instead of being worked out from a parent.
 					if(currentDirectory != null)
 					{
@@ -734,7 +734,7 @@ namespace Quatezo.Net
 
 
 					// An absolute path replaces the cached directory. A relative one is joined
-					// onto it, but only if a cached directory exists; otherwise gz stays unknown.
+					// onto it, but only if a cached directory exists; otherwise currentDirectory stays unknown.
 					if(IsPathRooted(remotePath))
 					{
 						// Update current directory to absulute path.
@@ -769,7 +769,7 @@ namespace Quatezo.Net
 			try
 			{
 				BeginLoop();
-				tls = fi.GetTls();
+				tls = controlConnection.GetTls();
 				if(tls == null)
 				{
 					throw new System.InvalidOperationException("TLS/SSL not present.");
@@ -796,12 +796,12 @@ namespace Quatezo.Net
 				// The server is asked to clear the control channel first, and only after that is
 				// the local TLS layer shut down.
 				ExecuteCommand("CCC"); // Clear control channel.
-				fi.ShutdownTransportLayer();
+				controlConnection.ShutdownTransportLayer();
 
 
 				tls = null;
 				// Marks that the control channel no longer runs over TLS.
-				gh = false;
+				connectionSecured = false;
 			}
 			catch(Exception ex)
 			{

@@ -50,7 +50,7 @@ namespace Quatezo.Net
 			this.Connect(serverName, serverPort, securityMode);
 		}
 
-		internal string Connect(string serverName, int serverPort, global::ᮙ sslParameters, SecurityMode securityMode)
+		internal string Connect(string serverName, int serverPort, global::SslParameters sslParameters, SecurityMode securityMode)
 		{
 			#region Parameter validation
 
@@ -108,9 +108,9 @@ namespace Quatezo.Net
 			{
 				try
 				{
-					// The operation slot released by ᜎ at the end; a failure closes the connection,
+					// The operation slot released by EndOperation at the end; a failure closes the connection,
 					// and the reset there clears the slot.
-					this.ᜄ();
+					this.BeginOperation();
 
 					#region Setup proxy
 
@@ -142,7 +142,7 @@ namespace Quatezo.Net
 
 					#endregion
 
-					ᜀ(RemoteFileSystemState.Connecting);
+					SetState(RemoteFileSystemState.Connecting);
 
 					string cpr;
 					if(this.proxy != null)
@@ -154,11 +154,11 @@ namespace Quatezo.Net
 						cpr = m_ftpProxy.ToString();
 					}
 
-					ᜀ(TraceEventType.Information, ᬓ.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
+					WriteTrace(TraceEventType.Information, TraceCategory.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
 
 					// A SITE, USER or OPEN proxy is an FTP server itself: the control connection goes to it.
 					bool ftpLevelProxy = this.proxy == null && this.ftpProxy.ProxyType != FtpProxyType.None;
-					this.fi = new TcpConnection(this, this.proxy, ftpLevelProxy ? this.ftpProxy.Server : serverName, ftpLevelProxy ? this.ftpProxy.Port : serverPort);
+					this.controlConnection = new TcpConnection(this, this.proxy, ftpLevelProxy ? this.ftpProxy.Server : serverName, ftpLevelProxy ? this.ftpProxy.Port : serverPort);
 
 					this.serverName = serverName;
 					this.port = serverPort;
@@ -168,14 +168,14 @@ namespace Quatezo.Net
 					// caller's object.
 					if (securityMode == SecurityMode.Implicit)
 					{
-						sslParameters = sslParameters != null? sslParameters.Clone(): new global::ᮙ();
+						sslParameters = sslParameters != null? sslParameters.Clone(): new global::SslParameters();
 						if (string.IsNullOrEmpty(sslParameters.TargetHost))
 						{
 							sslParameters.TargetHost = this.serverName;
 						}
 						try
 						{
-							this.fi.ᜀ(sslParameters);
+							this.controlConnection.StartTls(sslParameters);
 						}
 						catch (SecureSocketException exception)
 						{
@@ -211,22 +211,22 @@ namespace Quatezo.Net
 						// Only the implicit path marks the connection as secured at this point. In
 						// explicit mode the securityMode field is set only after AUTH succeeds
 						// further below.
-						this.gv = global::j.ᜀ;
-						this.ge = sslParameters;
-						this.gh = true;
+						this.authKind = global::AuthKind.TlsOrSsl;
+						this.sslParameters = sslParameters;
+						this.connectionSecured = true;
 						this.securityMode = securityMode;
 
 						this.connected = true;
 					}
 
-					this.ᜀ(RemoteFileSystemState.AwaitingData);
+					this.SetState(RemoteFileSystemState.AwaitingData);
 
 					#region Read welcome message
 
 					FtpResponse response;
 					try
 					{
-						response = this.ᜀ(0);
+						response = this.ReceiveResponse(0);
 					}
 					catch (FtpException ex)
 					{
@@ -268,7 +268,7 @@ namespace Quatezo.Net
 						#region Site
 						case FtpProxyType.Site:
 							this.StartCommand("SITE " + serverName);
-							response = this.ᜀ(0);
+							response = this.ReceiveResponse(0);
 				
 							this.ftpProxy = new FtpProxy();
 							this.ftpProxy.ProxyType = type;
@@ -313,7 +313,7 @@ namespace Quatezo.Net
 						#region Open
 						case FtpProxyType.Open:
 							this.StartCommand("OPEN " + serverName);
-							response = this.ᜀ(0);
+							response = this.ReceiveResponse(0);
 				
 							this.ftpProxy = new FtpProxy();
 							this.ftpProxy.ProxyType = type;
@@ -443,7 +443,7 @@ namespace Quatezo.Net
 					if (((FtpSupport)this.serverFeatures & (FtpSupport)this.m_options & FtpSupport.Host) != 0)
 					{
 						this.StartCommand("HOST " + serverName);
-						this.ᜀ(0);
+						this.ReceiveResponse(0);
 					}
 
 					// This flag is set only after the banner and the proxy steps have completed.
@@ -454,15 +454,15 @@ namespace Quatezo.Net
 						// Explicit TLS is negotiated after the banner and before the data channel
 						// is set up. The protocol choice decides which handshake state is
 						// requested.
-						this.ᜀ(sslParameters, sslParameters.SecurityProtocol == SslProtocolType.PctOrSsl? global::j.ᜀ: (global::j)1);
+						this.SecureControlConnection(sslParameters, sslParameters.SecurityProtocol == SslProtocolType.PctOrSsl? global::AuthKind.TlsOrSsl: (global::AuthKind)1);
 						this.securityMode = securityMode;
 					}
 
 					// The data channel is initialized last, once the control channel's security is
 					// final.
-					this.ᜃ();
+					this.SendTumbleweedSiteAuth();
 
-					this.ᜎ();
+					this.EndOperation();
 
 					return rawResponse;
 				}
@@ -471,12 +471,12 @@ namespace Quatezo.Net
 					// Every failure closes the TCP connection before it is rethrown, so a failed
 					// Connect never leaves a half-open control channel. Socket and proxy errors
 					// are converted to FtpException with a matching status.
-					this.ᜁ();
+					this.DropConnection();
 					throw new FtpException(exception, FtpExceptionStatus.SocketError);
 				}
 				catch (ProxySocketException exception)
 				{
-					this.ᜁ();
+					this.DropConnection();
 					FtpExceptionStatus status;
 					switch (exception.Status)
 					{
@@ -497,12 +497,12 @@ namespace Quatezo.Net
 				}
 				catch (SecureSocketException exception)
 				{
-					this.ᜁ();
+					this.DropConnection();
 					throw new SecureSocketException(exception.Message, exception);
 				}
 				catch
 				{
-					this.ᜁ();
+					this.DropConnection();
 					throw;
 				}
 			}
@@ -532,7 +532,7 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				// The path is formatted for the server before MKD is sent.
 				CreateDirectoryCore(ResolvePath(remotePath));
@@ -544,7 +544,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 
@@ -582,7 +582,7 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				return this.DirectoryExistsCore(remotePath);
 			}
@@ -593,7 +593,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 
@@ -613,7 +613,7 @@ namespace Quatezo.Net
 				// Disconnecting an offline object only ends the operation, and no command is sent.
 				if (state == RemoteFileSystemState.Disconnected)
 				{
-					ᜎ();
+					EndOperation();
 					return;
 				}
 
@@ -626,7 +626,7 @@ namespace Quatezo.Net
 					if (state == RemoteFileSystemState.Connected || state == RemoteFileSystemState.AwaitingCommand)
 					{
 						this.StartCommand("QUIT");
-						this.ᜀ(0);
+						this.ReceiveResponse(0);
 					}
 				}
 				catch (InvalidOperationException)
@@ -640,7 +640,7 @@ namespace Quatezo.Net
 				}
 				finally
 				{
-					this.ᜁ();
+					this.DropConnection();
 				}
 			}
 			catch (Exception exception)
@@ -671,7 +671,7 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				return this.FileExistsCore(remotePath);
 			}
@@ -682,7 +682,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 
@@ -703,9 +703,9 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
-				SocketConnection socket = this.fi.ᜀ();
+				SocketConnection socket = this.controlConnection.GetTransport();
 
 				switch (this.state)
 				{
@@ -723,10 +723,10 @@ namespace Quatezo.Net
 						}
 						break;
 					case RemoteFileSystemState.Sending:
-						this.ᜀ(RemoteFileSystemState.AwaitingData);
+						this.SetState(RemoteFileSystemState.AwaitingData);
 						break;
 					case RemoteFileSystemState.AwaitingCommand:
-						this.ᜀ(RemoteFileSystemState.AwaitingData);
+						this.SetState(RemoteFileSystemState.AwaitingData);
 						break;
 					case RemoteFileSystemState.AwaitingData:
 						break;
@@ -737,7 +737,7 @@ namespace Quatezo.Net
 				// 500000. Values above about 2147483 overflow the int product.
 				if (!socket.Poll(timeLimit * 1000, SelectMode.SelectRead))
 				{
-					this.ᜀ(RemoteFileSystemState.Connected);
+					this.SetState(RemoteFileSystemState.Connected);
 					return null;
 				}
 				if (socket.Available == 0)
@@ -745,7 +745,7 @@ namespace Quatezo.Net
 					throw new FtpException("The server has closed the connection.", FtpExceptionStatus.ConnectionClosed);
 				}
 
-				FtpResponse response = this.ᜀ(0);
+				FtpResponse response = this.ReceiveResponse(0);
 
 				// A 1xx or 3xx reply is followed by a final reply, so that one is read and
 				// returned in its place.
@@ -754,7 +754,7 @@ namespace Quatezo.Net
 				{
 					return response;
 				}
-				return this.ᜀ(0);
+				return this.ReceiveResponse(0);
 			}
 			catch (Exception exception)
 			{
@@ -763,7 +763,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 
@@ -781,7 +781,7 @@ namespace Quatezo.Net
 				return currentDirectory;
 			}
 
-			string path = ᡓ.js(this.ExecuteCommand("PWD").RawResponse);
+			string path = ReplyParser.ParseQuotedPath(this.ExecuteCommand("PWD").RawResponse);
 			if (path == null)
 			{
 				throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
@@ -827,7 +827,7 @@ namespace Quatezo.Net
 
 			// BeginOperation is called before the length query and is matched by EndOperation
 			// here only on failure. The returned stream holds the operation open while it is read.
-			this.ᜄ();
+			this.BeginOperation();
 
 			try
 			{
@@ -851,14 +851,14 @@ namespace Quatezo.Net
 
 				// The new channel receives the previous data channel, so a connection that is
 				// still open can be reused.
-				this.fj = new global::d(this, this.fj, command, offset, length);
+				this.currentDataChannel = new global::DataConnection(this, this.currentDataChannel, command, offset, length);
 
-				this.ᜀ(true, command, this.fj, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
+				this.OpenDataConnection(true, command, this.currentDataChannel, null, null, offset, 0, TransferState.DownloadingFile, remotePath, null, 0, null);
 
-				this.fl = new ᣥ(this.fj);
-				this.fl.SendTimeout = this.m_dataTimeout;
-				this.fl.ReceiveTimeout = this.m_dataTimeout;
-				Stream stream = this.fl;
+				this.transferStream = new TransferStream(this.currentDataChannel);
+				this.transferStream.SendTimeout = this.m_dataTimeout;
+				this.transferStream.ReceiveTimeout = this.m_dataTimeout;
+				Stream stream = this.transferStream;
 
 				// In zlib mode the caller reads decompressed bytes. The offset and length above
 				// refer to the data on the server.
@@ -870,7 +870,7 @@ namespace Quatezo.Net
 			}
 			catch (Exception exception)
 			{
-				this.ᜎ();
+				this.EndOperation();
 				ProcessException(exception);
 				throw;
 			}
@@ -950,7 +950,7 @@ namespace Quatezo.Net
 			// errors are raised before it, so they never pass through ProcessException.
 			try
 			{
-				ᜄ();
+				BeginOperation();
 			}
 			catch (Exception exception)
 			{
@@ -1017,7 +1017,7 @@ namespace Quatezo.Net
 			// outer caller's flag is not cleared unless this call set it.
 			if (skip)
 			{
-				this.fu = true;
+				this.nestedCall = true;
 			}
 
 			FileStream localStream = null;
@@ -1026,7 +1026,7 @@ namespace Quatezo.Net
 			{
 				try
 				{
-					ᜄ();
+					BeginOperation();
 
 					// A positive local offset opens the existing file and writes from that
 					// position, so the local data before it is kept. Offset 0 creates the file or
@@ -1043,7 +1043,7 @@ namespace Quatezo.Net
 				}
 				catch (Exception exception)
 				{
-					ᜎ();
+					EndOperation();
 					ProcessException(exception);
 					throw;
 				}
@@ -1054,7 +1054,7 @@ namespace Quatezo.Net
 			{
 				if (skip)
 				{
-					this.fu = false;
+					this.nestedCall = false;
 				}
 				if (localStream != null)
 				{
@@ -1094,9 +1094,9 @@ namespace Quatezo.Net
 			// use MDTM.
 			if (this.serverType == ServerType.VShell)
 			{
-				return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(this.ExecuteCommand("MLST " + ke(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
+				return FtpFileInfo.GetFileInfo(this, ReplyParser.ParseMlstFacts(this.ExecuteCommand("MLST " + QuotePath(remotePath)).RawResponse), FtpListingCommand.Mlsd).LastWriteTime;
 			}
-			return ᡓ.jt(this.ExecuteCommand("MDTM " + remotePath).RawResponse);
+			return ReplyParser.ParseMdtm(this.ExecuteCommand("MDTM " + remotePath).RawResponse);
 		}
 
 		#endregion
@@ -1118,7 +1118,7 @@ namespace Quatezo.Net
 			TerminateWorkingThread();
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				// This is the same length query that the download and append paths use to resolve
 				// offsets.
@@ -1131,7 +1131,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 
@@ -1214,13 +1214,13 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				// Listing the current directory needs its path to resolve entries, so PWD is
 				// fetched once if it has not been cached.
 				if (string.IsNullOrEmpty(arguments) && this.currentDirectory == null)
 				{
-					this.currentDirectory = ᡓ.js(this.ExecuteCommand("PWD").RawResponse);
+					this.currentDirectory = ReplyParser.ParseQuotedPath(this.ExecuteCommand("PWD").RawResponse);
 				}
 
 				FtpListingCommand listingCommand;
@@ -1231,7 +1231,7 @@ namespace Quatezo.Net
 				if (((FtpSupport)this.serverFeatures & (FtpSupport)this.m_options & FtpSupport.Mlsx) != 0)
 				{
 					command = "MLSD";
-					arguments = ke(arguments);
+					arguments = QuotePath(arguments);
 					listingCommand = FtpListingCommand.Mlsd;
 				}
 				else
@@ -1316,7 +1316,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				switch (listingType)
 				{
@@ -1324,7 +1324,7 @@ namespace Quatezo.Net
 						command = "LIST";
 						break;
 					case FtpListingCommand.Mlsd:
-						arguments = ke(arguments);
+						arguments = QuotePath(arguments);
 						command = "MLSD";
 						break;
 					case FtpListingCommand.Nlst:
@@ -1395,7 +1395,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				string command = "STOR " + remotePath;
 
@@ -1417,14 +1417,14 @@ namespace Quatezo.Net
 					throw new FtpException("Invalid offset.", FtpExceptionStatus.OperationFailed);
 				}
 
-				this.fj = new global::o(this, this.fj, command, offset, 0, remotePath);
+				this.currentDataChannel = new global::UploadDataConnection(this, this.currentDataChannel, command, offset, 0, remotePath);
 
-				this.ᜀ(false, command, this.fj, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
+				this.OpenDataConnection(false, command, this.currentDataChannel, null, null, offset, 0, TransferState.UploadingFile, remotePath, null, 0, null);
 
-				this.fl = new ᣥ(this.fj);
-				this.fl.SendTimeout = this.m_dataTimeout;
-				this.fl.ReceiveTimeout = this.m_dataTimeout;
-				Stream adaptiveStream = this.fl;
+				this.transferStream = new TransferStream(this.currentDataChannel);
+				this.transferStream.SendTimeout = this.m_dataTimeout;
+				this.transferStream.ReceiveTimeout = this.m_dataTimeout;
+				Stream adaptiveStream = this.transferStream;
 
 				// In zlib mode the caller writes uncompressed bytes, and they are compressed
 				// before they are sent.
@@ -1439,7 +1439,7 @@ namespace Quatezo.Net
 			{
 				// On failure the operation is ended here. On success it stays open until the
 				// returned stream is closed.
-				this.ᜎ();
+				this.EndOperation();
 				ProcessException(exception);
 				throw;
 			}
@@ -1526,7 +1526,7 @@ namespace Quatezo.Net
 
 			try
 			{
-				ᜄ();
+				BeginOperation();
 
 				// A password is filled in only when the user name was also empty. A named user
 				// with an empty password sends an empty PASS argument.
@@ -1558,7 +1558,7 @@ namespace Quatezo.Net
 					{
 						try
 						{
-							response = this.ᜀ(0);
+							response = this.ReceiveResponse(0);
 							break;
 						}
 						catch (FtpException exception)
@@ -1569,14 +1569,14 @@ namespace Quatezo.Net
 							}
 							// Clearing the receive buffer drops any partial or unparsable bytes,
 							// so the next read starts on a fresh response line.
-							this.fi.ClearReceiveBuffer();
+							this.controlConnection.ClearReceiveBuffer();
 						}
 					} 
 					while (response == null);
 				}
 				else
 				{
-					response = this.ᜀ(0);
+					response = this.ReceiveResponse(0);
 				}
 
 				if (response.ResponseType == FtpResponseType.CompletePositive)
@@ -1591,8 +1591,8 @@ namespace Quatezo.Net
 					if (this.m_ftpProxy.ProxyType == FtpProxyType.User &&
 						!string.IsNullOrEmpty(password))
 					{
-						this.ᜀ(RemoteFileSystemState.AwaitingData);
-						response = this.ᜀ(0);
+						this.SetState(RemoteFileSystemState.AwaitingData);
+						response = this.ReceiveResponse(0);
 					}
 					else
 					{
@@ -1617,7 +1617,7 @@ namespace Quatezo.Net
 				// characters) is logged as "PASS ***".
 				commandWithMaskedPass = "PASS ".PadRight(commandWithClearPass.Length, '*');
 				this.StartCommand(commandWithClearPass, commandWithMaskedPass);
-				response = this.ᜀ(0);
+				response = this.ReceiveResponse(0);
 
 				if (response.ResponseType == FtpResponseType.CompletePositive)
 				{
@@ -1660,7 +1660,7 @@ namespace Quatezo.Net
 					this.StartCommand("ACCT " + (string.IsNullOrEmpty(accountName)? "unknown": accountName));
 				}
 
-				response = this.ᜀ(0);
+				response = this.ReceiveResponse(0);
 				if (response.ResponseType != FtpResponseType.CompletePositive)
 				{
 					throw new FtpException(response);
@@ -1682,7 +1682,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				ᜎ();
+				EndOperation();
 			}
 		}
 

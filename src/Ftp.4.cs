@@ -23,7 +23,7 @@ namespace Quatezo.Net
 			{
 				throw new ArgumentException("Command cannot be empty.", "command");
 			}
-			this.ᜄ();
+			this.BeginOperation();
 			try
 			{
 				try
@@ -45,13 +45,13 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ᜎ();
+				this.EndOperation();
 			}
 		}
 		public override void SetLastWriteTime(string remotePath, DateTime newDateTime)
 		{
 			FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
-			this.ᜄ();
+			this.BeginOperation();
 			try
 			{
 				try
@@ -63,7 +63,7 @@ namespace Quatezo.Net
 					if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.SetLastWriteTime) != FtpFeature.None)
 					{
 						this.StartCommand("MFMT " + newDateTime.ToUniversalTime().ToString("yyyyMMddHHmmss") + " " + remotePath);
-						this.ᜀ(2);
+						this.ReceiveResponse(2);
 					}
 					else
 					{
@@ -71,9 +71,9 @@ namespace Quatezo.Net
 						// two-argument MDTM form tries to set the time, which only some servers
 						// accept. Here the time is sent as given, without converting to UTC.
 						this.StartCommand("MDTM " + remotePath);
-						this.ᜀ(2);
+						this.ReceiveResponse(2);
 						this.StartCommand("MDTM " + newDateTime.ToString("yyyyMMddHHmmss") + " " + remotePath);
-						if (this.ᜀ(0).InfoType != FtpInfoType.Completed)
+						if (this.ReceiveResponse(0).InfoType != FtpInfoType.Completed)
 						{
 							throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
 						}
@@ -87,7 +87,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ᜎ();
+				this.EndOperation();
 			}
 		}
 		public string UploadUniqueFile(Stream sourceStream)
@@ -107,13 +107,13 @@ namespace Quatezo.Net
 		}
 		public FtpResponse ReadResponse()
 		{
-			this.ᜄ();
+			this.BeginOperation();
 			try
 			{
 				try
 				{
 					this._AssertConnection();
-					return this.ᜀ(0);
+					return this.ReceiveResponse(0);
 				}
 				catch (Exception exception)
 				{
@@ -123,7 +123,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ᜎ();
+				this.EndOperation();
 			}
 		}
 		public override void DeleteDirectory(string remotePath)
@@ -135,7 +135,7 @@ namespace Quatezo.Net
 		{
 			FileSystemPath.ValidateRemotePath(fromPath, "fromPath");
 			FileSystemPath.ValidateRemotePath(toPath, "toPath");
-			this.ᜄ();
+			this.BeginOperation();
 			try
 			{
 				try
@@ -144,9 +144,9 @@ namespace Quatezo.Net
 					// RNFR must get a 3xx "pending" reply before RNTO is sent; a 2xx or error
 					// aborts the rename.
 					this.StartCommand("RNFR " + fromPath);
-					this.ᜀ(3);
+					this.ReceiveResponse(3);
 					this.StartCommand("RNTO " + toPath);
-					this.ᜀ(2);
+					this.ReceiveResponse(2);
 				}
 				catch(Exception exception)
 				{
@@ -156,7 +156,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ᜎ();
+				this.EndOperation();
 			}
 		}
 		public override string ToString()
@@ -165,41 +165,41 @@ namespace Quatezo.Net
 		}
 		internal void SetTransferCallback(TransferCallback callback)
 		{
-			this.ᜄ();
+			this.BeginOperation();
 			this.transferCallback = callback;
-			this.ᜎ();
+			this.EndOperation();
 		}
-		internal void AbortTransfer(global::d dataChannel, long bytesTransferred)
+		internal void AbortTransfer(global::DataConnection dataChannel, long bytesTransferred)
 		{
 			// Whole abort runs only while the client is open; the finally block releases the lock
 			// taken before the transfer began, so every path through here ends with ExitLock.
 			if (this.state != RemoteFileSystemState.Disposed)
 			{
 				this._timeoutAborted = 0;
-				this.ᜀ(TraceEventType.Information, ᬓ.Info, "Aborting...");
+				this.WriteTrace(TraceEventType.Information, TraceCategory.Info, "Aborting...");
 				try
 				{
-					this.et = true;
+					this.cancelPending = true;
 					FtpResponse response = null;
 					FtpException error = null;
 					bool timedOut = false;
 					bool finished = false;
 					// When the session skips the abort reply, no ABOR is sent and the transfer is
 					// treated as already finished.
-					if (!this.gd.GetSuppressAbortCommand())
+					if (!this.sessionOptions.GetSuppressAbortCommand())
 					{
-						this.ᜂ();
+						this.SendAbort();
 						try
 						{
-							this.gt = Environment.TickCount;
-							response = this.ᜀ(0);
+							this.lastActivityTick = Environment.TickCount;
+							response = this.ReceiveResponse(0);
 							// A transient error, or a 550 from an MsFtp7 server, means the abort
 							// was not yet acknowledged; anything else counts as finished and the
 							// data channel can be shut down.
 							if ((response.InfoType != FtpInfoType.TransientError) && !((response.Code == 550) && (this.serverType == ServerType.MsFtp7)))
 							{
 								finished = true;
-								this.ᜀ(RemoteFileSystemState.AwaitingData);
+								this.SetState(RemoteFileSystemState.AwaitingData);
 							}
 						}
 						catch (FtpException exception)
@@ -226,11 +226,11 @@ namespace Quatezo.Net
 					// tolerated and leaves response null.
 					if (timedOut || finished)
 					{
-						dataChannel.ᜃ();
+						dataChannel.Discard();
 						try
 						{
-							this.gt = Environment.TickCount;
-							response = this.ᜀ(0);
+							this.lastActivityTick = Environment.TickCount;
+							response = this.ReceiveResponse(0);
 						}
 						catch (FtpException exception)
 						{
@@ -248,17 +248,17 @@ namespace Quatezo.Net
 					// Reached only when ABOR was sent but got a transient or MsFtp7 550 reply; now
 					// a 2xx completion is required.
 					error = null;
-					this.ᜀ(RemoteFileSystemState.AwaitingData);
+					this.SetState(RemoteFileSystemState.AwaitingData);
 					try
 					{
-						this.gt = Environment.TickCount;
-						this.ᜀ(2);
+						this.lastActivityTick = Environment.TickCount;
+						this.ReceiveResponse(2);
 					}
 					catch (FtpException exception)
 					{
 						this._timeoutAborted = 1;
 						error = exception;
-						this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", exception.Message);
+						this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "Exception encountered when waiting for ABOR successful response: {0}. Trying to close the socket and wait again.", exception.Message);
 					}
 					if (error != null)
 					{
@@ -298,16 +298,16 @@ namespace Quatezo.Net
 						}
 						// On a timeout the control channel gets one last read; only an unknown or
 						// completed reply lets the socket be closed quietly instead of throwing.
-						if (this.fi == null)
+						if (this.controlConnection == null)
 						{
 							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
 						}
-						response = this.fi.ReadResponse();
+						response = this.controlConnection.ReadResponse();
 						if ((response.InfoType != FtpInfoType.Unknown) && (response.InfoType != FtpInfoType.Completed))
 						{
 							throw new FtpException(error.Message, error, error.Status, bytesTransferred);
 						}
-						this.fi.Dispose();
+						this.controlConnection.Dispose();
 					}
 				}
 				finally
@@ -318,18 +318,18 @@ namespace Quatezo.Net
 						// the next transfer opens a new one.
 						if (this.transferMode != FtpTransferMode.Block)
 						{
-							this.fj = null;
+							this.currentDataChannel = null;
 						}
-						this.fl = null;
-						this.et = false;
-						this.ᜀ(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+						this.transferStream = null;
+						this.cancelPending = false;
+						this.SetTransferState(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 					}
 					finally
 					{
 						// Connected state and lock release sit in an inner finally so they still run if
 						// resetting the transfer info throws.
-						this.ᜀ(RemoteFileSystemState.Connected);
-						this.ᜎ();
+						this.SetState(RemoteFileSystemState.Connected);
+						this.EndOperation();
 					}
 				}
 			}
@@ -349,12 +349,12 @@ namespace Quatezo.Net
 			if (this.currentDirectory == null)
 			{
 				this.StartCommand("PWD");
-				FtpResponse response = this.ᜀ(0);
+				FtpResponse response = this.ReceiveResponse(0);
 				if (response.InfoType != FtpInfoType.Completed)
 				{
 					throw new FtpException(response);
 				}
-				str = ᡓ.js(response.RawResponse);
+				str = ReplyParser.ParseQuotedPath(response.RawResponse);
 				if (str == null)
 				{
 					throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
@@ -366,7 +366,7 @@ namespace Quatezo.Net
 				str = this.currentDirectory;
 			}
 			this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(remotePath));
-			if (this.ᜀ(0).InfoType != FtpInfoType.Completed)
+			if (this.ReceiveResponse(0).InfoType != FtpInfoType.Completed)
 			{
 				return false;
 			}
@@ -378,7 +378,7 @@ namespace Quatezo.Net
 				this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(str));
 				// The cache is restored only when the return command succeeds; otherwise the
 				// server stays in the probed directory, as the cache says.
-				if (this.ᜀ(0).InfoType == FtpInfoType.Completed)
+				if (this.ReceiveResponse(0).InfoType == FtpInfoType.Completed)
 				{
 					this.currentDirectory = str;
 				}
@@ -395,9 +395,9 @@ namespace Quatezo.Net
 			{
 				return true;
 			}
-			if (!this.gd.CanStartOperation())
+			if (!this.sessionOptions.CanStartOperation())
 			{
-				this.ᜀ(TraceEventType.Error, ᬓ.Info, "Previous operation has not finished yet.");
+				this.WriteTrace(TraceEventType.Error, TraceCategory.Info, "Previous operation has not finished yet.");
 				throw new FtpException("Previous operation has not finished yet.", FtpExceptionStatus.NotFinished);
 			}
 			return false;
@@ -417,16 +417,16 @@ namespace Quatezo.Net
 		/// </summary>
 		internal void CheckTimeout()
 		{
-			lock(this.gr) {
-				int elapsed = Environment.TickCount - this.gt;
-				if ((this.commandStream == null) || !this.gd.IsTransferActive())
+			lock(this.syncObject) {
+				int elapsed = Environment.TickCount - this.lastActivityTick;
+				if ((this.commandStream == null) || !this.sessionOptions.IsTransferActive())
 				{
 					if ((this.m_responseTimeout > 0) && (elapsed > this.m_responseTimeout))
 					{
 						throw new FtpException("Operation has timed out.", FtpExceptionStatus.Timeout);
 					}
 				}
-				if (this.et && (this.m_waitTimeout > 0) && (elapsed > this.m_waitTimeout)) {
+				if (this.cancelPending && (this.m_waitTimeout > 0) && (elapsed > this.m_waitTimeout)) {
 					throw new FtpException("Abort operation has timed out.", FtpExceptionStatus.Timeout);
 				}
 			}
@@ -434,13 +434,13 @@ namespace Quatezo.Net
 		internal string CreateDirectoryCore(string remotePath)
 		{
 			this.StartCommand("MKD " + remotePath);
-			return ᡓ.js(this.ᜀ(2).RawResponse);
+			return ReplyParser.ParseQuotedPath(this.ReceiveResponse(2).RawResponse);
 		}
 		private void LoadFeatures()
 		{
 			// MsFtp5 is not asked for FEAT; an empty list is treated as loaded. A failed FEAT
 			// leaves featuresLoaded false so detection is tried again later.
-			if (!this.gd.IsFeatureDetectionDisabled() && !this.featuresLoaded)
+			if (!this.sessionOptions.IsFeatureDetectionDisabled() && !this.featuresLoaded)
 			{
 				if (this.serverType == ServerType.MsFtp5)
 				{
@@ -450,7 +450,7 @@ namespace Quatezo.Net
 				else
 				{
 					this.StartCommand("FEAT");
-					FtpResponse response = this.ᜀ(0);
+					FtpResponse response = this.ReceiveResponse(0);
 					string str;
 					int index;
 					if (response.InfoType == FtpInfoType.Completed)
@@ -536,7 +536,7 @@ namespace Quatezo.Net
 			if (str.IndexOf(";ABOUT;") >= 0)
 			{
 				this.StartCommand("SITE ABOUT");
-				FtpResponse response = this.ᜀ(0);
+				FtpResponse response = this.ReceiveResponse(0);
 				if ((response.InfoType == FtpInfoType.Completed) && (response.RawResponse.IndexOf("Nofeel FTP") >= 0))
 				{
 					this.serverType = ServerType.Nofeel;
@@ -546,7 +546,7 @@ namespace Quatezo.Net
 			if ((this._GetFeature("CLNT") == "") && (this.serverType != ServerType.Gene6))
 			{
 				this.StartCommand("SYST");
-				FtpResponse response2 = this.ᜀ(0);
+				FtpResponse response2 = this.ReceiveResponse(0);
 				if ((response2.InfoType == FtpInfoType.Completed) && (response2.RawResponse.IndexOf("FileZilla") >= 0))
 				{
 					this.serverType = ServerType.FileZilla;
@@ -564,7 +564,7 @@ namespace Quatezo.Net
 					if (((str2 == "") && (str == ";;")) && ((this._GetFeature("SYST") == "") && (this._GetFeature("QUIT") == "")))
 					{
 						this.StartCommand("SITE FEAT");
-						FtpResponse response3 = this.ᜀ(0);
+						FtpResponse response3 = this.ReceiveResponse(0);
 						if ((response3.InfoType == FtpInfoType.Completed) && (response3.RawResponse.IndexOf("FEATURES") >= 0))
 						{
 							this.serverType = ServerType.Tumbleweed;
@@ -574,7 +574,7 @@ namespace Quatezo.Net
 				else
 				{
 					this.StartCommand("SITE");
-					FtpResponse response4 = this.ᜀ(0);
+					FtpResponse response4 = this.ReceiveResponse(0);
 					if ((response4.InfoType == FtpInfoType.Completed) && (response4.RawResponse.IndexOf("DIRSTYLE") >= 0))
 					{
 						this.serverType = ServerType.MsFtp7;
@@ -595,10 +595,10 @@ namespace Quatezo.Net
 				if (this.serverType == ServerType.Gene6)
 				{
 					this.StartCommand("CLNT UltimateFtp");
-					this.ᜀ(0);
+					this.ReceiveResponse(0);
 				}
 				this.StartCommand("OPTS UTF8 ON");
-				this.utf8Enabled = this.ᜀ(0).InfoType == FtpInfoType.Completed;
+				this.utf8Enabled = this.ReceiveResponse(0).InfoType == FtpInfoType.Completed;
 			}
 		}
 		private bool DirectoryExistsCore(string remotePath)
@@ -614,14 +614,14 @@ namespace Quatezo.Net
 			{
 				if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.ListingV2_MLST) != FtpFeature.None)
 				{
-					this.StartCommand("MLST " + this.ke(remotePath));
-					response = this.ᜀ(0);
-					return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "dir"));
+					this.StartCommand("MLST " + this.QuotePath(remotePath));
+					response = this.ReceiveResponse(0);
+					return ((response.Code == 250) && (MlstParser.GetEntryType(ReplyParser.ParseMlstFacts(response.RawResponse)) == "dir"));
 				}
 			}
 			if (this.currentTransferType != 1)
 			{
-				this.ᜀ(FtpTransferType.Binary);
+				this.SendTransferType(FtpTransferType.Binary);
 			}
 			this.LoadFeatures();
 			this.NegotiateUtf8();
@@ -633,13 +633,13 @@ namespace Quatezo.Net
 				if ((this.serverType != ServerType.FileZilla) || !(remotePath == "/"))
 				{
 					this.StartCommand("MDTM " + remotePath);
-					response = this.ᜀ(0);
+					response = this.ReceiveResponse(0);
 					if (response.Code != 500) {
 						if (response.InfoType != FtpInfoType.Completed) {
 							return false;
 						}
 						this.StartCommand("SIZE " + remotePath);
-						response = this.ᜀ(0);
+						response = this.ReceiveResponse(0);
 						if (response.InfoType == FtpInfoType.Completed) {
 							return false;
 						}
@@ -658,7 +658,7 @@ namespace Quatezo.Net
 		protected override void Dispose(bool disposing)
 		{
 			RemoteFileSystemState previousState;
-			lock (this.gr)
+			lock (this.syncObject)
 			{
 				if (this.state != RemoteFileSystemState.Disposed)
 				{
@@ -669,7 +669,7 @@ namespace Quatezo.Net
 			}
 			if (disposing)
 			{
-				this.ᜁ();
+				this.DropConnection();
 			}
 			else
 			{
@@ -705,21 +705,21 @@ namespace Quatezo.Net
 					remotePath = e.SourcePath;
 				}
 			}
-			this.ᜄ();
+			this.BeginOperation();
 			try {
-				this.fj = new global::d(this, this.fj, command, fileOffset, 0L);
-				this.fl = new ᣥ(this.fj);
-				this.fl.ReceiveTimeout = this.m_dataTimeout;
-				this.fl.SendTimeout = this.m_dataTimeout;
-				this.ᜀ(true, command, this.fj, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
+				this.currentDataChannel = new global::DataConnection(this, this.currentDataChannel, command, fileOffset, 0L);
+				this.transferStream = new TransferStream(this.currentDataChannel);
+				this.transferStream.ReceiveTimeout = this.m_dataTimeout;
+				this.transferStream.SendTimeout = this.m_dataTimeout;
+				this.OpenDataConnection(true, command, this.currentDataChannel, fileSystem, fileName, fileOffset, 0L, clientUpload ? TransferState.ClientUpload : TransferState.Download, remotePath, null, fileLength, localStream);
 			}
 			catch (Exception exception) {
-				this.ᜎ();
+				this.EndOperation();
 				this.ProcessException(exception);
 				throw;
 			}
 			
-			Stream stream = this.fl;
+			Stream stream = this.transferStream;
 			if (this.transferMode == FtpTransferMode.ZlibCompressed)
 			{
 				stream = new ZlibCompressedStream(stream, CompressionMode.Decompress, false);
@@ -735,7 +735,7 @@ namespace Quatezo.Net
 						}
 						localStream.Write(this.m_readBuffer, 0, count);
 						received += count;
-						this.jz();
+						this.UpdateLastActivity();
 						if (isDownload) {
 							e = new FileSystemProgressEventArgs(null, clientUpload ? TransferState.ClientUpload : TransferState.Download, received, count, this, remotePath, null, fileSystem, fileName, null, null, fileOffset, 0L, fileLength, localStream);
 							this.OnProgress(e);
@@ -743,10 +743,10 @@ namespace Quatezo.Net
 						if ((compressingStream != null) && compressingStream.IsCancelled()) {
 							break;
 						}
-						// et is set by AbortTransfer or by Cancel, so the read loop
+						// cancelPending is set by AbortTransfer or by Cancel, so the read loop
 						// stops after the current buffer.
-						lock (this.gr) {
-							if (this.et) {
+						lock (this.syncObject) {
+							if (this.cancelPending) {
 								cancelled = true;
 								break;
 							}
@@ -763,12 +763,12 @@ namespace Quatezo.Net
 				}
 			}
 			finally {
-				if (this.fl != null) {
-					this.fl.Close();
-					this.fl = null;
+				if (this.transferStream != null) {
+					this.transferStream.Close();
+					this.transferStream = null;
 				}
 				if (this.transferMode != FtpTransferMode.Block) {
-					this.fj = null;
+					this.currentDataChannel = null;
 				}
 			}
 			if (isDownload)
@@ -781,20 +781,20 @@ namespace Quatezo.Net
 			}
 			return total;
 		}
-		internal void CompleteTransfer(global::d stream, FtpResponse response, string command, long expectedFileSize, string sourcePath, bool serverAbortedTransfer)
+		internal void CompleteTransfer(global::DataConnection stream, FtpResponse response, string command, long expectedFileSize, string sourcePath, bool serverAbortedTransfer)
 		{
 			try
 			{
-				// KeepAliveDuringTransfer: gb NOOP replies are still due, before or after the final
-				// reply. ᜀ(bool) reads the replies and drops those.
-				for (this.jz(); this.gb > 0; this.CheckTimeout())
+				// KeepAliveDuringTransfer: pendingKeepAliveReplies NOOP replies are still due, before or after the final
+				// reply. PollResponse(bool) reads the replies and drops those.
+				for (this.UpdateLastActivity(); this.pendingKeepAliveReplies > 0; this.CheckTimeout())
 				{
-					FtpResponse next = this.ᜀ(false);
+					FtpResponse next = this.PollResponse(false);
 					if (next == null)
 					{
 						Thread.Sleep(1);
 					}
-					else if (next.ip != 1)
+					else if (next.CodeGroup != 1)
 					{
 						response = next;
 					}
@@ -805,29 +805,29 @@ namespace Quatezo.Net
 					{
 						return;
 					}
-					response = this.ᜀ(0);
+					response = this.ReceiveResponse(0);
 				}
 				bool accepted = false;
 				if (response.InfoType != FtpInfoType.Completed)
 				{
-					this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Error code received after transferring data: {0}.", response.Code);
+					this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "Error code received after transferring data: {0}.", response.Code);
 					// FileZilla may answer 426 even when an upload arrived in full; a SIZE match
 					// with the expected length then counts as success. Cerberus's 550 after RETR
 					// is handled the same way.
-					if ((this.serverType == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.gd.IsPipelined() && !command.StartsWith("APPE "))
+					if ((this.serverType == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.sessionOptions.IsPipelined() && !command.StartsWith("APPE "))
 					{
 						this.StartCommand("SIZE " + sourcePath);
-						FtpResponse response2 = this.ᜀ(0);
-						if ((response2.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response2.RawResponse) == expectedFileSize))
+						FtpResponse response2 = this.ReceiveResponse(0);
+						if ((response2.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(response2.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
 					}
-					else if ((this.serverType == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.gd.IsPipelined() && command.StartsWith("RETR "))
+					else if ((this.serverType == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.sessionOptions.IsPipelined() && command.StartsWith("RETR "))
 					{
 						this.StartCommand(command.Replace("RETR ", "SIZE "));
-						FtpResponse response3 = this.ᜀ(0);
-						if ((response3.InfoType == FtpInfoType.Completed) && (ᡓ.ᜀ(response3.RawResponse) == expectedFileSize))
+						FtpResponse response3 = this.ReceiveResponse(0);
+						if ((response3.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(response3.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
@@ -839,20 +839,20 @@ namespace Quatezo.Net
 				}
 				if (serverAbortedTransfer)
 				{
-					this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "The server has ended the upload operation.");
+					this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "The server has ended the upload operation.");
 					// 10054 is the connection-reset socket error code.
 					throw new SocketException(10054);
 				}
-				this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "Data transfer completed.");
+				this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "Data transfer completed.");
 				// In pipelined mode, queued replies are drained until the control socket stays
 				// quiet for 0.5 s (Poll takes microseconds).
-				if (this.gd.IsPipelined() && (this.gb > 0))
+				if (this.sessionOptions.IsPipelined() && (this.pendingKeepAliveReplies > 0))
 				{
-					while (this.fi.ᜁ(500000))
+					while (this.controlConnection.PollRead(500000))
 					{
-						this.fi.jl();
+						this.controlConnection.TryReadResponse();
 					}
-					this.gb = 0;
+					this.pendingKeepAliveReplies = 0;
 				}
 				if (this.sizeVerification == FeatureState.Supported)
 				{
@@ -865,14 +865,14 @@ namespace Quatezo.Net
 				{
 					if (this.transferMode != FtpTransferMode.Block)
 					{
-						this.fj = null;
+						this.currentDataChannel = null;
 					}
-					this.fl = null;
-					this.ᜀ(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
+					this.transferStream = null;
+					this.SetTransferState(false, false, TransferState.None, null, null, null, null, 0L, 0L, 0L, null);
 				}
 				finally
 				{
-					this.ᜎ();
+					this.EndOperation();
 				}
 			}
 		}
@@ -881,16 +881,16 @@ namespace Quatezo.Net
 			if (command != "NOOP") {
 				// Every command except NOOP waits while commands are paused, so keep-alives can
 				// still go out.
-				while (this.gx) {
+				while (this.readingResponse) {
 					Thread.Sleep(70);
 				}
 			}
-			this.ᜄ();
+			this.BeginOperation();
 			try {
 				try {
 					this._AssertConnection();
 					this.StartCommand(command);
-					return this.ᜀ(2);
+					return this.ReceiveResponse(2);
 				}
 				catch (Exception exception) {
 					this.ProcessException(exception);
@@ -898,7 +898,7 @@ namespace Quatezo.Net
 				}
 			}
 			finally {
-				this.ᜎ();
+				this.EndOperation();
 			}
 		}
 		private bool FileExistsCore(string remotePath)
@@ -906,30 +906,30 @@ namespace Quatezo.Net
 			FtpResponse response;
 			if ((this.serverFeatures & (FtpFeature)this.m_options & FtpFeature.ListingV2_MLST) != FtpFeature.None)
 			{
-				this.StartCommand("MLST " + this.ke(remotePath));
-				response = this.ᜀ(0);
-				return ((response.Code == 250) && (MlstParser.GetEntryType(ᡓ.ᜂ(response.RawResponse)) == "file"));
+				this.StartCommand("MLST " + this.QuotePath(remotePath));
+				response = this.ReceiveResponse(0);
+				return ((response.Code == 250) && (MlstParser.GetEntryType(ReplyParser.ParseMlstFacts(response.RawResponse)) == "file"));
 			}
 			if (this.currentTransferType != 1)
 			{
-				this.ᜀ(FtpTransferType.Binary);
+				this.SendTransferType(FtpTransferType.Binary);
 			}
-			if (this.fg != ᨔ.ᜀ)
+			if (this.sizeSupported != TriState.No)
 			{
 				this.LoadFeatures();
 				this.StartCommand("SIZE " + remotePath);
-				response = this.ᜀ(0);
+				response = this.ReceiveResponse(0);
 				// With a compatibility file check mode set, a SIZE success alone is not trusted.
 				if ((response.InfoType == FtpInfoType.Completed) && (this.fileCheckMode == CompatibilityMode.None))
 				{
-					this.fg = ᨔ.ᜁ;
+					this.sizeSupported = TriState.Yes;
 					return true;
 				}
 				// A 500 reply or a "not supported" error disables SIZE for the session and falls
 				// through to a directory listing lookup.
 				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
 				{
-					this.fg = ᨔ.ᜀ;
+					this.sizeSupported = TriState.No;
 				}
 				else
 				{
@@ -963,7 +963,7 @@ namespace Quatezo.Net
 					if (this.currentDirectory == null)
 					{
 						this.StartCommand("PWD");
-						currentRemoteDir = ᡓ.js(this.ᜀ(2).RawResponse);
+						currentRemoteDir = ReplyParser.ParseQuotedPath(this.ReceiveResponse(2).RawResponse);
 						this.currentDirectory = currentRemoteDir;
 					}
 					else
@@ -973,7 +973,7 @@ namespace Quatezo.Net
 					if (r != currentRemoteDir)
 					{
 						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(r));
-						this.ᜀ(2);
+						this.ReceiveResponse(2);
 						this.currentDirectory = r;
 					}
 					else
@@ -983,7 +983,7 @@ namespace Quatezo.Net
 						currentRemoteDir = null;
 					}
 				}
-				this.fu = true;
+				this.nestedCall = true;
 				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(str2));
 				if (files.Count == 0)
 				{
@@ -999,23 +999,23 @@ namespace Quatezo.Net
 				if (currentRemoteDir != null)
 				{
 					this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(currentRemoteDir));
-					this.ᜀ(2);
+					this.ReceiveResponse(2);
 					this.currentDirectory = currentRemoteDir;
 				}
-				this.fu = false;
+				this.nestedCall = false;
 			}
 			return flag;
 		}
 		private SocketException CheckConnection()
 		{
 			SocketException result;
-			this.ᜄ();
+			this.BeginOperation();
 			try
 			{
 				try
 				{
 					this._AssertConnection();
-					ICommunicationSocket communicationSocket = this.fi.ᜀ();
+					ICommunicationSocket communicationSocket = this.controlConnection.GetTransport();
 					SocketConnection socketWrapper = communicationSocket as SocketConnection;
 					if (socketWrapper == null)
 					{
@@ -1039,7 +1039,7 @@ namespace Quatezo.Net
 						int errorCode = socketException.NativeErrorCode;
 						if (errorCode != 10035)
 						{
-							this.ᜁ();
+							this.DropConnection();
 							return socketException;
 						}
 					}
@@ -1055,7 +1055,7 @@ namespace Quatezo.Net
 			}
 			finally
 			{
-				this.ᜎ();
+				this.EndOperation();
 			}
 			return result;
 		}
@@ -1084,22 +1084,22 @@ namespace Quatezo.Net
 		}
 		private long GetFileLengthCore(string remotePath)
 		{
-			if (this.fg != ᨔ.ᜀ)
+			if (this.sizeSupported != TriState.No)
 			{
 				if (this.currentTransferType != 1)
 				{
-					this.ᜀ(FtpTransferType.Binary);
+					this.SendTransferType(FtpTransferType.Binary);
 				}
 				this.StartCommand("SIZE " + this.ResolvePath(remotePath));
-				FtpResponse response = this.ᜀ(0);
+				FtpResponse response = this.ReceiveResponse(0);
 				if (response.InfoType == FtpInfoType.Completed)
 				{
-					this.fg = ᨔ.ᜁ;
-					return ᡓ.ᜀ(response.RawResponse);
+					this.sizeSupported = TriState.Yes;
+					return ReplyParser.ParseSize(response.RawResponse);
 				}
 				if ((response.Code == 500) || ((response.InfoType == FtpInfoType.Error) && (response.InfoText.IndexOf("is not support") != -1)))
 				{
-					this.fg = ᨔ.ᜀ;
+					this.sizeSupported = TriState.No;
 				}
 				else
 				{
@@ -1124,7 +1124,7 @@ namespace Quatezo.Net
 					if (this.currentDirectory == null)
 					{
 						this.StartCommand("PWD");
-						currentRemoteDir = ᡓ.js(this.ᜀ(2).RawResponse);
+						currentRemoteDir = ReplyParser.ParseQuotedPath(this.ReceiveResponse(2).RawResponse);
 						this.currentDirectory = currentRemoteDir;
 					}
 					else
@@ -1134,7 +1134,7 @@ namespace Quatezo.Net
 					if (r != currentRemoteDir)
 					{
 						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(r));
-						this.ᜀ(2);
+						this.ReceiveResponse(2);
 						this.currentDirectory = r;
 					}
 					else
@@ -1142,7 +1142,7 @@ namespace Quatezo.Net
 						currentRemoteDir = null;
 					}
 				}
-				this.fu = true;
+				this.nestedCall = true;
 				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(fileName));
 				if (files.Count == 0)
 				{
@@ -1156,10 +1156,10 @@ namespace Quatezo.Net
 				if (currentRemoteDir != null)
 				{
 					this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(currentRemoteDir));
-					this.ᜀ(2);
+					this.ReceiveResponse(2);
 					this.currentDirectory = currentRemoteDir;
 				}
-				this.fu = false;
+				this.nestedCall = false;
 			}
 			return length;
 		}

@@ -31,20 +31,20 @@ namespace Quatezo.Net
             // tries it.
             if (this.serverType != ServerType.Gene6 || this.serverType == ServerType.Gene6 && this.serverVersion >= 32)
             {
-                // MLST is sent only when bit 1 is set in both gq and fo. A 500 reply falls through
+                // MLST is sent only when bit 1 is set in both serverFeatures and m_options. A 500 reply falls through
                 // to the MDTM/SIZE probes, 550 means the item does not exist, and any other code
                 // except 250 throws.
                 if (((long)this.serverFeatures & (long)this.m_options & 1L) != 0L)
                 {
-                    StartCommand("MLST " + this.ke(epath));
-                    response = ᜀ(0);
+                    StartCommand("MLST " + this.QuotePath(epath));
+                    response = ReceiveResponse(0);
                     if (response.Code != 500)
                     {
                         if (response.Code == 550)
                             return null;
                         if (response.Code != 250)
                             throw new FtpException(response);
-                        return FtpFileInfo.GetFileInfo(this, ᡓ.ᜂ(response.RawResponse), FtpListingCommand.Mlsd);
+                        return FtpFileInfo.GetFileInfo(this, ReplyParser.ParseMlstFacts(response.RawResponse), FtpListingCommand.Mlsd);
                     }
                 }
             }
@@ -52,96 +52,96 @@ namespace Quatezo.Net
             // ex holds the last type accepted by TYPE and is -1 after a reset. Binary is set first
             // because a SIZE reply in ASCII type may count converted line endings.
             if (this.currentTransferType != 1)
-                this.ᜀ(FtpTransferType.Binary);
+                this.SendTransferType(FtpTransferType.Binary);
 
-            // Each probe runs only while its flag is still a.ᜂ, so SIZE and MDTM on "." are tried
+            // Each probe runs only while its flag is still ProbeResult.NotProbed, so SIZE and MDTM on "." are tried
             // once per connection. A reply that is not 2xx, 500, 550 or a 5xx "not supported"
-            // leaves the flag at a.ᜂ, and the probe is sent again on the next call.
-            this.ᜆ();
-            this.ᜇ();
-            ᨔ modTime = ᨔ.ᜂ;
-            ᨔ fileSize = ᨔ.ᜂ;
+            // leaves the flag at ProbeResult.NotProbed, and the probe is sent again on the next call.
+            this.ProbeSizeSupport();
+            this.ProbeMdtmSupport();
+            TriState modTime = TriState.Unknown;
+            TriState fileSize = TriState.Unknown;
             long length = 0;
             System.DateTime timeStamp = System.DateTime.MinValue;
 
-            // MDTM is never sent once the probe has marked it a.ᜃ. With fd == a.ᜀ the reply sets
-            // modTime, and with fd == a.ᜁ a failed MDTM marks fileSize as ᨔ.ᜀ.
-            if (fd != a.ᜃ)
+            // MDTM is never sent once the probe has marked it ProbeResult.NotSupported. With mdtmProbeResult == ProbeResult.Rejected the reply sets
+            // modTime, and with mdtmProbeResult == ProbeResult.Accepted a failed MDTM marks fileSize as TriState.No.
+            if (mdtmProbeResult != ProbeResult.NotSupported)
             {
                 StartCommand("MDTM " + epath);
-                response = ᜀ(0);
-                if (response.ip == 2)
+                response = ReceiveResponse(0);
+                if (response.CodeGroup == 2)
                 {
-                    if (fd == a.ᜀ)
-                        modTime = ᨔ.ᜁ;
-                    fileSize = ᨔ.ᜁ;
-                    timeStamp = ᡓ.jt(response.RawResponse);
+                    if (mdtmProbeResult == ProbeResult.Rejected)
+                        modTime = TriState.Yes;
+                    fileSize = TriState.Yes;
+                    timeStamp = ReplyParser.ParseMdtm(response.RawResponse);
                 }
-                else if (fd == a.ᜀ)
-                    modTime = ᨔ.ᜀ;
+                else if (mdtmProbeResult == ProbeResult.Rejected)
+                    modTime = TriState.No;
                 else
                 {
-                    if (fd == a.ᜁ)
-                        fileSize = ᨔ.ᜀ;
+                    if (mdtmProbeResult == ProbeResult.Accepted)
+                        fileSize = TriState.No;
                 }
             }
 
             // Set whenever SIZE was sent in this block, so the fallback SIZE below is not sent a
             // second time for the same path.
             bool sizeRetrieved = false;
-            if (fileSize != ᨔ.ᜀ && ff != a.ᜃ)
+            if (fileSize != TriState.No && sizeProbeResult != ProbeResult.NotSupported)
             {
                 sizeRetrieved = true;
                 StartCommand("SIZE " + epath);
-                response = ᜀ(0);
-                if (response.ip == 2)
+                response = ReceiveResponse(0);
+                if (response.CodeGroup == 2)
                 {
-                    if (ff == a.ᜀ)
-                        modTime = ᨔ.ᜁ;
+                    if (sizeProbeResult == ProbeResult.Rejected)
+                        modTime = TriState.Yes;
 
-                    fileSize = ᨔ.ᜁ;
-                    length = ᡓ.ᜀ(response.RawResponse);
+                    fileSize = TriState.Yes;
+                    length = ReplyParser.ParseSize(response.RawResponse);
                 }
-                else if (ff == a.ᜀ)
-                    modTime = ᨔ.ᜀ;
-                else if (ff == a.ᜁ)
+                else if (sizeProbeResult == ProbeResult.Rejected)
+                    modTime = TriState.No;
+                else if (sizeProbeResult == ProbeResult.Accepted)
                 {
-                    fileSize = ᨔ.ᜀ;
+                    fileSize = TriState.No;
                 }
             }
 
             if (!sizeRetrieved)
             {
-                if (fileSize == ᨔ.ᜂ || modTime == ᨔ.ᜂ)
+                if (fileSize == TriState.Unknown || modTime == TriState.Unknown)
                 {
-                    // Once a SIZE reply is 500 or a 5xx containing "is not support", fg stays ᨔ.ᜀ
-                    // and this SIZE is skipped until ᜅ resets fg.
-                    if (fg != ᨔ.ᜀ)
+                    // Once a SIZE reply is 500 or a 5xx containing "is not support", sizeSupported stays TriState.No
+                    // and this SIZE is skipped until ResetConnectionState resets sizeSupported.
+                    if (sizeSupported != TriState.No)
                     {
                         StartCommand("SIZE " + epath);
-                        response = ᜀ(0);
-                        if (response.ip == 2)
+                        response = ReceiveResponse(0);
+                        if (response.CodeGroup == 2)
                         {
-                            fg = ᨔ.ᜁ;
-                            fileSize = ᨔ.ᜁ;
-                            length = ᡓ.ᜀ(response.RawResponse);
+                            sizeSupported = TriState.Yes;
+                            fileSize = TriState.Yes;
+                            length = ReplyParser.ParseSize(response.RawResponse);
                         }
-                        else if (response.Code == 500 || response.ip == 5 && response.InfoText.IndexOf("is not support") != -1)
-                            fg = ᨔ.ᜀ;
+                        else if (response.Code == 500 || response.CodeGroup == 5 && response.InfoText.IndexOf("is not support") != -1)
+                            sizeSupported = TriState.No;
                     }
                 }
             }
 
             // The loop runs at most twice. Every branch either breaks or sets checkParentDirOnly,
             // and the second pass always takes the listing branch and breaks.
-            if (fileSize == ᨔ.ᜂ || fileSize == ᨔ.ᜁ && modTime == ᨔ.ᜂ)
+            if (fileSize == TriState.Unknown || fileSize == TriState.Yes && modTime == TriState.Unknown)
             {
                 bool checkParentDirOnly = false;
                 for (; ; )
                 {
-                    if (fg == ᨔ.ᜀ || checkParentDirOnly)
+                    if (sizeSupported == TriState.No || checkParentDirOnly)
                     {
-                        int index = remotePath.LastIndexOfAny(FileSystemPath.ᜁ);
+                        int index = remotePath.LastIndexOfAny(FileSystemPath.ValidPathComponentSeparators);
                         string cwd = null;
                         try
                         {
@@ -159,9 +159,9 @@ namespace Quatezo.Net
                                 if (this.currentDirectory == null)
                                 {
                                     StartCommand("PWD");
-                                    // ᜀ(2) throws unless the PWD reply is 2xx, so gz is only
+                                    // ReceiveResponse(2) throws unless the PWD reply is 2xx, so currentDirectory is only
                                     // cached from a successful reply.
-                                    cwd = ᡓ.js(ᜀ(2).RawResponse);
+                                    cwd = ReplyParser.ParseQuotedPath(ReceiveResponse(2).RawResponse);
                                     this.currentDirectory = cwd;
                                 }
                                 else
@@ -173,27 +173,27 @@ namespace Quatezo.Net
                                 if (dir != cwd)
                                 {
                                     StartCommand(PathRelativeToProtectedRootForSetDirectory(dir));
-                                    ᜀ(2);
+                                    ReceiveResponse(2);
                                     this.currentDirectory = dir;
                                 }
                                 else
                                     cwd = null;
                             }
-                            // While fu is true, ᜄ, ᜎ and ProcessException return early, so the
+                            // While nestedCall is true, BeginOperation, EndOperation and ProcessException return early, so the
                             // nested ListDirectory call does not wait for or release the lock this
-                            // call already holds. The finally block always clears fu.
-                            fu = true;
+                            // call already holds. The finally block always clears nestedCall.
+                            nestedCall = true;
                             var list = (FtpFileInfoCollection)ListDirectory(new NameSearchCondition(name));
 
                             if (list.Count == 0)
-                                fileSize = ᨔ.ᜀ;
+                                fileSize = TriState.No;
                             else
                             {
-                                fileSize = ᨔ.ᜁ;
+                                fileSize = TriState.Yes;
                                 var fi = list[0];
-                                // From here on, modTime == ᨔ.ᜀ marks a directory: its length is
+                                // From here on, modTime == TriState.No marks a directory: its length is
                                 // forced to 0 and it is reported as FtpFileType.Directory.
-                                modTime = fi.IsFile ? ᨔ.ᜁ : ᨔ.ᜀ;
+                                modTime = fi.IsFile ? TriState.Yes : TriState.No;
                                 length = fi.Length;
                             }
                         }
@@ -203,95 +203,95 @@ namespace Quatezo.Net
                             {
 
                                 StartCommand(PathRelativeToProtectedRootForSetDirectory(cwd));
-                                ᜀ(2);
+                                ReceiveResponse(2);
                                 this.currentDirectory = cwd;
                             }
-                            fu = false;
+                            nestedCall = false;
                         }
                         break;
                     }
                     if (DirectoryExistsCore(remotePath))
                     {
                         // remotePath is a directory.
-                        fileSize = ᨔ.ᜁ;
-                        modTime = ᨔ.ᜀ;
+                        fileSize = TriState.Yes;
+                        modTime = TriState.No;
                         break;
                     }
-                    if (modTime == ᨔ.ᜀ)
+                    if (modTime == TriState.No)
                     {
-                        fileSize = ᨔ.ᜀ;
+                        fileSize = TriState.No;
                         break;
                     }
-                    if (fileSize == ᨔ.ᜁ)
+                    if (fileSize == TriState.Yes)
                     {
-                        modTime = ᨔ.ᜁ;
+                        modTime = TriState.Yes;
                         break;
                     }
                     checkParentDirOnly = true;
                 }
             }
-            // null is returned only if some command actually got a reply. A ᨔ.ᜀ result with no
+            // null is returned only if some command actually got a reply. A TriState.No result with no
             // reply at all falls through to the exception below.
-            if (fileSize == ᨔ.ᜀ && response != null)
+            if (fileSize == TriState.No && response != null)
                 return null;
-            if (fileSize != ᨔ.ᜁ || modTime == ᨔ.ᜂ)
+            if (fileSize != TriState.Yes || modTime == TriState.Unknown)
                 throw new FtpException("This FTP file system does not support necessary commands to determine whether this FTP item exists or not.", FtpExceptionStatus.OperationFailed);
-            if (modTime == ᨔ.ᜀ)
+            if (modTime == TriState.No)
                 length = 0;
             // TrimEnd makes "/a/dir/" yield the name "dir" instead of an empty string.
             return new FtpFileInfo(this, remotePath
-                , System.IO.Path.GetFileName(remotePath.TrimEnd(FileSystemPath.ᜁ))
-                , length, (modTime == ᨔ.ᜀ ? FtpFileType.Directory : FtpFileType.File)
+                , System.IO.Path.GetFileName(remotePath.TrimEnd(FileSystemPath.ValidPathComponentSeparators))
+                , length, (modTime == TriState.No ? FtpFileType.Directory : FtpFileType.File)
                 , timeStamp, null, null, null, null);
         }
 
-        void ᜇ()
+        void ProbeMdtmSupport()
         {
-            if (fd == a.ᜂ)
+            if (mdtmProbeResult == ProbeResult.NotProbed)
             {
                 StartCommand("MDTM .");
-                FtpResponse response = ᜀ(0);
-                if (response.ip == 2)
-                    fd = a.ᜁ;
-                else if (response.Code == 500 || response.InfoText.IndexOf("not supported") != -1 && response.ip == 5)
-                    fd = a.ᜃ;
+                FtpResponse response = ReceiveResponse(0);
+                if (response.CodeGroup == 2)
+                    mdtmProbeResult = ProbeResult.Accepted;
+                else if (response.Code == 500 || response.InfoText.IndexOf("not supported") != -1 && response.CodeGroup == 5)
+                    mdtmProbeResult = ProbeResult.NotSupported;
                 else if (response.Code == 550)
-                    fd = a.ᜀ;
+                    mdtmProbeResult = ProbeResult.Rejected;
             }
         }
-        void ᜆ()
+        void ProbeSizeSupport()
         {
-            if (ff == a.ᜂ)
+            if (sizeProbeResult == ProbeResult.NotProbed)
             {
                 StartCommand("SIZE .");
-                FtpResponse response = ᜀ(0);
-                if (response.ip == 2)
-                    ff = a.ᜁ;
-                else if (response.Code == 500 || response.InfoText.IndexOf("not supported") != -1 && response.ip == 5)
-                    ff = a.ᜃ;
+                FtpResponse response = ReceiveResponse(0);
+                if (response.CodeGroup == 2)
+                    sizeProbeResult = ProbeResult.Accepted;
+                else if (response.Code == 500 || response.InfoText.IndexOf("not supported") != -1 && response.CodeGroup == 5)
+                    sizeProbeResult = ProbeResult.NotSupported;
                 else if (response.Code == 550)
-                    ff = a.ᜀ;
+                    sizeProbeResult = ProbeResult.Rejected;
             }
         }
         /// <summary>
-        /// Runs under gr and returns all per-connection state to its initial values. The probe
-        /// flags go back to a.ᜂ or ᨔ.ᜂ so the next connection probes again, and gi goes back to ᨔ.ᜂ
+        /// Runs under syncObject and returns all per-connection state to its initial values. The probe
+        /// flags go back to ProbeResult.NotProbed or TriState.Unknown so the next connection probes again, and dataProtectionLevel goes back to TriState.Unknown
         /// so PBSZ/PROT are sent again.
         /// </summary>
-        private void ᜅ()
+        private void ResetConnectionState()
         {
-            lock (gr)
+            lock (syncObject)
             {
-                fi = null;
-                fc = null;
-                fx = false;
-                et = false;
-                this.gt = 0;
+                controlConnection = null;
+                pendingAsyncResult = null;
+                operationLocked = false;
+                cancelPending = false;
+                this.lastActivityTick = 0;
                 this.connected = false;
                 this.fq = null;
                 this.loggedIn = false;
                 this.featuresLoaded = false;
-                serverFeatures = (FtpFeature)global::h.ᜀ;
+                serverFeatures = FtpFeature.None;
                 this.transferType = FtpTransferType.Binary;
                 this.currentTransferType = -1;
                 this.m_transferMode = FtpTransferMode.Stream;
@@ -299,19 +299,19 @@ namespace Quatezo.Net
                 ftpProxy = null;
                 this.featureList = null;
                 ey = null;
-                gc = 0;
-                gb = 0;
+                lastKeepAliveTick = 0;
+                pendingKeepAliveReplies = 0;
                 this.serverType = ServerType.Unknown;
                 this.serverVersion = 0;
-                ff = a.ᜂ;
-                fg = ᨔ.ᜂ;
-                fd = a.ᜂ;
-                fe = ᨔ.ᜂ;
+                sizeProbeResult = ProbeResult.NotProbed;
+                sizeSupported = TriState.Unknown;
+                mdtmProbeResult = ProbeResult.NotProbed;
+                pretSupported = TriState.Unknown;
                 this.serverName = null;
-                gh = false;
-                gi = ᨔ.ᜂ;
-                ge = null;
-                gv = global::j.ᜀ;
+                connectionSecured = false;
+                dataProtectionLevel = TriState.Unknown;
+                sslParameters = null;
+                authKind = global::AuthKind.TlsOrSsl;
                 go = null;
                 securityMode = SecurityMode.None;
                 this.validUser = null;
@@ -320,14 +320,14 @@ namespace Quatezo.Net
             }
         }
 
-        private static bool ᜀ(IPAddress A_0)
+        private static bool IsPrivateAddress(IPAddress address)
         {
             // Check if the address is an IPv4 address.
-            if (A_0.AddressFamily != AddressFamily.InterNetwork)
+            if (address.AddressFamily != AddressFamily.InterNetwork)
                 return false;
 
             // Get bytes of the address.
-            byte[] addressBytes = A_0.GetAddressBytes();
+            byte[] addressBytes = address.GetAddressBytes();
             if (addressBytes.Length != 4)
                 return false;
 
@@ -343,23 +343,23 @@ namespace Quatezo.Net
         }
 
         /// <summary>
-        /// Polls jw() under gr every 1 ms, sleeping outside the lock so the current holder can
-        /// release it. Throws if the object is disposed while waiting. fx records that this caller
-        /// holds the lock until ᜎ clears it.
+        /// Polls CheckNotBusy() under syncObject every 1 ms, sleeping outside the lock so the current holder can
+        /// release it. Throws if the object is disposed while waiting. operationLocked records that this caller
+        /// holds the lock until EndOperation clears it.
         /// </summary>
-        void ᜄ()
+        void BeginOperation()
         {
-            if (this.fu)
+            if (this.nestedCall)
                 return;
             while (true)
             {
-                lock (gr)
+                lock (syncObject)
                 {
                     if (this.state == RemoteFileSystemState.Disposed)
                         throw new System.ObjectDisposedException("Ftp", "Ftp object was disposed.");
                     if (CheckNotBusy())
                     {
-                        this.fx = true;
+                        this.operationLocked = true;
                         break;
                     }
                 }
@@ -367,57 +367,57 @@ namespace Quatezo.Net
             }
         }
 
-        internal void ᜀ(System.Diagnostics.TraceEventType A_0, ᬓ A_1, string A_2)
+        internal void WriteTrace(System.Diagnostics.TraceEventType eventType, TraceCategory category, string message)
         {
-            XTrace.WriteLine(null, this, A_0, UniqueId, A_2, A_1.ToString());
+            XTrace.WriteLine(null, this, eventType, UniqueId, message, category.ToString());
         }
-        internal void ᜀ(System.Diagnostics.TraceEventType A_0, ᬓ A_1, string A_2, params object[] A_3)
+        internal void WriteTrace(System.Diagnostics.TraceEventType eventType, TraceCategory category, string format, params object[] args)
         {
-            XTrace.WriteLine(null, this, A_0, A_1.ToString(), UniqueId, A_2, A_3);
+            XTrace.WriteLine(null, this, eventType, category.ToString(), UniqueId, format, args);
         }
-        internal void ᜀ(System.Diagnostics.TraceEventType A_0, ᬓ A_1, string A_2, byte[] A_3, int A_4, int A_5)
+        internal void WriteTrace(System.Diagnostics.TraceEventType eventType, TraceCategory category, string message, byte[] data, int offset, int count)
         {
-            XTrace.WriteLine(null, this, A_0, UniqueId, A_2, A_1.ToString(), A_3, A_4, A_5);
+            XTrace.WriteLine(null, this, eventType, UniqueId, message, category.ToString(), data, offset, count);
         }
 
-        private void ᜃ()
+        private void SendTumbleweedSiteAuth()
         {
-            // Sent only to Tumbleweed servers after AUTH has succeeded (gh is set at the end of
+            // Sent only to Tumbleweed servers after AUTH has succeeded (connectionSecured is set at the end of
             // the AUTH routine). Any reply code is accepted.
-            if ( this.serverType != ServerType.Tumbleweed || !this.gh)
+            if ( this.serverType != ServerType.Tumbleweed || !this.connectionSecured)
                 return;
 
-            var syn = fi.ᜀ();
-            if (syn == null || syn.ᜀ() == null)
+            var syn = controlConnection.GetTransport();
+            if (syn == null || syn.GetTls() == null)
                 return;
             StartCommand("SITE AUTH");
-            ᜀ(0);
+            ReceiveResponse(0);
         }
 
-        void ᜀ(EndPoint A_0)
+        void SendPort(EndPoint dataEndPoint)
         {
             // Only IP endpoints can be formatted into the command, and the reply must be 2xx.
-            var x = A_0 as IPEndPoint;
+            var x = dataEndPoint as IPEndPoint;
             if (x == null)
                 throw new FtpException("The FTP control channel is running over a non-TCP socket.", FtpExceptionStatus.OperationFailed);
-            string command = ᡓ.ᜀ((EndPoint)x);
+            string command = ReplyParser.FormatPortCommand((EndPoint)x);
             StartCommand(command);
-            ᜀ(2);
+            ReceiveResponse(2);
         }
 
-        void kd(string A_0)
+        void SendPret(string command)
         {
-            if ( this.fe == ᨔ.ᜀ)
+            if ( this.pretSupported == TriState.No)
                 return;
-            this.StartCommand("PRET " + A_0);
-            FtpResponse response = ᜀ(0);
-            if (response.ip != 2)
+            this.StartCommand("PRET " + command);
+            FtpResponse response = ReceiveResponse(0);
+            if (response.CodeGroup != 2)
             {
-                if (response.ip == 5)
-                    this.fe = ᨔ.ᜀ;
+                if (response.CodeGroup == 5)
+                    this.pretSupported = TriState.No;
                 throw new FtpException(response);
             }
-            this.fe = ᨔ.ᜁ;
+            this.pretSupported = TriState.Yes;
         }
 
         /// <summary>
@@ -429,9 +429,9 @@ namespace Quatezo.Net
         {
             // During the nested listing in GetFileInfo, exceptions pass through untraced. The
             // disposed check throws a wrapping exception instead of returning one.
-            if (this.fu)
+            if (this.nestedCall)
                 return x;
-            this.ᜀ(System.Diagnostics.TraceEventType.Error, ᬓ.Info, x.Message);
+            this.WriteTrace(System.Diagnostics.TraceEventType.Error, TraceCategory.Info, x.Message);
             if (this.state == RemoteFileSystemState.Disposed && !(x is ObjectDisposedException))
                 throw new FtpException("Ftp object was disposed while an operation was in progress.", x, FtpExceptionStatus.OperationFailed);
             return x;
@@ -441,18 +441,18 @@ namespace Quatezo.Net
         /// Only for WsFtp, and only when the path has a space or quote. "a b" becomes "\"a b\"",
         /// and x"y becomes "\"x\"\"y\"" with the inner quote doubled.
         /// </summary>
-        string ke(string A_0)
+        string QuotePath(string path)
         {
-            if (A_0 !=null && ServerType == ServerType.WsFtp)
-                if (A_0.IndexOf(' ') >= 0 || A_0.IndexOf('\"') >= 0)
-                    return "\"" + A_0.Replace("\"", "\"\"") + "\"";
-            return A_0;
+            if (path !=null && ServerType == ServerType.WsFtp)
+                if (path.IndexOf(' ') >= 0 || path.IndexOf('\"') >= 0)
+                    return "\"" + path.Replace("\"", "\"\"") + "\"";
+            return path;
         }
 
         /// <summary>
         /// Gets a response to the current command.
         /// </summary>
-        internal FtpResponse ᜀ(int A_0)
+        internal FtpResponse ReceiveResponse(int expectedClass)
         {
             if (this.state != RemoteFileSystemState.AwaitingData)
             {
@@ -463,20 +463,20 @@ namespace Quatezo.Net
             FtpResponse response;
             try
             {
-                jz();
+                UpdateLastActivity();
                 while (true)
                 {
-                    response = this.fi.jl();
+                    response = this.controlConnection.TryReadResponse();
                     if (response != null)
                     {
-                        if (response.ip != 1)
+                        if (response.CodeGroup != 1)
                         {
-                            if (response.ip == 3)
-                                ᜀ(RemoteFileSystemState.AwaitingCommand);
+                            if (response.CodeGroup == 3)
+                                SetState(RemoteFileSystemState.AwaitingCommand);
                             else
-                                ᜀ(RemoteFileSystemState.Connected);
+                                SetState(RemoteFileSystemState.Connected);
                         }
-                        if (response.ip != A_0 && A_0 != 0)
+                        if (response.CodeGroup != expectedClass && expectedClass != 0)
                             throw new FtpException(response);
                         return response;
                     }
@@ -489,55 +489,55 @@ namespace Quatezo.Net
             catch (FtpException x)
             {
                 if (x.Status == FtpExceptionStatus.ConnectionClosed)
-                    ᜁ();
+                    DropConnection();
                 throw;
             }
             catch (SocketException x)
             {
                 // Close the data connection (if exists) and the control connection.
-                ᜁ();
+                DropConnection();
                 throw new FtpException(x, FtpExceptionStatus.SocketError);
             }
         }
-        void kf(string A_0)
+        void ReportCommand(string command)
         {
-            ᜀ(System.Diagnostics.TraceEventType.Information, ᬓ.Command, A_0);
-            OnCommandResponse(new CommandResponseEventArgs(A_0, null));
+            WriteTrace(System.Diagnostics.TraceEventType.Information, TraceCategory.Command, command);
+            OnCommandResponse(new CommandResponseEventArgs(command, null));
         }
-        internal void kc(string A_0)
+        internal void ReportResponse(string response)
         {
-            ᜀ(System.Diagnostics.TraceEventType.Information, ᬓ.Response, A_0);
-            OnCommandResponse(new CommandResponseEventArgs(null, A_0));
+            WriteTrace(System.Diagnostics.TraceEventType.Information, TraceCategory.Response, response);
+            OnCommandResponse(new CommandResponseEventArgs(null, response));
         }
         /// <summary>
-        /// The timestamp stays frozen while et is set. TickCount wraps around, and keep-alive code
+        /// The timestamp stays frozen while cancelPending is set. TickCount wraps around, and keep-alive code
         /// subtracts these values in unchecked int arithmetic, so int.MinValue + 5 minus
         /// (int.MaxValue - 10) still gives 16.
         /// </summary>
-        internal int jz()
+        internal int UpdateLastActivity()
         {
-            if (!et)
-                this.gt = System.Environment.TickCount;
-            return this.gt;
+            if (!cancelPending)
+                this.lastActivityTick = System.Environment.TickCount;
+            return this.lastActivityTick;
         }
 
         /// <summary>
         /// Starts the next file transfer from the specified position in bytes.
         /// </summary>
-        void ᜀ(string A_0, long A_1)
+        void SendRestartOffset(string command, long offset)
         {
-            // APPE never gets REST, and negative offsets become 0. REST 0 is sent only when fw is
-            // non-zero: with fw = 100 and offset 0 "REST 0" is sent, with fw = 0 and offset 0
+            // APPE never gets REST, and negative offsets become 0. REST 0 is sent only when restartOffset is
+            // non-zero: with restartOffset = 100 and offset 0 "REST 0" is sent, with restartOffset = 0 and offset 0
             // nothing is sent. The reply must be 3xx.
-            if (!A_0.StartsWith("APPE"))
+            if (!command.StartsWith("APPE"))
             {
-                if (A_1 < 0)
-                    A_1 = 0;
-                if (this.restartOffset != A_1 || A_1 != 0)
+                if (offset < 0)
+                    offset = 0;
+                if (this.restartOffset != offset || offset != 0)
                 {
-                    StartCommand("REST " + A_1);
-                    ᜀ(3);
-                    this.restartOffset = A_1;
+                    StartCommand("REST " + offset);
+                    ReceiveResponse(3);
+                    this.restartOffset = offset;
                 }
             }
         }
@@ -545,7 +545,7 @@ namespace Quatezo.Net
         /// <summary>
         /// Gets the current response from the server.
         /// </summary>
-        internal FtpResponse ᜀ(bool A_0)
+        internal FtpResponse PollResponse(bool immediate)
         {
             switch (this.state)
             {
@@ -553,49 +553,49 @@ namespace Quatezo.Net
                 case RemoteFileSystemState.AwaitingData:
                     // The keep-alive command feature.
                     // This feature is exclusive: keep-alive command response <--> A result of other commands
-                    if (this.gd.GetServerKeepAlive())
+                    if (this.sessionOptions.GetServerKeepAlive())
                     {
                         int now = System.Environment.TickCount;
-                        // NOOP is sent when more than fv ticks have passed since gc. gb counts
+                        // NOOP is sent when more than keepAliveIntervalMs ticks have passed since lastKeepAliveTick. pendingKeepAliveReplies counts
                         // NOOP replies still expected, so they can be told apart from replies to
                         // real commands.
-                        int count = now - this.gc;
-                        if (count > this.fv)
+                        int count = now - this.lastKeepAliveTick;
+                        if (count > this.keepAliveIntervalMs)
                         {
-                            this.kf("NOOP");
-                            this.fi.ᜄ();
-                            this.gc = now;
-                            this.gb++;
+                            this.ReportCommand("NOOP");
+                            this.controlConnection.SendNoop();
+                            this.lastKeepAliveTick = now;
+                            this.pendingKeepAliveReplies++;
                         }
                     }
 
 
-                    // A_0 true checks with 0 and false with 1. null is returned when nothing is
+                    // immediate polls with 0 and otherwise with 1. null is returned when nothing is
                     // ready yet.
-                    if (!this.fi.ᜁ(A_0 ? 0 : 1))
+                    if (!this.controlConnection.PollRead(immediate ? 0 : 1))
                         return null;
 
                     // Catches SocketException to detect a connection closed exception.
                     FtpResponse response;
                     try
                     {
-                        response = this.fi.jl();
+                        response = this.controlConnection.TryReadResponse();
                     }
                     catch (FtpException x)
                     {
                         if (x.Status == FtpExceptionStatus.ConnectionClosed)
-                            ᜁ();
+                            DropConnection();
                         throw;
                     }
                     catch (SocketException x1)
                     {
-                        this.ᜁ();
+                        this.DropConnection();
                         throw new FtpException(x1, FtpExceptionStatus.SocketError);
                     }
 
                     // This check drops the response for the keep-alive command.
                     // When this feature is enabled, a response for the keep-alive command may be received in this class.
-                    if (response != null && this.gd.GetServerKeepAlive())
+                    if (response != null && this.sessionOptions.GetServerKeepAlive())
                     {
                         if (response.Code >= 211 && response.Code <= 213 ||
                             (response.Code == 200 &&
@@ -609,10 +609,10 @@ namespace Quatezo.Net
                             )
                         {
                             // A matching reply is discarded only while a NOOP reply is still
-                            // outstanding, and each discard lowers gb by one.
-                            if (this.gb > 0)
+                            // outstanding, and each discard lowers pendingKeepAliveReplies by one.
+                            if (this.pendingKeepAliveReplies > 0)
                             {
-                                this.gb--;
+                                this.pendingKeepAliveReplies--;
                                 // The received response is the NOOP command response, throw it away.
                                 response = null;
                             }
@@ -621,12 +621,12 @@ namespace Quatezo.Net
 
                     if (response != null)
                     {
-                        switch (response.ip)
+                        switch (response.CodeGroup)
                         {
                             case 0x02:
                             case 0x04:
                             case 0x05:
-                                this.ᜀ(RemoteFileSystemState.Connected);
+                                this.SetState(RemoteFileSystemState.Connected);
                                 break;
 
                             // A 3xx reply keeps the current state because another command must
@@ -645,75 +645,75 @@ namespace Quatezo.Net
             }
         }
 
-        void ᜀ(global::ᮙ A_0, global::j A_1)
+        void SecureControlConnection(global::SslParameters parameters, global::AuthKind kind)
         {
-            // A_1 is masked with j.ᜀ. With j.ᜀ a failed AUTH TLS is retried once as AUTH SSL, and
+            // kind is masked with AuthKind.TlsOrSsl. With AuthKind.TlsOrSsl a failed AUTH TLS is retried once as AUTH SSL, and
             // any other value throws on the first failure, so the loop runs at most twice.
-            A_0 = (A_0 == null ? new global::ᮙ() : A_0.Clone());
-            A_1 = A_1 & global::j.ᜀ;
+            parameters = (parameters == null ? new global::SslParameters() : parameters.Clone());
+            kind = kind & global::AuthKind.TlsOrSsl;
             while (true)
             {
-                if (A_1 == global::j.ᜁ)
+                if (kind == global::AuthKind.Ssl)
                     this.StartCommand("AUTH SSL");
                 else
                     this.StartCommand("AUTH TLS");
-                FtpResponse response = this.ᜀ(0);
-                if (response.ip == 2)
+                FtpResponse response = this.ReceiveResponse(0);
+                if (response.CodeGroup == 2)
                     break;
-                if (response.ip == 3)
+                if (response.CodeGroup == 3)
                 {
-                    // ᜀ(int) has just moved the state to AwaitingCommand for the 3xx reply, so it
+                    // ReceiveResponse(int) has just moved the state to AwaitingCommand for the 3xx reply, so it
                     // is set back to Connected here.
-                    this.ᜀ(RemoteFileSystemState.Connected);
+                    this.SetState(RemoteFileSystemState.Connected);
                     break;
                 }
-                if (A_1 != global::j.ᜀ)
+                if (kind != global::AuthKind.TlsOrSsl)
                     throw new FtpException(response);
                 else
-                    A_1 = global::j.ᜁ;
+                    kind = global::AuthKind.Ssl;
             }
-            gv = (global::j)(A_1 == global::j.ᜁ ? 2 : 1);
-            if (string.IsNullOrEmpty(A_0.TargetHost))
-                A_0.TargetHost = this.serverName;
+            authKind = (global::AuthKind)(kind == global::AuthKind.Ssl ? 2 : 1);
+            if (string.IsNullOrEmpty(parameters.TargetHost))
+                parameters.TargetHost = this.serverName;
 
-            this.fi.ᜀ(A_0);
-            this.ge = A_0;
-            // ᨔ.ᜂ never equals the value kl compares against, so the next transfer always sends
+            this.controlConnection.StartTls(parameters);
+            this.sslParameters = parameters;
+            // TriState.Unknown never equals the value SetDataProtection compares against, so the next transfer always sends
             // PBSZ and PROT after a new AUTH.
-            this.gi = ᨔ.ᜂ;
-            this.gh = true;
+            this.dataProtectionLevel = TriState.Unknown;
+            this.connectionSecured = true;
         }
 
-        void ᜂ()
+        void SendAbort()
         {
             // When SSL/TLS is enabled, ABOR may cause the server's Abort and Quit.
             var b = true;
-            // b stays true only when gd.GetSuppressTelnetInterrupt() is false, a proxy is configured, and the server is
+            // b stays true only when sessionOptions.GetSuppressTelnetInterrupt() is false, a proxy is configured, and the server is
             // neither FileZilla nor GlobalScape.
-            if (this.gd.GetSuppressTelnetInterrupt())
+            if (this.sessionOptions.GetSuppressTelnetInterrupt())
                 b = false;
             else if (m_ftpProxy.ProxyType == FtpProxyType.None)
                 b = false;
             else if (this.serverType == ServerType.FileZilla || this.serverType == ServerType.GlobalScape)
                 b = false;
-            this.fi.ᜀ(b);
-            this.kf("ABOR");
+            this.controlConnection.SendAbort(b);
+            this.ReportCommand("ABOR");
         }
 
         /// <summary>
         /// Setting the current state again does nothing and raises no event. From Disconnected only
         /// Connecting or Disposed are allowed, any change away from Disposed throws, and Sending
-        /// requires Connected or AwaitingCommand. StateChanged fires after gp is updated.
+        /// requires Connected or AwaitingCommand. StateChanged fires after state is updated.
         /// </summary>
-        private void ᜀ(Quatezo.IO.RemoteFileSystemState A_0)
+        private void SetState(Quatezo.IO.RemoteFileSystemState newState)
         {
-            if (this.state != A_0)
+            if (this.state != newState)
             {
                 Quatezo.IO.RemoteFileSystemState oldState = this.state;
                 switch (oldState)
                 {
                     case Quatezo.IO.RemoteFileSystemState.Disconnected:
-                        switch (A_0)
+                        switch (newState)
                         {
                             case Quatezo.IO.RemoteFileSystemState.Connecting:
                             case Quatezo.IO.RemoteFileSystemState.Disposed:
@@ -727,7 +727,7 @@ namespace Quatezo.Net
                         throw new System.ObjectDisposedException("Ftp");
 
                     default:
-                        switch (A_0)
+                        switch (newState)
                         {
                             case Quatezo.IO.RemoteFileSystemState.Connecting:
                                 throw new System.InvalidOperationException("The connection is already established.");
@@ -738,23 +738,23 @@ namespace Quatezo.Net
                         }
                         break;
                 }
-                this.state = A_0;
-                OnStateChanged(new Quatezo.IO.RemoteFileSystemStateChangedEventArgs(oldState, A_0));
+                this.state = newState;
+                OnStateChanged(new Quatezo.IO.RemoteFileSystemStateChangedEventArgs(oldState, newState));
             }
         }
-        private void ᜀ(Quatezo.Net.FtpTransferMode A_0)
+        private void SendTransferMode(Quatezo.Net.FtpTransferMode transferMode)
         {
-            // Z falls back to Stream unless bit 256 is set in both gq and fo, and Block is used
-            // only with MsFtp7. ew changes only on a 2xx reply, so a rejected MODE is sent again
+            // Z falls back to Stream unless bit 256 is set in both serverFeatures and m_options, and Block is used
+            // only with MsFtp7. transferMode changes only on a 2xx reply, so a rejected MODE is sent again
             // on the next transfer.
-            if (A_0 == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.serverFeatures & (long)this.m_options & 256L) == 0L)
-                A_0 = Quatezo.Net.FtpTransferMode.Stream;
-            if (A_0 == Quatezo.Net.FtpTransferMode.Block && this.serverType != ServerType.MsFtp7)
-                A_0 = Quatezo.Net.FtpTransferMode.Stream;
-            if (this.transferMode != A_0)
+            if (transferMode == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.serverFeatures & (long)this.m_options & 256L) == 0L)
+                transferMode = Quatezo.Net.FtpTransferMode.Stream;
+            if (transferMode == Quatezo.Net.FtpTransferMode.Block && this.serverType != ServerType.MsFtp7)
+                transferMode = Quatezo.Net.FtpTransferMode.Stream;
+            if (this.transferMode != transferMode)
             {
                 char char_1;
-                switch (A_0)
+                switch (transferMode)
                 {
                     case Quatezo.Net.FtpTransferMode.Stream:
                         char_1 = 'S';
@@ -767,41 +767,41 @@ namespace Quatezo.Net
                         break;
 
                     default:
-                        throw new System.ArgumentOutOfRangeException("transferMode", A_0, "Argument is out of range of valid values.");
+                        throw new System.ArgumentOutOfRangeException("transferMode", transferMode, "Argument is out of range of valid values.");
                 }
                 this.StartCommand("MODE " + char_1);
-                if (this.ᜀ(0).ip == 0x02)
-                    this.transferMode = A_0;
+                if (this.ReceiveResponse(0).CodeGroup == 0x02)
+                    this.transferMode = transferMode;
             }
         }
 
-        private void ᜀ(bool A_0, bool A_1, Quatezo.IO.TransferState A_2, string A_3, System.IO.Stream A_4, Quatezo.IO.FileSystem A_5, string A_6, long A_7, long A_8, long A_9, System.IO.Stream A_10)
+        private void SetTransferState(bool isDownload, bool raiseProgress, Quatezo.IO.TransferState transferState, string remotePath, System.IO.Stream sourceStream, Quatezo.IO.FileSystem localFileSystem, string localPath, long remoteOffset, long localOffset, long length, System.IO.Stream destinationStream)
         {
-            // The progress event fires only when the state changes, and A_1 false records the
-            // state without raising it. A_0 swaps the source and destination sides and the order
-            // of A_7 and A_8.
-            if (this.transferState != A_2)
+            // The progress event fires only when the state changes, and raiseProgress false records the
+            // state without raising it. isDownload swaps the source and destination sides and the order
+            // of remoteOffset and localOffset.
+            if (this.transferState != transferState)
             {
-                lock (gr)
+                lock (syncObject)
                 {
-                    this.transferState = A_2;
+                    this.transferState = transferState;
                 }
-                if (A_1)
+                if (raiseProgress)
                 {
                     Quatezo.IO.FileSystemProgressEventArgs e;
-                    if (A_0)
-                        e = new Quatezo.IO.FileSystemProgressEventArgs(null, A_2, 0, 0, this, A_3, null, A_5, A_6, null, A_4, A_7, A_8, A_9, A_10);
+                    if (isDownload)
+                        e = new Quatezo.IO.FileSystemProgressEventArgs(null, transferState, 0, 0, this, remotePath, null, localFileSystem, localPath, null, sourceStream, remoteOffset, localOffset, length, destinationStream);
                     else
-                        e = new Quatezo.IO.FileSystemProgressEventArgs(null, A_2, 0, 0, A_5, A_6, null, this, A_3, null, A_4, A_8, A_7, A_9, A_10);
+                        e = new Quatezo.IO.FileSystemProgressEventArgs(null, transferState, 0, 0, localFileSystem, localPath, null, this, remotePath, null, sourceStream, localOffset, remoteOffset, length, destinationStream);
                     this.OnProgress(e);
                 }
             }
         }
 
-        private void ᜀ(Quatezo.Net.FtpTransferType A_0)
+        private void SendTransferType(Quatezo.Net.FtpTransferType transferType)
         {
             char char_1;
-            switch (A_0)
+            switch (transferType)
             {
                 case Quatezo.Net.FtpTransferType.Ascii:
                     char_1 = 'A';
@@ -811,68 +811,68 @@ namespace Quatezo.Net
                     break;
 
                 default:
-                    throw new System.ArgumentOutOfRangeException("transferType", A_0, "Argument is out of range of valid values.");
+                    throw new System.ArgumentOutOfRangeException("transferType", transferType, "Argument is out of range of valid values.");
             }
             this.StartCommand("TYPE " + char_1);
-            this.ᜀ(2);
-            // Reached only after a 2xx reply, because ᜀ(2) throws otherwise.
-            this.currentTransferType = (int)A_0;
+            this.ReceiveResponse(2);
+            // Reached only after a 2xx reply, because ReceiveResponse(2) throws otherwise.
+            this.currentTransferType = (int)transferType;
         }
-        private void ᜁ()
+        private void DropConnection()
         {
-            var sock = this.fi;
+            var sock = this.controlConnection;
             if (sock != null)
             {
                 sock.Dispose();
             }
 
-            var dtc = this.fj;
+            var dtc = this.currentDataChannel;
             if (dtc != null)
             {
-                dtc.ᜃ();
+                dtc.Discard();
             }
 
             // Clears the transfer state without raising a progress event.
-            this.ᜀ(false, false, Quatezo.IO.TransferState.None, null, null, null, null, 0, 0, 0, null);
+            this.SetTransferState(false, false, Quatezo.IO.TransferState.None, null, null, null, null, 0, 0, 0, null);
 
 
             // After Dispose the state stays Disposed. A Disconnected transition from there would
             // throw.
             if (this.state != Quatezo.IO.RemoteFileSystemState.Disposed)
             {
-                ᜀ(Quatezo.IO.RemoteFileSystemState.Disconnected);
-                ᜅ();
+                SetState(Quatezo.IO.RemoteFileSystemState.Disconnected);
+                ResetConnectionState();
             }
         }
 
-        System.Net.EndPoint ka()
+        System.Net.EndPoint EnterPassiveMode()
         {
             string command = "PASV";
-            var ipep = this.fi.ᜀ().ᜁ() as System.Net.IPEndPoint;
+            var ipep = this.controlConnection.GetTransport().GetRemoteEndPoint() as System.Net.IPEndPoint;
             // EPSV is used when the control connection is not IPv4, because a PASV reply can only
             // carry an IPv4 address.
             if (ipep != null && ipep.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                 command = "EPSV";
             StartCommand(command);
-            var response = ᜀ(2);
+            var response = ReceiveResponse(2);
 
             // A vendor's Windows CE based server did not send a PASV command response immediately.
-            if (this.serverType == ServerType.EdiPubnet && this.fi.ᜁ(500000))
+            if (this.serverType == ServerType.EdiPubnet && this.controlConnection.PollRead(500000))
             {
                 // Set directly because the first reply already moved the state out of
-                // AwaitingData, which ᜀ(int) requires.
+                // AwaitingData, which ReceiveResponse(int) requires.
                 this.state = RemoteFileSystemState.AwaitingData;
-                ᜀ(2);
+                ReceiveResponse(2);
             }
 
-            System.Net.IPEndPoint ep = ᡓ.ᜀ(ipep, command, response.RawResponse);
+            System.Net.IPEndPoint ep = ReplyParser.ParsePassiveReply(ipep, command, response.RawResponse);
             if (ipep != null && ipep.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && this.ftpProxy.ProxyType == FtpProxyType.None)
             {
                 // When the address contained in the PASV message response, try to convert it.
-                bool convert = this.gd.ᜍ();
-                if (!convert && !this.gd.ᜀ())
+                bool convert = this.sessionOptions.IsPasvAddressAlwaysRewritten();
+                if (!convert && !this.sessionOptions.IsPasvAddressNeverRewritten())
                 {
-                    convert = (!ᜀ(ipep.Address) && ᜀ(ep.Address));
+                    convert = (!IsPrivateAddress(ipep.Address) && IsPrivateAddress(ep.Address));
                 }
                 if (convert)
                     return new System.Net.IPEndPoint(ipep.Address, ep.Port);
@@ -880,18 +880,18 @@ namespace Quatezo.Net
             return ep;
         }
 
-        private void ᜀ(bool A_0, string A_1, global::d A_2, FileSystem A_3, string A_4, long A_5, long A_6, TransferState A_7, string A_8, Stream A_9, long A_10, Stream A_11)
+        private void OpenDataConnection(bool isDownload, string command, global::DataConnection dataConnection, FileSystem localFileSystem, string localPath, long remoteOffset, long localOffset, TransferState transferState, string remotePath, Stream sourceStream, long length, Stream destinationStream)
         {
-            this.ᜀ(System.Diagnostics.TraceEventType.Verbose, ᬓ.Info, "Data transfer started.");
+            this.WriteTrace(System.Diagnostics.TraceEventType.Verbose, TraceCategory.Info, "Data transfer started.");
 
             // The server requires to be PROTected before the command PASV.
-            if (gh)
-                kl(gj);
+            if (connectionSecured)
+                SetDataProtection(secureDataTransfers);
             FtpTransferType transferType;
             bool recerror;
-            // Listings always use ASCII type and pass false as A_1, so they never raise progress
+            // Listings always use ASCII type and pass false as raiseProgress, so they never raise progress
             // events.
-            if (A_1 != null && (A_1.StartsWith("LIST", StringComparison.InvariantCultureIgnoreCase) || A_1.StartsWith("MLSD", StringComparison.InvariantCultureIgnoreCase) || A_1.StartsWith("NLST", StringComparison.InvariantCultureIgnoreCase)))
+            if (command != null && (command.StartsWith("LIST", StringComparison.InvariantCultureIgnoreCase) || command.StartsWith("MLSD", StringComparison.InvariantCultureIgnoreCase) || command.StartsWith("NLST", StringComparison.InvariantCultureIgnoreCase)))
             {
                 transferType = FtpTransferType.Ascii;
                 recerror = false;
@@ -902,11 +902,11 @@ namespace Quatezo.Net
                 recerror = true;
             }
             if ((int)transferType != this.currentTransferType)
-                this.ᜀ(transferType);
+                this.SendTransferType(transferType);
             if (this.m_transferMode != this.transferMode)
-                this.ᜀ(this.m_transferMode);
+                this.SendTransferMode(this.m_transferMode);
 
-            bool pasv = A_2.ᜀ(this.transferMode, proxy, this.gi);
+            bool pasv = dataConnection.Prepare(this.transferMode, proxy, this.dataProtectionLevel);
 
             try
             {
@@ -915,13 +915,13 @@ namespace Quatezo.Net
                 // In this branch no PASV or PORT is sent, only REST and the command itself.
                 if (pasv)
                 {
-                    ᜀ(A_1, A_5);
+                    SendRestartOffset(command, remoteOffset);
 
-                    this.ᜀ(A_0, recerror, A_7, A_8, A_9, A_3, A_4, A_5, A_6, A_10, A_11);
+                    this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
 
-                    StartCommand(A_1);
-                    response = ᜀ(0);
-                    if (response.ip != 1 && response.ip != 2)
+                    StartCommand(command);
+                    response = ReceiveResponse(0);
+                    if (response.CodeGroup != 1 && response.CodeGroup != 2)
                         throw new FtpException(response);
                 }
                 else
@@ -933,39 +933,39 @@ namespace Quatezo.Net
                     {
                         // The server may require PRET command prior PORT and PASV command (drftpd issue?).
                         if (((long)this.serverFeatures & (long)this.m_options & 8L) != 0L)
-                            kd(A_1);
+                            SendPret(command);
                         // When using proxy, start connecting.
                         System.Net.EndPoint dc_ep;
-                        dc_ep = ka();
+                        dc_ep = EnterPassiveMode();
 
 
-                        ᜀ(A_1, A_5);
+                        SendRestartOffset(command, remoteOffset);
 
 
                         // Accepts the data connection.
-                        A_2.ᜀ(dc_ep);
-                        this.ᜀ(A_0, recerror, A_7, A_8, A_9, A_3, A_4, A_5, A_6, A_10, A_11);
-                        if (gi == ᨔ.ᜁ)
+                        dataConnection.Connect(dc_ep);
+                        this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
+                        if (dataProtectionLevel == TriState.Yes)
                         {
                             if (isXfb)
-                                A_2.ᜀ(this.ge, this.go, this.gd, A_7);
+                                dataConnection.StartTls(this.sslParameters, this.go, this.sessionOptions, transferState);
                         }
-                        StartCommand(A_1);
-                        response = ᜀ(0);
-                        if (response.ip != 1 && response.ip != 2)
+                        StartCommand(command);
+                        response = ReceiveResponse(0);
+                        if (response.CodeGroup != 1 && response.CodeGroup != 2)
                             throw new FtpException(response);
                     }
                     else
                     {
                         // Gets a data port for active mode.
-                        System.Net.EndPoint me_ep = A_2.ᜀ(this.fi.ᜀ());
-                        this.ᜀ(me_ep);
-                        ᜀ(A_1, A_5);
-                        StartCommand(A_1);
+                        System.Net.EndPoint me_ep = dataConnection.Listen(this.controlConnection.GetTransport());
+                        this.SendPort(me_ep);
+                        SendRestartOffset(command, remoteOffset);
+                        StartCommand(command);
 
                         try
                         {
-                            response = ᜀ(0);
+                            response = ReceiveResponse(0);
                         }
                         catch (FtpException x)
                         {
@@ -973,51 +973,51 @@ namespace Quatezo.Net
                                 throw new FtpException("No response received from the server. The server was probably unable to establish the active mode data connection.", x, x.Status);
                             throw new FtpException(x);
                         }
-                        if (response.ip != 1 && response.ip != 2)
+                        if (response.CodeGroup != 1 && response.CodeGroup != 2)
                             throw new FtpException(response);
 
                         // We need to avoid a periodical ABOR command while connecting to the server.
-                        this.jz();
+                        this.UpdateLastActivity();
                         // After PORT, REST and the command, a non-2xx final reply arriving before
                         // the server connects cancels the pending accept and throws.
-                        System.IAsyncResult acceptMyEndPointAsyncResult = A_2.jn();
+                        System.IAsyncResult acceptMyEndPointAsyncResult = dataConnection.BeginAccept();
 
                         // Waiting for the server to connect to the data port, while receives a response from the server.
                         while (!acceptMyEndPointAsyncResult.IsCompleted)
                         {
-                            if (response.ip == 1 && this.fi.ᜁ(1))
+                            if (response.CodeGroup == 1 && this.controlConnection.PollRead(1))
                             {
-                                response = ᜀ(0);
-                                if (response.ip != 2)
+                                response = ReceiveResponse(0);
+                                if (response.CodeGroup != 2)
                                 {
-                                    A_2.ᜀ(acceptMyEndPointAsyncResult,true);
+                                    dataConnection.EndAccept(acceptMyEndPointAsyncResult,true);
                                     throw new FtpException(response);
                                 }
                             }
                             CheckTimeout();
                             Thread.Sleep(1);
                         }
-                        A_2.ᜀ(acceptMyEndPointAsyncResult, false);
-                        this.ᜀ(A_0, recerror, A_7, A_8, A_9, A_3, A_4, A_5, A_6, A_10, A_11);
+                        dataConnection.EndAccept(acceptMyEndPointAsyncResult, false);
+                        this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
                     }
-                    if (gi == ᨔ.ᜁ)
+                    if (dataProtectionLevel == TriState.Yes)
                     {
                         if (!isXfb || !this.m_passive)
                         {
                             try
                             {
                                 // The TLS handshake on the data channel runs only after the data
-                                // connection exists. For Xfb servers using gf it already ran
+                                // connection exists. For Xfb servers in passive mode it already ran
                                 // before the command was sent.
-                                A_2.ᜀ(this.ge, this.go, this.gd, A_7);
+                                dataConnection.StartTls(this.sslParameters, this.go, this.sessionOptions, transferState);
                             }
                             catch (SecureSocketException x)
                             {
                                 // Closed the connection by the server accidentally.
-                                if (this.fi.ᜁ(1000))
+                                if (this.controlConnection.PollRead(1000))
                                 {
-                                    response = this.ᜀ(0);
-                                    if (response.ip == 4 || response.ip == 5)
+                                    response = this.ReceiveResponse(0);
+                                    if (response.CodeGroup == 4 || response.CodeGroup == 5)
                                         throw new FtpException(response);
                                 }
                                 throw new FtpException("The server has closed the connection.", x, FtpExceptionStatus.ConnectionClosed);
@@ -1027,59 +1027,59 @@ namespace Quatezo.Net
                 }
                 // NOOP replies still expected are forgotten, and the idle timer restarts from the
                 // start of the transfer.
-                this.gb = 0;
-                gc = System.Environment.TickCount;
-                A_2.ᜀ(response);
+                this.pendingKeepAliveReplies = 0;
+                lastKeepAliveTick = System.Environment.TickCount;
+                dataConnection.SetReply(response);
             }
             catch (Exception x)
             {
-                this.ᜀ(System.Diagnostics.TraceEventType.Verbose, ᬓ.Info, "An error has encountered: {0}", x.Message);
+                this.WriteTrace(System.Diagnostics.TraceEventType.Verbose, TraceCategory.Info, "An error has encountered: {0}", x.Message);
                 // Any failure clears the progress state and closes the data connection before
                 // rethrowing.
-                this.ᜀ(false, false, TransferState.None, null, null, null, null, 0, 0, 0, null);
+                this.SetTransferState(false, false, TransferState.None, null, null, null, null, 0, 0, 0, null);
 
-                A_2.ᜃ();
+                dataConnection.Discard();
                 throw;
             }
         }
 
-        void kl(bool A_0)
+        void SetDataProtection(bool protect)
         {
-            // Nothing is sent when gi already matches. A failed PBSZ is tolerated when gv is j.ᜁ
-            // or the mode is Explicit, and a failed PROT only in Explicit mode. gi is updated even
+            // Nothing is sent when dataProtectionLevel already matches. A failed PBSZ is tolerated when authKind is AuthKind.Ssl
+            // or the mode is Explicit, and a failed PROT only in Explicit mode. dataProtectionLevel is updated even
             // when a failure was tolerated.
-            var cbs = A_0 ? global::ᨔ.ᜁ : global::ᨔ.ᜀ;
-            if (cbs == this.gi)
+            var cbs = protect ? global::TriState.Yes : global::TriState.No;
+            if (cbs == this.dataProtectionLevel)
                 return;
             StartCommand("PBSZ 0");
-            var response = ᜀ(0);
-            if (this.gv != global::j.ᜁ && this.securityMode != SecurityMode.Explicit && response.ip != 2)
+            var response = ReceiveResponse(0);
+            if (this.authKind != global::AuthKind.Ssl && this.securityMode != SecurityMode.Explicit && response.CodeGroup != 2)
                 throw new FtpException(response);
-            if (A_0)
+            if (protect)
                 StartCommand("PROT P");
             else
                 StartCommand("PROT C");
-            response = ᜀ(0);
-            if (this.securityMode != SecurityMode.Explicit && response.ip != 2)
+            response = ReceiveResponse(0);
+            if (this.securityMode != SecurityMode.Explicit && response.CodeGroup != 2)
                 throw new FtpException(response);
-            this.gi = cbs;
+            this.dataProtectionLevel = cbs;
         }
 
-        internal void ᜎ()
+        internal void EndOperation()
         {
-            if (this.fu)
+            if (this.nestedCall)
                 return;
-            lock (this.gr)
+            lock (this.syncObject)
             {
-                // Releasing without holding the lock throws only while connected. fx and et are
+                // Releasing without holding the lock throws only while connected. operationLocked and cancelPending are
                 // both cleared on release.
-                if (!this.fx && this.state != RemoteFileSystemState.Disconnected && this.state != RemoteFileSystemState.Disposed)
+                if (!this.operationLocked && this.state != RemoteFileSystemState.Disconnected && this.state != RemoteFileSystemState.Disposed)
                 {
-                    this.ᜀ(System.Diagnostics.TraceEventType.Error, ᬓ.Info, "Ftp object is not locked.");
+                    this.WriteTrace(System.Diagnostics.TraceEventType.Error, TraceCategory.Info, "Ftp object is not locked.");
                     throw new System.InvalidOperationException("Ftp object is not locked.");
                 }
-                this.fx = false;
-                et = false;
+                this.operationLocked = false;
+                cancelPending = false;
             }
         }
 

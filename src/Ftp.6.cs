@@ -48,7 +48,7 @@ namespace Quatezo.Net
             else
             {
                 // Check if there are invalid characters in path.
-                if (path.IndexOfAny(FileSystemPath.ᜃ) >= 0)
+                if (path.IndexOfAny(FileSystemPath.InvalidPathChars) >= 0)
                 {
                     // Throw exception.
                     throw new ArgumentException("Illegal characters in path.", "remotePath");
@@ -111,28 +111,28 @@ namespace Quatezo.Net
                 path = e.DestinationPath;
             }
 
-            // ᜄ() runs before the try below, so a failure in it skips both ᜎ() and
+            // BeginOperation() runs before the try below, so a failure in it skips both EndOperation() and
             // ProcessException.
-            ᜄ();
+            BeginOperation();
             try
             {
-                // Any failure while the data connection is set up runs ᜎ() and ProcessException
+                // Any failure while the data connection is set up runs EndOperation() and ProcessException
                 // before rethrowing. Failures in the write loop below are handled separately and
-                // never reach ᜎ().
-                ᜋ();
+                // never reach EndOperation().
+                PrepareUpload();
                 // Create the data connection.
-                fj = new global::o(this, fj, command, dataOffset, length, extCmd);
-                // fl wraps the connection just stored in fj. The finally below always closes fl
+                currentDataChannel = new global::UploadDataConnection(this, currentDataChannel, command, dataOffset, length, extCmd);
+                // transferStream wraps the connection just stored in currentDataChannel. The finally below always closes transferStream
                 // and sets it to null, whatever the outcome.
-                fl = new ᣥ(fj);
-                fl.ᜁ(fy);
-                fl.ᜀ(fz);
+                transferStream = new TransferStream(currentDataChannel);
+                transferStream.SetDownloadLimit(maxDownloadSpeed);
+                transferStream.SetUploadLimit(maxUploadSpeed);
                 // Start the transfer operation.
-                ᜀ(false, command, fj, dataFileSystem, dataPath, dataOffset, transferOffset, TransferState.Uploading, path, dataStream, length, null);
+                OpenDataConnection(false, command, currentDataChannel, dataFileSystem, dataPath, dataOffset, transferOffset, TransferState.Uploading, path, dataStream, length, null);
             }
             catch (Exception ex)
             {
-                ᜎ();
+                EndOperation();
                 ProcessException(ex);
                 // Rethrow exception.
                 throw;
@@ -145,13 +145,13 @@ namespace Quatezo.Net
                 try
                 {
                     // Check if transfer mode is zlib compression.
-                    ᣃ zStream;
+                    ZlibUploadStream zStream;
                     // In zlib mode dataStream is replaced by the compressing wrapper. The loop
                     // then reads compressed bytes, and progress events receive the wrapper as
                     // their stream.
                     if (this.transferMode == FtpTransferMode.ZlibCompressed)
                     {
-                        zStream = new ᣃ(dataStream, length);
+                        zStream = new ZlibUploadStream(dataStream, length);
                         dataStream = zStream;
                     }
                     else
@@ -184,11 +184,11 @@ namespace Quatezo.Net
                                 break;
                             }
                             // Write to channel stream.
-                            fl.Write(this.m_writeBuffer, 0, n);
+                            transferStream.Write(this.m_writeBuffer, 0, n);
                             // Transmit read data.
-                            jz();
+                            UpdateLastActivity();
                             // Set bytes consumed.
-                            completedSize = zStream.ᜀ();
+                            completedSize = zStream.GetBytesConsumed();
                             // Progress in zlib mode counts source bytes consumed, not compressed
                             // bytes written. If consumption goes from 4096 to 8192, n is 4096
                             // however many bytes went out. n can be 0 when nothing new was
@@ -221,11 +221,11 @@ namespace Quatezo.Net
                                 break;
                             }
                             // Write read data to transfer channel.
-                            fl.Write(this.m_writeBuffer, (int)0, (int)n);
+                            transferStream.Write(this.m_writeBuffer, (int)0, (int)n);
                             // Increment completed size.
                             completedSize += (long)n;
                             // Continue transfer.
-                            jz();
+                            UpdateLastActivity();
                         }
                         // Check if data was read.
                         if (n > 0)
@@ -238,10 +238,10 @@ namespace Quatezo.Net
                         }
                         // Cancellation is checked only after a whole block has been written and
                         // reported. At most one block goes out after cancellation is requested.
-                        lock (gr)
+                        lock (syncObject)
                         {
                             // Check if the abortion pending.
-                            if (et)
+                            if (cancelPending)
                             {
                                 // Set flag abortion pending to process.
                                 bAbortTransfer = true;
@@ -261,7 +261,7 @@ namespace Quatezo.Net
                     result = new TransferResult();
                     // Response is taken from the data connection only after the loop ends normally. A
                     // cancelled or failed transfer never builds a result.
-                    result.Response = fj.ᜀ();
+                    result.Response = currentDataChannel.EndTransfer();
                     result.Transferred = completedSize;
                 }
                 catch (Exception ex)
@@ -275,20 +275,20 @@ namespace Quatezo.Net
             }
             finally
             {
-                // fj is kept only in Block mode. In any other mode it is dropped after every
+                // currentDataChannel is kept only in Block mode. In any other mode it is dropped after every
                 // transfer, so the next transfer creates a new one.
-                if (fl != null)
+                if (transferStream != null)
                 {
                     // Close data transmit object.
-                    fl.Close();
+                    transferStream.Close();
                     // Release data transmit object.
-                    fl = null;
+                    transferStream = null;
                 }
                 // Check if transfer mode is not Block.
                 if (this.transferMode != FtpTransferMode.Block)
                 {
                     // Release data connection.
-                    fj = null;
+                    currentDataChannel = null;
                 }
             }
             // The finish event reports result.Transferred, the bytes actually counted, and is raised only
@@ -346,7 +346,7 @@ namespace Quatezo.Net
             // Create access to local file.
             FileStream fStream = null;
 
-            // The finally closes the file and clears fu even when opening, seeking or the transfer
+            // The finally closes the file and clears nestedCall even when opening, seeking or the transfer
             // fails.
             try
             {
@@ -358,11 +358,11 @@ namespace Quatezo.Net
                     // Move file pointer.
                     fStream.Seek(localOffset, SeekOrigin.Begin);
                 }
-                // fu is set only for the length of this transfer and only when flagTransfer is
+                // nestedCall is set only for the length of this transfer and only when flagTransfer is
                 // true. It is reset in the finally below.
                 if (flagTransfer)
                 {
-                    fu = true;
+                    nestedCall = true;
                 }
                 // Start transfer.
                 result = StartTransfer(command, remotePath, remotePath, DiskFileSystem.Default, localPath, (Stream)fStream, remoteOffset, localOffset, length, false);
@@ -371,7 +371,7 @@ namespace Quatezo.Net
             {
                 if (flagTransfer)
                 {
-                    fu = false;
+                    nestedCall = false;
                 }
                 // Release data transmit object.
                 if (fStream != null) fStream.Close();
@@ -384,7 +384,7 @@ namespace Quatezo.Net
         }
 
         /// <summary>
-        /// The command text is also what kf receives.
+        /// The command text is also what ReportCommand receives.
         /// </summary>
         void StartCommand(string command)
         {
@@ -393,9 +393,9 @@ namespace Quatezo.Net
 
         /// <summary>
         /// Sends one control command. The bytes sent are always command plus CRLF in the jy()
-        /// encoding. displayCommand only changes the text handed to kf. On a ConnectionClosed
-        /// FtpException, ᜁ() runs before rethrowing. Other FtpException statuses are rethrown
-        /// without it. A SocketException runs ᜁ() and is rethrown as SendFailed.
+        /// encoding. displayCommand only changes the text handed to ReportCommand. On a ConnectionClosed
+        /// FtpException, DropConnection() runs before rethrowing. Other FtpException statuses are rethrown
+        /// without it. A SocketException runs DropConnection() and is rethrown as SendFailed.
         /// </summary>
         void StartCommand(string command, string displayCommand)
         {
@@ -408,9 +408,9 @@ namespace Quatezo.Net
             else if (command != "NOOP")
             {
                 // Wait while a response is being read.
-                while (gx)
+                while (readingResponse)
                 {
-                    // Every command except NOOP polls every 70 ms until gx clears, with no
+                    // Every command except NOOP polls every 70 ms until readingResponse clears, with no
                     // timeout. NOOP is sent even while a response is being read.
                     System.Threading.Thread.Sleep((int)70);
                 }
@@ -419,18 +419,18 @@ namespace Quatezo.Net
             try
             {
                 // Set status as Sending.
-                ᜀ(RemoteFileSystemState.Sending);
+                SetState(RemoteFileSystemState.Sending);
                 // Flush.
-                jz();
+                UpdateLastActivity();
                 // Convert command string to bytes.
                 byte[] sendBuf = GetEncoding().GetBytes(command + "\r\n");
                 // Write to control channel.
-                fi.ᜀ(sendBuf);
+                controlConnection.Send(sendBuf);
                 // Read response.
-                if (displayCommand != null) kf(displayCommand);
-                else kf(command);
+                if (displayCommand != null) ReportCommand(displayCommand);
+                else ReportCommand(command);
                 // Set status as AwaitingData: the reply is awaited.
-                ᜀ(RemoteFileSystemState.AwaitingData);
+                SetState(RemoteFileSystemState.AwaitingData);
             }
             catch (FtpException fx)
             {
@@ -438,7 +438,7 @@ namespace Quatezo.Net
                 if (fx.Status == FtpExceptionStatus.ConnectionClosed)
                 {
                     // Clean up the control connection.
-                    ᜁ();
+                    DropConnection();
                 }
                 // Rethrow exception.
                 throw;
@@ -446,7 +446,7 @@ namespace Quatezo.Net
             catch (SocketException sx)
             {
                 // Clean up the control connection.
-                ᜁ();
+                DropConnection();
                 // Throw exception.
                 throw new FtpException(sx, FtpExceptionStatus.SendFailed);
             }
@@ -455,16 +455,16 @@ namespace Quatezo.Net
         [__n5aa97cfb8c3627fed0e5a8c9]
         internal static string ValidateMethods()
         {
-            return __n3b9f977d21a1aed6fb915d46.ᜀ(typeof(ᬅ));
+            return __n3b9f977d21a1aed6fb915d46.ᜀ(typeof(AsyncMethods));
         }
 
         /// <summary>
-        /// Starts any Begin call. Under gr it first rejects a disposed object, then asks jw()
+        /// Starts any Begin call. Under syncObject it first rejects a disposed object, then asks CheckNotBusy()
         /// whether a new operation may start. If not, the lock is released, the thread sleeps 1 ms
         /// and tries again, with no timeout. So a Begin call blocks until the previous operation
         /// lets go of its slot.
         /// </summary>
-        internal override IAsyncResult ᜀ(AsyncCallback callback, object state, MethodInfo invokedMethod, params object[] parameters)
+        internal override IAsyncResult BeginInvokeMethod(AsyncCallback callback, object state, MethodInfo invokedMethod, params object[] parameters)
         {
             IAsyncResult asyncResult;
             // Only an explicit null array is replaced. It becomes a one-element array holding
@@ -472,7 +472,7 @@ namespace Quatezo.Net
             if (parameters == null) parameters = new object[1];
             for (; ; )
             {
-                lock (gr)
+                lock (syncObject)
                 {
                     if (this.state == RemoteFileSystemState.Disposed)
                     {
@@ -481,21 +481,21 @@ namespace Quatezo.Net
                     if (CheckNotBusy())
                     {
                         // Lock object.
-                        lock (gr)
+                        lock (syncObject)
                         {
                             // Generate async method result object.
                             try
                             {
-                                fc = new __n8ee0807798f48b31ade4c1ab((object)this, invokedMethod, callback, state, parameters);
-                                fc.ᜁ();
-                                asyncResult = fc;
+                                pendingAsyncResult = new FtpAsyncResult((object)this, invokedMethod, callback, state, parameters);
+                                pendingAsyncResult.Start();
+                                asyncResult = pendingAsyncResult;
                             }
                             catch
                             {
-                                // If fc.ᜁ() throws, fc is reset so the failed result is not left
+                                // If pendingAsyncResult.Start() throws, pendingAsyncResult is reset so the failed result is not left
                                 // recorded as the current operation, and the exception reaches the
                                 // caller.
-                                fc = null;
+                                pendingAsyncResult = null;
                                 throw;
                             }
                         }
@@ -503,43 +503,43 @@ namespace Quatezo.Net
                     }
                 }
                 // The sleep is outside the lock so other threads, including the one finishing the
-                // current operation, can take gr in the meantime.
+                // current operation, can take syncObject in the meantime.
                 System.Threading.Thread.Sleep(1);
             }
             return (IAsyncResult)asyncResult;
         }
 
-        internal override object ᜀ(IAsyncResult asyncResult, MethodBase invokedMethod)
+        internal override object EndInvokeMethod(IAsyncResult asyncResult, MethodBase invokedMethod)
         {
             return EndCore(asyncResult, invokedMethod, false);
         }
 
         /// <summary>
         /// Shared End logic. The result must be this library's async result type and the method
-        /// must be a MethodInfo. While an operation is recorded in fc, the result must be that same
-        /// object. result.ᜀ returns either the method's value or the exception it ended with.
+        /// must be a MethodInfo. While an operation is recorded in pendingAsyncResult, the result must be that same
+        /// object. result.WaitForResult returns either the method's value or the exception it ended with.
         /// </summary>
         object EndCore(IAsyncResult asyncResult, MethodBase invokedMethod, bool abortReceived)
         {
             // Validate async method result related objects.
-            __n8ee0807798f48b31ade4c1ab result = asyncResult as __n8ee0807798f48b31ade4c1ab;
+            FtpAsyncResult result = asyncResult as FtpAsyncResult;
             // invokedMethod must be a MethodInfo; a MethodBase of any other kind fails the check
             // below.
             MethodInfo methodInfo = invokedMethod as MethodInfo;
-            if (result == null || methodInfo == null || (fc != null && result != fc))
+            if (result == null || methodInfo == null || (pendingAsyncResult != null && result != pendingAsyncResult))
             {
                 throw new ArgumentException(string.Format("The IAsyncResult object supplied to End{0} was not returned from the corresponding Begin{0} method on this class.", invokedMethod.Name), "asyncResult");
             }
             // Finish async method operations.
-            object val = result.ᜀ(this, methodInfo);
+            object val = result.WaitForResult(this, methodInfo);
             // Lock object.
-            lock (gr)
+            lock (syncObject)
             {
                 // The current-operation slot and the pending-cancel flag are cleared together
-                // under gr. Without this, the next upload would stop after its first block because
-                // et is still set.
-                fc = null;
-                et = false;
+                // under syncObject. Without this, the next upload would stop after its first block because
+                // cancelPending is still set.
+                pendingAsyncResult = null;
+                cancelPending = false;
             }
             // Cast result as exception object.
             Exception ex = val as Exception;
@@ -586,12 +586,12 @@ namespace Quatezo.Net
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
             // The values after state are forwarded in this order as the parameters array, so their
             // order must not change.
-            return ᜀ(callback, state, ᬅ.ce, remotePath, origin, offset);
+            return BeginInvokeMethod(callback, state, AsyncMethods.GetUploadStreamMethod, remotePath, origin, offset);
         }
         public Stream EndGetUploadStream(IAsyncResult asyncResult)
         {
             // Goes through EndCore directly, passing the IAsyncResult this class handed out.
-            return (Stream)EndCore(asyncResult, ᬅ.ce, true);
+            return (Stream)EndCore(asyncResult, AsyncMethods.GetUploadStreamMethod, true);
         }
 #pragma warning restore 1591
 
@@ -604,9 +604,9 @@ namespace Quatezo.Net
             // Synchronized accessors lock on this instance, so adding and removing handlers from
             // several threads does not lose any. The same holds for every event below.
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { ha += value; }
+            add { keepAliveCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { ha -= value; }
+            remove { keepAliveCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="KeepAliveCompleted"/> event.
@@ -617,12 +617,12 @@ namespace Quatezo.Net
             // With a SynchronizingObject the handler is queued through BeginInvoke and not waited
             // for. Otherwise it runs on the thread that completed the operation. The other
             // On...Completed methods follow the same rule.
-            if (ha != null)
+            if (keepAliveCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(ha, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(keepAliveCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    ha(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    keepAliveCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -633,7 +633,7 @@ namespace Quatezo.Net
 #pragma warning disable 1591
         public IAsyncResult BeginKeepAlive(AsyncCallback callback, object state)
         {
-            return ᜀ(callback, state, ᬅ.cf);
+            return BeginInvokeMethod(callback, state, AsyncMethods.KeepAliveMethod);
         }
         public IAsyncResult BeginKeepAlive(object state)
         {
@@ -647,7 +647,7 @@ namespace Quatezo.Net
         }
         public void EndKeepAlive(IAsyncResult asyncResult)
         {
-            ᜀ(asyncResult, ᬅ.cf);
+            EndInvokeMethod(asyncResult, AsyncMethods.KeepAliveMethod);
         }
 #pragma warning restore 1591
 
@@ -658,9 +658,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> AuthenticateCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { hb += value; }
+            add { authenticateCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { hb -= value; }
+            remove { authenticateCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="AuthenticateCompleted"/> event.
@@ -668,12 +668,12 @@ namespace Quatezo.Net
         /// <param name="asyncResult">An <see cref="System.IAsyncResult"/> that represents an asynchronous operation.</param>
         protected virtual void OnAuthenticateCompleted(IAsyncResult asyncResult)
         {
-            if (hb != null)
+            if (authenticateCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(hb, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(authenticateCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    hb(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    authenticateCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -686,7 +686,7 @@ namespace Quatezo.Net
 #pragma warning disable 1591
         public IAsyncResult BeginAuthenticate(string userName, string password, AsyncCallback callback, object state)
         {
-            return ᜀ(callback, state, ᬅ.cg, userName, password);
+            return BeginInvokeMethod(callback, state, AsyncMethods.AuthenticateMethod, userName, password);
         }
         public IAsyncResult BeginAuthenticate(string userName, string password, object state)
         {
@@ -698,7 +698,7 @@ namespace Quatezo.Net
         }
         public void EndAuthenticate(IAsyncResult asyncResult)
         {
-            ᜀ(asyncResult, ᬅ.cg);
+            EndInvokeMethod(asyncResult, AsyncMethods.AuthenticateMethod);
         }
 #pragma warning restore 1591
 
@@ -709,9 +709,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> UploadFileCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { hc += value; }
+            add { uploadFileCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { hc -= value; }
+            remove { uploadFileCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="UploadFileCompleted"/> event.
@@ -719,12 +719,12 @@ namespace Quatezo.Net
         /// <param name="asyncResult">An <see cref="System.IAsyncResult"/> that represents an asynchronous operation.</param>
         protected virtual void OnUploadFileCompleted(IAsyncResult asyncResult)
         {
-            if (hc != null)
+            if (uploadFileCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(hc, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(uploadFileCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    hc(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    uploadFileCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -745,7 +745,7 @@ namespace Quatezo.Net
             // Check remote path argument.
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
             // Offset 0 and length -1 send the whole stream from its start.
-            return ᜀ(callback, state, ᬅ.ci, sourceStream, remotePath, 0, -1);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileStreamMethod, sourceStream, remotePath, 0, -1);
         }
         public IAsyncResult BeginUploadFile(Stream sourceStream, string remotePath, object state)
         {
@@ -768,7 +768,7 @@ namespace Quatezo.Net
             FileSystemPath.ValidateLocalPath(localPath, "localPath");
             FileSystemPath.ValidateRemotePath(remotePath, "remotePath");
             // Both offsets are 0 and length is -1, so the whole local file is sent.
-            return ᜀ(callback, state, ᬅ.ch, localPath, remotePath, 0, 0, -1);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileMethod, localPath, remotePath, 0, 0, -1);
         }
         public IAsyncResult BeginUploadFile(string localPath, string remotePath, object state)
         {
@@ -807,7 +807,7 @@ namespace Quatezo.Net
             }
             // The same checks as the stream overload without offsets, plus the range checks, all
             // run before the operation starts, so bad arguments throw here rather than at End.
-            return ᜀ(callback, state, ᬅ.ci, sourceStream, remotePath, remoteOffset, length);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileStreamMethod, sourceStream, remotePath, remoteOffset, length);
         }
         public IAsyncResult BeginUploadFile(Stream sourceStream, string remotePath, long remoteOffset, long length, object state)
         {
@@ -847,7 +847,7 @@ namespace Quatezo.Net
             {
                 throw new ArgumentOutOfRangeException("length", length, "Argument is out of range of valid values.");
             }
-            return ᜀ(callback, state, ᬅ.ch, localPath, remotePath, localOffset, remoteOffset, length);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadFileMethod, localPath, remotePath, localOffset, remoteOffset, length);
         }
         public IAsyncResult BeginUploadFile(string localPath, string remotePath, long localOffset, long remoteOffset, long length, object state)
         {
@@ -860,7 +860,7 @@ namespace Quatezo.Net
         public long EndUploadFile(IAsyncResult asyncResult)
         {
             // Returns the value the upload produced, as a long.
-            return (long)ᜀ(asyncResult, ᬅ.ch);
+            return (long)EndInvokeMethod(asyncResult, AsyncMethods.UploadFileMethod);
         }
 #pragma warning restore 1591
 
@@ -871,9 +871,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> UploadUniqueFileCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { hd += value; }
+            add { uploadUniqueFileCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { hd -= value; }
+            remove { uploadUniqueFileCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="UploadUniqueFileCompleted"/> event.
@@ -881,12 +881,12 @@ namespace Quatezo.Net
         /// <param name="asyncResult">An <see cref="System.IAsyncResult"/> that represents an asynchronous operation.</param>
         protected virtual void OnUploadUniqueFileCompleted(IAsyncResult asyncResult)
         {
-            if (hd != null)
+            if (uploadUniqueFileCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(hd, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(uploadUniqueFileCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    hd(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    uploadUniqueFileCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -905,7 +905,7 @@ namespace Quatezo.Net
             }
             // No remote path is taken; the server chooses the name, and EndUploadUniqueFile
             // returns it as a string.
-            return ᜀ(callback, state, ᬅ.ck, sourceStream);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadUniqueFileStreamMethod, sourceStream);
         }
         public IAsyncResult BeginUploadUniqueFile(Stream sourceStream, object state)
         {
@@ -926,7 +926,7 @@ namespace Quatezo.Net
             // Validate parameters.
             FileSystemPath.ValidateLocalPath(localPath, "localPath");
             // Only the local path is checked here; the remote name is left to the server.
-            return ᜀ(callback, state, ᬅ.cj, localPath);
+            return BeginInvokeMethod(callback, state, AsyncMethods.UploadUniqueFileMethod, localPath);
         }
         public IAsyncResult BeginUploadUniqueFile(string localPath, object state)
         {
@@ -938,7 +938,7 @@ namespace Quatezo.Net
         }
         public string EndUploadUniqueFile(IAsyncResult asyncResult)
         {
-            return (string)ᜀ(asyncResult, ᬅ.cj);
+            return (string)EndInvokeMethod(asyncResult, AsyncMethods.UploadUniqueFileMethod);
         }
 #pragma warning restore 1591
 
@@ -949,9 +949,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> ReadResponseCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { he += value; }
+            add { readResponseCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { he -= value; }
+            remove { readResponseCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="ReadResponseCompleted"/> event.
@@ -959,12 +959,12 @@ namespace Quatezo.Net
         /// <param name="asyncResult">An <see cref="System.IAsyncResult"/> that represents an asynchronous operation.</param>
         protected virtual void OnReadResponseCompleted(IAsyncResult asyncResult)
         {
-            if (he != null)
+            if (readResponseCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(he, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(readResponseCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    he(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    readResponseCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -975,7 +975,7 @@ namespace Quatezo.Net
 #pragma warning disable 1591
         public IAsyncResult BeginReadResponse(AsyncCallback callback, object state)
         {
-            return ᜀ(callback, state, ᬅ.cl);
+            return BeginInvokeMethod(callback, state, AsyncMethods.ReadResponseMethod);
         }
         public IAsyncResult BeginReadResponse(object state)
         {
@@ -987,7 +987,7 @@ namespace Quatezo.Net
         }
         public FtpResponse EndReadResponse(IAsyncResult asyncResult)
         {
-            return (FtpResponse)ᜀ(asyncResult, ᬅ.cl);
+            return (FtpResponse)EndInvokeMethod(asyncResult, AsyncMethods.ReadResponseMethod);
         }
 #pragma warning restore 1591
 
@@ -998,9 +998,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> SendCommandCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { hf += value; }
+            add { sendCommandCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { hf -= value; }
+            remove { sendCommandCompleted -= value; }
         }
         /// <summary>
         /// Raises the <see cref="SendCommandCompleted"/> event.
@@ -1008,12 +1008,12 @@ namespace Quatezo.Net
         /// <param name="asyncResult">An <see cref="System.IAsyncResult"/> that represents an asynchronous operation.</param>
         protected virtual void OnSendCommandCompleted(IAsyncResult asyncResult)
         {
-            if (hf != null)
+            if (sendCommandCompleted != null)
             {
                 if (SynchronizingObject != null)
-                    SynchronizingObject.BeginInvoke(hf, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
+                    SynchronizingObject.BeginInvoke(sendCommandCompleted, new object[] { this, new AsyncMethodCompletedEventArgs(asyncResult) });
                 else
-                    hf(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    sendCommandCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
             }
         }
         /// <summary>
@@ -1038,7 +1038,7 @@ namespace Quatezo.Net
                 throw new ArgumentException("Command has zero length.", "command");
             }
             // null and empty commands are rejected before any operation is started.
-            return ᜀ(callback, state, ᬅ.ᜠ, command);
+            return BeginInvokeMethod(callback, state, AsyncMethods.SendCommandMethod, command);
         }
         public IAsyncResult BeginSendCommand(string command, object state)
         {
@@ -1050,7 +1050,7 @@ namespace Quatezo.Net
         }
         public void EndSendCommand(IAsyncResult asyncResult)
         {
-            ᜀ(asyncResult, ᬅ.ᜠ);
+            EndInvokeMethod(asyncResult, AsyncMethods.SendCommandMethod);
         }
 #pragma warning restore 1591
 
@@ -1061,9 +1061,9 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> ClearCommandChannelCompleted
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { hg += value; }
+            add { clearCommandChannelCompleted += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { hg -= value; }
+            remove { clearCommandChannelCompleted -= value; }
         }
     }
 }

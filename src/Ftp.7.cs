@@ -26,7 +26,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -42,7 +42,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -58,7 +58,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.ᜀ(callback, state, ᬅ.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -73,7 +73,7 @@ namespace Quatezo.Net
 
         public void EndSetMultipleFilesPermissions(IAsyncResult asyncResult)
         {
-            this.ᜀ(asyncResult, ᬅ.SetMultipleFilesPermissions);
+            this.EndInvokeMethod(asyncResult, AsyncMethods.SetMultipleFilesPermissions);
         }
 
         #endregion
@@ -82,15 +82,15 @@ namespace Quatezo.Net
 
         public void SetActiveTransferType(FtpTransferType transferType)
         {
-            this.ᜄ();
+            this.BeginOperation();
             try
             {
                 this._AssertConnection();
-                this.ᜀ(transferType);
+                this.SendTransferType(transferType);
             }
             finally
             {
-                this.ᜎ();
+                this.EndOperation();
             }
         }
 
@@ -106,7 +106,7 @@ namespace Quatezo.Net
             this._AssertConnection();
             string ab = Path.GetTempFileName();
             StreamWriter writer = new StreamWriter(ab, true);
-            this.ᜀ(TraceEventType.Verbose, ᬓ.Info, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.validUser, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
+            this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.validUser, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
             writer.Close();
             try   
 	        {
@@ -114,17 +114,17 @@ namespace Quatezo.Net
                 this.UploadFile(ab, filename);
                 try
                 {
-                    this.ᜄ();
+                    this.BeginOperation();
                     DateTime ac = DateTime.Now;
                     this.StartCommand("MDTM " + filename);
-                    FtpResponse response = this.ᜀ(2);
-                    DateTime ad = ᡓ.jt(response.RawResponse);
+                    FtpResponse response = this.ReceiveResponse(2);
+                    DateTime ad = ReplyParser.ParseMdtm(response.RawResponse);
                     TimeSpan timeSpan = ac - ad;
                     return timeSpan;
                 }
                 finally
                 {
-                    this.ᜎ();
+                    this.EndOperation();
                     this.DeleteFile(filename);
                 }
 	        }
@@ -165,12 +165,12 @@ namespace Quatezo.Net
             {
                 throw new ArgumentException("Path cannot contain line breaks.", "remotePath");
             }
-            this.ᜄ();
+            this.BeginOperation();
             try
             {
                 this._AssertConnection();
                 this.StartCommand("SITE CHMOD " + permissions + " " + remotePath);
-                if (this.ᜀ(0).CodeGroup != 2)
+                if (this.ReceiveResponse(0).CodeGroup != 2)
 	            {
                     throw new FtpException("The requested operation is not supported.", FtpExceptionStatus.OperationFailed);
 	            }
@@ -182,7 +182,7 @@ namespace Quatezo.Net
             }
             finally
             {
-                this.ᜎ();
+                this.EndOperation();
             }
         }
 
@@ -620,11 +620,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.hv;
+                return this.changeDirectoryBeforeListing;
             }
             set
             {
-                this.hv = value;
+                this.changeDirectoryBeforeListing = value;
             }
         }
 
@@ -635,11 +635,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.hw;
+                return this.changeDirectoryBeforeFileOperation;
             }
             set
             {
-                this.hw = value;
+                this.changeDirectoryBeforeFileOperation = value;
             }
         }
         
@@ -647,8 +647,8 @@ namespace Quatezo.Net
         {
             Ftp ftp = new Ftp();
             base.CopyMembersToOtherSystem(ftp);
-            ftp.hv = this.hv;
-            ftp.hw = this.hw;
+            ftp.changeDirectoryBeforeListing = this.changeDirectoryBeforeListing;
+            ftp.changeDirectoryBeforeFileOperation = this.changeDirectoryBeforeFileOperation;
             ftp.authenticateParams = this.authenticateParams;
             ftp.validUser = this.validUser;
             ftp.serverName = this.serverName;
@@ -677,17 +677,17 @@ namespace Quatezo.Net
 
         public void SetLocalPortRange(int min, int max)
         {
-            this.ᜄ();
+            this.BeginOperation();
             if ((min == -1) && (max == -1))
             {
-                this.fk = DataChannelList.Default;
+                this.localPortRange = DataChannelList.Default;
             }
             else
             {
                 DataChannelList channels = new DataChannelList(min, max);
-                this.fk = channels;
+                this.localPortRange = channels;
             }
-            this.ᜎ();
+            this.EndOperation();
         }
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -716,15 +716,15 @@ namespace Quatezo.Net
             {
                 bool secured;
                 object syncRoot;
-                Monitor.Enter(syncRoot = this.gr);
+                Monitor.Enter(syncRoot = this.syncObject);
                 try
                 {
-                    if (this.fi == null)
+                    if (this.controlConnection == null)
                     {
                         throw new InvalidOperationException("Not connected to the server.");
                     }
 
-                    secured = this.gh;
+                    secured = this.connectionSecured;
                 }
                 finally
                 {
@@ -740,11 +740,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gd.GetServerKeepAlive();
+                return this.sessionOptions.GetServerKeepAlive();
             }
             set
             {
-                this.gd.SetServerKeepAlive(value);
+                this.sessionOptions.SetServerKeepAlive(value);
             }
         }
 
@@ -755,7 +755,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return (this.fv / 1000);
+                return (this.keepAliveIntervalMs / 1000);
             }
             set
             {
@@ -767,7 +767,7 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 }
-                this.fv = value * 1000;
+                this.keepAliveIntervalMs = value * 1000;
             }
         }
         
@@ -779,14 +779,14 @@ namespace Quatezo.Net
             {
                 EndPoint endPoint;
                 object syncRoot;
-                Monitor.Enter(syncRoot = this.gr);
+                Monitor.Enter(syncRoot = this.syncObject);
                 try
                 {
-                    if (this.fi == null)
+                    if (this.controlConnection == null)
                     {
                         throw new InvalidOperationException("Not connected to the server.");
                     }
-                    endPoint = this.fi.LocalEndPoint;
+                    endPoint = this.controlConnection.LocalEndPoint;
                 }
                 finally
                 {
@@ -803,7 +803,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.fy;
+                return this.maxDownloadSpeed;
             }
             set
             {
@@ -811,16 +811,16 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 }
-                ᣥ listeners;
+                TransferStream listeners;
                 object syncRoot;
-                Monitor.Enter(syncRoot = this.gr);
+                Monitor.Enter(syncRoot = this.syncObject);
                 try
                 {
-                    this.fy = value;
-                    listeners = this.fl;
+                    this.maxDownloadSpeed = value;
+                    listeners = this.transferStream;
                     if (listeners != null)
                     {
-                        listeners.ᜁ(this.fy);
+                        listeners.SetDownloadLimit(this.maxDownloadSpeed);
                     }
                 }
                 finally
@@ -837,7 +837,7 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.fz;
+                return this.maxUploadSpeed;
             }
             set
             {
@@ -845,16 +845,16 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 }
-                ᣥ listeners;
+                TransferStream listeners;
                 object syncRoot;
-                Monitor.Enter(syncRoot = this.gr);
+                Monitor.Enter(syncRoot = this.syncObject);
                 try
                 {
-                    this.fz = value;
-                    listeners = this.fl;
+                    this.maxUploadSpeed = value;
+                    listeners = this.transferStream;
                     if (listeners != null)
                     {
-                        listeners.ᜀ(this.fz);
+                        listeners.SetUploadLimit(this.maxUploadSpeed);
                     }
                 }
                 finally
@@ -898,10 +898,10 @@ namespace Quatezo.Net
                 {
                     throw new ArgumentNullException("value", "Cannot set null proxy.");
                 }
-                this.ᜄ();
+                this.BeginOperation();
                 this.m_ftpProxy = value;
                 this.proxy = null;
-                this.ᜎ();
+                this.EndOperation();
             }
         }
         
@@ -913,14 +913,14 @@ namespace Quatezo.Net
             {
                 EndPoint endPoint;
                 object syncRoot;
-                Monitor.Enter(syncRoot = this.gr);
+                Monitor.Enter(syncRoot = this.syncObject);
                 try
                 {
-                    if (this.fi == null)
+                    if (this.controlConnection == null)
                     {
                         throw new InvalidOperationException("Not connected to the server.");
                     }
-                    endPoint = this.fi.GetRemoteEndPoint();
+                    endPoint = this.controlConnection.GetRemoteEndPoint();
                 }
                 finally
                 {
@@ -937,11 +937,11 @@ namespace Quatezo.Net
         {
             get
             {
-                return this.gj;
+                return this.secureDataTransfers;
             }
             set
             {
-                this.gj = value;
+                this.secureDataTransfers = value;
             }
         }
 
@@ -992,9 +992,9 @@ namespace Quatezo.Net
                 {
                     value = 0x3e8;
                 }
-                this.ᜄ();
+                this.BeginOperation();
                 this.m_responseTimeout = value;
-                this.ᜎ();
+                this.EndOperation();
             }
         }
 
@@ -1014,9 +1014,9 @@ namespace Quatezo.Net
                     case FtpTransferMode.Stream:
                     case FtpTransferMode.ZlibCompressed:
                     case FtpTransferMode.Block:
-                        this.ᜄ();
+                        this.BeginOperation();
                         this.m_transferMode = value;
-                        this.ᜎ();
+                        this.EndOperation();
                         return;
                 }
                 throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
@@ -1038,9 +1038,9 @@ namespace Quatezo.Net
                 {
                     case FtpTransferType.Ascii:
                     case FtpTransferType.Binary:
-                        this.ᜄ();
+                        this.BeginOperation();
                         this.transferType = value;
-                        this.ᜎ();
+                        this.EndOperation();
                         return;
                 }
                 throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");

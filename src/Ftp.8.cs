@@ -33,10 +33,10 @@ namespace Quatezo.Net
                 // The size gw and the buffer fb are replaced together between StartOperation and
                 // EndOperation. After a successful set, fb.Length equals gw. Each set allocates a
                 // fresh array, even when the value is unchanged.
-                ᜄ();
+                BeginOperation();
                 this.m_sendBufferSize = value;
                 this.m_writeBuffer = new byte[value];
-                ᜎ();
+                EndOperation();
             }
         }
 
@@ -58,12 +58,12 @@ namespace Quatezo.Net
                 if (value < 2048 || value > 16777216)
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
-                // ᜏ and fa are updated as a pair, as on the upload side. After a successful set,
-                // fa.Length equals ᜏ.
-                ᜄ();
+                // m_receiveBufferSize and m_readBuffer are updated as a pair, as on the upload side. After a successful set,
+                // m_readBuffer.Length equals m_receiveBufferSize.
+                BeginOperation();
                 this.m_receiveBufferSize = value;
                 this.m_readBuffer = new byte[value];
-                ᜎ();
+                EndOperation();
             }
         }
 
@@ -76,10 +76,10 @@ namespace Quatezo.Net
         {
             get
             {
-                // && binds tighter than ||, so this is fx, or else a state other than Connected,
+                // && binds tighter than ||, so this is operationLocked, or else a state other than Connected,
                 // Disconnected and Disposed. A disconnected or disposed client is therefore busy
-                // only while fx is set.
-                return fx || this.state != RemoteFileSystemState.Connected && this.state != RemoteFileSystemState.Disconnected &&
+                // only while operationLocked is set.
+                return operationLocked || this.state != RemoteFileSystemState.Connected && this.state != RemoteFileSystemState.Disconnected &&
                     this.state != RemoteFileSystemState.Disposed;
             }
         }
@@ -175,7 +175,7 @@ namespace Quatezo.Net
             }
             set
             {
-                // Utf8 is one bit of fo. Only that bit changes; other options keep their values.
+                // Utf8 is one bit of m_options. Only that bit changes; other options keep their values.
                 if (value)
                     this.m_options |= FtpOptions.Utf8;
                 else
@@ -197,7 +197,7 @@ namespace Quatezo.Net
             }
             set
             {
-                // Only the Mlst bit of fo changes; other options keep their values.
+                // Only the Mlst bit of m_options changes; other options keep their values.
                 if (value)
                     this.m_options |= FtpOptions.Mlst;
                 else
@@ -215,13 +215,13 @@ namespace Quatezo.Net
         {
             get
             {
-                // The flag kept in gd is the inverse of this property: true here means the
+                // The flag kept in sessionOptions is the inverse of this property: true here means the
                 // suppress flag is false.
-                return !gd.GetSuppressTelnetInterrupt();
+                return !sessionOptions.GetSuppressTelnetInterrupt();
             }
             set
             {
-                gd.SetSuppressTelnetInterrupt(!value);
+                sessionOptions.SetSuppressTelnetInterrupt(!value);
             }
         }
 
@@ -235,13 +235,13 @@ namespace Quatezo.Net
         {
             get
             {
-                // Inverted like SendTelnetInterruptSignal: true here means the suppress flag in gd
+                // Inverted like SendTelnetInterruptSignal: true here means the suppress flag in sessionOptions
                 // is false.
-                return !gd.GetSuppressAbortCommand();
+                return !sessionOptions.GetSuppressAbortCommand();
             }
             set
             {
-                gd.SetSuppressAbortCommand(!value);
+                sessionOptions.SetSuppressAbortCommand(!value);
             }
         }
 
@@ -485,16 +485,16 @@ namespace Quatezo.Net
         public event EventHandler<AsyncMethodCompletedEventArgs> ResumeUploadFileCompleted
         {
             // Synchronized locks on this instance, so concurrent add and remove calls cannot lose
-            // a handler from the hz chain.
+            // a handler from the resumeUploadFileCompleted chain.
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                hz += value;
+                resumeUploadFileCompleted += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                hz -= value;
+                resumeUploadFileCompleted -= value;
             }
         }
 
@@ -505,7 +505,7 @@ namespace Quatezo.Net
         protected virtual void OnResumeUploadFileCompleted(IAsyncResult asyncResult)
         {
             // With no subscribers the completion is dropped and no event args are created.
-            if(this.hz != null)
+            if(this.resumeUploadFileCompleted != null)
             {
                 // BeginInvoke posts the handlers to the synchronizing object and returns without
                 // waiting for them. Without one, handlers run synchronously on the thread that
@@ -514,12 +514,12 @@ namespace Quatezo.Net
                 {
                     // Raise the event on the synchronizing object.
                     this.SynchronizingObject.BeginInvoke(
-                        this.hz, new object[] {this, new AsyncMethodCompletedEventArgs(asyncResult)});
+                        this.resumeUploadFileCompleted, new object[] {this, new AsyncMethodCompletedEventArgs(asyncResult)});
                 }
                 else
                 {
                     // Raise the event on the current object.
-                    hz(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    resumeUploadFileCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
                 }
             }
         }
@@ -542,7 +542,7 @@ namespace Quatezo.Net
 
             // The Type array selects the Stream overload of ResumeUploadFile by reflection.
             // Renaming that method or changing its parameter types makes GetMethod return null.
-            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile", new Type[] { typeof(Stream), typeof(string) }),
+            return BeginInvokeMethod(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile", new Type[] { typeof(Stream), typeof(string) }),
                 new object[] { sourceStream, remotePath });
         }
 
@@ -584,7 +584,7 @@ namespace Quatezo.Net
             FileSystemPath.ValidateLocalPath(localPath, "localPath");
 
             // The Type array selects the (string, string) overload of ResumeUploadFile.
-            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile",
+            return BeginInvokeMethod(callback, state, typeof(Ftp).GetMethod("ResumeUploadFile",
                 new Type[] { typeof(string), typeof(string) }), new object[] { localPath, remotePath });
         }
 
@@ -620,7 +620,7 @@ namespace Quatezo.Net
         public long EndResumeUploadFile(IAsyncResult asyncResult)
         {
             // The stored result is a boxed long, and the cast unboxes it.
-            return (long)ᜀ(asyncResult, typeof(Ftp).GetMethod("ResumeUploadFile",
+            return (long)EndInvokeMethod(asyncResult, typeof(Ftp).GetMethod("ResumeUploadFile",
                 new Type[] { typeof(Stream), typeof(string) }));
         }
 
@@ -630,17 +630,17 @@ namespace Quatezo.Net
         [Description("Occurs after a BeginResumeDownloadFile call has been completed.")]
         public event EventHandler<AsyncMethodCompletedEventArgs> ResumeDownloadFileCompleted
         {
-            // Locks on this instance like the upload event, so concurrent changes to ia are
+            // Locks on this instance like the upload event, so concurrent changes to resumeDownloadFileCompleted are
             // serialized.
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                ia += value;
+                resumeDownloadFileCompleted += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                ia -= value;
+                resumeDownloadFileCompleted -= value;
             }
         }
 
@@ -652,18 +652,18 @@ namespace Quatezo.Net
         {
             // Raised the same way as the upload event: posted through SynchronizingObject when one
             // is set, otherwise invoked directly.
-            if(this.ia != null)
+            if(this.resumeDownloadFileCompleted != null)
             {
                 if(this.SynchronizingObject != null)
                 {
                     // Raise the event on the synchronizing object.
                     this.SynchronizingObject.BeginInvoke(
-                        this.ia, new object[] {this, new AsyncMethodCompletedEventArgs(asyncResult)});
+                        this.resumeDownloadFileCompleted, new object[] {this, new AsyncMethodCompletedEventArgs(asyncResult)});
                 }
                 else
                 {
                     // Raise the event on the current object.
-                    ia(this, new AsyncMethodCompletedEventArgs(asyncResult));
+                    resumeDownloadFileCompleted(this, new AsyncMethodCompletedEventArgs(asyncResult));
                 }
             }
         }
@@ -682,7 +682,7 @@ namespace Quatezo.Net
 
             // The two-string overload is selected, not the one with the out parameter, so the
             // remote size does not reach EndResumeDownloadFile.
-            return ᜀ(callback, state, typeof(Ftp).GetMethod("ResumeDownloadFile",
+            return BeginInvokeMethod(callback, state, typeof(Ftp).GetMethod("ResumeDownloadFile",
                 new Type[] { typeof(string), typeof(string) }), new object[] { remotePath, localPath });
         }
 
@@ -717,7 +717,7 @@ namespace Quatezo.Net
         /// </param>
         public long EndResumeDownloadFile(IAsyncResult asyncResult)
         {
-            return (long)ᜀ(asyncResult, typeof(Ftp).GetMethod("ResumeDownloadFile",
+            return (long)EndInvokeMethod(asyncResult, typeof(Ftp).GetMethod("ResumeDownloadFile",
                 new Type[] { typeof(string), typeof(string) }));
         }
 

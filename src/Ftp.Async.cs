@@ -7,19 +7,19 @@ namespace Quatezo.Net
 	public partial class Ftp
 	{
 		/// <summary>
-		/// The Begin call in flight; set by ᜀ(AsyncCallback, …), cleared by EndCore and ᜅ().
+		/// The Begin call in flight; set by BeginInvokeMethod, cleared by EndCore and ResetConnectionState().
 		/// </summary>
-		private global::__n8ee0807798f48b31ade4c1ab fc;
+		private global::FtpAsyncResult pendingAsyncResult;
 
-		// Backing fields of the …Completed events with explicit add/remove (ha, hc, hf are in Ftp.cs).
-		private EventHandler<AsyncMethodCompletedEventArgs> eq;
-		private EventHandler<AsyncMethodCompletedEventArgs> er;
-		private EventHandler<AsyncMethodCompletedEventArgs> es;
-		private EventHandler<AsyncMethodCompletedEventArgs> hb;
-		private EventHandler<AsyncMethodCompletedEventArgs> hd;
-		private EventHandler<AsyncMethodCompletedEventArgs> he;
-		private EventHandler<AsyncMethodCompletedEventArgs> hg;
-		private EventHandler<AsyncMethodCompletedEventArgs> hz;
-		private EventHandler<AsyncMethodCompletedEventArgs> ia;
+		// Backing fields of the …Completed events with explicit add/remove (keepAliveCompleted, uploadFileCompleted, sendCommandCompleted are in Ftp.cs).
+		private EventHandler<AsyncMethodCompletedEventArgs> uploadFilesCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> downloadFilesCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> moveFilesCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> authenticateCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> uploadUniqueFileCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> readResponseCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> clearCommandChannelCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> resumeUploadFileCompleted;
+		private EventHandler<AsyncMethodCompletedEventArgs> resumeDownloadFileCompleted;
 	}
 }

@@ -40,24 +40,24 @@ namespace Quatezo.Net
 		/// The sync root of the object (the operation slot, the state, the transfer state). It is
 		/// made with the object: Dispose takes it even when the constructor failed.
 		/// </summary>
-		private readonly object gr = new object();
+		private readonly object syncObject = new object();
 
 		/// <summary>
-		/// Set while a caller holds the operation slot (ᜄ sets it, ᜎ clears it).
+		/// Set while a caller holds the operation slot (BeginOperation sets it, EndOperation clears it).
 		/// </summary>
-		private bool fx;
+		private bool operationLocked;
 
 		/// <summary>
-		/// Set around a nested call made while the slot is held: ᜄ, ᜎ and ProcessException then
+		/// Set around a nested call made while the slot is held: BeginOperation, EndOperation and ProcessException then
 		/// return at once.
 		/// </summary>
-		private bool fu;
+		private bool nestedCall;
 
 		/// <summary>
 		/// Set while a reply is being read elsewhere: every command but NOOP waits for it to clear.
 		/// Nothing sets it.
 		/// </summary>
-		private bool gx;
+		private bool readingResponse;
 
 		/// <summary>
 		/// Set while a background worker runs; KeepAlive is skipped then. No worker is started in
@@ -96,24 +96,24 @@ namespace Quatezo.Net
 		private object fq;
 
 		/// <summary>
-		/// The result of the "MDTM ." probe (a.ᜂ: not probed yet).
+		/// The result of the "MDTM ." probe (ProbeResult.NotProbed: not probed yet).
 		/// </summary>
-		private a fd;
+		private ProbeResult mdtmProbeResult;
 
 		/// <summary>
-		/// The result of the "SIZE ." probe (a.ᜂ: not probed yet).
+		/// The result of the "SIZE ." probe (ProbeResult.NotProbed: not probed yet).
 		/// </summary>
-		private a ff;
+		private ProbeResult sizeProbeResult;
 
 		/// <summary>
-		/// Whether the server supports PRET (ᨔ.ᜂ: not known yet).
+		/// Whether the server supports PRET (TriState.Unknown: not known yet).
 		/// </summary>
-		private ᨔ fe;
+		private TriState pretSupported;
 
 		/// <summary>
-		/// Whether the server supports SIZE (ᨔ.ᜂ: not known yet).
+		/// Whether the server supports SIZE (TriState.Unknown: not known yet).
 		/// </summary>
-		private ᨔ fg;
+		private TriState sizeSupported;
 
 		/// <summary>
 		/// Whether the size is checked again after a transfer that ended with an error reply.
@@ -129,7 +129,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The option and quirk switches.
 		/// </summary>
-		private FtpSession gd;
+		private FtpSession sessionOptions;
 
 		#endregion
 
@@ -152,22 +152,22 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The tick of the last control activity; it stays frozen while a cancel is pending.
 		/// </summary>
-		private int gt;
+		private int lastActivityTick;
 
 		/// <summary>
 		/// The interval between keep-alive NOOPs during a transfer, in ms (KeepAliveInterval * 1000).
 		/// </summary>
-		private int fv;
+		private int keepAliveIntervalMs;
 
 		/// <summary>
 		/// The tick of the last keep-alive NOOP.
 		/// </summary>
-		private int gc;
+		private int lastKeepAliveTick;
 
 		/// <summary>
 		/// The keep-alive NOOP replies still expected.
 		/// </summary>
-		private int gb;
+		private int pendingKeepAliveReplies;
 
 		/// <summary>
 		/// 1 when waiting for the reply to ABOR timed out.
@@ -181,47 +181,42 @@ namespace Quatezo.Net
 		/// <summary>
 		/// ChangeDirectoryBeforeListing.
 		/// </summary>
-		private bool hv;
+		private bool changeDirectoryBeforeListing;
 
 		/// <summary>
 		/// ChangeDirectoryBeforeFileOperation.
 		/// </summary>
-		private bool hw;
-
-		/// <summary>
-		/// The number of Ftp objects made in this process.
-		/// </summary>
-		private static int ga;
+		private bool changeDirectoryBeforeFileOperation;
 
 		/// <summary>
 		/// The number of this object.
 		/// </summary>
-		private int ft;
+		private int instanceNumber;
 
 		#endregion
 
 		/// <summary>
 		/// The initialisation after the licence check: the switches, the DefaultValue of
 		/// ChangeDirectoryBeforeListing (true) and KeepAliveInterval (600 s), and then the
-		/// per-connection reset ᜅ.
+		/// per-connection reset ResetConnectionState.
 		/// </summary>
 		private void InternalInitialize()
 		{
-			this.gd = new FtpSession();
-			this.hv = true;
-			this.fv = 600 * 1000;
-			this.ᜅ();
+			this.sessionOptions = new FtpSession();
+			this.changeDirectoryBeforeListing = true;
+			this.keepAliveIntervalMs = 600 * 1000;
+			this.ResetConnectionState();
 		}
 
 		/// <summary>
 		/// Takes the operation slot for a span of calls that take and release it themselves
-		/// (SetMultipleFilesPermissions' loop, CCC): while fu is set they leave the slot alone, so
+		/// (SetMultipleFilesPermissions' loop, CCC): while nestedCall is set they leave the slot alone, so
 		/// EndLoop still finds it held.
 		/// </summary>
 		private void BeginLoop()
 		{
-			this.ᜄ();
-			this.fu = true;
+			this.BeginOperation();
+			this.nestedCall = true;
 		}
 
 		/// <summary>
@@ -229,8 +224,8 @@ namespace Quatezo.Net
 		/// </summary>
 		private void EndLoop()
 		{
-			this.fu = false;
-			this.ᜎ();
+			this.nestedCall = false;
+			this.EndOperation();
 		}
 
 		/// <summary>
@@ -260,8 +255,8 @@ namespace Quatezo.Net
 		/// </summary>
 		private void AbandonConnection()
 		{
-			this.fi = null;
-			this.fj = null;
+			this.controlConnection = null;
+			this.currentDataChannel = null;
 		}
 
 		/// <summary>
@@ -277,7 +272,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The step before an upload creates its data connection: the object must be connected.
 		/// </summary>
-		private void ᜋ()
+		private void PrepareUpload()
 		{
 			this._AssertConnection();
 		}

@@ -5,21 +5,21 @@ namespace Quatezo.Net
 	public partial class Ftp
 	{
 		/// <summary>
-		/// The stream over the data connection fj while a transfer runs (speed limits, timeouts);
+		/// The stream over the data connection currentDataChannel while a transfer runs (speed limits, timeouts);
 		/// MaxDownloadSpeed/MaxUploadSpeed change its limits on the fly.
 		/// </summary>
-		private global::ᣥ fl;
+		private global::TransferStream transferStream;
 
 		/// <summary>
 		/// The local port range for active mode (SetLocalPortRange); null = any port.
 		/// </summary>
-		internal DataChannelList fk;
+		internal DataChannelList localPortRange;
 
 		/// <summary>
 		/// MaxDownloadSpeed and MaxUploadSpeed in KB/s; 0 = unlimited.
 		/// </summary>
-		internal int fy;
-		internal int fz;
+		internal int maxDownloadSpeed;
+		internal int maxUploadSpeed;
 
 		/// <summary>
 		/// Bytes moved by the last data connection, kept when sizes are verified.

@@ -125,14 +125,6 @@ namespace Quatezo.Net
 		/// <summary>
 		///     Gets the reply class: the first digit of the code.
 		/// </summary>
-		internal int ip
-		{
-			get { return _replyCategory; }
-		}
-
-		/// <summary>
-		///     Gets the reply class: the first digit of the code.
-		/// </summary>
 		public int CodeGroup
 		{
 			get { return _replyCategory; }

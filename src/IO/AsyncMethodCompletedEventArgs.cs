@@ -14,7 +14,7 @@ namespace Quatezo.IO
 		public AsyncMethodCompletedEventArgs(IAsyncResult asyncResult)
 		{
 			_asyncResult = asyncResult;
-			__n8ee0807798f48b31ade4c1ab result = asyncResult as __n8ee0807798f48b31ade4c1ab;
+			FtpAsyncResult result = asyncResult as FtpAsyncResult;
 			_error = result != null ? result.Error : null;
 		}
 

@@ -325,12 +325,12 @@ namespace Quatezo.IO
 
 		#region Async dispatch (implemented by the file systems that offer Begin/End methods)
 
-		internal virtual IAsyncResult ᜀ(AsyncCallback callback, object state, MethodInfo method, params object[] args)
+		internal virtual IAsyncResult BeginInvokeMethod(AsyncCallback callback, object state, MethodInfo method, params object[] args)
 		{
 			throw new NotSupportedException();
 		}
 
-		internal virtual object ᜀ(IAsyncResult asyncResult, MethodBase method)
+		internal virtual object EndInvokeMethod(IAsyncResult asyncResult, MethodBase method)
 		{
 			throw new NotSupportedException();
 		}

@@ -19,14 +19,10 @@ namespace Quatezo.IO
 
 		public static readonly char[] DirectorySeparators = ValidPathComponentSeparators;
 
-		internal static readonly char[] ᜁ = ValidPathComponentSeparators;
-
 		/// <summary>
 		/// Characters a remote path cannot hold: they would end or break the command line.
 		/// </summary>
 		public static readonly char[] InvalidPathChars = new char[] { '\0', '\r', '\n' };
-
-		internal static readonly char[] ᜃ = InvalidPathChars;
 
 		private static bool IsSeparator(char c)
 		{

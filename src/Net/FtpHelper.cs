@@ -4,7 +4,7 @@ using System.Text;
 namespace Quatezo.Net
 {
 	/// <summary>
-	/// Reply parsers with no twin in ᡓ: the STOU file name and the body of a multi-line reply.
+	/// Reply parsers with no twin in ReplyParser: the STOU file name and the body of a multi-line reply.
 	/// </summary>
 	internal static class FtpHelper
 	{

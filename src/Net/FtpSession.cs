@@ -1,7 +1,7 @@
 namespace Quatezo.Net
 {
 	/// <summary>
-	/// The option and quirk switches of an Ftp object (its gd field). The switches that have a
+	/// The option and quirk switches of an Ftp object (its sessionOptions field). The switches that have a
 	/// property (KeepAliveDuringTransfer, SendAbortCommand, SendTelnetInterruptSignal) start at
 	/// their DefaultValue; the others have no setting anywhere and keep the default behaviour.
 	/// </summary>
@@ -55,7 +55,7 @@ namespace Quatezo.Net
 		/// Always rewrite the PASV address to the control connection's address. No setting: false,
 		/// so the private/public address test decides.
 		/// </summary>
-		internal bool ᜍ()
+		internal bool IsPasvAddressAlwaysRewritten()
 		{
 			return false;
 		}
@@ -63,7 +63,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// Never rewrite the PASV address. No setting: false.
 		/// </summary>
-		internal bool ᜀ()
+		internal bool IsPasvAddressNeverRewritten()
 		{
 			return false;
 		}

@@ -38,7 +38,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The TLS layer, or null while the control channel is plain.
 		/// </summary>
-		internal object ᜀ()
+		internal object GetTls()
 		{
 			return this.connection.GetTls();
 		}
@@ -46,7 +46,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The server's end point of the control connection.
 		/// </summary>
-		internal EndPoint ᜁ()
+		internal EndPoint GetRemoteEndPoint()
 		{
 			return this.socket.RemoteEndPoint;
 		}
@@ -55,7 +55,7 @@ namespace Quatezo.Net
 		{
 			if (mode == SelectMode.SelectRead)
 			{
-				return this.connection.ᜁ(microSeconds);
+				return this.connection.PollRead(microSeconds);
 			}
 			return this.socket.Poll(microSeconds, mode);
 		}

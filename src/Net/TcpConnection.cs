@@ -97,7 +97,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// The transport: the socket, its end points and whether TLS is on.
 		/// </summary>
-		internal SocketConnection ᜀ()
+		internal SocketConnection GetTransport()
 		{
 			return this.transport;
 		}
@@ -127,7 +127,7 @@ namespace Quatezo.Net
 		/// connection. On failure the <see cref="SecureSocketException"/> carries the first bytes
 		/// the server sent (GetData), which tell a plain FTP or an SSH server.
 		/// </summary>
-		internal void ᜀ(global::ᮙ parameters)
+		internal void StartTls(global::SslParameters parameters)
 		{
 			HandshakeStream inner = new HandshakeStream(this.networkStream);
 			SslStream secured;
@@ -193,7 +193,7 @@ namespace Quatezo.Net
 		/// <summary>
 		/// Writes command bytes.
 		/// </summary>
-		internal void ᜀ(byte[] data)
+		internal void Send(byte[] data)
 		{
 			try
 			{
@@ -209,9 +209,9 @@ namespace Quatezo.Net
 		/// <summary>
 		/// Sends the keep-alive NOOP.
 		/// </summary>
-		internal void ᜄ()
+		internal void SendNoop()
 		{
-			this.ᜀ(Encoding.ASCII.GetBytes("NOOP\r\n"));
+			this.Send(Encoding.ASCII.GetBytes("NOOP\r\n"));
 		}
 
 		/// <summary>
@@ -219,7 +219,7 @@ namespace Quatezo.Net
 		/// <paramref name="telnetInterrupt"/> is set. The synch's IAC goes as urgent data on a
 		/// plain connection; over TLS all of it goes in-band.
 		/// </summary>
-		internal void ᜀ(bool telnetInterrupt)
+		internal void SendAbort(bool telnetInterrupt)
 		{
 			if (telnetInterrupt)
 			{
@@ -231,10 +231,10 @@ namespace Quatezo.Net
 				}
 				else
 				{
-					this.ᜀ(new byte[] { TelnetIac, TelnetIp, TelnetIac, TelnetDm });
+					this.Send(new byte[] { TelnetIac, TelnetIp, TelnetIac, TelnetDm });
 				}
 			}
-			this.ᜀ(Encoding.ASCII.GetBytes("ABOR\r\n"));
+			this.Send(Encoding.ASCII.GetBytes("ABOR\r\n"));
 		}
 
 		#endregion
@@ -245,7 +245,7 @@ namespace Quatezo.Net
 		/// Whether a reply line is buffered or the socket turns readable within
 		/// <paramref name="microSeconds"/>.
 		/// </summary>
-		internal bool ᜁ(int microSeconds)
+		internal bool PollRead(int microSeconds)
 		{
 			return this.HasLine() || this.socket.Poll(microSeconds, SelectMode.SelectRead);
 		}
@@ -257,7 +257,7 @@ namespace Quatezo.Net
 		/// FtpException (InvalidResponse); a closed connection throws FtpException
 		/// (ConnectionClosed).
 		/// </summary>
-		internal FtpResponse jl()
+		internal FtpResponse TryReadResponse()
 		{
 			while (true)
 			{
@@ -285,14 +285,14 @@ namespace Quatezo.Net
 		{
 			int timeout = this.ftp.Timeout;
 			int microSeconds = timeout < 0 ? -1 : (int)Math.Min(timeout * 1000L, int.MaxValue);
-			FtpResponse response = this.jl();
+			FtpResponse response = this.TryReadResponse();
 			while (response == null)
 			{
-				if (!this.ᜁ(microSeconds))
+				if (!this.PollRead(microSeconds))
 				{
 					throw new FtpException("No response received from the server within the allowed time.", FtpExceptionStatus.Timeout);
 				}
-				response = this.jl();
+				response = this.TryReadResponse();
 			}
 			return response;
 		}
@@ -312,7 +312,7 @@ namespace Quatezo.Net
 
 		private FtpResponse AddLine(string line)
 		{
-			this.ftp.kc(line);
+			this.ftp.ReportResponse(line);
 			if (this.replyLines.Count == 0 && !(line.Length > 3 && line[3] == '-' && HasCode(line)))
 			{
 				return Parse(new string[] { line });

@@ -382,10 +382,10 @@ namespace Quatezo.Tests
 			}
 		}
 
-		// The reply parsers (ᡓ) on the forms the loopback server doesn't send.
+		// The reply parsers (ReplyParser) on the forms the loopback server doesn't send.
 		static object Parse(string name, Type[] types, params object[] args)
 		{
-			MethodInfo m = typeof(Ftp).Assembly.GetType("ᡓ").GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic, null, types, null);
+			MethodInfo m = typeof(Ftp).Assembly.GetType("ReplyParser").GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic, null, types, null);
 			try { return m.Invoke(null, args); }
 			catch (TargetInvocationException x) { throw x.InnerException; }
 		}
@@ -395,21 +395,21 @@ namespace Quatezo.Tests
 		{
 			var pasv = new[] { typeof(IPEndPoint), typeof(string), typeof(string) };
 			var control = new IPEndPoint(IPAddress.Parse("::1"), 21);
-			Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.5"), 1281), Parse("ᜀ", pasv, null, "PASV", "227 Entering Passive Mode (10,0,0,5,5,1).\r\n"));
-			Assert.Equal(new IPEndPoint(IPAddress.Parse("::1"), 30002), Parse("ᜀ", pasv, control, "EPSV", "229 Entering Extended Passive Mode (|||30002|)\r\n"));
-			Assert.Throws<FtpException>(() => Parse("ᜀ", pasv, control, "EPSV", "229 ok\r\n"));
+			Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.5"), 1281), Parse("ParsePassiveReply", pasv, null, "PASV", "227 Entering Passive Mode (10,0,0,5,5,1).\r\n"));
+			Assert.Equal(new IPEndPoint(IPAddress.Parse("::1"), 30002), Parse("ParsePassiveReply", pasv, control, "EPSV", "229 Entering Extended Passive Mode (|||30002|)\r\n"));
+			Assert.Throws<FtpException>(() => Parse("ParsePassiveReply", pasv, control, "EPSV", "229 ok\r\n"));
 
 			var endPoint = new[] { typeof(EndPoint) };
-			Assert.Equal("PORT 10,0,0,5,5,1", Parse("ᜀ", endPoint, new IPEndPoint(IPAddress.Parse("10.0.0.5"), 1281)));
-			Assert.Equal("EPRT |2|::1|5001|", Parse("ᜀ", endPoint, new IPEndPoint(IPAddress.IPv6Loopback, 5001)));
+			Assert.Equal("PORT 10,0,0,5,5,1", Parse("FormatPortCommand", endPoint, new IPEndPoint(IPAddress.Parse("10.0.0.5"), 1281)));
+			Assert.Equal("EPRT |2|::1|5001|", Parse("FormatPortCommand", endPoint, new IPEndPoint(IPAddress.IPv6Loopback, 5001)));
 
 			var text = new[] { typeof(string) };
-			Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, 250, DateTimeKind.Utc), Parse("jt", text, "213 20240102030405.25\r\n"));
-			Assert.Equal(123456789012L, Parse("ᜀ", text, "213 123456789012\r\n"));
-			Assert.Throws<FtpException>(() => Parse("ᜀ", text, "213 unknown\r\n"));
-			Assert.Equal("/a \"b\"", Parse("js", text, "257 \"/a \"\"b\"\"\" is the current directory.\r\n"));
-			Assert.Null(Parse("js", text, "257 /a is the current directory.\r\n"));
-			Assert.Equal("type=file;size=3; /x", Parse("ᜂ", text, "250-Listing /x\r\n type=file;size=3; /x\r\n250 End\r\n"));
+			Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, 250, DateTimeKind.Utc), Parse("ParseMdtm", text, "213 20240102030405.25\r\n"));
+			Assert.Equal(123456789012L, Parse("ParseSize", text, "213 123456789012\r\n"));
+			Assert.Throws<FtpException>(() => Parse("ParseSize", text, "213 unknown\r\n"));
+			Assert.Equal("/a \"b\"", Parse("ParseQuotedPath", text, "257 \"/a \"\"b\"\"\" is the current directory.\r\n"));
+			Assert.Null(Parse("ParseQuotedPath", text, "257 /a is the current directory.\r\n"));
+			Assert.Equal("type=file;size=3; /x", Parse("ParseMlstFacts", text, "250-Listing /x\r\n type=file;size=3; /x\r\n250 End\r\n"));
 		}
 
 		// RFC 1950 framing: header 78 9C, the deflate data, the Adler-32 of the data big-endian.

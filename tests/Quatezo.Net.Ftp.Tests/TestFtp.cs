@@ -13,7 +13,7 @@ using Quatezo.Net;
 namespace Quatezo.Tests
 {
 	/// <summary>
-	/// Makes Ftp instances for the tests behind the licence check (GUIDE.md): the instance is created
+	/// Makes Ftp instances for the tests behind the licence check: the instance is created
 	/// without running its constructor, FileSystem's constructor is run on it, the Ftp field initialisers
 	/// are applied, and then what Initialize() does after the check. The check itself stays in force:
 	/// new Ftp() and Clone() still end in the licence refusal. Reads the servers from env.sh (tests/run.sh).
@@ -44,8 +44,8 @@ namespace Quatezo.Tests
 			("m_receiveBufferSize", t => 65536),
 			("m_sendBufferSize", t => 65536),
 			("m_autoReconnect", t => true),
-			("gj", t => true),
-			("gr", New),
+			("secureDataTransfers", t => true),
+			("syncObject", New),
 			("ftpProxy", t => null),
 			("currentTransferBytesTransfered", t => 0),
 		};
@@ -68,14 +68,14 @@ namespace Quatezo.Tests
 				FieldInfo f = Field(init.Name);
 				f.SetValue(ftp, init.Value(f.FieldType));
 			}
-			// Initialize() (Ftp.2.cs) after the licence check: restartOffset = 0, ft = ++ga, InternalInitialize().
+			// Initialize() after the licence check: restartOffset = 0, instanceNumber = ++instanceCount, InternalInitialize().
 			Field("restartOffset").SetValue(ftp, Convert.ChangeType(0, Field("restartOffset").FieldType));
 			lock (Counter)
 			{
-				FieldInfo ga = Field("ga");
-				int n = (int)ga.GetValue(null) + 1;
-				ga.SetValue(null, n);
-				Field("ft").SetValue(ftp, n);
+				FieldInfo instanceCount = Field("instanceCount");
+				int n = (int)instanceCount.GetValue(null) + 1;
+				instanceCount.SetValue(null, n);
+				Field("instanceNumber").SetValue(ftp, n);
 			}
 			try
 			{

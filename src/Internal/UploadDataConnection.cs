@@ -4,13 +4,13 @@ using Quatezo.Net;
 /// The data connection of an upload (STOR, APPE, STOU). Close always ends the transfer normally:
 /// the server takes the end of the connection as the end of the file.
 /// </summary>
-internal class o : d
+internal class UploadDataConnection : DataConnection
 {
 	private readonly string path;
 
 	/// <param name="path">The remote path, for the size check after the transfer (null for
 	/// STOU).</param>
-	internal o(Ftp ftp, d previous, string command, long offset, long length, string path)
+	internal UploadDataConnection(Ftp ftp, DataConnection previous, string command, long offset, long length, string path)
 		: base(ftp, previous, command, offset, length)
 	{
 		this.path = path;

@@ -1,7 +1,7 @@
 /// <summary>
 /// The category a trace line is written under; its name shows in the log.
 /// </summary>
-internal enum ᬓ
+internal enum TraceCategory
 {
 	Info,
 	Command,

@@ -11,7 +11,7 @@ using Quatezo.Security;
 /// protocol choice, and the observers that judge the server's certificate and supply a client
 /// certificate. The control connection and every data connection shake hands with them.
 /// </summary>
-internal class ᮙ
+internal class SslParameters
 {
 	internal readonly List<object> observers = new List<object>();
 
@@ -22,9 +22,9 @@ internal class ᮙ
 
 	internal SslProtocolType SecurityProtocol { get; set; }
 
-	internal ᮙ Clone()
+	internal SslParameters Clone()
 	{
-		ᮙ copy = new ᮙ();
+		SslParameters copy = new SslParameters();
 		copy.TargetHost = this.TargetHost;
 		copy.SecurityProtocol = this.SecurityProtocol;
 		copy.observers.AddRange(this.observers);

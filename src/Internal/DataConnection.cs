@@ -7,15 +7,15 @@ using Quatezo.Net;
 using Quatezo.Net.Internal;
 
 /// <summary>
-/// The data connection of one transfer; this class reads (RETR, listings), <see cref="o"/> writes.
+/// The data connection of one transfer; this class reads (RETR, listings), <see cref="UploadDataConnection"/> writes.
 /// Ftp's data opener sets it up: passive connect or active listen and accept, then TLS under PROT P;
 /// it sends the command itself and hands over the reply to it. The engines then read or write this
-/// stream. The transfer ends with <see cref="ᜀ()"/> or Close: the data socket is closed (in Block
+/// stream. The transfer ends with <see cref="EndTransfer()"/> or Close: the data socket is closed (in Block
 /// mode only the EOF block goes over it and it stays open for the next transfer), and
 /// Ftp.CompleteTransfer reads and checks the final reply and releases the operation slot. A download
 /// closed before its end of data is aborted through Ftp.AbortTransfer instead.
 /// </summary>
-internal class d : UnseekableStream
+internal class DataConnection : UnseekableStream
 {
 	internal readonly Ftp ftp;
 	private readonly string command;
@@ -26,7 +26,7 @@ internal class d : UnseekableStream
 	private Socket listener;
 	private Stream stream;
 	private ProxyInfo proxy;
-	private ᨔ protection = ᨔ.ᜂ;
+	private TriState protection = TriState.Unknown;
 	private bool block;
 	private FtpResponse reply;
 	private int readTimeout;
@@ -55,10 +55,10 @@ internal class d : UnseekableStream
 	private int blockLeft;
 	private bool blockEof;
 
-	/// <param name="previous">The last data connection (Ftp.fj). In Block mode its socket is still
+	/// <param name="previous">The last data connection (Ftp.currentDataChannel). In Block mode its socket is still
 	/// open, and this connection takes it over.</param>
 	/// <param name="length">The file length for the size check after a transfer.</param>
-	internal d(Ftp ftp, d previous, string command, long offset, long length)
+	internal DataConnection(Ftp ftp, DataConnection previous, string command, long offset, long length)
 	{
 		this.ftp = ftp;
 		this.command = command;
@@ -81,7 +81,7 @@ internal class d : UnseekableStream
 	/// when the Block mode connection taken over can carry this transfer, so no PASV or PORT is
 	/// needed.
 	/// </summary>
-	internal bool ᜀ(FtpTransferMode mode, ProxyInfo socketProxy, ᨔ protectionLevel)
+	internal bool Prepare(FtpTransferMode mode, ProxyInfo socketProxy, TriState protectionLevel)
 	{
 		this.proxy = socketProxy;
 		bool reuse = this.socket != null && mode == FtpTransferMode.Block && protectionLevel == this.protection && this.socket.Connected;
@@ -98,7 +98,7 @@ internal class d : UnseekableStream
 	/// Passive mode: connects to the end point from the PASV/EPSV reply, through the socket proxy
 	/// when there is one.
 	/// </summary>
-	internal void ᜀ(EndPoint remote)
+	internal void Connect(EndPoint remote)
 	{
 		IPEndPoint ep = (IPEndPoint)remote;
 		int timeout = this.ftp.Timeout > 0 ? this.ftp.Timeout : -1;
@@ -131,11 +131,11 @@ internal class d : UnseekableStream
 	/// Active mode: listens on the control connection's local address, on a port from
 	/// SetLocalPortRange's range (any port without one), and returns the end point for PORT/EPRT.
 	/// </summary>
-	internal EndPoint ᜀ(SocketConnection transport)
+	internal EndPoint Listen(SocketConnection transport)
 	{
 		IPAddress address = ((IPEndPoint)transport.Socket.LocalEndPoint).Address;
 		this.listener = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-		DataChannelList range = this.ftp.fk;
+		DataChannelList range = this.ftp.localPortRange;
 		if (range == null || range.Min <= 0 || range.Max < range.Min)
 		{
 			this.listener.Bind(new IPEndPoint(address, 0));
@@ -165,7 +165,7 @@ internal class d : UnseekableStream
 	/// <summary>
 	/// Active mode: starts waiting for the server to connect.
 	/// </summary>
-	internal IAsyncResult jn()
+	internal IAsyncResult BeginAccept()
 	{
 		return this.listener.BeginAccept(null, null);
 	}
@@ -173,7 +173,7 @@ internal class d : UnseekableStream
 	/// <summary>
 	/// Active mode: takes the accepted connection, or with <paramref name="giveUp"/> stops waiting.
 	/// </summary>
-	internal void ᜀ(IAsyncResult accepting, bool giveUp)
+	internal void EndAccept(IAsyncResult accepting, bool giveUp)
 	{
 		if (giveUp)
 		{
@@ -199,7 +199,7 @@ internal class d : UnseekableStream
 	/// <summary>
 	/// PROT P: the TLS handshake on the data connection, with the control connection's parameters.
 	/// </summary>
-	internal void ᜀ(ᮙ parameters, object go, object gd, TransferState state)
+	internal void StartTls(SslParameters parameters, object go, object session, TransferState state)
 	{
 		this.stream = parameters.AuthenticateClient(this.stream);
 	}
@@ -207,7 +207,7 @@ internal class d : UnseekableStream
 	/// <summary>
 	/// The reply to the transfer command: 1xx, or already the final 2xx.
 	/// </summary>
-	internal void ᜀ(FtpResponse response)
+	internal void SetReply(FtpResponse response)
 	{
 		this.reply = response;
 	}
@@ -218,7 +218,7 @@ internal class d : UnseekableStream
 	/// the operation slot. Returns the reply handed over by the opener, which for STOU carries the
 	/// file name ("150 FILE: name", RFC 1123).
 	/// </summary>
-	internal FtpResponse ᜀ()
+	internal FtpResponse EndTransfer()
 	{
 		if (this.ended)
 		{
@@ -249,7 +249,7 @@ internal class d : UnseekableStream
 	/// <summary>
 	/// Closes the data connection without a word to the server.
 	/// </summary>
-	internal void ᜃ()
+	internal void Discard()
 	{
 		this.ended = true;
 		this.CloseSockets();
@@ -306,11 +306,11 @@ internal class d : UnseekableStream
 			{
 				if (this.reply == null)
 				{
-					this.ᜃ();
+					this.Discard();
 				}
 				else if (this.Complete)
 				{
-					this.ᜀ();
+					this.EndTransfer();
 				}
 				else
 				{

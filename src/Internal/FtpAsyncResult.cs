@@ -4,11 +4,11 @@ using System.Threading;
 using Quatezo.Net;
 
 /// <summary>
-/// The IAsyncResult of every Ftp Begin call. ᜁ() runs the method on the owner with the given
+/// The IAsyncResult of every Ftp Begin call. Start() runs the method on the owner with the given
 /// arguments on a background thread; when it ends the wait handle is set and then the callback
-/// is called. ᜀ(Ftp, MethodInfo) waits and hands back the value or the exception.
+/// is called. WaitForResult(Ftp, MethodInfo) waits and hands back the value or the exception.
 /// </summary>
-internal sealed class __n8ee0807798f48b31ade4c1ab : IAsyncResult
+internal sealed class FtpAsyncResult : IAsyncResult
 {
 	private readonly object owner;
 	private readonly MethodInfo method;
@@ -20,7 +20,7 @@ internal sealed class __n8ee0807798f48b31ade4c1ab : IAsyncResult
 	private object value;
 	private Exception error;
 
-	internal __n8ee0807798f48b31ade4c1ab(object owner, MethodInfo method, AsyncCallback callback, object state, object[] args)
+	internal FtpAsyncResult(object owner, MethodInfo method, AsyncCallback callback, object state, object[] args)
 	{
 		this.owner = owner;
 		this.method = method;
@@ -57,7 +57,7 @@ internal sealed class __n8ee0807798f48b31ade4c1ab : IAsyncResult
 		get { return error; }
 	}
 
-	internal void ᜁ()
+	internal void Start()
 	{
 		Thread worker = new Thread(Run);
 		worker.IsBackground = true;
@@ -91,7 +91,7 @@ internal sealed class __n8ee0807798f48b31ade4c1ab : IAsyncResult
 	/// The End methods of one family pass one key for all its Begin overloads, so the recorded
 	/// method is matched by owner and name.
 	/// </summary>
-	internal object ᜀ(Ftp ftp, MethodInfo endMethod)
+	internal object WaitForResult(Ftp ftp, MethodInfo endMethod)
 	{
 		if (ftp != owner || endMethod.Name != method.Name)
 		{

@@ -7,26 +7,26 @@ using System.Threading;
 /// and writes to the speed limits (MaxDownloadSpeed / MaxUploadSpeed, KB/s, 0 = unlimited), passes
 /// the timeouts on to the data connection, and closing it closes the data connection.
 /// </summary>
-internal class ᣥ : global::Quatezo.Net.UnseekableStream
+internal class TransferStream : global::Quatezo.Net.UnseekableStream
 {
-	private readonly d inner;
+	private readonly DataConnection inner;
 	private readonly Pace reading = new Pace();
 	private readonly Pace writing = new Pace();
 
 	/// <summary>
 	/// Starts with the Ftp's MaxDownloadSpeed and MaxUploadSpeed.
 	/// </summary>
-	internal ᣥ(d inner)
+	internal TransferStream(DataConnection inner)
 	{
 		this.inner = inner;
-		this.reading.SetLimit(inner.ftp.fy);
-		this.writing.SetLimit(inner.ftp.fz);
+		this.reading.SetLimit(inner.ftp.maxDownloadSpeed);
+		this.writing.SetLimit(inner.ftp.maxUploadSpeed);
 	}
 
 	/// <summary>
 	/// Sets the download speed limit in KB/s.
 	/// </summary>
-	internal void ᜁ(int kilobytesPerSecond)
+	internal void SetDownloadLimit(int kilobytesPerSecond)
 	{
 		this.reading.SetLimit(kilobytesPerSecond);
 	}
@@ -34,7 +34,7 @@ internal class ᣥ : global::Quatezo.Net.UnseekableStream
 	/// <summary>
 	/// Sets the upload speed limit in KB/s.
 	/// </summary>
-	internal void ᜀ(int kilobytesPerSecond)
+	internal void SetUploadLimit(int kilobytesPerSecond)
 	{
 		this.writing.SetLimit(kilobytesPerSecond);
 	}
@@ -77,10 +77,10 @@ internal class ᣥ : global::Quatezo.Net.UnseekableStream
 		global::Quatezo.Net.Ftp ftp = this.inner.ftp;
 		if (ftp.KeepAliveDuringTransfer && (ftp.State == global::Quatezo.IO.RemoteFileSystemState.AwaitingData || ftp.State == global::Quatezo.IO.RemoteFileSystemState.Connected))
 		{
-			global::Quatezo.Net.FtpResponse response = ftp.ᜀ(true);
-			if (response != null && response.ip != 1)
+			global::Quatezo.Net.FtpResponse response = ftp.PollResponse(true);
+			if (response != null && response.CodeGroup != 1)
 			{
-				this.inner.ᜀ(response);
+				this.inner.SetReply(response);
 			}
 		}
 	}

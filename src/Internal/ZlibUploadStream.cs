@@ -7,7 +7,7 @@ using Quatezo.Net;
 /// The MODE Z upload source: reading it gives the zlib-compressed form of up to length bytes of the
 /// source stream (all of it when length is negative).
 /// </summary>
-internal class ᣃ : UnseekableStream
+internal class ZlibUploadStream : UnseekableStream
 {
 	private readonly Stream source;
 	private readonly MemoryStream output = new MemoryStream();
@@ -18,7 +18,7 @@ internal class ᣃ : UnseekableStream
 	private int outputPosition;
 	private bool done;
 
-	internal ᣃ(Stream source, long length)
+	internal ZlibUploadStream(Stream source, long length)
 	{
 		this.source = source;
 		this.left = length;
@@ -28,7 +28,7 @@ internal class ᣃ : UnseekableStream
 	/// <summary>
 	/// Source bytes consumed so far.
 	/// </summary>
-	internal long ᜀ()
+	internal long GetBytesConsumed()
 	{
 		return this.consumed;
 	}

@@ -9,14 +9,14 @@ using Quatezo.Net;
 /// <summary>
 /// Parsers for server replies (given as the raw reply text) and the PORT/EPRT command text.
 /// </summary>
-internal static class ᡓ
+internal static class ReplyParser
 {
 	/// <summary>
 	/// MLST reply → its fact line: the first line that is not a reply line, without the leading
 	/// space ("250-Listing x\r\n type=file;size=3; x\r\n250 End" gives "type=file;size=3; x"); a
 	/// one-line reply gives its text.
 	/// </summary>
-	internal static string ᜂ(string reply)
+	internal static string ParseMlstFacts(string reply)
 	{
 		string[] lines = Lines(reply);
 		for (int i = 1; i < lines.Length; i++)
@@ -33,7 +33,7 @@ internal static class ᡓ
 	/// MDTM reply → the time it gives, in UTC (RFC 3659): "213 20240102030405" or with fractions
 	/// of a second, "213 20240102030405.123".
 	/// </summary>
-	internal static DateTime jt(string reply)
+	internal static DateTime ParseMdtm(string reply)
 	{
 		Match m = Regex.Match(Text(reply), @"^\s*(\d{14})(?:\.(\d+))?");
 		DateTime time;
@@ -51,7 +51,7 @@ internal static class ᡓ
 	/// <summary>
 	/// SIZE reply → the size: "213 1024" gives 1024.
 	/// </summary>
-	internal static long ᜀ(string reply)
+	internal static long ParseSize(string reply)
 	{
 		Match m = Regex.Match(Text(reply), @"^\s*(\d+)");
 		long size;
@@ -66,7 +66,7 @@ internal static class ᡓ
 	/// PWD/MKD reply → the quoted path, with doubled quotes made single: '257 "/a ""b""" is the
 	/// current directory' gives '/a "b"'. Null when there is no quoted path.
 	/// </summary>
-	internal static string js(string reply)
+	internal static string ParseQuotedPath(string reply)
 	{
 		int start = reply.IndexOf('"');
 		if (start < 0)
@@ -101,7 +101,7 @@ internal static class ᡓ
 	/// reply "229 Entering Extended Passive Mode (|||port|)" → the control connection's address
 	/// with that port (RFC 2428).
 	/// </summary>
-	internal static IPEndPoint ᜀ(IPEndPoint control, string command, string reply)
+	internal static IPEndPoint ParsePassiveReply(IPEndPoint control, string command, string reply)
 	{
 		string text = Text(reply);
 		if (command == "EPSV")
@@ -130,7 +130,7 @@ internal static class ᡓ
 	/// The active-mode command for a local end point: "PORT h1,h2,h3,h4,p1,p2" for IPv4,
 	/// "EPRT |2|address|port|" for IPv6.
 	/// </summary>
-	internal static string ᜀ(EndPoint endPoint)
+	internal static string FormatPortCommand(EndPoint endPoint)
 	{
 		IPEndPoint ep = (IPEndPoint)endPoint;
 		if (ep.AddressFamily == AddressFamily.InterNetwork)
