@@ -103,7 +103,7 @@ namespace Quatezo.Tests
 			}
 		}
 
-		// UploadFiles (the Ftp.2.cs family) and SetFilePermissions (Ftp-async.cs) through Begin/End.
+		// UploadFiles (src/Ftp.Lifecycle.cs) and SetFilePermissions (src/Ftp-async.cs) through Begin/End.
 		[Fact]
 		public void UploadFilesAndPermissionsBeginEndMatchSync()
 		{
