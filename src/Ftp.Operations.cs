@@ -144,17 +144,17 @@ namespace Quatezo.Net
 
 					SetState(RemoteFileSystemState.Connecting);
 
-					string cpr;
+					string proxyDescription;
 					if(this.proxy != null)
 					{
-						cpr = this.proxy.ToString();
+						proxyDescription = this.proxy.ToString();
 					}
 					else
 					{
-						cpr = m_ftpProxy.ToString();
+						proxyDescription = m_ftpProxy.ToString();
 					}
 
-					WriteTrace(TraceEventType.Information, TraceCategory.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, cpr);
+					WriteTrace(TraceEventType.Information, TraceCategory.Info, "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].", serverName, serverPort, "UltimateFtp", this.GetType().Assembly.GetName().Version, proxyDescription);
 
 					// A SITE, USER or OPEN proxy is an FTP server itself: the control connection goes to it.
 					bool ftpLevelProxy = this.proxy == null && this.ftpProxy.ProxyType != FtpProxyType.None;

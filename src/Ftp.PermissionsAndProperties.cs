@@ -104,23 +104,22 @@ namespace Quatezo.Net
         public TimeSpan GetServerTimeDifference()
         {
             this._AssertConnection();
-            string ab = Path.GetTempFileName();
-            StreamWriter writer = new StreamWriter(ab, true);
+            string tempFile = Path.GetTempFileName();
+            StreamWriter writer = new StreamWriter(tempFile, true);
             this.WriteTrace(TraceEventType.Verbose, TraceCategory.Info, "This is a temp file was uploaded by the UltimateFtp component\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was ", new object[] { this.validUser, " at ", DateTime.Now.ToLongTimeString(), " (client time)." });
             writer.Close();
             try   
 	        {
-                string filename = Path.GetFileName(ab);
-                this.UploadFile(ab, filename);
+                string filename = Path.GetFileName(tempFile);
+                this.UploadFile(tempFile, filename);
                 try
                 {
                     this.BeginOperation();
-                    DateTime ac = DateTime.Now;
+                    DateTime localTime = DateTime.Now;
                     this.StartCommand("MDTM " + filename);
                     FtpResponse response = this.ReceiveResponse(2);
-                    DateTime ad = ReplyParser.ParseMdtm(response.RawResponse);
-                    TimeSpan timeSpan = ac - ad;
-                    return timeSpan;
+                    DateTime serverTime = ReplyParser.ParseMdtm(response.RawResponse);
+                    return localTime - serverTime;
                 }
                 finally
                 {
@@ -133,7 +132,7 @@ namespace Quatezo.Net
 	        }
             finally
             {
-                File.Delete(ab);
+                File.Delete(tempFile);
             }
         }
 

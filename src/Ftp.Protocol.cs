@@ -387,8 +387,8 @@ namespace Quatezo.Net
             if ( this.serverType != ServerType.Tumbleweed || !this.connectionSecured)
                 return;
 
-            var syn = controlConnection.GetTransport();
-            if (syn == null || syn.GetTls() == null)
+            var transport = controlConnection.GetTransport();
+            if (transport == null || transport.GetTls() == null)
                 return;
             StartCommand("SITE AUTH");
             ReceiveResponse(0);
@@ -587,10 +587,10 @@ namespace Quatezo.Net
                             DropConnection();
                         throw;
                     }
-                    catch (SocketException x1)
+                    catch (SocketException sx)
                     {
                         this.DropConnection();
-                        throw new FtpException(x1, FtpExceptionStatus.SocketError);
+                        throw new FtpException(sx, FtpExceptionStatus.SocketError);
                     }
 
                     // This check drops the response for the keep-alive command.
@@ -753,23 +753,23 @@ namespace Quatezo.Net
                 transferMode = Quatezo.Net.FtpTransferMode.Stream;
             if (this.transferMode != transferMode)
             {
-                char char_1;
+                char modeCode;
                 switch (transferMode)
                 {
                     case Quatezo.Net.FtpTransferMode.Stream:
-                        char_1 = 'S';
+                        modeCode = 'S';
                         break;
                     case Quatezo.Net.FtpTransferMode.ZlibCompressed:
-                        char_1 = 'Z';
+                        modeCode = 'Z';
                         break;
                     case Quatezo.Net.FtpTransferMode.Block:
-                        char_1 = 'B';
+                        modeCode = 'B';
                         break;
 
                     default:
                         throw new System.ArgumentOutOfRangeException("transferMode", transferMode, "Argument is out of range of valid values.");
                 }
-                this.StartCommand("MODE " + char_1);
+                this.StartCommand("MODE " + modeCode);
                 if (this.ReceiveResponse(0).CodeGroup == 0x02)
                     this.transferMode = transferMode;
             }
@@ -800,20 +800,20 @@ namespace Quatezo.Net
 
         private void SendTransferType(Quatezo.Net.FtpTransferType transferType)
         {
-            char char_1;
+            char typeCode;
             switch (transferType)
             {
                 case Quatezo.Net.FtpTransferType.Ascii:
-                    char_1 = 'A';
+                    typeCode = 'A';
                     break;
                 case Quatezo.Net.FtpTransferType.Binary:
-                    char_1 = 'I';
+                    typeCode = 'I';
                     break;
 
                 default:
                     throw new System.ArgumentOutOfRangeException("transferType", transferType, "Argument is out of range of valid values.");
             }
-            this.StartCommand("TYPE " + char_1);
+            this.StartCommand("TYPE " + typeCode);
             this.ReceiveResponse(2);
             // Reached only after a 2xx reply, because ReceiveResponse(2) throws otherwise.
             this.currentTransferType = (int)transferType;
@@ -826,10 +826,10 @@ namespace Quatezo.Net
                 sock.Dispose();
             }
 
-            var dtc = this.currentDataChannel;
-            if (dtc != null)
+            var dataChannel = this.currentDataChannel;
+            if (dataChannel != null)
             {
-                dtc.Discard();
+                dataChannel.Discard();
             }
 
             // Clears the transfer state without raising a progress event.
@@ -888,18 +888,18 @@ namespace Quatezo.Net
             if (connectionSecured)
                 SetDataProtection(secureDataTransfers);
             FtpTransferType transferType;
-            bool recerror;
+            bool raiseProgress;
             // Listings always use ASCII type and pass false as raiseProgress, so they never raise progress
             // events.
             if (command != null && (command.StartsWith("LIST", StringComparison.InvariantCultureIgnoreCase) || command.StartsWith("MLSD", StringComparison.InvariantCultureIgnoreCase) || command.StartsWith("NLST", StringComparison.InvariantCultureIgnoreCase)))
             {
                 transferType = FtpTransferType.Ascii;
-                recerror = false;
+                raiseProgress = false;
             }
             else
             {
                 transferType = this.transferType;
-                recerror = true;
+                raiseProgress = true;
             }
             if ((int)transferType != this.currentTransferType)
                 this.SendTransferType(transferType);
@@ -917,7 +917,7 @@ namespace Quatezo.Net
                 {
                     SendRestartOffset(command, remoteOffset);
 
-                    this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
+                    this.SetTransferState(isDownload, raiseProgress, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
 
                     StartCommand(command);
                     response = ReceiveResponse(0);
@@ -935,16 +935,16 @@ namespace Quatezo.Net
                         if (((long)this.serverFeatures & (long)this.m_options & 8L) != 0L)
                             SendPret(command);
                         // When using proxy, start connecting.
-                        System.Net.EndPoint dc_ep;
-                        dc_ep = EnterPassiveMode();
+                        System.Net.EndPoint passiveEndPoint;
+                        passiveEndPoint = EnterPassiveMode();
 
 
                         SendRestartOffset(command, remoteOffset);
 
 
                         // Accepts the data connection.
-                        dataConnection.Connect(dc_ep);
-                        this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
+                        dataConnection.Connect(passiveEndPoint);
+                        this.SetTransferState(isDownload, raiseProgress, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
                         if (dataProtectionLevel == TriState.Yes)
                         {
                             if (isXfb)
@@ -958,8 +958,8 @@ namespace Quatezo.Net
                     else
                     {
                         // Gets a data port for active mode.
-                        System.Net.EndPoint me_ep = dataConnection.Listen(this.controlConnection.GetTransport());
-                        this.SendPort(me_ep);
+                        System.Net.EndPoint activeEndPoint = dataConnection.Listen(this.controlConnection.GetTransport());
+                        this.SendPort(activeEndPoint);
                         SendRestartOffset(command, remoteOffset);
                         StartCommand(command);
 
@@ -998,7 +998,7 @@ namespace Quatezo.Net
                             Thread.Sleep(1);
                         }
                         dataConnection.EndAccept(acceptMyEndPointAsyncResult, false);
-                        this.SetTransferState(isDownload, recerror, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
+                        this.SetTransferState(isDownload, raiseProgress, transferState, remotePath, sourceStream, localFileSystem, localPath, remoteOffset, localOffset, length, destinationStream);
                     }
                     if (dataProtectionLevel == TriState.Yes)
                     {
@@ -1048,8 +1048,8 @@ namespace Quatezo.Net
             // Nothing is sent when dataProtectionLevel already matches. A failed PBSZ is tolerated when authKind is AuthKind.Ssl
             // or the mode is Explicit, and a failed PROT only in Explicit mode. dataProtectionLevel is updated even
             // when a failure was tolerated.
-            var cbs = protect ? global::TriState.Yes : global::TriState.No;
-            if (cbs == this.dataProtectionLevel)
+            var level = protect ? global::TriState.Yes : global::TriState.No;
+            if (level == this.dataProtectionLevel)
                 return;
             StartCommand("PBSZ 0");
             var response = ReceiveResponse(0);
@@ -1062,7 +1062,7 @@ namespace Quatezo.Net
             response = ReceiveResponse(0);
             if (this.securityMode != SecurityMode.Explicit && response.CodeGroup != 2)
                 throw new FtpException(response);
-            this.dataProtectionLevel = cbs;
+            this.dataProtectionLevel = level;
         }
 
         internal void EndOperation()
