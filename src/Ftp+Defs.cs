@@ -177,7 +177,7 @@ namespace Quatezo.Net
         /// ProtocolError check. Only then is the byte count stored.
         /// </summary>
         internal FtpException(string message, FtpException innerException, FtpExceptionStatus status, long transferred)
-            : this(message, (Exception)innerException, status)
+            : this(message, innerException, status)
         {
             this.transferred = transferred;
         }

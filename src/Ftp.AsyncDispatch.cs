@@ -31,7 +31,7 @@ namespace Quatezo.Net
                 throw new ArgumentNullException("command");
             }
             // Check if command is empty string.
-            else if (command.Length == (int)0)
+            else if (command.Length == 0)
             {
                 // Throw exception.
                 throw new ArgumentException("Command has zero length.", "command");
@@ -54,7 +54,7 @@ namespace Quatezo.Net
                     throw new ArgumentException("Illegal characters in path.", "remotePath");
                 }
                 // Check if path is empty string.
-                else if (path.Length == (int)0)
+                else if (path.Length == 0)
                 {
                     // Throw exception.
                     throw new ArgumentException("Path cannot be empty.", "remotePath");
@@ -67,7 +67,7 @@ namespace Quatezo.Net
                 throw new ArgumentNullException("sourceStream", "Stream cannot be null.");
             }
             // Check if source offset is out of range.
-            if (dataOffset < (long)0)
+            if (dataOffset < 0)
             {
                 // Throw exception.
                 throw new ArgumentOutOfRangeException("remoteOffset", dataOffset, "Argument is out of range of valid values.");
@@ -92,7 +92,7 @@ namespace Quatezo.Net
             if (raiseEvents)
             {
                 // Raise the Progress event.
-                e = new FileSystemProgressEventArgs((object)null, TransferState.StartUploadingFile, 0L, (int)0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
+                e = new FileSystemProgressEventArgs(null, TransferState.StartUploadingFile, 0L, 0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
                 // A handler may set Skip or replace DestinationPath. path is re-read from the
                 // event only after this call.
                 OnProgress(e);
@@ -169,7 +169,7 @@ namespace Quatezo.Net
                     // Write data to the server.
                     for (; ; )
                     {
-                        // n restarts at the block size every pass, so fb must hold at least
+                        // n restarts at the block size every pass, so m_writeBuffer must hold at least
                         // UploadBlockSize bytes.
                         int n = UploadBlockSize;
                         // Check if transfer mode is zlib compression.
@@ -178,7 +178,7 @@ namespace Quatezo.Net
                             // Read from stream.
                             n = dataStream.Read(this.m_writeBuffer, 0, n);
                             // Check if we've read data.
-                            if (n == (int)0)
+                            if (n == 0)
                             {
                                 // Break loop.
                                 break;
@@ -204,7 +204,7 @@ namespace Quatezo.Net
                                 // Limits the read to what is left of length. With length 10000,
                                 // 8192 already sent and a 4096 block, n becomes 1808. Once nothing
                                 // is left, n is 0 and the loop ends without reading.
-                                n = (int)Math.Min((length - completedSize), (long)n);
+                                n = (int)Math.Min((length - completedSize), n);
                             }
                             // Check if there are data to read.
                             if (n != 0)
@@ -212,7 +212,7 @@ namespace Quatezo.Net
                                 // A read may return fewer bytes than asked, and 0 ends the loop. A
                                 // stream shorter than length therefore ends the upload early, and
                                 // completedSize reports only what was sent.
-                                n = dataStream.Read(this.m_writeBuffer, (int)0, (int)n);
+                                n = dataStream.Read(this.m_writeBuffer, 0, n);
                             }
                             // Check if we've read data.
                             if (n == 0)
@@ -221,9 +221,9 @@ namespace Quatezo.Net
                                 break;
                             }
                             // Write read data to transfer channel.
-                            transferStream.Write(this.m_writeBuffer, (int)0, (int)n);
+                            transferStream.Write(this.m_writeBuffer, 0, n);
                             // Increment completed size.
-                            completedSize += (long)n;
+                            completedSize += n;
                             // Continue transfer.
                             UpdateLastActivity();
                         }
@@ -232,7 +232,7 @@ namespace Quatezo.Net
                         {
                             // n is the size of this block and completedSize the running total.
                             // Events are raised only for blocks that carried data.
-                            e = new FileSystemProgressEventArgs((object)null, this.transferState, completedSize, n, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
+                            e = new FileSystemProgressEventArgs(null, this.transferState, completedSize, n, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
                             // Complete processing transfer progress.
                             OnProgress(e);
                         }
@@ -296,7 +296,7 @@ namespace Quatezo.Net
             if (raiseEvents)
             {
                 // Raise the Progress event.
-                e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, result.Transferred, (int)0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
+                e = new FileSystemProgressEventArgs(null, TransferState.FileUploaded, result.Transferred, 0, dataFileSystem, dataPath, null, this, path, null, dataStream, transferOffset, dataOffset, length, null);
                 OnProgress(e);
             }
             return result;
@@ -324,7 +324,7 @@ namespace Quatezo.Net
             }
             TransferResult result;
             // Raise the Progress event.
-            FileSystemProgressEventArgs e = new FileSystemProgressEventArgs((object)null, TransferState.StartUploadingFile, 0L, (int)0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
+            FileSystemProgressEventArgs e = new FileSystemProgressEventArgs(null, TransferState.StartUploadingFile, 0L, 0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
             // A handler may skip, or change SourcePath and DestinationPath. Both paths are read
             // back from the event before the file is opened.
             OnProgress(e);
@@ -365,7 +365,7 @@ namespace Quatezo.Net
                     nestedCall = true;
                 }
                 // Start transfer.
-                result = StartTransfer(command, remotePath, remotePath, DiskFileSystem.Default, localPath, (Stream)fStream, remoteOffset, localOffset, length, false);
+                result = StartTransfer(command, remotePath, remotePath, DiskFileSystem.Default, localPath, fStream, remoteOffset, localOffset, length, false);
             }
             finally
             {
@@ -377,7 +377,7 @@ namespace Quatezo.Net
                 if (fStream != null) fStream.Close();
             }
             // Raise the Progress event.
-            e = new FileSystemProgressEventArgs((object)null, TransferState.FileUploaded, result.Transferred, (int)0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
+            e = new FileSystemProgressEventArgs(null, TransferState.FileUploaded, result.Transferred, 0, DiskFileSystem.Default, localPath, null, this, remotePath, null, null, localOffset, remoteOffset, length, null);
             OnProgress(e);
 
             return result;
@@ -388,11 +388,11 @@ namespace Quatezo.Net
         /// </summary>
         void StartCommand(string command)
         {
-            StartCommand(command, (string)null);
+            StartCommand(command, null);
         }
 
         /// <summary>
-        /// Sends one control command. The bytes sent are always command plus CRLF in the jy()
+        /// Sends one control command. The bytes sent are always command plus CRLF in the GetEncoding()
         /// encoding. displayCommand only changes the text handed to ReportCommand. On a ConnectionClosed
         /// FtpException, DropConnection() runs before rethrowing. Other FtpException statuses are rethrown
         /// without it. A SocketException runs DropConnection() and is rethrown as SendFailed.
@@ -412,7 +412,7 @@ namespace Quatezo.Net
                 {
                     // Every command except NOOP polls every 70 ms until readingResponse clears, with no
                     // timeout. NOOP is sent even while a response is being read.
-                    System.Threading.Thread.Sleep((int)70);
+                    System.Threading.Thread.Sleep(70);
                 }
             }
             // Try to process command.
@@ -486,7 +486,7 @@ namespace Quatezo.Net
                             // Generate async method result object.
                             try
                             {
-                                pendingAsyncResult = new FtpAsyncResult((object)this, invokedMethod, callback, state, parameters);
+                                pendingAsyncResult = new FtpAsyncResult(this, invokedMethod, callback, state, parameters);
                                 pendingAsyncResult.Start();
                                 asyncResult = pendingAsyncResult;
                             }
@@ -506,7 +506,7 @@ namespace Quatezo.Net
                 // current operation, can take syncObject in the meantime.
                 System.Threading.Thread.Sleep(1);
             }
-            return (IAsyncResult)asyncResult;
+            return asyncResult;
         }
 
         internal override object EndInvokeMethod(IAsyncResult asyncResult, MethodBase invokedMethod)

@@ -27,14 +27,14 @@ namespace Quatezo.Net
             string epath = ResolvePath(remotePath);
 
             FtpResponse response = null;
-            // MLST is skipped for Gene6 servers whose gn is below 32; every other server type
+            // MLST is skipped for Gene6 servers whose serverVersion is below 32; every other server type
             // tries it.
             if (this.serverType != ServerType.Gene6 || this.serverType == ServerType.Gene6 && this.serverVersion >= 32)
             {
                 // MLST is sent only when bit 1 is set in both serverFeatures and m_options. A 500 reply falls through
                 // to the MDTM/SIZE probes, 550 means the item does not exist, and any other code
                 // except 250 throws.
-                if (((long)this.serverFeatures & (long)this.m_options & 1L) != 0L)
+                if (((long)this.serverFeatures & (long)this.m_options & (long)FtpFeature.ListingV2_MLST) != 0L)
                 {
                     StartCommand("MLST " + this.QuotePath(epath));
                     response = ReceiveResponse(0);
@@ -400,7 +400,7 @@ namespace Quatezo.Net
             var x = dataEndPoint as IPEndPoint;
             if (x == null)
                 throw new FtpException("The FTP control channel is running over a non-TCP socket.", FtpExceptionStatus.OperationFailed);
-            string command = ReplyParser.FormatPortCommand((EndPoint)x);
+            string command = ReplyParser.FormatPortCommand(x);
             StartCommand(command);
             ReceiveResponse(2);
         }
@@ -672,7 +672,7 @@ namespace Quatezo.Net
                 else
                     kind = global::AuthKind.Ssl;
             }
-            authKind = (global::AuthKind)(kind == global::AuthKind.Ssl ? 2 : 1);
+            authKind = kind == global::AuthKind.Ssl ? global::AuthKind.Ssl : (global::AuthKind)1;
             if (string.IsNullOrEmpty(parameters.TargetHost))
                 parameters.TargetHost = this.serverName;
 
@@ -745,9 +745,9 @@ namespace Quatezo.Net
         private void SendTransferMode(Quatezo.Net.FtpTransferMode transferMode)
         {
             // Z falls back to Stream unless bit 256 is set in both serverFeatures and m_options, and Block is used
-            // only with MsFtp7. transferMode changes only on a 2xx reply, so a rejected MODE is sent again
+            // only with MsFtp7. The field transferMode changes only on a 2xx reply, so a rejected MODE is sent again
             // on the next transfer.
-            if (transferMode == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.serverFeatures & (long)this.m_options & 256L) == 0L)
+            if (transferMode == Quatezo.Net.FtpTransferMode.ZlibCompressed && ((long)this.serverFeatures & (long)this.m_options & (long)FtpFeature.ModeZ) == 0L)
                 transferMode = Quatezo.Net.FtpTransferMode.Stream;
             if (transferMode == Quatezo.Net.FtpTransferMode.Block && this.serverType != ServerType.MsFtp7)
                 transferMode = Quatezo.Net.FtpTransferMode.Stream;
@@ -932,7 +932,7 @@ namespace Quatezo.Net
                     if (this.m_passive || this.ftpProxy.ProxyType == FtpProxyType.HttpConnect)
                     {
                         // The server may require PRET command prior PORT and PASV command (drftpd issue?).
-                        if (((long)this.serverFeatures & (long)this.m_options & 8L) != 0L)
+                        if (((long)this.serverFeatures & (long)this.m_options & (long)FtpFeature.PreTransfer) != 0L)
                             SendPret(command);
                         // When using proxy, start connecting.
                         System.Net.EndPoint passiveEndPoint;

@@ -30,8 +30,8 @@ namespace Quatezo.Net
                 if (value < 2048 || value > 16777216)
                     throw new ArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
-                // The size gw and the buffer fb are replaced together between StartOperation and
-                // EndOperation. After a successful set, fb.Length equals gw. Each set allocates a
+                // The size m_sendBufferSize and the buffer m_writeBuffer are replaced together between BeginOperation and
+                // EndOperation. After a successful set, m_writeBuffer.Length equals m_sendBufferSize. Each set allocates a
                 // fresh array, even when the value is unchanged.
                 BeginOperation();
                 this.m_sendBufferSize = value;
@@ -98,7 +98,7 @@ namespace Quatezo.Net
                 if (this.state == RemoteFileSystemState.Disposed)
                     throw new ObjectDisposedException("Ftp");
 
-                // When fh is false the answer is false without touching the socket.
+                // When connected is false the answer is false without touching the socket.
                 if (!this.connected)
                     return false;
 
