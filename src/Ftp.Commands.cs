@@ -345,7 +345,7 @@ namespace Quatezo.Net
 			{
 				return true;
 			}
-			string str;
+			string currentPath;
 			if (this.currentDirectory == null)
 			{
 				this.StartCommand("PWD");
@@ -354,16 +354,16 @@ namespace Quatezo.Net
 				{
 					throw new FtpException(response);
 				}
-				str = ReplyParser.ParseQuotedPath(response.RawResponse);
-				if (str == null)
+				currentPath = ReplyParser.ParseQuotedPath(response.RawResponse);
+				if (currentPath == null)
 				{
 					throw new FtpException(string.Format("Unable to parse server response to {0} command.", "PWD"), FtpExceptionStatus.InvalidResponse);
 				}
-				this.currentDirectory = str;
+				this.currentDirectory = currentPath;
 			}
 			else
 			{
-				str = this.currentDirectory;
+				currentPath = this.currentDirectory;
 			}
 			this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(remotePath));
 			if (this.ReceiveResponse(0).InfoType != FtpInfoType.Completed)
@@ -373,14 +373,14 @@ namespace Quatezo.Net
 			// Set before changing back so the cache matches the server if the return command
 			// fails.
 			this.currentDirectory = remotePath;
-			if (str != remotePath)
+			if (currentPath != remotePath)
 			{
-				this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(str));
+				this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(currentPath));
 				// The cache is restored only when the return command succeeds; otherwise the
 				// server stays in the probed directory, as the cache says.
 				if (this.ReceiveResponse(0).InfoType == FtpInfoType.Completed)
 				{
-					this.currentDirectory = str;
+					this.currentDirectory = currentPath;
 				}
 			}
 			return true;
@@ -451,21 +451,21 @@ namespace Quatezo.Net
 				{
 					this.StartCommand("FEAT");
 					FtpResponse response = this.ReceiveResponse(0);
-					string str;
+					string featureText;
 					int index;
 					if (response.InfoType == FtpInfoType.Completed)
 					{
-						str = FtpHelper.GetMultilineText(response);
+						featureText = FtpHelper.GetMultilineText(response);
 						this.featureList = "";
-						if (str != null)
+						if (featureText != null)
 						{
 							// The first line of a FEAT reply is the header, so only the text after
 							// the first newline is kept; a reply with no newline leaves the list
 							// empty.
-							index = str.IndexOf('\n');
+							index = featureText.IndexOf('\n');
 							if (index > 0)
 							{
-								this.featureList = str.Substring(index + 1);
+								this.featureList = featureText.Substring(index + 1);
 								this.featuresLoaded = true;
 							}
 						}
@@ -510,12 +510,12 @@ namespace Quatezo.Net
 					}
 
 
-					str = this._GetFeature("MODE");
-					if (str != null)
+					featureText = this._GetFeature("MODE");
+					if (featureText != null)
 					{
 						// MODE Z counts only when Z is the whole value or is followed by further
 						// parameters.
-						if ((str == "Z") || str.StartsWith("Z "))
+						if ((featureText == "Z") || featureText.StartsWith("Z "))
 						{
 							features |= FtpFeature.ModeZ;
 						}
@@ -532,8 +532,8 @@ namespace Quatezo.Net
 		{
 			// Wrapping the SITE values in semicolons allows an exact match on a single token; with
 			// no SITE feature the string is ";;".
-			string str = (";" + this._GetFeature("SITE") + ";").ToUpper();
-			if (str.IndexOf(";ABOUT;") >= 0)
+			string siteFeature = (";" + this._GetFeature("SITE") + ";").ToUpper();
+			if (siteFeature.IndexOf(";ABOUT;") >= 0)
 			{
 				this.StartCommand("SITE ABOUT");
 				FtpResponse response = this.ReceiveResponse(0);
@@ -546,26 +546,26 @@ namespace Quatezo.Net
 			if ((this._GetFeature("CLNT") == "") && (this.serverType != ServerType.Gene6))
 			{
 				this.StartCommand("SYST");
-				FtpResponse response2 = this.ReceiveResponse(0);
-				if ((response2.InfoType == FtpInfoType.Completed) && (response2.RawResponse.IndexOf("FileZilla") >= 0))
+				FtpResponse systResponse = this.ReceiveResponse(0);
+				if ((systResponse.InfoType == FtpInfoType.Completed) && (systResponse.RawResponse.IndexOf("FileZilla") >= 0))
 				{
 					this.serverType = ServerType.FileZilla;
 					return;
 				}
 			}
-			string str2 = this._GetFeature("AUTH");
-			if (str2 != null)
+			string authFeature = this._GetFeature("AUTH");
+			if (authFeature != null)
 			{
 				// This exact AUTH list leads to a SITE probe for the MsFtp7 profile; otherwise a
 				// FEAT list with empty AUTH, SITE, SYST and QUIT values leads to a SITE FEAT probe
 				// for the Tumbleweed profile.
-				if (!(str2 == "TLS;TLS-C;SSL;TLS-P;"))
+				if (!(authFeature == "TLS;TLS-C;SSL;TLS-P;"))
 				{
-					if (((str2 == "") && (str == ";;")) && ((this._GetFeature("SYST") == "") && (this._GetFeature("QUIT") == "")))
+					if (((authFeature == "") && (siteFeature == ";;")) && ((this._GetFeature("SYST") == "") && (this._GetFeature("QUIT") == "")))
 					{
 						this.StartCommand("SITE FEAT");
-						FtpResponse response3 = this.ReceiveResponse(0);
-						if ((response3.InfoType == FtpInfoType.Completed) && (response3.RawResponse.IndexOf("FEATURES") >= 0))
+						FtpResponse siteFeatResponse = this.ReceiveResponse(0);
+						if ((siteFeatResponse.InfoType == FtpInfoType.Completed) && (siteFeatResponse.RawResponse.IndexOf("FEATURES") >= 0))
 						{
 							this.serverType = ServerType.Tumbleweed;
 						}
@@ -574,8 +574,8 @@ namespace Quatezo.Net
 				else
 				{
 					this.StartCommand("SITE");
-					FtpResponse response4 = this.ReceiveResponse(0);
-					if ((response4.InfoType == FtpInfoType.Completed) && (response4.RawResponse.IndexOf("DIRSTYLE") >= 0))
+					FtpResponse siteResponse = this.ReceiveResponse(0);
+					if ((siteResponse.InfoType == FtpInfoType.Completed) && (siteResponse.RawResponse.IndexOf("DIRSTYLE") >= 0))
 					{
 						this.serverType = ServerType.MsFtp7;
 					}
@@ -817,8 +817,8 @@ namespace Quatezo.Net
 					if ((this.serverType == ServerType.FileZilla) && (response.Code == 426) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Upload) && (sourcePath != null) && !this.sessionOptions.IsPipelined() && !command.StartsWith("APPE "))
 					{
 						this.StartCommand("SIZE " + sourcePath);
-						FtpResponse response2 = this.ReceiveResponse(0);
-						if ((response2.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(response2.RawResponse) == expectedFileSize))
+						FtpResponse sizeResponse = this.ReceiveResponse(0);
+						if ((sizeResponse.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(sizeResponse.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
@@ -826,8 +826,8 @@ namespace Quatezo.Net
 					else if ((this.serverType == ServerType.Cerberus) && (response.Code == 550) && (this.sizeVerification == FeatureState.Supported) && (this.transferState == TransferState.Download) && !this.sessionOptions.IsPipelined() && command.StartsWith("RETR "))
 					{
 						this.StartCommand(command.Replace("RETR ", "SIZE "));
-						FtpResponse response3 = this.ReceiveResponse(0);
-						if ((response3.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(response3.RawResponse) == expectedFileSize))
+						FtpResponse sizeResponse = this.ReceiveResponse(0);
+						if ((sizeResponse.InfoType == FtpInfoType.Completed) && (ReplyParser.ParseSize(sizeResponse.RawResponse) == expectedFileSize))
 						{
 							accepted = true;
 						}
@@ -942,24 +942,24 @@ namespace Quatezo.Net
 					return (this.fileCheckMode != CompatibilityMode.None) && !this.CanChangeDirectory(remotePath);
 				}
 			}
-			string r = null;
-			string str2 = null;
+			string parentPath = null;
+			string fileName = null;
 			FtpFileInfoCollection files;
-			bool flag;
+			bool exists;
 			int startIndex = remotePath.LastIndexOfAny(FileSystemPath.DirectorySeparators);
 			string currentRemoteDir = null;
 			try
 			{
 				if (startIndex == -1)
 				{
-					str2 = remotePath;
+					fileName = remotePath;
 				}
 				else
 				{
 					// A separator at index 0 means the parent is the root, such as "/" for
 					// "/a.txt".
-					r = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
-					str2 = remotePath.Substring(startIndex + 1);
+					parentPath = (startIndex == 0) ? remotePath[0].ToString() : remotePath.Substring(0, startIndex);
+					fileName = remotePath.Substring(startIndex + 1);
 					if (this.currentDirectory == null)
 					{
 						this.StartCommand("PWD");
@@ -970,11 +970,11 @@ namespace Quatezo.Net
 					{
 						currentRemoteDir = this.currentDirectory;
 					}
-					if (r != currentRemoteDir)
+					if (parentPath != currentRemoteDir)
 					{
-						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(r));
+						this.StartCommand(this.PathRelativeToProtectedRootForSetDirectory(parentPath));
 						this.ReceiveResponse(2);
-						this.currentDirectory = r;
+						this.currentDirectory = parentPath;
 					}
 					else
 					{
@@ -984,14 +984,14 @@ namespace Quatezo.Net
 					}
 				}
 				this.nestedCall = true;
-				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(str2));
+				files = (FtpFileInfoCollection) this.ListDirectory(new NameSearchCondition(fileName));
 				if (files.Count == 0)
 				{
-					flag = false;
+					exists = false;
 				}
 				else
 				{
-					flag = true;
+					exists = true;
 				}
 			}
 			finally
@@ -1004,7 +1004,7 @@ namespace Quatezo.Net
 				}
 				this.nestedCall = false;
 			}
-			return flag;
+			return exists;
 		}
 		private SocketException CheckConnection()
 		{

@@ -26,7 +26,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissionsMethod, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -42,7 +42,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions2, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissionsModeMethod, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, int permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -58,7 +58,7 @@ namespace Quatezo.Net
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, AsyncCallback callback, object state)
         {
             FileSystemPath.ValidateRemotePathCanBeEmpty(remotePath, "remotePath");
-            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissions3, new object[] { remotePath, permissions, recursive, searchCondition });
+            return this.BeginInvokeMethod(callback, state, AsyncMethods.SetMultipleFilesPermissionsTextMethod, new object[] { remotePath, permissions, recursive, searchCondition });
         }
 
         public IAsyncResult BeginSetMultipleFilesPermissions(string remotePath, string permissions, bool recursive, SearchCondition searchCondition, object state)
@@ -73,7 +73,7 @@ namespace Quatezo.Net
 
         public void EndSetMultipleFilesPermissions(IAsyncResult asyncResult)
         {
-            this.EndInvokeMethod(asyncResult, AsyncMethods.SetMultipleFilesPermissions);
+            this.EndInvokeMethod(asyncResult, AsyncMethods.SetMultipleFilesPermissionsMethod);
         }
 
         #endregion
@@ -197,8 +197,7 @@ namespace Quatezo.Net
 
         public void SetMultipleFilesPermissions(string remotePath, FtpFilePermissions permissions, bool recursive, SearchCondition searchCondition)
         {
-            int num = (int)permissions;
-            this.SetMultipleFilesPermissions(remotePath, num, recursive, searchCondition);
+            this.SetMultipleFilesPermissions(remotePath, (int)permissions, recursive, searchCondition);
         }
 
         public void SetMultipleFilesPermissions(string remotePath, int permissions, bool recursive)
@@ -537,7 +536,7 @@ namespace Quatezo.Net
         private string PathRelativeToProtectedRootForSetDirectory(string path)
         {
             char ch;
-            string str2;
+            string remainder;
             int index;
             if (!string.IsNullOrEmpty(this.currentDirectory))
             {
@@ -561,8 +560,8 @@ namespace Quatezo.Net
                     if (index == 0)
                     {
                         ch = path[path.Length - 1];
-                        str2 = this.currentDirectory.Substring(((ch == '\\') || (ch == '/')) ? path.Length : (path.Length + 1));
-                        if (str2.IndexOfAny(FileSystemPath.ValidPathComponentSeparators) == -1)
+                        remainder = this.currentDirectory.Substring(((ch == '\\') || (ch == '/')) ? path.Length : (path.Length + 1));
+                        if (remainder.IndexOfAny(FileSystemPath.ValidPathComponentSeparators) == -1)
                         {
                             return "CDUP";
                         }

@@ -35,9 +35,9 @@ internal static class AsyncMethods
 	internal static readonly MethodInfo MoveFilesPatternMethod = GetFtpMethod("MoveFiles", typeof(string), typeof(string), typeof(string));
 	internal static readonly MethodInfo MoveDirectoryMethod = GetFtpMethod("MoveFiles", typeof(string), typeof(string));
 
-	internal static readonly MethodInfo SetMultipleFilesPermissions = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(FtpFilePermissions), typeof(bool), typeof(SearchCondition));
-	internal static readonly MethodInfo SetMultipleFilesPermissions2 = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(int), typeof(bool), typeof(SearchCondition));
-	internal static readonly MethodInfo SetMultipleFilesPermissions3 = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(string), typeof(bool), typeof(SearchCondition));
+	internal static readonly MethodInfo SetMultipleFilesPermissionsMethod = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(FtpFilePermissions), typeof(bool), typeof(SearchCondition));
+	internal static readonly MethodInfo SetMultipleFilesPermissionsModeMethod = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(int), typeof(bool), typeof(SearchCondition));
+	internal static readonly MethodInfo SetMultipleFilesPermissionsTextMethod = GetFtpMethod("SetMultipleFilesPermissions", typeof(string), typeof(string), typeof(bool), typeof(SearchCondition));
 
 	private static MethodInfo GetFtpMethod(string name, params Type[] parameterTypes)
 	{

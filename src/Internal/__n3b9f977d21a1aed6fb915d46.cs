@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Left by the obfuscator for Ftp.ValidateMethods, which nothing calls. It decodes nothing.
+/// The helper of Ftp.ValidateMethods, which nothing calls. It decodes nothing.
 /// </summary>
 internal static class __n3b9f977d21a1aed6fb915d46
 {

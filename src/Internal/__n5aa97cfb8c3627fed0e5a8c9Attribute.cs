@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Left by the obfuscator on Ftp.ValidateMethods; it carries nothing.
+/// The attribute on Ftp.ValidateMethods; it carries nothing.
 /// </summary>
 [AttributeUsage(AttributeTargets.All)]
 internal sealed class __n5aa97cfb8c3627fed0e5a8c9Attribute : Attribute

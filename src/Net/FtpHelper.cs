@@ -4,7 +4,7 @@ using System.Text;
 namespace Quatezo.Net
 {
 	/// <summary>
-	/// Reply parsers with no twin in ReplyParser: the STOU file name and the body of a multi-line reply.
+	/// Reply parsers beside those of ReplyParser: the STOU file name and the body of a multi-line reply.
 	/// </summary>
 	internal static class FtpHelper
 	{
