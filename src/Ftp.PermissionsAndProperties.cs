@@ -272,25 +272,25 @@ namespace Quatezo.Net
             {
                 fileInfoCollection = this.ListDirectory(remotePath, searchCondition, recursive);
             }
-            string remotePath2;
+            string itemPath;
             foreach (FtpFileInfo item in fileInfoCollection)
             {
                 this.CheckForCancelation();
-                remotePath2 = FileSystemPath.Combine(remotePath, item.Name);
+                itemPath = FileSystemPath.Combine(remotePath, item.Name);
                 if (item.IsFile)
                 {
-                    this.SetFilePermissions(this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation ? item.Name : remotePath2, permissions);
+                    this.SetFilePermissions(this.ChangeDirectoryBeforeListing || this.ChangeDirectoryBeforeFileOperation ? item.Name : itemPath, permissions);
                 }
                 else if (recursive && item.IsDirectory)
                 {
-                    this.DoSetMultipleFilesPermissions(remotePath, remotePath2, permissions, true, searchCondition);
+                    this.DoSetMultipleFilesPermissions(remotePath, itemPath, permissions, true, searchCondition);
                     if (this.ChangeDirectoryBeforeFileOperation)
                     {
                         this.SetFilePermissions(item.Name, permissions);
                     }
                     else
                     {
-                        this.SetFilePermissions(remotePath2, permissions);
+                        this.SetFilePermissions(itemPath, permissions);
                     }
                 }
             }

@@ -687,16 +687,16 @@ namespace Quatezo.Net
         void SendAbort()
         {
             // When SSL/TLS is enabled, ABOR may cause the server's Abort and Quit.
-            var b = true;
-            // b stays true only when sessionOptions.GetSuppressTelnetInterrupt() is false, a proxy is configured, and the server is
+            var telnetInterrupt = true;
+            // telnetInterrupt stays true only when sessionOptions.GetSuppressTelnetInterrupt() is false, a proxy is configured, and the server is
             // neither FileZilla nor GlobalScape.
             if (this.sessionOptions.GetSuppressTelnetInterrupt())
-                b = false;
+                telnetInterrupt = false;
             else if (m_ftpProxy.ProxyType == FtpProxyType.None)
-                b = false;
+                telnetInterrupt = false;
             else if (this.serverType == ServerType.FileZilla || this.serverType == ServerType.GlobalScape)
-                b = false;
-            this.controlConnection.SendAbort(b);
+                telnetInterrupt = false;
+            this.controlConnection.SendAbort(telnetInterrupt);
             this.ReportCommand("ABOR");
         }
 
